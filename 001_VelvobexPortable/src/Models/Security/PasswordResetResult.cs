@@ -1,0 +1,11 @@
+namespace Velvobex.Portable.Models.Security
+{
+    /// <summary>
+    /// Failure is 0, so the default value is a failure.
+    /// </summary>
+    public enum PasswordResetResult
+    {
+        Failure = 0,
+        Success = 1
+    }
+}

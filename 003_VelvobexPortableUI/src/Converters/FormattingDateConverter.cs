@@ -1,0 +1,82 @@
+using System;
+using System.Globalization;
+using Xamarin.Forms;
+
+namespace Velvobex.Portable.UI.Converters
+{
+	public class FormattingDateConverter : IValueConverter
+	{
+		private readonly string _formatString;
+
+		public FormattingDateConverter()
+		{
+		}
+
+		public FormattingDateConverter(string formatString)
+		{
+			_formatString = formatString;
+		}
+
+		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			if (value == null)
+				return null;
+			DateTime dt;
+			if (value is DateTime)
+			{
+				var temp = (DateTime)value;
+				dt = temp;
+
+			}
+			else if (value is DateTimeOffset)
+			{
+				var temp = (DateTimeOffset)value;
+				dt = temp.DateTime;
+
+			}
+			else
+			{
+				// Values that are not dates are shown as their plain text.
+				return value.ToString();
+			}
+
+			// A binding parameter wins over the constructor format, which wins over the built-in
+			// default.
+			var format = parameter as string ?? _formatString;
+			if (string.IsNullOrEmpty(format))
+				format = "dd/MM/yyyy HH:mm";
+
+			// At midnight the time part is dropped: with "dd/MM/yyyy HH:mm" everything from the
+			// first H or h is cut, giving "dd/MM/yyyy".
+			if (dt.Hour == 0 && dt.Minute == 0)
+			{
+				var hourIndex = format.IndexOf("H", StringComparison.OrdinalIgnoreCase);
+				if (hourIndex >= 0)
+					format = format.Substring(0, hourIndex).Trim();
+			}
+
+			return dt.ToString(format);
+		}
+
+		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			if (value == null)
+				return null;
+
+			// Only the parameter format is used here, not the constructor format; an empty one
+			// falls back to a free parse, and a failed parse gives null.
+			var format = parameter as string;
+			if (string.IsNullOrEmpty(format))
+			{
+				if (DateTime.TryParse(value.ToString(), out DateTime result))
+					return result;
+			}
+			else
+			{
+				if (DateTime.TryParseExact(value.ToString(), format, CultureInfo.CurrentUICulture, DateTimeStyles.AssumeLocal, out DateTime result))
+					return result;
+			}
+			return null;
+		}
+	}
+}

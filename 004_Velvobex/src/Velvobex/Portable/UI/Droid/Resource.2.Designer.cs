@@ -1,0 +1,12 @@
+namespace Velvobex.Portable.UI.Droid {
+public partial class Resource {
+        public partial class Style {
+            static Style() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Style() {
+            }
+        }
+    }
+}
