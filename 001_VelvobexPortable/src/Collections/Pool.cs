@@ -1,4 +1,3 @@
-using Velvobex.Portable.Messaging;
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
 using System;
-using Velvobex.Portable.Model.Helpers;
 
 namespace Velvobex.Portable.Helpers
 {

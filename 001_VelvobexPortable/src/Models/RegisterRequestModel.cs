@@ -1,5 +1,4 @@
 using System;
-using BCrypt.Net;
 using Velvobex.Portable.Helpers;
 
 namespace Velvobex.Portable.Models

@@ -1,6 +1,4 @@
 using System;
-using Jint.Marshal;
-using Jint.Native;
 using Newtonsoft.Json.Linq;
 
 namespace Velvobex.Portable.Serialization

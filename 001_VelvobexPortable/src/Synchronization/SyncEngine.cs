@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
+using Autofac.Core;
 using Velvobex.Portable.Database;
 using Velvobex.Portable.Logging;
 using Velvobex.Portable.Query;

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 
 using Velvobex.Portable.Models.Asset;
-using Velvobex.Portable.Models.User;
 using Velvobex.Portable;
 
 namespace Velvobex.Portable.Model.Api

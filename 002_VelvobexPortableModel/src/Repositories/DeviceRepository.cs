@@ -8,7 +8,6 @@ using Velvobex.Portable.Query;
 using Velvobex.Portable.Infrastructure;
 using Velvobex.Portable.Models;
 using Velvobex.Portable.Synchronization;
-using Velvobex.Portable.ViewModels;
 using Velvobex.Portable.Repositories;
 using Velvobex.Portable.Gps;
 

@@ -4,12 +4,9 @@ using System.Linq;
 using Autofac;
 using Velvobex.Portable;
 using Velvobex.Portable.Database;
-using Velvobex.Portable.Messages.SyncMessages;
-using Velvobex.Portable.Messages.SystemMessages;
 using Velvobex.Portable.Models;
 using Velvobex.Portable.Query;
 using Velvobex.Portable.Repositories;
-using Velvobex.Portable.Reporting;
 
 namespace Velvobex.Portable.Model.Repositories
 {

@@ -9,7 +9,6 @@ using Velvobex.Portable.Infrastructure;
 using Velvobex.Portable.Models.Survey;
 using Velvobex.Portable.Query;
 using Velvobex.Portable.Repositories;
-using Velvobex.Portable.Runtime;
 using Velvobex.Portable.Script;
 using Velvobex.Portable.Services;
 using Velvobex.Portable.Synchronization;

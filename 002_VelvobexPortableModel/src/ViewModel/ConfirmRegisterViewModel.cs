@@ -1,6 +1,5 @@
 using System;
 using Autofac;
-using Velvobex.Portable.Base;
 using Velvobex.Portable.Commands;
 using Velvobex.Portable.Infrastructure;
 using Velvobex.Portable.Models;

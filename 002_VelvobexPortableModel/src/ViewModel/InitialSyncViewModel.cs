@@ -1,7 +1,6 @@
 using System;
 using System.Linq.Expressions;
 using Autofac;
-using Velvobex.Portable.Base;
 using Velvobex.Portable.Synchronization;
 using Velvobex.Portable.UI;
 

@@ -1,4 +1,3 @@
-using Velvobex.Portable.Base;
 using Velvobex.Portable.UI;
 
 namespace Velvobex.Portable.Model.ViewModel

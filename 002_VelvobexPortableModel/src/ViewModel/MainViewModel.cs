@@ -8,9 +8,6 @@ using Autofac;
 using System.Linq;
 using System.Threading.Tasks;
 using Velvobex.Portable.Synchronization;
-using Velvobex.Portable.Factories;
-using Velvobex.Portable.Connectivity;
-using Velvobex.Portable.FileStorage;
 using Velvobex.Portable.Models;
 using Velvobex.Portable.Query;
 

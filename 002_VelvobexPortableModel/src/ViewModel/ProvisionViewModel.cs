@@ -6,7 +6,6 @@ using System.Windows.Input;
 using Autofac;
 using Velvobex.Portable.Commands;
 using Velvobex.Portable.Database;
-using Velvobex.Portable.Model.Datalogic;
 using Velvobex.Portable.Models;
 using Velvobex.Portable.UI;
 using Velvobex.Portable.Views;

@@ -1,6 +1,5 @@
 namespace Velvobex.Portable.Model.ViewModel
 {
-    using Velvobex.Portable.ApplicationServices;
     using Velvobex.Portable.Commands;
     using Velvobex.Portable.Database;
     using Velvobex.Portable.Query;

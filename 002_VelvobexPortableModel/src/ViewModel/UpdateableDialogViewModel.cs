@@ -6,7 +6,6 @@ using Autofac;
 using Velvobex.Portable.Commands;
 using Velvobex.Portable.Database;
 using System.Windows.Input;
-using Velvobex.Portable.Config.Groups;
 using Velvobex.Portable.Query;
 using System.Collections;
 using Velvobex.Portable.Repositories;
@@ -14,7 +13,6 @@ using System.Threading;
 using System.Linq.Expressions;
 using Velvobex.Portable.Synchronization;
 using Velvobex.Portable.Views;
-using Velvobex.Portable.IoC;
 
 namespace Velvobex.Portable.Model.ViewModel
 {

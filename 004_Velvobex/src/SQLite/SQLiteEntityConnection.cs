@@ -15,7 +15,6 @@ namespace SQLite
 	using Velvobex.Portable.Query;
 	using Velvobex.Portable.Query.SqLite;
 	using Velvobex.Portable.Repositories;
-	using Velvobex.Portable.Scanners;
 	using Velvobex.Portable.Services;
 	using Velvobex.Portable.Synchronization;
 

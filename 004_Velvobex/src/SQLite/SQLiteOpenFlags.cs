@@ -8,7 +8,6 @@ using System.Data.Common;
 using Velvobex.Portable.Database;
 using Velvobex.Portable.Synchronization;
 using Velvobex.Portable.Model;
-using Velvobex.Portable.Scanners;
 
 #pragma warning disable 1591 // xml doc comments
 

@@ -1,6 +1,5 @@
 using Velvobex.Portable.Database;
 using Velvobex.Portable.Services;
-using Velvobex.Portable.Utilities;
 
 using Newtonsoft.Json;
 

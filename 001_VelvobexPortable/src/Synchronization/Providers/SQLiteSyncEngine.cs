@@ -4,8 +4,6 @@ using System.Linq;
 using System.Text;
 using Autofac;
 using Velvobex.Portable.Database;
-using Velvobex.Portable.Support;
-using Velvobex.Portable.Synchronization.Portable;
 
 namespace Velvobex.Portable.Synchronization.Providers {
     public class SQLiteSyncEngine : SyncEngine {

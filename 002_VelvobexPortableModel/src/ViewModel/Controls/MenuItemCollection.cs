@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
-using Jint.Native;
 using Velvobex.Portable.UI;
 using Velvobex.Portable.ViewModel.Controls;
 

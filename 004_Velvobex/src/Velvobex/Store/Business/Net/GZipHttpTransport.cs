@@ -1,4 +1,3 @@
-using Velvobex.Store.Business.Cache;
 using Velvobex.Portable.Serialization;
 using System;
 using System.Threading.Tasks;
@@ -8,7 +7,6 @@ using System.IO;
 using Velvobex.Portable.Synchronization;
 using System.Collections.Generic;
 using Velvobex.Portable.Net;
-using Velvobex.Store.Business.Utilities;
 using System.Net.Http.Headers;
 using ModernHttpClient;
 using Velvobex.Portable;
