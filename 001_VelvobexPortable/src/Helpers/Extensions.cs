@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 
 namespace Velvobex.Portable.Helpers
 {
@@ -66,7 +67,7 @@ namespace Velvobex.Portable.Helpers
 
         public HmacOneTimePassword(int numberOfDigits)
         {
-            _hmac = new MD5();
+            _hmac = MD5.Create();
             _numberOfDigits = numberOfDigits;
         }
 

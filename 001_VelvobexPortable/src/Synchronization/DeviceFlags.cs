@@ -20,6 +20,8 @@ namespace Velvobex.Portable.Synchronization
 
         KillDatabase = 8,
 
-        KillConfirmed = 16
+        KillConfirmed = 16,
+
+        EnableAutoBackup = 512
     }
 }

@@ -55,7 +55,7 @@ namespace Velvobex.Portable.Synchronization
 
         void BeginSynchronize(string tableName);
 
-        void BeginSynchronize(string[] tableNames);
+        void BeginSynchronize(params string[] tableNames);
 
         void BeginSystemSynchronize();
 
@@ -65,7 +65,7 @@ namespace Velvobex.Portable.Synchronization
 
         Task Synchronize(string tableName);
 
-        Task Synchronize(string[] tableNames);
+        Task Synchronize(params string[] tableNames);
 
         Task SystemSynchronize();
 

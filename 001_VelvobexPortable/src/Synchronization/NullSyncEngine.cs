@@ -101,7 +101,7 @@ namespace Velvobex.Portable.Synchronization
         {
         }
 
-        public void BeginSynchronize(string[] tableNames)
+        public void BeginSynchronize(params string[] tableNames)
         {
         }
 
@@ -128,7 +128,7 @@ namespace Velvobex.Portable.Synchronization
             return Task.Run(() => { });
         }
 
-        public Task Synchronize(string[] tableNames)
+        public Task Synchronize(params string[] tableNames)
         {
             return Task.Run(() => { });
         }

@@ -91,6 +91,42 @@ namespace Velvobex.Portable.Synchronization
         /// <summary>
         /// Web Service Client for providing the advanced booking solution
         /// </summary>
-        BookingsPanel = 2048
+        BookingsPanel = 2048,
+
+        Phone = WP8,
+
+        Tablet = WinRT,
+
+        WindowsPhone = WP8,
+
+        WindowsRT = WinRT,
+
+        X = XamarinDevice,
+
+        Browser = 4096,
+
+        LegacyMobilyzer = 8192,
+
+        Mobile = 16384,
+
+        MobileApi = 32768,
+
+        SurveyBuilder = 65536,
+
+        SyncDevice = 131072,
+
+        SystemDesigner = 262144,
+
+        TouchUI = 524288,
+
+        WinMobile = 1048576,
+
+        WinPhone81 = 2097152,
+
+        WinWindowsPhone = 4194304,
+
+        WindowsService = 8388608,
+
+        WindowsUI = 16777216
     }
 }

@@ -258,7 +258,7 @@ namespace Velvobex.Portable.Synchronization
             EnqueueSyncRequestFinished(request);
         }
 
-        public void BeginSynchronize(string[] tableNames)
+        public void BeginSynchronize(params string[] tableNames)
         {
             var request = new SyncRequest(SyncResourceType.CustomTables);
             foreach (var tableName in tableNames)
@@ -329,7 +329,7 @@ namespace Velvobex.Portable.Synchronization
             await PerformSync(request);
         }
 
-        public async Task Synchronize(string[] tableNames)
+        public async Task Synchronize(params string[] tableNames)
         {
             var request = new SyncRequest(SyncResourceType.CustomTables);
             logger.Info("Begin Synchronize {0}", string.Join(", ", tableNames));

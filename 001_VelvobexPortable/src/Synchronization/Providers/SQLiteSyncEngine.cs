@@ -43,6 +43,21 @@ namespace Velvobex.Portable.Synchronization.Providers {
 
         protected override bool SupportAuditing { get { return false; } }
 
+        protected override Query.DBCommand GetCreateAuditTableCommand()
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override Query.DBCommand GetCreateAuditTriggerDataTableCommand(SyncSchemaTable table)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override Query.DBCommand GetDropAuditTriggerDataTableCommand(SyncSchemaTable table)
+        {
+            throw new NotSupportedException();
+        }
+
         protected override Query.DBCommand GetAddColumnCommand(SyncSchemaTable table, SyncSchemaColumn column)
         {
             string sqlQuery = "ALTER TABLE \"" + table.TableName + "Raw\" ADD COLUMN ";
