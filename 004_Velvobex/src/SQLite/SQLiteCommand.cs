@@ -140,20 +140,24 @@ namespace SQLite
 
         private IntPtr Prepare()
         {
-            if (_conn.Trace)
-            {
-                Console.WriteLine("Executing: " + CommandText);
-            }
             IntPtr stmt;
             var r = SQLite3.Prepare2(_conn.Handle, CommandText, out stmt);
             if (r != SQLite3.Result.OK)
             {
                 throw Error(r);
             }
-            // Values beyond the statement's placeholders are ignored, as their bind codes are.
-            for (int i = 0; i < _bindings.Count; i++)
+            try
             {
-                BindParameter(stmt, i + 1, _bindings[i]);
+                // Values beyond the statement's placeholders are ignored, as their bind codes are.
+                for (int i = 0; i < _bindings.Count; i++)
+                {
+                    BindParameter(stmt, i + 1, _bindings[i]);
+                }
+            }
+            catch
+            {
+                SQLite3.Finalize(stmt);
+                throw;
             }
             return stmt;
         }
@@ -170,7 +174,7 @@ namespace SQLite
 
         private static readonly IntPtr Transient = new IntPtr(-1);
 
-        private void BindParameter(IntPtr stmt, int index, object value)
+        private static void BindParameter(IntPtr stmt, int index, object value)
         {
             if (value == null || value is DBNull)
                 SQLite3.BindNull(stmt, index);
