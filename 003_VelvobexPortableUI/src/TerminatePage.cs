@@ -2,8 +2,6 @@ using Velvobex.Portable.Infrastructure;
 using Velvobex.Portable.Logging;
 using Velvobex.Portable.Model.ViewModel;
 using Velvobex.Portable.UI.Controls;
-using Velvobex.Portable.UI.ExtendedViews;
-using Velvobex.Portable.UI.Span;
 using Velvobex.Portable.UI.Views;
 using Xamarin.Forms;
 

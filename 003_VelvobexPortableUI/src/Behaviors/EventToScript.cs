@@ -22,7 +22,7 @@ namespace Velvobex.Portable.UI.Behaviors
     /// Finds the event named EventName on the attached control and runs a command from a context
     /// property or a script function when it fires.
     /// </summary>
-    public class EventToScript : Behavior
+    public class EventToScript : Xamarin.Behaviors.Behavior
     {
         public static readonly BindableProperty EventNameProperty = BindableProperty.Create<EventToScript, string>(
             p => p.EventName,

@@ -5,7 +5,6 @@ using Velvobex.Portable.Infrastructure;
 using Velvobex.Portable.Logging;
 using Velvobex.Portable.UI.Converters;
 using Velvobex.Portable.UI.Views;
-using Rg.Plugins.Popup.Extensions;
 using System;
 using System.Collections;
 using System.Collections.Generic;

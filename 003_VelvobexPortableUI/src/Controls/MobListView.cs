@@ -37,7 +37,7 @@ namespace Velvobex.Portable.UI.Controls {
         /// Runs before the new source is applied, so it captures the grouping and uneven-row flags
         /// the list had before the change.
         /// </summary>
-        private void MobListView_PropertyChanging(object sender, PropertyChangingEventArgs e) {
+        private void MobListView_PropertyChanging(object sender, Xamarin.Forms.PropertyChangingEventArgs e) {
             if(e.PropertyName == ItemsSourceProperty.PropertyName) {
                 _storedGrouping = IsGroupingEnabled;
                 _storedUnevenRows = HasUnevenRows;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Velvobex.Portable.Logging;
 using Velvobex.Portable.Model.Helpers;
-using Velvobex.Portable.UI.Bindings;
 using Velvobex.Portable.UI.Views;
 using Xamarin.Forms;
 

@@ -202,7 +202,7 @@ namespace Velvobex.Portable.UI.Controls
         /// </summary>
         protected override void OnPropertyChanged(string propertyName = null)
         {
-            if (propertyName == nameof(Renderer))
+            if (propertyName == "Renderer")
             {
                 _onScreen = !_onScreen;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using Xamarin.Forms;
-using Velvobex.Portable.Localization;
 
 namespace Velvobex.Portable.UI.Converters
 {

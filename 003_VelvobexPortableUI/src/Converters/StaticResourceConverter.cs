@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using Velvobex.Portable.UI.Views;
 using Xamarin.Forms;
-using Velvobex.Portable.Localization;
 
 namespace Velvobex.Portable.UI.Converters
 {

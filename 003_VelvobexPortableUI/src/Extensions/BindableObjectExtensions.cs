@@ -42,7 +42,7 @@ namespace Velvobex.Portable.UI.Extensions
         public static Binding GetBinding(this BindableObject source, BindableProperty targetProperty)
         {
             var bindableObjectInfo = typeof(BindableObject).GetTypeInfo();
-            var properties = bindableObjectInfo.GetDeclaredField("properties").GetValue(source) as IList;
+            var properties = (bindableObjectInfo.GetDeclaredField("_properties").GetValue(source) as IDictionary)?.Values;
             if (properties == null)
             {
                 return null;

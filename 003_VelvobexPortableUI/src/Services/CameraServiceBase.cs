@@ -8,6 +8,7 @@ using Velvobex.Portable.Logging;
 using Velvobex.Portable.Repositories;
 using Velvobex.Portable.Services;
 using Velvobex.Portable.UI.Helpers;
+using Newtonsoft.Json;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using Xamarin.Essentials;
@@ -35,7 +36,7 @@ namespace Velvobex.Portable.UI.Services
                 // Parsed once on first access and cached, so later changes to the "PictureUI"
                 // setting take effect only in a new instance.
                 _options = new CameraServiceOptions(ConfigurationRepository.GetValue("PictureUI"));
-                Logger.Info($"Camera settings: {Jint.Native.JSON.JsonEncode(_options)}");
+                Logger.Info($"Camera settings: {JsonConvert.SerializeObject(_options)}");
 
                 return _options;
             }

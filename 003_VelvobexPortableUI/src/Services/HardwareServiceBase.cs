@@ -4,9 +4,10 @@ using Velvobex.Portable.Models;
 using Velvobex.Portable.Services;
 using Velvobex.Portable.Synchronization;
 using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
 using System.Text;
 using Xamarin.Forms;
-using Antlr.Runtime;
 using Autofac;
 using Velvobex.Portable.Model.Helpers;
 using Xamarin.Essentials;
@@ -31,9 +32,20 @@ namespace Velvobex.Portable.UI.Services
             {
                 Identifier = GetDeviceUniqueId(appTitle, hash),
                 ClientType = GetDeviceType(),
-                Name = Xamarin.Essentials.DeviceInfo.Name
+                Name = DeviceName()
             };
         }
+
+        /// <summary>
+        /// Device values that Xamarin.Essentials reads on a device; a platform without it overrides them.
+        /// </summary>
+        protected virtual string DeviceName() => Xamarin.Essentials.DeviceInfo.Name;
+        protected virtual string OsVersion() => Xamarin.Essentials.DeviceInfo.VersionString;
+        protected virtual string AppVersion() => AppInfo.VersionString;
+        protected virtual string DeviceMake() => Xamarin.Essentials.DeviceInfo.Manufacturer + " " + Xamarin.Essentials.DeviceInfo.Model;
+        protected virtual double BatteryLevel() => Battery.ChargeLevel;
+        protected virtual bool LowPowerMode() => Battery.EnergySaverStatus == EnergySaverStatus.On;
+        protected virtual double DisplayWidth() => DeviceDisplay.MainDisplayInfo.Width;
 
         private Guid GetDeviceUniqueId(string appTitle, string hash)
         {
@@ -59,7 +71,7 @@ namespace Velvobex.Portable.UI.Services
         public abstract int StatusBarSize { get; set; }
         public virtual int BottomMargin { get => 0; set { } }
 
-        public int ScreenWidth => Convert.ToInt32(DeviceDisplay.MainDisplayInfo.Width);
+        public int ScreenWidth => Convert.ToInt32(DisplayWidth());
 
         private string RamSize()
         {
@@ -95,13 +107,13 @@ namespace Velvobex.Portable.UI.Services
             {
                 AppUpTime = (DateTime.UtcNow.Subtract(StarTime)).ToString("d'd 'h'h 'm'm 's's'"),
                 DeviceUpTime = TimeSpan.FromMilliseconds(Environment.TickCount).ToString("d'd 'h'h 'm'm 's's'"),
-                OsVersion = Device.RuntimePlatform + " " + Xamarin.Essentials.DeviceInfo.VersionString,
-                AppVersion = AppInfo.VersionString,
-                DeviceMake = Xamarin.Essentials.DeviceInfo.Manufacturer + " " + Xamarin.Essentials.DeviceInfo.Model,
-                BatteryLevel = Convert.ToDecimal(Battery.ChargeLevel),
+                OsVersion = Device.RuntimePlatform + " " + OsVersion(),
+                AppVersion = AppVersion(),
+                DeviceMake = DeviceMake(),
+                BatteryLevel = Convert.ToDecimal(BatteryLevel()),
                 DeviceSpec = $"CPU Cores: {Environment.ProcessorCount}, RAM: {RamSize()}",
                 LocationService = Bootstrapper.Container.Resolve<IGeoLocationService>().IsEnabled,
-                LowPowerMode = Battery.EnergySaverStatus == EnergySaverStatus.On,
+                LowPowerMode = LowPowerMode(),
                 ApplicationCurrentMemoryUsage = TransformBytes(GC.GetTotalMemory(false), UnitPrefixes.Mega, 1).ToString() + " MiB",
                 MemoryWarning = MemoryWarning(),
                 Notes = Notes(),

@@ -201,7 +201,7 @@ namespace Velvobex.Portable.UI.Services
 
         public bool SupportsInAppPurchase()
         {
-            return DeviceInfo.Platform == DevicePlatform.iOS && _configurationRepository.GetAppSettings().MonthlySubscriptionId != null;
+            return Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS && _configurationRepository.GetAppSettings().MonthlySubscriptionId != null;
         }
 
         public async Task<AppStoreSubscription> RestorePurchase()

@@ -1,9 +1,7 @@
 using Autofac;
-using Velvobex.Portable.Events;
 using Velvobex.Portable.Infrastructure;
 using Velvobex.Portable.Model;
 using Velvobex.Portable.Services;
-using Velvobex.Portable.Services.Query;
 using Velvobex.Portable.UI.Controls;
 using Velvobex.Portable.UI.Converters;
 using Xamarin.Behaviors;

@@ -1,13 +1,10 @@
 using System.Collections.Generic;
-using Velvobex.Portable.Services.Query;
 using Velvobex.Portable.UI.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Autofac;
-using Velvobex.Portable.Events;
 using Velvobex.Portable.Infrastructure;
 using Velvobex.Portable.Services;
-using Velvobex.Portable.Tools;
 
 namespace Velvobex.Portable.UI.Views
 {

@@ -197,7 +197,7 @@ namespace Velvobex.Portable.UI.Views
             {
                 var caption = "Script Error";
                 var message = ex.Message + "\n\n" + ex;
-                var pageService = Bootstrapper.Resolve<Services.IPageService>();
+                var pageService = Bootstrapper.Resolve<IPageService>();
                 pageService.ShowMessage("Could not run script.\n\nShow error details?", caption, MessageBoxButton.YesNo, result =>
                 {
                     if (result)

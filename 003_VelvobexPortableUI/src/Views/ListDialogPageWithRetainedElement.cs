@@ -1,6 +1,5 @@
 using Velvobex.Portable.UI.Behaviors;
 using Velvobex.Portable.UI.Controls;
-using Velvobex.Portable.ViewModels;
 using Velvobex.Portable.Views;
 using Xamarin.Behaviors;
 using Xamarin.Forms;

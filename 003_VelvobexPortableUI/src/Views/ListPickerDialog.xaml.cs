@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autofac;
 using Velvobex.Portable.Infrastructure;
-using Velvobex.Portable.Localise;
 using Velvobex.Portable.Logging;
 using Velvobex.Portable.Model.ViewModel;
 using Velvobex.Portable.Views;

@@ -1,5 +1,5 @@
 using Velvobex.Portable.UI.Converters;
-using Velvobex.Portable.UI.ViewModels;
+using Velvobex.Portable.Model.ViewModel;
 using Xamarin.Behaviors;
 using Xamarin.Forms;
 
@@ -32,7 +32,7 @@ namespace Velvobex.Portable.UI.Views
             userNameEntry.SetBinding(Entry.TextProperty, nameof(LoginViewModel.UserName));
             // Disabled while the view model is working, so input cannot change during a sign-in
             // attempt. The same rule applies to the other entries and buttons below.
-            userNameEntry.SetBinding(IsEnabledProperty, nameof(PageViewModel.IsWorking), converter: new NegatingBooleanConverter());
+            userNameEntry.SetBinding(IsEnabledProperty, nameof(BaseViewModel.IsWorking), converter: new NegatingBooleanConverter());
 
 
             var passwordentry = new Entry { WidthRequest = 300, 
@@ -44,7 +44,7 @@ namespace Velvobex.Portable.UI.Views
             passwordentry.SetBinding(IsVisibleProperty, nameof(LoginViewModel.ForceOidcLogin), mode: BindingMode.OneWay, converter: new NegatingBooleanConverter());
             passwordentry.SetBinding(Entry.PlaceholderProperty, "T[SignIn_PasswordPlaceholder|Password]", converter: new StringCaseConverter("L"));
             passwordentry.SetBinding(Entry.TextProperty, nameof(LoginViewModel.Password));
-            passwordentry.SetBinding(IsEnabledProperty, nameof(PageViewModel.IsWorking), converter: new NegatingBooleanConverter());
+            passwordentry.SetBinding(IsEnabledProperty, nameof(BaseViewModel.IsWorking), converter: new NegatingBooleanConverter());
 
 
             var codeEntry = new Entry {
@@ -58,7 +58,7 @@ namespace Velvobex.Portable.UI.Views
             codeEntry.SetBinding(IsVisibleProperty, nameof(LoginViewModel.CodeRequired) );
             codeEntry.SetBinding(Entry.PlaceholderProperty, "T[SignIn_CodePlaceholder|Code]", converter: new StringCaseConverter("L"));
             codeEntry.SetBinding(Entry.TextProperty, nameof(LoginViewModel.Code));
-            codeEntry.SetBinding(IsEnabledProperty, nameof(PageViewModel.IsWorking), converter: new NegatingBooleanConverter());
+            codeEntry.SetBinding(IsEnabledProperty, nameof(BaseViewModel.IsWorking), converter: new NegatingBooleanConverter());
 
 
             var rememberMeSwitch = new Switch(){ VerticalOptions = LayoutOptions.Center, };
@@ -71,7 +71,7 @@ namespace Velvobex.Portable.UI.Views
             rememberMeLabel.SetBinding(Label.TextProperty, "T[SignIn_KeepLoggedInLabel|Keep me logged in]");
             rememberMeLabel.SetBinding(IsVisibleProperty, nameof(LoginViewModel.KeepLoggedInEnabled));
 
-            rememberMeSwitch.SetBinding(IsEnabledProperty, nameof(PageViewModel.IsWorking), converter: new NegatingBooleanConverter());
+            rememberMeSwitch.SetBinding(IsEnabledProperty, nameof(BaseViewModel.IsWorking), converter: new NegatingBooleanConverter());
             // Binding IsVisible again overrides the ForceOidcLogin binding above. The switch and
             // its label both follow KeepLoggedInEnabled.
             rememberMeSwitch.SetBinding(IsVisibleProperty, nameof(LoginViewModel.KeepLoggedInEnabled));
@@ -177,7 +177,7 @@ namespace Velvobex.Portable.UI.Views
                 TextColor = Color.White,
                 BackgroundColor = (Color)Application.Current.Resources["ForegroundBrandingColor"]
             };
-            registerButton.SetBinding(IsEnabledProperty, nameof(PageViewModel.IsWorking), converter: new NegatingBooleanConverter());
+            registerButton.SetBinding(IsEnabledProperty, nameof(BaseViewModel.IsWorking), converter: new NegatingBooleanConverter());
             // Shown only when the view model enables registration; sign-up below follows
             // SignUpEnabled the same way.
             registerButton.SetBinding(IsVisibleProperty, nameof(LoginViewModel.RegistrationEnabled));
@@ -201,7 +201,7 @@ namespace Velvobex.Portable.UI.Views
                 TextColor = Color.White,
                 BackgroundColor = (Color)Application.Current.Resources["ForegroundBrandingColor"]
             };
-            signUpButton.SetBinding(IsEnabledProperty, nameof(PageViewModel.IsWorking), converter: new NegatingBooleanConverter());
+            signUpButton.SetBinding(IsEnabledProperty, nameof(BaseViewModel.IsWorking), converter: new NegatingBooleanConverter());
             signUpButton.SetBinding(IsVisibleProperty, nameof(LoginViewModel.SignUpEnabled));
             signUpButton.SetBinding(Button.TextProperty, "T[RegisterUser_SignUpButton|Sign Up]", converter: new StringCaseConverter("U"));
             var signUpCommand = new EventToCommand
@@ -266,7 +266,7 @@ namespace Velvobex.Portable.UI.Views
             };
             // This binding replaces the IsEnabled = true set in the initializer once a binding
             // context is present.
-            forgotPasswordButton.SetBinding(IsEnabledProperty, nameof(PageViewModel.IsWorking), converter: new NegatingBooleanConverter());
+            forgotPasswordButton.SetBinding(IsEnabledProperty, nameof(BaseViewModel.IsWorking), converter: new NegatingBooleanConverter());
             forgotPasswordButton.SetBinding(Button.TextProperty, "T[SignIn_ForgotButton|Forgot Password]", converter: new StringCaseConverter("U"));
 
             return forgotPasswordButton;

@@ -6,7 +6,6 @@ using Velvobex.Portable.UI.Controls;
 using Velvobex.Portable.UI.Converters;
 using Velvobex.Portable.UI.Helpers;
 using Velvobex.Portable.Views;
-using Rg.Plugins.Popup.Pages;
 using System;
 using System.Collections.Generic;
 using System.Linq;

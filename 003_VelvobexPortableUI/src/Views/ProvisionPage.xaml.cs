@@ -1,4 +1,5 @@
 using Xamarin.Forms;
+using Velvobex.Portable.UI.Controls;
 using Velvobex.Portable.UI.Converters;
 using Xamarin.Forms.Xaml;
 using Xamarin.Behaviors;

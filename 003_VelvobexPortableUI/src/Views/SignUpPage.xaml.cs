@@ -2,8 +2,8 @@ namespace Velvobex.Portable.UI.Views
 {
     using System.Collections.Generic;
     using Model.ViewModel;
-    using UI.Converters;
-    using UI.Controls;
+    using Velvobex.Portable.UI.Converters;
+    using Velvobex.Portable.UI.Controls;
     using Xamarin.Behaviors;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;

@@ -1,7 +1,7 @@
 namespace Velvobex.Portable.UI.Views
 {
     using System;
-    using UI.Controls;
+    using Velvobex.Portable.UI.Controls;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
 

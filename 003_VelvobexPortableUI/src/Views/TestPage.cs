@@ -6,7 +6,6 @@ using SkiaSharp;
 
 using Velvobex.Portable.UI.Controls.ImageViewer;
 using Velvobex.Portable.UI.Controls.ImageViewer.Models;
-using Velvobex.Portable.UI.Controls.ImageViewer.Models.MarkerTypes;
 
 namespace Velvobex.Portable.UI.Views
 {

@@ -8,7 +8,6 @@ using Velvobex.Portable.UI.Controls.ImageViewer.Models;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Svg.Skia;
-using Xamarin.Essentials;
 
 using Xamarin.Forms;
 
@@ -595,8 +594,8 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
                 // point was placed. The icon then has the same size at that zoom and grows or
                 // shrinks with later zooming. Otherwise the size depends only on
                 // AlternateIconScale and screen density.
-                var scaleMatrixX = ScaleIcons ? IconScale / (point.Scale) : AlternateIconScale / (float)DeviceDisplay.MainDisplayInfo.Density;
-                var scaleMatrixY = ScaleIcons ? IconScale / (point.Scale) : AlternateIconScale / (float)DeviceDisplay.MainDisplayInfo.Density;
+                var scaleMatrixX = ScaleIcons ? IconScale / (point.Scale) : AlternateIconScale / (float)Device.Info.ScalingFactor;
+                var scaleMatrixY = ScaleIcons ? IconScale / (point.Scale) : AlternateIconScale / (float)Device.Info.ScalingFactor;
 
                 var iconPicture = GetSvgForIcon("solid", point.Icon);
 

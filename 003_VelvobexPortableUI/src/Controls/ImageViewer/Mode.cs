@@ -3,7 +3,6 @@ using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
 using Velvobex.Portable.Infrastructure;
 using Velvobex.Portable.Repositories;
-using Velvobex.Portable.Search.Services;
 using Velvobex.Portable.UI.Controls.ImageViewer.Models;
 using Velvobex.Portable.Services;
 using Velvobex.Portable.Script;

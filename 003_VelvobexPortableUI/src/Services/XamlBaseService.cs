@@ -1,0 +1,7 @@
+namespace Velvobex.Portable.UI.Services
+{
+    public abstract class XamlBaseService
+    {
+        protected abstract string GetNamespacePath(string name);
+    }
+}

@@ -1,0 +1,46 @@
+// Stands in for ZXing.Net.Mobile.Forms (ZXingScannerPage): a scanner page whose camera frames are decoded by ZXing.Net.
+using System.IO;
+using SkiaSharp;
+using Xamarin.Forms;
+using ZXing.Mobile;
+
+namespace ZXing.Net.Mobile.Forms
+{
+    public class ZXingScannerPage : ContentPage
+    {
+        private readonly MobileBarcodeScanningOptions _options;
+
+        public delegate void ScanResultDelegate(Result result);
+
+        public event ScanResultDelegate OnScanResult;
+
+        public ZXingScannerPage(MobileBarcodeScanningOptions options = null, View customOverlay = null)
+        {
+            _options = options ?? new MobileBarcodeScanningOptions();
+            var grid = new Grid();
+            if (customOverlay != null)
+                grid.Children.Add(customOverlay);
+            Content = grid;
+        }
+
+        public void ToggleTorch()
+        {
+        }
+
+        public void AutoFocus()
+        {
+        }
+
+        /// <summary>Decodes one camera frame (an encoded image) and reports a barcode found in it.</summary>
+        public Result ScanFrame(Stream image)
+        {
+            using (var bitmap = SKBitmap.Decode(image).Copy(SKColorType.Bgra8888))
+            {
+                var result = _options.BuildReader().Decode(new RGBLuminanceSource(bitmap.Bytes, bitmap.Width, bitmap.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
+                if (result != null)
+                    OnScanResult?.Invoke(result);
+                return result;
+            }
+        }
+    }
+}
