@@ -5,8 +5,10 @@ namespace XLabs.Forms.Controls
 {
     public class PopupLayout : ContentView
     {
+        public static new readonly BindableProperty ContentProperty = BindableProperty.Create(nameof(Content), typeof(View), typeof(PopupLayout), null,
+            propertyChanged: (bindable, oldValue, newValue) => ((PopupLayout) bindable).OnContentChanged((View) oldValue, (View) newValue));
+
         private readonly RelativeLayout _layout = new RelativeLayout();
-        private View _content;
         private View _popup;
 
         public PopupLayout()
@@ -16,16 +18,17 @@ namespace XLabs.Forms.Controls
 
         public new View Content
         {
-            get { return _content; }
-            set
-            {
-                if (_content != null)
-                    _layout.Children.Remove(_content);
-                _content = value;
-                if (value != null)
-                    _layout.Children.Add(value, Constraint.Constant(0), Constraint.Constant(0),
-                        Constraint.RelativeToParent(p => p.Width), Constraint.RelativeToParent(p => p.Height));
-            }
+            get { return (View) GetValue(ContentProperty); }
+            set { SetValue(ContentProperty, value); }
+        }
+
+        private void OnContentChanged(View oldContent, View newContent)
+        {
+            if (oldContent != null)
+                _layout.Children.Remove(oldContent);
+            if (newContent != null)
+                _layout.Children.Add(newContent, Constraint.Constant(0), Constraint.Constant(0),
+                    Constraint.RelativeToParent(p => p.Width), Constraint.RelativeToParent(p => p.Height));
         }
 
         public bool IsPopupActive => _popup != null;
