@@ -34,10 +34,11 @@ namespace Velvobex.Tests
             IScriptEngine engine = new JintEngine();
             Assert.Equal(1d, engine.Run(@"
                 var Page = {
+                    Name: 'Orders',
                     ConfigurePage: function (vm) {
                         vm.Title = vm.Title + '!';
                         vm.onSave = function () { return 'saved ' + vm.Title; };
-                        return { Columns: 2, Name: 'Orders', Formats: ['QR', 'EAN'] };
+                        return { Columns: 2, Name: this.Name, Formats: ['QR', 'EAN'] };
                     }
                 };
                 return 1;".ToCharArray()));
