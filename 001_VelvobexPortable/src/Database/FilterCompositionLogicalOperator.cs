@@ -1,0 +1,8 @@
+namespace Velvobex.Portable.Database
+{
+    public enum FilterCompositionLogicalOperator
+    {
+        And,
+        Or
+    }
+}

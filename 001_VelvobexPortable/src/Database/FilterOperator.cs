@@ -1,0 +1,11 @@
+namespace Velvobex.Portable.Database
+{
+    public enum FilterOperator
+    {
+        IsEqualTo,
+        StartsWith,
+        EndsWith,
+        Contains,
+        DoesNotContain
+    }
+}

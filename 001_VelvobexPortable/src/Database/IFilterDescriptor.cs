@@ -1,0 +1,6 @@
+namespace Velvobex.Portable.Database
+{
+    public interface IFilterDescriptor
+    {
+    }
+}
