@@ -158,7 +158,7 @@ namespace Velvobex.Portable
 			DisableEvents = true;
 		}
 
-		public object this[string propertyName]
+		public dynamic this[string propertyName]
 		{
             get
             {

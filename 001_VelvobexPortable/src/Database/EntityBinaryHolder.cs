@@ -134,9 +134,9 @@ namespace Velvobex.Portable.Database
         /// <summary>
         /// Constructor for a stream
         /// </summary>
-        /// <param name="stream">Stream to store in EntityBinaryHolder</param>
-        public EntityBinaryHolder(Stream stream)
-            : this(null, stream)
+        /// <param name="binaryData">Stream to store in EntityBinaryHolder</param>
+        public EntityBinaryHolder(Stream binaryData)
+            : this(null, binaryData)
         {
         }
 
@@ -200,6 +200,11 @@ namespace Velvobex.Portable.Database
         /// Retrieves the byte array.  Do not use this in a navigation as the entity will proceed to the results in memory
         /// </summary>
         /// <returns>Byte array</returns>
+        public byte[] GetBinary()
+        {
+            return GetBinary(null);
+        }
+
         public byte[] GetBinary(IEntityConnection connection)
         {
             // The cache is returned before the temp key or column is checked, so a cached value
@@ -227,6 +232,11 @@ namespace Velvobex.Portable.Database
         /// Retrieves a binary stream from the database.  This stream should be disposed of when you are done.
         /// </summary>
         /// <returns>Stream</returns>
+        public Stream GetBinaryStream()
+        {
+            return GetBinaryStream(null);
+        }
+
         public Stream GetBinaryStream(IEntityConnection connection)
         {
             if (_smallBlobCache != null)

@@ -321,7 +321,7 @@ namespace Velvobex.Portable.Database
                 return "All";
             }
             // SafeUpper with null returns the input unchanged, so no case folding takes place.
-            string result = this.SafeUpper(this.SafeSubstring(NoValueString, GroupLength), null);
+            string result = this.SafeUpper(this.SafeSubstring(EntityObservableCollection.NoValueString, EntityObservableCollection.GroupLength), null);
 
             object value = null;
             var e = entity as EntityStub;
@@ -335,7 +335,7 @@ namespace Velvobex.Portable.Database
                 return result;
             }
 
-            return this.SafeUpper(this.SafeSubstring(value.ToString(), GroupLength), null);
+            return this.SafeUpper(this.SafeSubstring(value.ToString(), EntityObservableCollection.GroupLength), null);
         }
 
         private string SafeUpper(string input, bool? upperCase)

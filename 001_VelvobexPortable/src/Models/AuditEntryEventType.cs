@@ -18,6 +18,8 @@ namespace Velvobex.Portable.Models
         DeviceDeleted = 10,
         DeviceBanned = 11,
         DeviceAuthorised = 12,
-        Impersonated = 13
+        Impersonated = 13,
+        Updated = 14,
+        Deleted = 15
     }
 }

@@ -130,11 +130,11 @@ namespace Velvobex.Portable.Repositories
 
         ClientSurveyCorrectiveAction GetCorrectiveAction(Guid id);
 
-        SurveyConfig GetSurveyConfig(ClientSurveyTemplate template);
+        Models.Survey.SurveyConfig GetSurveyConfig(ClientSurveyTemplate template);
 
         Model.Survey.SurveyTemplateConfig GetTemplateConfig(Guid templateId);
 
-        SurveyConfig GetSurveyConfig(string product, string templateConfigJson, Guid? customerId);
+        Models.Survey.SurveyConfig GetSurveyConfig(string product, string templateConfigJson, Guid? customerId);
 
         /// <summary>
         /// These take the answer ids to check, so the caller decides which answers must have

@@ -9,6 +9,8 @@ namespace Velvobex.Portable.Services
 
         bool HasSchema();
 
+        SyncSchema GetSchema();
+
         SyncSchema GetSchema(IEntityConnection connection);
 
         SyncSchema GetSchema(IEntityConnection connection, bool full);

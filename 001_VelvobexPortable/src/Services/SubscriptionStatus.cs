@@ -9,6 +9,9 @@ namespace Velvobex.Portable.Services
         Active = 1,
         Expired = 2,
         ShouldBeCancelled = 3,
-        Unknown = 4
+        Unknown = 4,
+        Upgraded = 5,
+        Valid = Active,
+        NoIap = NoSubscription
     }
 }

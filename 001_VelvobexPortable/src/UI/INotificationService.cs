@@ -16,7 +16,7 @@ namespace Velvobex.Portable.UI
         /// alertId is nullable, so a toast need not be tied to an alert; MarkAlertShown takes the
         /// same id.
         /// </summary>
-        void ShowToast(string message, string soundName, bool vibrate, int badgeNumber, Guid? alertId);
+        void ShowToast(string message, string soundName = null, bool vibrate = false, int badgeNumber = 0, Guid? alertId = null);
 
         void ShowTileNotification(string message);
 

@@ -14,9 +14,9 @@ namespace Velvobex.Portable.UI
         /// <summary>
         /// Each callback form has an async counterpart that returns Task or Task&lt;bool&gt;.
         /// </summary>
-        void ShowMessage(string message, string caption, MessageBoxButton buttons, Action<bool> callback);
+        void ShowMessage(string message, string caption = null, MessageBoxButton buttons = MessageBoxButton.OK, Action<bool> callback = null);
 
-        Task<bool> ShowMessageAsync(string message, string caption, MessageBoxButton buttons);
+        Task<bool> ShowMessageAsync(string message, string caption, MessageBoxButton buttons = MessageBoxButton.OKCancel);
 
         Task<bool> ShowMessageAsync(string message, string caption, string falseButtonText, string trueButtonText);
 

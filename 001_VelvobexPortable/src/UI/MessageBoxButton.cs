@@ -10,6 +10,9 @@ namespace Velvobex.Portable.UI
         OK,
         OKCancel,
         Yes,
-        YesNo
+        YesNo,
+        YesNoCancel,
+        Ok = OK,
+        OkCancel = OKCancel
     }
 }

@@ -12,7 +12,14 @@ namespace Velvobex.Portable.Views
 
         New,
 
-        Reset
+        Reset,
+
+        Initial,
+
+        /// <summary>
+        /// The name the navigation service passes for Back.
+        /// </summary>
+        NavigatedBack = Back
     }
 
     public enum Orientation
@@ -24,6 +31,10 @@ namespace Velvobex.Portable.Views
         /// <summary>
         /// Equals 3, so it has both single orientations set.
         /// </summary>
-        PortraitOrLandscape = Portrait | Landscape
+        PortraitOrLandscape = Portrait | Landscape,
+
+        All = PortraitOrLandscape,
+
+        Both = PortraitOrLandscape
     }
 }

@@ -8,6 +8,9 @@ namespace Velvobex.Portable.Models.Security
         Enabled = 1,
         Disabled = 2,
         PaymentMethodRequired = 3,
-        SubscriptionRenewalPending = 4
+        SubscriptionRenewalPending = 4,
+        AdminLocked = 5,
+        ServiceExpired = 6,
+        Ok = Enabled
     }
 }

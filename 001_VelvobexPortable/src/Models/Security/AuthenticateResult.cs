@@ -14,6 +14,10 @@ namespace Velvobex.Portable.Models.Security
         AccountExpired = 6,
         ActivationPending = 7,
         CodeRequired = 8,
-        CodeInvalid = 9
+        CodeInvalid = 9,
+        PasswordResetByAdmin = PasswordReset,
+        UserAccountNotActivated = ActivationPending,
+        TwoFactorCodeRequired = CodeRequired,
+        IncorrectTwoFactorCode = CodeInvalid
     }
 }

@@ -6,6 +6,7 @@ namespace Velvobex.Portable.Models.Security
     public enum ChangePasswordResult
     {
         Failure = 0,
-        Success = 1
+        Success = 1,
+        Complete = Success
     }
 }

@@ -1,0 +1,7 @@
+namespace Velvobex.Portable.Database
+{
+    public interface IConnectionStringProvider
+    {
+        string GetConnectionString(string name);
+    }
+}

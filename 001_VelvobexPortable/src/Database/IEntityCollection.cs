@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Velvobex.Portable.Database
+{
+    public interface IEntityCollection<T> : IList<T>
+    {
+        string TableName { get; }
+    }
+}

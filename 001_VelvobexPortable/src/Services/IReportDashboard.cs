@@ -1,0 +1,6 @@
+namespace Velvobex.Portable.Services
+{
+    public interface IReportDashboard
+    {
+    }
+}
