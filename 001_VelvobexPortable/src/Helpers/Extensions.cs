@@ -23,9 +23,25 @@ namespace Velvobex.Portable.Helpers
             return split[1];
         }
 
+        /// <summary>
+        /// The optional AppSettings.ServerUrl (scheme and host, e.g. http://127.0.0.1:5080); where set it
+        /// replaces the fixed hosts.
+        /// </summary>
+        public static string ServerUrl
+        {
+            get
+            {
+                var container = Velvobex.Portable.Infrastructure.Bootstrapper.Container;
+                var settings = container == null ? null : Autofac.ResolutionExtensions
+                    .ResolveOptional<Velvobex.Portable.Repositories.IConfigurationRepository>(container)?.GetAppSettings();
+                return string.IsNullOrEmpty(settings?.ServerUrl) ? null : settings.ServerUrl;
+            }
+        }
+
         public static string GetBaseUrl(string userNameWithEnvironment)
         {
             if (userNameWithEnvironment == null) return null;
+            if (ServerUrl != null) return ServerUrl + "/svc";
             var split = userNameWithEnvironment.Split(new [] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
             if (split.Length == 1) return "https://customer.fieldapp.example/svc";
             switch (split[0].ToLowerInvariant())

@@ -33,6 +33,11 @@ namespace Velvobex.Portable.Models
 
         public string MonthlySubscriptionId { get; set; }
 
+        /// <summary>
+        /// Optional; where set, it replaces the fixed server hosts (see EnvironmentUrlHelper.ServerUrl).
+        /// </summary>
+        public string ServerUrl { get; set; }
+
         private string _primaryColour;
 
         private string _secondaryColour;

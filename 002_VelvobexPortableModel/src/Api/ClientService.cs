@@ -63,7 +63,7 @@ namespace Velvobex.Portable.Model.Api
                     }
                     else
                     {
-                        baseUrl = "https://customer.velvobex.example/svc";
+                        baseUrl = (EnvironmentUrlHelper.ServerUrl ?? "https://customer.velvobex.example") + "/svc";
                     }
                 }
                 return baseUrl;

@@ -94,7 +94,7 @@ namespace Velvobex.Portable.Model.Helpers
         public string Serialize(IClientSurveyRepository repository, Guid surveyHeaderId)
         {
             var autoFill = new SurveyAutoFill();
-            var answers = repository.GetAnswersForParentAnswer(surveyHeaderId);
+            var answers = repository.GetAnswersForParentAnswer(surveyHeaderId, null);
 
             foreach (var answer in answers)
             {

@@ -266,7 +266,7 @@ namespace Velvobex.Portable.Model.Repositories
         private void EnsureResourcesLoaded()
         {
             var deviceInfo = _lifetime.Resolve<IDeviceService>().GetDeviceInfo();
-            if ((deviceInfo.ClientType & ClientType.Builder) == ClientType.Builder)
+            if ((deviceInfo.ClientType & SyncDeviceType.SurveyBuilder) == SyncDeviceType.SurveyBuilder)
             {
                 _resourcesLoaded = true;
                 return;
@@ -298,7 +298,7 @@ namespace Velvobex.Portable.Model.Repositories
   
                                 // A Builder client has already returned above, so this always
                                 // takes the else branch and excludes titles ending in ".X".
-                                if ((deviceInfo.ClientType & ClientType.Builder) == ClientType.Builder)
+                                if ((deviceInfo.ClientType & SyncDeviceType.SurveyBuilder) == SyncDeviceType.SurveyBuilder)
                                 {
                                     resourceFilter.AndWhere("Title", Compare.Like, DBParam.ParamWithValue("%.X"));
                                 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Velvobex.Portable.Database;
+using Velvobex.Portable.Helpers;
 using Velvobex.Portable.Models;
 using Velvobex.Portable.Net;
 using Velvobex.Portable.Repositories;
@@ -29,7 +30,8 @@ namespace Velvobex.Portable.Model.Services
 
 		public async Task<Dictionary<string, string>> Provision(string reference, string customerHost = null, bool insecure = false)
 		{
-			string provisionUrl = "http" + (insecure ? "" : "s") + "://{0}/api/Sync/Provision?reference={1}&timestamp={2}";
+			string provisionUrl = "{0}/api/Sync/Provision?reference={1}&timestamp={2}";
+			var provisionHost = EnvironmentUrlHelper.ServerUrl ?? "http" + (insecure ? "" : "s") + "://provision.example";
 			var prefix = ExtractCustomerPrefix(reference);
 			var provisionInfo = new Dictionary<string, string>();
 			string str;
@@ -37,7 +39,7 @@ namespace Velvobex.Portable.Model.Services
 			if (prefix == null)
 			{
 				str = await this._transport.Get<string>(
-					string.Format(provisionUrl, "provision.example", reference, DateTime.Now.Ticks));
+					string.Format(provisionUrl, provisionHost, reference, DateTime.Now.Ticks));
 			}
 			else
 			{
@@ -45,7 +47,7 @@ namespace Velvobex.Portable.Model.Services
 					customerHost = await this._transport.Get<string>(
 						string.Format(
 						provisionUrl,
-						"provision.example",
+						provisionHost,
 						(prefix + "-Customers"),
 						DateTime.Now.Ticks));
 
@@ -61,7 +63,7 @@ namespace Velvobex.Portable.Model.Services
 				str = await this._transport.Post<BaseDeviceInfo, string>(
 					string.Format(
 						provisionUrl,
-						customerHost,
+						"http" + (insecure ? "" : "s") + "://" + customerHost,
 						reference,
 						DateTime.Now.Ticks),
 					baseDeviceInfo);
@@ -138,7 +140,7 @@ namespace Velvobex.Portable.Model.Services
 				_settingRepository.SetSetting(key, provisionInfo[key]);
 
 			SetValue("DefaultProvisioningInfo", provisioningInfo);
-			SetValue("log", "Error");
+			_settingRepository.SetSetting("log", "Error");
 			if (_settingRepository.GetSetting("CustomerId", (string) null) == null)
 				_settingRepository.SetSetting("CustomerId", Guid.Empty.ToString());
 		}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Velvobex.Portable.Database;
-using Velvobex.Portable.DataProvider;
 using Velvobex.Portable.Synchronization;
 using Velvobex.Portable.Services;
 
@@ -32,6 +31,11 @@ namespace Velvobex.Portable.Model.Services
         public bool HasSchema()
         {
             return (GetValue<SyncSchema>(null, "DefaultSchema") != null);
+        }
+
+        public SyncSchema GetSchema()
+        {
+            return GetSchema(null);
         }
 
         public SyncSchema GetSchema(IEntityConnection connection)

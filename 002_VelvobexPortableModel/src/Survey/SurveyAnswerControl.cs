@@ -1104,7 +1104,7 @@ namespace Velvobex.Portable.Model.Survey
 				{
 					// Phones remove without confirmation. Other devices ask first and run the
 					// removal on the dispatcher.
-					if (SurveyAnswerModel.DeviceType == SyncDeviceType.Phone)
+					if (SurveyAnswerModel.DeviceType.HasFlag(SyncDeviceType.Phone))
 					{
 						removeAction();
 						return;
@@ -1505,7 +1505,7 @@ namespace Velvobex.Portable.Model.Survey
 						model.Options[i]["IsChecked"] = true;
 						model.ValueText = model.Options[i]["Name"];
 					}
-					else if (SurveyAnswerModel.DeviceType == SyncDeviceType.Phone)
+					else if (SurveyAnswerModel.DeviceType.HasFlag(SyncDeviceType.Phone))
 					{
 						model.Options[i]["IsChecked"] = false;
 					}

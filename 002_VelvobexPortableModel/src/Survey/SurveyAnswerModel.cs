@@ -176,7 +176,7 @@ namespace Velvobex.Portable.Model.Survey
             int prec;
             // Precision is set only for Num questions that have a parsable value. Otherwise the
             // getter falls back to 2.
-            if (answer.question.Template == "Num" && c.HasValue("Precision") && int.TryParse(c["Precision"], out prec))
+            if (answer.question.Template == "Num" && c.HasValue("Precision") && int.TryParse((string)c["Precision"], out prec))
             {
                 Precision = prec;
             }
@@ -786,6 +786,12 @@ namespace Velvobex.Portable.Model.Survey
             set { this["Value"] = value; }
         }
 
+        public string Notes
+        {
+            get { return (string)this["Notes"]; }
+            set { this["Notes"] = value; }
+        }
+
         public object ValueText
         {
             get { return (string)this["ValueText"]; }
@@ -1313,7 +1319,7 @@ namespace Velvobex.Portable.Model.Survey
         /// questions refresh it only when an expression, dependant or value-changed script reports
         /// a change.
         /// </summary>
-        public void RaiseValueChanged(bool save, bool runExpressions, HeaderConfig headerConfig)
+        public void RaiseValueChanged(bool save = true, bool runExpressions = true, HeaderConfig headerConfig = null)
         {
             try
             {

@@ -987,7 +987,7 @@ namespace Velvobex.Portable.Model.Survey
         {
             // The reason we check on the name here is so that it doesn't happen on an initial open, because we can't handle that
             // without the data context, which by then is pending on-load of the survey.
-            if (direction == NavigationDirection.Normal.ToString() && previousPage != null)
+            if (direction == NavigationDirection.NavigatedBack.ToString() && previousPage != null)
             {
                 // Reload header from database.
                 this.answerHeader.Reload(this._surveyRepository.GetHeader(this.answerHeader.Id, this._isSupervisor, this.CustomerId));
@@ -1149,6 +1149,26 @@ namespace Velvobex.Portable.Model.Survey
         public void CompleteWithAction(string action, SurveyAnswerModel model, ClrObject config)
         {
             CompleteWithAction(action, model, config, false, null);
+        }
+
+        /// <summary>
+        /// Completes the survey with the action as its export-log action, after the confirmation
+        /// when one is given; clearAnswers first empties the other answers.
+        /// </summary>
+        public void CompleteWithAction(string action, SurveyAnswerModel model, ClrObject config, bool clearAnswers, string confirmationMessage)
+        {
+            ConfirmIfRequired(confirmationMessage, () =>
+            {
+                if (clearAnswers)
+                {
+                    foreach (var answerModel in AllControls.Where(c => c != model))
+                        answerModel.Value = null;
+                }
+                answerHeader.Completed = answerHeader.Updated = DateTimeOffset.Now;
+                this._surveyRepository.ExportSurveyHeader(answerHeader, action, Guid.NewGuid());
+                this._lifetimeScope.Resolve<INavigationService>().GoBack();
+                Cleanup();
+            });
         }
         
         /// <summary>

@@ -847,7 +847,7 @@ namespace Velvobex.Portable.Model.ViewModel
         {
             // Returning from Register or SignUp turns login back on. The commands that navigate
             // there disabled it.
-            if (direction == NavigationDirection.Backward)
+            if (direction == NavigationDirection.NavigatedBack)
             {
                 AllowLogin = true;
 

@@ -37,7 +37,7 @@ namespace Velvobex.Portable.Model.ViewModel
 
         public override System.Threading.Tasks.Task<PageRedirect> GetNextPage(NavigationDirection mode, string[] parameters)
         {
-            if (mode == NavigationDirection.Backwards)
+            if (mode == NavigationDirection.NavigatedBack)
             {
                 return System.Threading.Tasks.Task.FromResult(PageRedirect.NavigateBack);
             }

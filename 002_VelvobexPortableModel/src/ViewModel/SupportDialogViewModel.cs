@@ -55,7 +55,7 @@ namespace Velvobex.Portable.Model.ViewModel
 
         private void UploadServiceOnUploadFailed(
             object sender,
-            Services.UploadFailedEventArgs uploadFailedEventArgs)
+            UploadFailedEventArgs uploadFailedEventArgs)
         {
             this.IsWorking = false;
             this["UploadStatus"] = string.Format(
@@ -70,7 +70,7 @@ namespace Velvobex.Portable.Model.ViewModel
 
         private void UploadServiceOnUploadFinished(
             object sender,
-            Services.UploadFinishedEventArgs uploadFinishedEventArgs)
+            UploadFinishedEventArgs uploadFinishedEventArgs)
         {
             this.IsWorking = false;
             this["UploadProgress"] = 1;
@@ -81,12 +81,12 @@ namespace Velvobex.Portable.Model.ViewModel
             this.ButtonText = this.T["UploadButton|Upload Database"];
         }
 
-        private void uploadService_UploadProgress(object sender, Services.UploadProgressEventArgs e)
+        private void uploadService_UploadProgress(object sender, UploadProgressEventArgs e)
         {
             double value = Convert.ToDouble(e.Progress);
             // Desktop clients take progress as a 0–1 fraction, so 45 becomes 0.45. Other clients
             // get the raw percentage. The status text always shows the raw percent.
-            if ((DeviceInfo.ClientType & System.Device.Type.Desktop) == System.Device.Type.Desktop)
+            if ((DeviceInfo.ClientType & Velvobex.Portable.Synchronization.SyncDeviceType.Desktop) == Velvobex.Portable.Synchronization.SyncDeviceType.Desktop)
             {
                 value = value / 100.0;
             }

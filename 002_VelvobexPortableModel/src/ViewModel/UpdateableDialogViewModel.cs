@@ -270,6 +270,11 @@ namespace Velvobex.Portable.Model.ViewModel
             }
         }
 
+        protected virtual DBSelectQuery GetQueryForDataSource()
+        {
+            return EntityRepository.GetQueryForTable(TableName);
+        }
+
         protected virtual void LoadEntities()
         {
 
