@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Velvobex.Portable.Database;
 using Velvobex.Portable.Helpers;
+using Velvobex.Portable.Interfaces;
 using Velvobex.Portable.Models;
 using Velvobex.Portable.Net;
 using Velvobex.Portable.Repositories;
