@@ -103,7 +103,7 @@ namespace Velvobex.Portable.Synchronization
 
         X = XamarinDevice,
 
-        Browser = 4096,
+        Browser = WebClient,
 
         LegacyMobilyzer = 8192,
 
@@ -113,7 +113,7 @@ namespace Velvobex.Portable.Synchronization
 
         SurveyBuilder = 65536,
 
-        SyncDevice = 131072,
+        SyncDevice = Gateway,
 
         SystemDesigner = 262144,
 
@@ -127,6 +127,8 @@ namespace Velvobex.Portable.Synchronization
 
         WindowsService = 8388608,
 
-        WindowsUI = 16777216
+        WindowsUI = 16777216,
+
+        Desktop = 33554432
     }
 }

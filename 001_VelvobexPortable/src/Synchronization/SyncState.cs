@@ -30,5 +30,10 @@ namespace Velvobex.Portable.Synchronization
         /// Device has reported issues with performing sync operations.
         /// </summary>
         Critical = 50,
+
+        /// <summary>
+        /// The table was reset by the server and must be downloaded again.
+        /// </summary>
+        Reset = 60,
     }
 }

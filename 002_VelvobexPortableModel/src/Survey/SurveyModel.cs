@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using Jint.Native;
-using Jint.Native.Array;
 using Newtonsoft.Json;
 using Velvobex.Portable.Database;
 using Velvobex.Portable.Exceptions;

@@ -485,20 +485,20 @@ namespace Velvobex.Portable.Model.ViewModel
         /// </summary>
         private async void syncEngine_FlagsCleared(object sender, SyncEngineFlagsEventArgs e)
         {
-            if (e.Flags.HasFlag(DeviceFlags.ResetDeviceSetting) || e.Flags.HasFlag(DeviceFlags.ClearLocalTables) || e.Flags.HasFlag(DeviceFlags.ClearDataFromLocalTables))
+            if (e.Flags.HasFlag(SyncFlags.ResetDeviceSetting) || e.Flags.HasFlag(SyncFlags.ClearLocalTables) || e.Flags.HasFlag(SyncFlags.ClearDataFromLocalTables))
             {
                 SyncEngine.Stop();
 
                 ResetInstances();
 
-                if (e.Flags.HasFlag(DeviceFlags.ResetDeviceSetting) || e.Flags.HasFlag(DeviceFlags.ClearLocalTables))
+                if (e.Flags.HasFlag(SyncFlags.ResetDeviceSetting) || e.Flags.HasFlag(SyncFlags.ClearLocalTables))
                 {
                     using (var db = this.databaseFactory.GetConnection())
                     {
                         await db.DeleteDatabase();
                     }
                 }
-                else if (e.Flags.HasFlag(DeviceFlags.ClearDataFromLocalTables) && e.Flags.HasFlag(DeviceFlags.KeepDeviceSetting))
+                else if (e.Flags.HasFlag(SyncFlags.ClearDataFromLocalTables) && e.Flags.HasFlag(SyncFlags.KeepDeviceSetting))
                 {
 
                     // The settings must be read before ClearDatabase below, because the clear
