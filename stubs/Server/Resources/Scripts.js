@@ -1,0 +1,56 @@
+// The stand-in for the app's backend: the server-defined script of the seed's forms.
+function Form(type, members) {
+    var form = {
+        GetFormType: function () { return type; },
+        Initialize: function (vm) { form.vm = vm; },
+        ConfigurePage: function (vm) { return null; },
+        ConfigureMenu: function (menu) { },
+        Load: function (direction) { },
+        Unload: function () { },
+        Refresh: function (direction, previousPage, vm) { },
+        OnPropertyChanged: function (name, oldValue, newValue) { },
+        GetOrientation: function () { return ""; },
+        SyncComplete: function (e) { },
+        MenuClicked: function (name) { form.vm.NavigationService.Navigate(name); }
+    };
+    for (var name in members) {
+        form[name] = members[name];
+    }
+    return form;
+}
+
+var GlobalEvents = {
+    ApplicationInitialized: function () { },
+    SyncComplete: function (vm, e) { },
+    SyncFailure: function (vm, e) { }
+};
+
+var Home = Form("BasicDialog", {});
+
+var Jobs = Form("ListDialog", {
+    ConfigurePage: function (vm) { return { table: "Job" }; },
+    GetGroup: function () { return "Status"; },
+    Open: function (job) { Jobs.vm.NavigationService.Navigate("JobDetail", String(job.GetDynamicValue("Id"))); }
+});
+
+var JobDetail = Form("DetailDialog", {
+    ConfigurePage: function (vm) { return { table: "Job" }; },
+    MenuClicked: function (name) {
+        if (name == "Save") {
+            JobDetail.vm.SelectedEntity.Save();
+            JobDetail.vm.SyncEngine.BeginSynchronize("Job");
+            JobDetail.vm.NavigationService.GoBack();
+        }
+    }
+});
+
+var SiteSurvey = Form("BasicDialog", {
+    Load: function (direction) {
+        SiteSurvey.vm.SetDynamicValue("Survey", SiteSurvey.vm.CreateSurveyModel("77777777-0000-0000-0000-000000000001", "", null, null, null));
+    },
+    MenuClicked: function (name) {
+        if (name == "Complete") {
+            SiteSurvey.vm.GetDynamicValue("Survey").Complete();
+        }
+    }
+});
