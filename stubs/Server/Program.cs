@@ -31,10 +31,12 @@ namespace Velvobex.Server
             var store = Store.Load(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
             var sync = new SyncApi(store);
             var service = new ServiceApi(store);
-            builder.Services.AddSingleton(store).AddSingleton(sync).AddSingleton(service);
+            var hub = new SyncHub();
+            builder.Services.AddSingleton(store).AddSingleton(sync).AddSingleton(service).AddSingleton(hub);
             var app = builder.Build();
             sync.Map(app);
             service.Map(app);
+            hub.Map(app);
             return app;
         }
     }
