@@ -1,0 +1,28 @@
+// Stand-in for the Android NotificationService: lock-screen notifications are recorded; the app is never in the background.
+using System.Collections.Concurrent;
+using Velvobex.Portable.Database;
+using Velvobex.Portable.Repositories;
+using Velvobex.Portable.Services;
+using Velvobex.Portable.Synchronization;
+using Velvobex.Portable.UI.UI;
+
+namespace Velvobex.Stubs.Device
+{
+    public class NotificationService : NotificationServiceBase
+    {
+        public static readonly ConcurrentQueue<string> LockNotifications = new ConcurrentQueue<string>();
+
+        public NotificationService(IDeviceService deviceService, ISoundService soundService, ISettingRepository settingRepository,
+            ISyncCommunicator syncCommunicator, IDatabaseFactory databaseFactory, IProvisioningService provisioningService)
+            : base(deviceService, soundService, settingRepository, syncCommunicator, databaseFactory, provisioningService)
+        {
+        }
+
+        public override bool IsInBackground => false;
+
+        public override void ShowLockNotification(string message, string soundName, bool vibrate, int badgeNumber, string tag)
+        {
+            LockNotifications.Enqueue(message);
+        }
+    }
+}
