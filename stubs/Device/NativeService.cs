@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Velvobex.Portable.Repositories;
 using Velvobex.Portable.Services;
+using Velvobex.Portable.UI;
 using Xamarin.Forms;
 
 namespace Velvobex.Stubs.Device
@@ -61,7 +62,7 @@ namespace Velvobex.Stubs.Device
         private static Task<string> AskUserName(string authority)
         {
             var done = new TaskCompletionSource<string>();
-            Device.BeginInvokeOnMainThread(async () =>
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
             {
                 var name = new Entry { Placeholder = "User name" };
                 var signIn = new Button { Text = "Sign in" };
