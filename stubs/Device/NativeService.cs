@@ -1,15 +1,13 @@
-// Stand-in for the Android NativeService: OIDC sign-in asks the sign-in stand-in for the identity of a typed user
-// name (instead of a browser login), and documents are written to a folder instead of opened in another app.
+// Stand-in for the Android NativeService: OIDC sign-in asks the sign-in stand-in ({authority}/identity) for the
+// identity of a typed user name (instead of a browser login), and documents are recorded instead of opened in another app.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using Velvobex.Portable.Repositories;
 using Velvobex.Portable.Services;
 using Velvobex.Portable.UI;
-using Xamarin.Forms;
 
 namespace Velvobex.Stubs.Device
 {
@@ -26,7 +24,7 @@ namespace Velvobex.Stubs.Device
 
         public async Task<string> AuthenticateOidc(string authority, string clientId, string secret, string userIdClaim)
         {
-            var userName = await AskUserName(authority);
+            var userName = await ScreenQuestion.Ask("Sign in: " + authority, "User name", "Sign in");
             if (string.IsNullOrWhiteSpace(userName))
             {
                 return null;
@@ -34,15 +32,14 @@ namespace Velvobex.Stubs.Device
 
             using (var client = new HttpClient())
             {
-                var response = await client.GetAsync($"{authority.TrimEnd('/')}/userinfo?client_id={Uri.EscapeDataString(clientId ?? "")}&user={Uri.EscapeDataString(userName)}");
+                var response = await client.GetAsync($"{authority.TrimEnd('/')}/identity?userName={Uri.EscapeDataString(userName)}");
                 if (!response.IsSuccessStatusCode)
                 {
                     return null;
                 }
 
-                var claims = JObject.Parse(await response.Content.ReadAsStringAsync());
-                var identity = (string)claims[string.IsNullOrWhiteSpace(userIdClaim) ? "email" : userIdClaim];
-                _settingRepository.SetSetting("OidcToken", new JObject { ["Identity"] = identity }.ToString());
+                var identity = await response.Content.ReadAsStringAsync();
+                _settingRepository.SetSetting("OidcToken", Newtonsoft.Json.JsonConvert.SerializeObject(new { Identity = identity }));
                 return identity;
             }
         }
@@ -58,23 +55,5 @@ namespace Velvobex.Stubs.Device
             OpenedDocuments.Enqueue(Path.GetFileName(originalPath.Replace('\\', '/')));
         }
 
-        /// <summary>The browser's sign-in page: a user name and a button.</summary>
-        private static Task<string> AskUserName(string authority)
-        {
-            var done = new TaskCompletionSource<string>();
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
-            {
-                var name = new Entry { Placeholder = "User name" };
-                var signIn = new Button { Text = "Sign in" };
-                var page = new ContentPage { Title = "Sign in: " + authority, Content = new StackLayout { Children = { name, signIn } } };
-                signIn.Clicked += async (s, e) =>
-                {
-                    await page.Navigation.PopModalAsync();
-                    done.TrySetResult(name.Text);
-                };
-                await Application.Current.MainPage.Navigation.PushModalAsync(page);
-            });
-            return done.Task;
-        }
     }
 }

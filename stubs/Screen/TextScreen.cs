@@ -151,7 +151,7 @@ namespace Velvobex.Stubs.Screen
                     if (!string.IsNullOrEmpty(value)) text.AppendLine(indent + value);
                     break;
                 case Entry entry:
-                    Add(text, $"{entry.Placeholder}: {(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}", v => entry.Text = v);
+                    Add(text, $"{entry.Placeholder}: {(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}", v => { entry.Text = v; ((IEntryController)entry).SendCompleted(); });
                     return;
                 case Editor editor:
                     Add(text, $"{editor.Placeholder}: {editor.Text}", v => editor.Text = v);

@@ -17,7 +17,10 @@ namespace ZXing.Net.Mobile.Forms
         public ZXingScannerPage(MobileBarcodeScanningOptions options = null, View customOverlay = null)
         {
             _options = options ?? new MobileBarcodeScanningOptions();
-            var grid = new Grid();
+            // The camera: the path of an image file typed here is the frame the scanner sees.
+            var camera = new Entry { Placeholder = "Image file" };
+            camera.Completed += (s, e) => ScanFrame(File.OpenRead(camera.Text));
+            var grid = new Grid { Children = { camera } };
             if (customOverlay != null)
                 grid.Children.Add(customOverlay);
             Content = grid;
