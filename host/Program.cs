@@ -17,10 +17,11 @@ namespace Velvobex.Host
 {
     public static class Program
     {
-        public static void Main()
+        /// <summary>Starts the app with appsettings.json beside the program, or with the settings file named first.</summary>
+        public static void Main(string[] args)
         {
             var screen = new TextScreen();
-            Start(GetConfig(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
+            Start(GetConfig(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
             screen.Run(Console.ReadLine).Wait();
         }
 

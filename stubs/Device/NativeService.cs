@@ -1,7 +1,6 @@
 // Stand-in for the Android NativeService: OIDC sign-in asks the sign-in stand-in ({authority}/identity) for the
-// identity of a typed user name (instead of a browser login), and documents are recorded instead of opened in another app.
+// identity of a typed user name (instead of a browser login), and documents are shown by name instead of opened in another app.
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -13,8 +12,6 @@ namespace Velvobex.Stubs.Device
 {
     public class NativeService : INativeService
     {
-        public static readonly ConcurrentQueue<string> OpenedDocuments = new ConcurrentQueue<string>();
-
         private readonly ISettingRepository _settingRepository;
 
         public NativeService(ISettingRepository settingRepository)
@@ -52,7 +49,7 @@ namespace Velvobex.Stubs.Device
 
         public void OpenDocument(string originalPath, string path, string extension, Stream stream)
         {
-            OpenedDocuments.Enqueue(Path.GetFileName(originalPath.Replace('\\', '/')));
+            Console.WriteLine($"** open document {Path.GetFileName(originalPath.Replace('\\', '/'))}");
         }
 
     }

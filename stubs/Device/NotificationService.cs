@@ -1,5 +1,5 @@
-// Stand-in for the Android NotificationService: lock-screen notifications are recorded; the app is never in the background.
-using System.Collections.Concurrent;
+// Stand-in for the Android NotificationService: lock-screen notifications are shown on the screen; the app is never in the background.
+using System;
 using Velvobex.Portable.Database;
 using Velvobex.Portable.Repositories;
 using Velvobex.Portable.Services;
@@ -10,8 +10,6 @@ namespace Velvobex.Stubs.Device
 {
     public class NotificationService : NotificationServiceBase
     {
-        public static readonly ConcurrentQueue<string> LockNotifications = new ConcurrentQueue<string>();
-
         public NotificationService(IDeviceService deviceService, ISoundService soundService, ISettingRepository settingRepository,
             ISyncCommunicator syncCommunicator, IDatabaseFactory databaseFactory, IProvisioningService provisioningService)
             : base(deviceService, soundService, settingRepository, syncCommunicator, databaseFactory, provisioningService)
@@ -22,7 +20,7 @@ namespace Velvobex.Stubs.Device
 
         public override void ShowLockNotification(string message, string soundName, bool vibrate, int badgeNumber, string tag)
         {
-            LockNotifications.Enqueue(message);
+            Console.WriteLine($"** notification: {message}");
         }
     }
 }

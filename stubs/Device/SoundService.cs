@@ -1,13 +1,10 @@
-// Stand-in for the Android SoundService: sounds are recorded instead of played.
-using System.Collections.Concurrent;
+// Stand-in for the Android SoundService: this machine plays no sounds.
 using Velvobex.Portable.UI.Services;
 
 namespace Velvobex.Stubs.Device
 {
     public class SoundService : SoundServiceBase
     {
-        public static readonly ConcurrentQueue<string> Played = new ConcurrentQueue<string>();
-
         public override void PlaySound(string name)
         {
             PlaySound(name, false);
@@ -15,7 +12,6 @@ namespace Velvobex.Stubs.Device
 
         public override void PlaySound(string name, bool vibrate)
         {
-            Played.Enqueue(name);
         }
     }
 }

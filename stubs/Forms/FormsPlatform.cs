@@ -28,9 +28,6 @@ namespace Velvobex.Stubs.Forms
         /// <summary>Called with every exception that escapes work on the UI thread.</summary>
         public static Action<Exception> OnError = e => Console.Error.WriteLine(e);
 
-        /// <summary>The URIs that the app asked the device to open.</summary>
-        public static readonly ConcurrentQueue<Uri> OpenedUris = new ConcurrentQueue<Uri>();
-
         public static void Init()
         {
             if (_uiThread != null)
@@ -160,7 +157,7 @@ namespace Velvobex.Stubs.Forms
 
         public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
 
-        public void OpenUriAction(Uri uri) => OpenedUris.Enqueue(uri);
+        public void OpenUriAction(Uri uri) => Console.WriteLine($"** open {uri}");
 
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
