@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -31,6 +32,7 @@ namespace Velvobex.Server
             var store = Store.Load(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
             var sync = new SyncApi(store);
             var service = new ServiceApi(store);
+            builder.Configuration.GetSection("SecurityConfiguration").Bind(service.Security);
             var hub = new SyncHub();
             builder.Services.AddSingleton(store).AddSingleton(sync).AddSingleton(service).AddSingleton(hub);
             var app = builder.Build();

@@ -34,9 +34,15 @@ namespace Velvobex.Server
         public ServiceApi(Store store)
         {
             _store = store;
+            Security = store.Seed.GetProperty("SecurityConfiguration").Deserialize<ClientSecurityConfiguration>(Json);
         }
 
         public IReadOnlyDictionary<Guid, Pending> PendingAccounts => _pending;
+
+        /// <summary>
+        /// The seed's SecurityConfiguration; an OidcAuthority without a host is on this server.
+        /// </summary>
+        public ClientSecurityConfiguration Security { get; set; }
 
         public string UploadFolder { get; set; } = Path.Combine(Path.GetTempPath(), "VelvobexServerUploads");
 
@@ -52,7 +58,11 @@ namespace Velvobex.Server
                 return new { SessionId = session };
             });
             Post(app, "/ServerSecurity/GetConfiguration", (r, ctx) =>
-                _store.Seed.GetProperty("SecurityConfiguration").Deserialize<ClientSecurityConfiguration>(Json));
+            {
+                var config = JsonSerializer.Deserialize<ClientSecurityConfiguration>(JsonSerializer.Serialize(Security, Json), Json);
+                config.OidcAuthority = new Uri(new Uri($"http://{ctx.Request.Host}"), config.OidcAuthority).ToString();
+                return config;
+            });
             Post(app, "/ServerSecurity/AuthenticateCustomer", (r, ctx) => Authenticate(S(r, "Username"), S(r, "Password"), S(r, "Code")));
             Post(app, "/ServerSecurity/Authenticate", (r, ctx) => Authenticate(S(r, "Username"), S(r, "Password"), S(r, "Code")));
             Post(app, "/ServerSecurity/AuthenticateUserId", (r, ctx) =>
@@ -177,7 +187,7 @@ namespace Velvobex.Server
             Guid userId = Guid.Empty;
             var known = _sessions.TryGetValue(ctx.Request.Headers["X-ss-id"].ToString(), out userId) || Guid.TryParse(ctx.Request.Headers["userId"], out userId);
             var user = known ? _store.FindOne("velvobex_User", "UserId", userId) : null;
-            var minLength = _store.Seed.GetProperty("SecurityConfiguration").GetProperty("MinRequiredPasswordLength").GetInt32();
+            var minLength = Security.MinRequiredPasswordLength;
             string password = S(r, "NewPassword");
             if (user == null)
                 errors.Add(new KeyValuePair<string, string>("User", "You are not logged in."));
@@ -195,7 +205,7 @@ namespace Velvobex.Server
 
         private Answer RequestAccount(JsonElement request, bool activated)
         {
-            var name = S(request, "UserName") ?? S(request, "Email");
+            var name = S(request, "Email") ?? S(request, "Mobile");
             var password = S(request, "Password");
             if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(password))
                 return new Answer { Success = false, Message = "A user name and a password are needed." };
@@ -203,7 +213,7 @@ namespace Velvobex.Server
                 return new Answer { Success = false, Message = "That user name is taken." };
             var user = new Dictionary<string, object>
             {
-                ["UserId"] = Guid.NewGuid(), ["Name"] = name, ["FullName"] = S(request, "CompanyName") ?? name, ["EmailAddress"] = S(request, "Email"),
+                ["UserId"] = Guid.NewGuid(), ["Name"] = name, ["FullName"] = S(request, "UserName") ?? name, ["EmailAddress"] = S(request, "Email"),
                 ["Password"] = BCrypt.Net.BCrypt.HashPassword(password), ["CustomerId"] = _store.CustomerId, ["ExternalId"] = name
             };
             var linkId = Guid.NewGuid();

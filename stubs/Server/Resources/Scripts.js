@@ -25,7 +25,16 @@ var GlobalEvents = {
     SyncFailure: function (vm, e) { }
 };
 
-var Home = Form("BasicDialog", {});
+var Home = Form("BasicDialog", {
+    MenuClicked: function (name) {
+        if (name == "LogOut") {
+            Home.vm.SecurityService.ClearUser();
+            Home.vm.NavigationService.Reset();
+        } else {
+            Home.vm.NavigationService.Navigate(name);
+        }
+    }
+});
 
 var Jobs = Form("ListDialog", {
     ConfigurePage: function (vm) { return { table: "Job" }; },
