@@ -92,7 +92,13 @@ namespace Velvobex.Server
         private object Provision(BaseDeviceInfo info, HttpContext ctx)
         {
             var customer = _store.Seed.GetProperty("Customer");
-            if (!string.Equals(ctx.Request.Query["reference"], customer.GetProperty("ProvisionReference").GetString(), StringComparison.OrdinalIgnoreCase))
+            var reference = ctx.Request.Query["reference"].ToString();
+            var sites = customer.GetProperty("Sites");
+            var siteReferences = sites.GetProperty("Sites").GetString().Split('|');
+            if (string.Equals(reference, sites.GetProperty("Reference").GetString(), StringComparison.OrdinalIgnoreCase))
+                return $"Sites={string.Join("|", siteReferences.Select(s => $"{s}%{ctx.Request.Host}%0"))};Alias={sites.GetProperty("Alias")};Icons={sites.GetProperty("Icons")};Description={sites.GetProperty("Description")}";
+            if (!string.Equals(reference, customer.GetProperty("ProvisionReference").GetString(), StringComparison.OrdinalIgnoreCase)
+                && !siteReferences.Contains(reference, StringComparer.OrdinalIgnoreCase))
                 return Results.NotFound("Unknown provisioning reference.");
             var device = Device(info.Identifier);
             _store.Upsert("velvobex_Device", new Dictionary<string, object>
