@@ -157,7 +157,7 @@ namespace Velvobex.Stubs.Screen
                     Add(text, $"{editor.Placeholder}: {editor.Text}", v => editor.Text = v);
                     return;
                 case Button button:
-                    Add(text, $"({button.Text})", _ => ((IButtonController)button).SendClicked());
+                    Add(text, $"({button.Text}){(button.IsEnabled ? "" : " disabled")}", _ => ((IButtonController)button).SendClicked());
                     return;
                 case Switch toggle:
                     Add(text, $"[{(toggle.IsToggled ? "x" : " ")}]", _ => toggle.IsToggled = !toggle.IsToggled);

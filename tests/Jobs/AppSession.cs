@@ -36,7 +36,7 @@ namespace Velvobex.Tests.Jobs
     /// <summary>The program as a user runs it: host/ in its own process and home folder, driven through the screen stand-in.</summary>
     public class AppSession : IDisposable
     {
-        private readonly Process _process;
+        private Process _process;
         private readonly StringBuilder _output = new StringBuilder();
 
         public AppSession(ServerFixture server, Action<dynamic> settings = null)
@@ -52,6 +52,20 @@ namespace Velvobex.Tests.Jobs
             };
             settings?.Invoke(config);
             File.WriteAllText(Path.Combine(Home, "appsettings.json"), config.ToString());
+            Start();
+        }
+
+        /// <summary>Ends the program and starts it again in the same home folder.</summary>
+        public void Restart()
+        {
+            _process.Kill(true);
+            _process.WaitForExit();
+            lock (_output) _output.Clear();
+            Start();
+        }
+
+        private void Start()
+        {
             var host = Path.Combine(AppContext.BaseDirectory, "Velvobex.Host.dll");
             var start = new ProcessStartInfo("dotnet", $"\"{host}\" \"{Path.Combine(Home, "appsettings.json")}\"")
             {
@@ -69,6 +83,8 @@ namespace Velvobex.Tests.Jobs
         }
 
         public string Home { get; }
+
+        public bool Ended => _process.HasExited;
 
         public string Output { get { lock (_output) return _output.ToString(); } }
 
@@ -99,7 +115,14 @@ namespace Velvobex.Tests.Jobs
         /// <summary>The number of the first line on the screen that shows the text.</summary>
         public int Number(string text)
         {
-            var line = WaitFor(text).Split('\n').First(l => l.Contains(text) && char.IsDigit(l[0]));
+            var until = DateTime.UtcNow.AddSeconds(60);
+            string line;
+            while ((line = WaitFor(text).Split('\n').FirstOrDefault(l => l.Contains(text) && l.Length > 0 && char.IsDigit(l[0]))) == null)
+            {
+                Assert.True(DateTime.UtcNow < until, $"No line '{text}' to use. Output:\n{Output}");
+                Thread.Sleep(200);
+            }
+
             return int.Parse(line.Substring(0, line.IndexOf('.')));
         }
 
