@@ -1,8 +1,8 @@
 using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.IO;
-using Velvobex.Portable.Models;
+using System.Linq;
+using Newtonsoft.Json;
+using Velvobex.Portable.Database;
 using Velvobex.Portable.Serialization;
 using Velvobex.Portable.Synchronization;
 using Xunit;
@@ -11,24 +11,6 @@ namespace Velvobex.Tests
 {
     public class BoisSerializerTests
     {
-        public class Holder : IBoisHoldValue
-        {
-            public object GetValue() => new MemoryStream(new byte[] { 7, 8, 9 });
-        }
-
-        public class Versioned
-        {
-            [BoisMember(true)]
-            protected Dictionary<string, object> _values = new Dictionary<string, object>();
-
-            public Dictionary<string, object> Values => _values;
-
-            public string Name { get; set; }
-
-            [BoisMember("V3")]
-            public bool IsComputed { get; set; }
-        }
-
         private static T RoundTrip<T>(T value, string version = "V2")
         {
             using (var stream = new MemoryStream())
@@ -40,62 +22,44 @@ namespace Velvobex.Tests
         }
 
         [Fact]
-        public void SyncMessagesAndTypedValuesComeBackEqual()
+        public void SyncSchemaAndResponseComeBackEqual_ServerOnlyAndLaterVersionMembersAreNotWritten()
         {
             var id = Guid.NewGuid();
-            var begin = new DateTimeOffset(2024, 5, 6, 7, 8, 9, TimeSpan.FromHours(2));
-            var reset = RoundTrip(new SyncReset
-            {
-                Info = new SyncInfo { BatchId = id, UserId = null, DeviceType = SyncDeviceType.AndroidPhone | SyncDeviceType.Phone, DeviceFlags = SyncFlags.KeepDeviceSetting, TableName = "velvobex_User" },
-                Tables = new[] { new SyncResetData { TableName = "velvobex_Role" } },
-                LastLoggedInUserId = id
-            });
-            Assert.Equal(id, reset.Info.BatchId);
-            Assert.Null(reset.Info.UserId);
-            Assert.Equal(SyncDeviceType.AndroidPhone | SyncDeviceType.Phone, reset.Info.DeviceType);
-            Assert.True(reset.Info.DeviceFlags.HasFlag(SyncFlags.KeepDeviceSetting));
-            Assert.Equal("velvobex_Role", Assert.Single(reset.Tables).TableName);
-            Assert.Equal(id, reset.LastLoggedInUserId);
+            var schema = new SyncSchema { IsAuthorized = true, Tables = { new SyncSchemaTable { TableId = id, TableName = "Job", SyncDirection = SyncDirection.Bidirectional,
+                IsCustomerTable = true, SyncTempFilter = "Status = 'Open'", Columns = {
+                    new SyncSchemaColumn { TableName = "Job", ColumnName = "Id", DataType = "uniqueidentifier", PrimaryKeyOrdinal = 1 },
+                    new SyncSchemaColumn { TableName = "Job", ColumnName = "Total", DataType = "decimal", Precision = 18, Scale = 2, IsNullable = true, IsComputed = true, ComputedExpression = "[A]+[B]" } } } } };
+            var atV3 = RoundTrip(schema, "V3");
+            Assert.Equal(JsonConvert.SerializeObject(schema), JsonConvert.SerializeObject(atV3));
+            var atV2 = RoundTrip(schema);
+            Assert.False(atV2.Tables[0].Columns[1].IsComputed);
+            Assert.Null(atV2.Tables[0].Columns[1].ComputedExpression);
+            Assert.Equal("Status = 'Open'", atV2.Tables[0].SyncTempFilter);
+            schema.Tables[0].SyncTimestampQuery = "SELECT 1";
+            Assert.Null(RoundTrip(schema).Tables[0].SyncTimestampQuery);
 
-            var device = RoundTrip(new SyncDeviceInfo { DeviceIdentifier = id, TableInfoV2 = new[] { new SyncDeviceTableInfoV2 { TableName = "Asset", LastSyncBegin = begin } } });
-            Assert.Equal(begin, device.TableInfoV2[0].LastSyncBegin);
-            Assert.Equal(begin.Offset, device.TableInfoV2[0].LastSyncBegin.Value.Offset);
-            Assert.Null(device.TableInfoV2[0].LastSyncEnd);
-            Assert.Null(device.TableInfo);
-
-            var when = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-            var rows = RoundTrip<object>(new ObservableCollection<Dictionary<string, object>>
-            {
-                new Dictionary<string, object> { ["Id"] = id, ["When"] = when, ["Price"] = 12.50m, ["Version"] = 5L, ["Count"] = 3, ["Blob"] = new byte[] { 1, 2 }, ["Picture"] = new Holder(), ["Empty"] = null }
-            });
-            var row = Assert.Single(Assert.IsType<ObservableCollection<Dictionary<string, object>>>(rows));
-            Assert.Equal(id, row["Id"]);
-            Assert.Equal(when, row["When"]);
-            Assert.Equal(DateTimeKind.Utc, ((DateTime)row["When"]).Kind);
-            Assert.Equal(12.50m, row["Price"]);
-            Assert.IsType<long>(row["Version"]);
-            Assert.IsType<int>(row["Count"]);
-            Assert.Equal(new byte[] { 1, 2 }, row["Blob"]);
-            Assert.Equal(new byte[] { 7, 8, 9 }, row["Picture"]);
-            Assert.True(row.ContainsKey("Empty"));
-            Assert.Null(row["Empty"]);
+            var response = new SyncResponse { Table = "Job", InsertVersion = 5, UpdateVersion = 6, DeleteVersion = 7, Identifier = id, TotalBatches = 2,
+                Data = new SyncData { Info = new SyncInfo { BatchId = id, UserId = null, DeviceType = SyncDeviceType.AndroidPhone | SyncDeviceType.Phone, TableName = "Job" },
+                    Table = new SyncTableData { TableName = "Job", InsertVersion = 3 } } };
+            Assert.Equal(JsonConvert.SerializeObject(response), JsonConvert.SerializeObject(RoundTrip(response)));
         }
 
         [Fact]
-        public void MemberRulesFollowAttributesAndVersion()
+        public void EntityStubsKeepTableAndTypedValues()
         {
-            var device = RoundTrip(new DeviceInfo { Name = "Tablet", IsVelvobexDevice = true, Flags = DeviceFlags.EnableAutoBackup });
-            Assert.Equal("Tablet", device.Name);
-            Assert.Equal(DeviceFlags.EnableAutoBackup, device.Flags);
-            Assert.False(device.IsVelvobexDevice);
-
-            var value = new Versioned { Name = "Col", IsComputed = true };
-            value.Values["Id"] = 1;
-            var atV2 = RoundTrip(value);
-            Assert.Equal("Col", atV2.Name);
-            Assert.Equal(1, atV2.Values["Id"]);
-            Assert.False(atV2.IsComputed);
-            Assert.True(RoundTrip(value, "V3").IsComputed);
+            var stub = new EntityStub("JobRaw");
+            var values = new object[] { Guid.NewGuid(), new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc), new DateTimeOffset(2024, 5, 6, 7, 8, 9, TimeSpan.FromHours(2)),
+                12.50m, 5L, 3, true, "Valve", new byte[] { 1, 2 }, null };
+            for (var i = 0; i < values.Length; i++)
+            {
+                stub["C" + i] = values[i];
+            }
+            var copy = Assert.Single(RoundTrip(new EntityCollection<EntityStub> { stub }));
+            Assert.Equal("Job", copy.TableName);
+            Assert.Equal(values, values.Select((v, i) => copy["C" + i]));
+            Assert.Equal(values.Select(v => v?.GetType()), values.Select((v, i) => copy["C" + i]?.GetType()));
+            Assert.Equal(DateTimeKind.Utc, ((DateTime)copy["C1"]).Kind);
+            Assert.Equal(TimeSpan.FromHours(2), ((DateTimeOffset)copy["C2"]).Offset);
         }
     }
 }

@@ -1,75 +1,77 @@
-using System.Collections.Generic;
+using System;
 using System.Linq;
-using System.Threading.Tasks;
-using Jint;
+using System.Windows.Input;
+using Autofac;
 using Jint.Native;
-using Velvobex.Portable.Collections;
+using Velvobex.Portable.Infrastructure;
+using Velvobex.Portable.Database;
+using Velvobex.Portable.Interfaces;
+using Velvobex.Portable.Model.ViewModel;
+using Velvobex.Portable.Repositories;
 using Velvobex.Portable.Script;
+using Velvobex.Portable.Views;
 using Xunit;
 
 namespace Velvobex.Tests
 {
+    /// <summary>The server's script as the program runs it: a code resource in the database, loaded by SnippetRepository's engine.</summary>
+    [Collection("App")]
     public class ScriptEngineTests
     {
-        private class PageViewModel : IDynamicProperty
+        private const string Script = @"
+            var Page = {
+                Name: 'Orders',
+                ConfigurePage: function (vm) {
+                    vm.PageTitle = vm.PageTitle + '!';
+                    vm.SetDynamicValue('Save', new Velvobex.Portable.Commands.ScriptCommand(function (step) { Page.Saved = (Page.Saved || 0) + step; }));
+                    return { Columns: 2, Name: this.Name, Formats: ['QR', 'EAN'] };
+                }
+            };";
+
+        private static IScriptEngine Engine()
         {
-            private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-
-            public string Title { get; set; }
-
-            public object this[string name]
+            using (var c = AppFixture.Resolve<IDatabaseFactory>().GetConnection())
             {
-                get { return _values.TryGetValue(name, out var value) ? value : null; }
-                set { _values[name] = value; }
+                c.Execute("INSERT OR REPLACE INTO velvobex_ResourceRaw (ResourceId, Title, Type, Path, Contents) VALUES (?, 'Scripts', 'code', 'Scripts', ?)",
+                    Guid.Parse("44444444-0000-0000-0000-0000000000aa"), Script);
             }
-
-            public void SetDynamicValue(string name, object value) => this[name] = value;
-
-            public object GetDynamicValue(string name) => this[name];
+            var snippets = AppFixture.Resolve<ISnippetRepository>();
+            ((IResettable)snippets).Reset();
+            return snippets.GetScriptEngine();
         }
 
+        private static BasicDialogViewModel ViewModel() => (BasicDialogViewModel)Bootstrapper.Container.ResolveNamed<IViewModelBase>(nameof(BasicDialogViewModel));
+
         [Fact]
-        public void ScriptFunctionChangesViewModelAndReturnsObject()
+        public void ScriptFunctionChangesTheViewModelAndReturnsAnObject()
         {
-            IScriptEngine engine = new JintEngine();
-            Assert.Equal(1d, engine.Run(@"
-                var Page = {
-                    Name: 'Orders',
-                    ConfigurePage: function (vm) {
-                        vm.Title = vm.Title + '!';
-                        vm.onSave = function () { return 'saved ' + vm.Title; };
-                        return { Columns: 2, Name: this.Name, Formats: ['QR', 'EAN'] };
-                    }
-                };
-                return 1;".ToCharArray()));
+            var engine = Engine();
             Assert.True(engine.HasFunction("Page.ConfigurePage"));
             Assert.False(engine.HasFunction("Page.Missing"));
 
-            var vm = new PageViewModel { Title = "Home" };
-            var config = engine.CallFunction("Page.ConfigurePage", vm) as JsObject;
+            var vm = ViewModel();
+            vm.PageTitle = "Home";
+            var config = (JsObject)engine.CallFunction("Page.ConfigurePage", vm);
 
             var values = config.ToDictionary(p => p.Key, p => p.Value);
+            Assert.Equal(new[] { "Columns", "Name", "Formats" }, values.Keys);
             Assert.Equal(2, values["Columns"].ToNumber());
             Assert.Equal("Orders", values["Name"].ToString());
-            Assert.Equal(new[] { "QR", "EAN" }, ((JsArray) values["Formats"]).GetValues().Select(v => v.ToString()));
-            Assert.Equal("Home!", vm.Title);
-            Assert.Equal("saved Home!", engine.CallFunction((JsFunction) vm.GetDynamicValue("onSave")));
-            Assert.IsType<JsUndefined>(engine.Run("return undefined"));
+            Assert.Equal(new[] { "QR", "EAN" }, ((JsArray)values["Formats"]).GetValues().Select(v => v.ToString()));
+            Assert.Equal("Home!", vm.PageTitle);
         }
 
         [Fact]
-        public async Task StoredScriptFunctionRunsLaterFromManyThreads()
+        public void ScriptFunctionStoredAsCommandRunsInTheSnippetEngine()
         {
-            IScriptEngine engine = new JintEngine();
-            var settings = new SettingItemCollection();
-            engine.SetParameter("settings", settings);
-            engine.Run("var count = 0; function total() { return count; } settings.Add('Sync', function (step) { count += step; });");
-
-            var item = Assert.Single(settings);
-            await Task.WhenAll(Enumerable.Range(0, 50).Select(_ => engine.CallFunctionAsync(item.Function, 2)));
-
-            Assert.Equal("Sync", item.Name);
-            Assert.Equal(100d, await engine.CallFunctionAsync("total"));
+            var engine = Engine();
+            var vm = ViewModel();
+            engine.CallFunction("Page.ConfigurePage", vm);
+            var command = Assert.IsAssignableFrom<ICommand>(vm.GetDynamicValue("Save"));
+            Assert.True(command.CanExecute(null));
+            command.Execute(2);
+            command.Execute(3);
+            Assert.Equal(5d, engine.Run("return Page.Saved"));
         }
     }
 }

@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using Velvobex.Portable.Database;
+using Velvobex.Portable.Models.Security;
+using Velvobex.Portable.Repositories;
+using Velvobex.Portable.Services;
+using Xunit;
+
+namespace Velvobex.Tests
+{
+    /// <summary>The program's database through the container's IDatabaseFactory, its tables made by the sync engine from the seed's schema.</summary>
+    [Collection("App")]
+    public class DatabaseTests
+    {
+        private static IEntityConnection Open() => AppFixture.Resolve<IDatabaseFactory>().GetConnection();
+
+        [Fact]
+        public void EntitiesAreInsertedUpdatedTrackedAndReadBackTyped()
+        {
+            var due = new DateTimeOffset(2026, 12, 20, 9, 0, 0, TimeSpan.FromHours(2));
+            var job = new Entity("Job") { ["Title"] = "Replace valve", ["Status"] = "Open", ["Due"] = due };
+            job.Save();
+            var id = Assert.IsType<Guid>(job["Id"]);
+            Assert.False(job.IsNew);
+
+            using (var c = Open())
+            {
+                var loaded = c.ExecuteEntity("SELECT * FROM [Job] WHERE [Id] = ?", id);
+                loaded["Status"] = "Done";
+                loaded.Save(c);
+
+                var read = c.ExecuteEntities<Entity>("SELECT * FROM [Job] WHERE [Id] = ?", id).Single();
+                Assert.Equal(new object[] { id, "Replace valve", "Done", due }, new[] { read["Id"], read["Title"], read["Status"], read["Due"] });
+                Assert.IsType<DateTimeOffset>(read["Due"]);
+                Assert.Equal(new[] { "I", "U" }, c.ExecuteEntities("SELECT [Operation] FROM [Job_CT] WHERE [Id] = ? ORDER BY rowid", id).Select(e => e["Operation"]));
+            }
+        }
+
+        [Fact]
+        public void PictureStoredThroughAnEntityIsReadBackThroughBlobRepository()
+        {
+            var data = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+            var picture = new Entity("SurveyAnswerPicture") { ["PictureDetails"] = "front" };
+            picture["Picture"] = data;
+            picture.Save();
+            var id = picture["Id"];
+
+            var blobs = AppFixture.Resolve<IBlobRepository>();
+            Assert.Equal(3000, blobs.GetEntityBlobLength(null, id, "SurveyAnswerPicture", "Picture"));
+            Assert.Equal(data, blobs.GetEntityBlob(null, id, "SurveyAnswerPicture", "Picture"));
+        }
+
+        [Fact]
+        public void UserSignsInOfflineWithTheBCryptPasswordOfTheirRow()
+        {
+            var userId = Guid.NewGuid();
+            using (var c = Open())
+            {
+                c.Execute("INSERT INTO [velvobex_UserRaw] ([UserId], [Name], [FullName], [Password]) VALUES (?, 'ann', 'Ann Field', ?)", userId, BCrypt.Net.BCrypt.HashPassword("s3cret!"));
+            }
+            var security = AppFixture.Resolve<ISecurityService>();
+
+            var result = security.Authenticate("ann", "s3cret!");
+            Assert.Equal(AuthenticateResult.Success, result.Result);
+            Assert.Equal(userId, result.User.UserId);
+            Assert.Equal(AuthenticateResult.Failure, security.Authenticate("ann", "wrong").Result);
+            Assert.Equal(AuthenticateResult.Failure, security.Authenticate("bob", "s3cret!").Result);
+        }
+    }
+}
