@@ -153,6 +153,9 @@ namespace Velvobex.Stubs.Screen
                 case Entry entry:
                     Add(text, $"{entry.Placeholder}: {(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}", v => { entry.Text = v; ((IEntryController)entry).SendCompleted(); });
                     return;
+                case SearchBar search:
+                    Add(text, $"{search.Placeholder}: {search.Text}", v => { search.Text = v; ((ISearchBarController)search).OnSearchButtonPressed(); });
+                    return;
                 case Editor editor:
                     Add(text, $"{editor.Placeholder}: {editor.Text}", v => editor.Text = v);
                     return;
@@ -190,6 +193,7 @@ namespace Velvobex.Stubs.Screen
 
         private void WalkList(ListView list, StringBuilder text, string indent)
         {
+            if (list.HeaderElement != null) Walk(list.HeaderElement, text, indent);
             var groups = list.IsGroupingEnabled ? list.ItemsSource?.Cast<object>() : new object[] { list.ItemsSource };
             var g = 0;
             foreach (var group in groups ?? Enumerable.Empty<object>())

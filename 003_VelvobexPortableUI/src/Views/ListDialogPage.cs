@@ -77,7 +77,7 @@ namespace Velvobex.Portable.UI.Views
                 HeightRequest = 40,
                 WidthRequest = 1
             };
-            _searchBar.SetBinding(SearchBar.TextProperty, "SearchText", BindingMode.OneWay);
+            _searchBar.SetBinding(SearchBar.TextProperty, "SearchText", BindingMode.TwoWay);
             _searchBar.SetBinding(SearchBar.PlaceholderProperty, "SearchBoxPlaceholder", BindingMode.OneWay);
 
             _customToolBar = new MobContentControl();

@@ -29,7 +29,13 @@ var Home = Form("BasicDialog", {});
 
 var Jobs = Form("ListDialog", {
     ConfigurePage: function (vm) { return { table: "Job" }; },
+    RetainListElement: function () { return "false"; },
     GetGroup: function () { return "Status"; },
+    ApplyFilter: function (query) {
+        if (Jobs.vm.SearchText) {
+            query.AndWhere("Job", "Title", Velvobex.Portable.Query.Compare.Like, Velvobex.Portable.Query.DBParam.ParamWithValue("%" + Jobs.vm.SearchText + "%"));
+        }
+    },
     Open: function (job) { Jobs.vm.NavigationService.Navigate("JobDetail", String(job.GetDynamicValue("Id"))); }
 });
 
