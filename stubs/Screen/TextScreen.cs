@@ -171,6 +171,10 @@ namespace Velvobex.Stubs.Screen
                 case ListView list:
                     WalkList(list, text, indent);
                     return;
+                case Xamarin.Forms.Maps.Map map:
+                    text.AppendLine($"{indent}map: {map.VisibleRegion.Center.Latitude},{map.VisibleRegion.Center.Longitude}");
+                    foreach (var pin in map.Pins) text.AppendLine($"{indent}pin: {pin.Label} ({pin.Position.Latitude},{pin.Position.Longitude})");
+                    return;
                 case WebView web:
                     text.AppendLine(indent + "web: " + (web.Source as UrlWebViewSource)?.Url);
                     return;

@@ -50,6 +50,18 @@ var JobDetail = Form("DetailDialog", {
     }
 });
 
+var SiteMap = Form("MapDialog", {
+    labelProperty: function () { return "Name"; },
+    GetPins: function (minLat, maxLat, minLon, maxLon) {
+        var connection = SiteMap.vm.DatabaseFactory.GetConnection();
+        try {
+            return connection.ExecuteEntities("select * from Site where Latitude between ? and ? and Longitude between ? and ?", minLat, maxLat, minLon, maxLon);
+        } finally {
+            connection.Dispose();
+        }
+    }
+});
+
 var SiteSurvey = Form("BasicDialog", {
     Load: function (direction) {
         SiteSurvey.vm.SetDynamicValue("Survey", SiteSurvey.vm.CreateSurveyModel("77777777-0000-0000-0000-000000000001", "", null, null, null));
