@@ -206,7 +206,8 @@ namespace Velvobex.Stubs.Screen
                 foreach (var item in (group as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>())
                 {
                     int groupIndex = g, index = i++;
-                    var cell = list.ItemTemplate?.SelectDataTemplate(item, list).CreateContent() as Cell;
+                    var cell = list.ItemTemplate != null ? list.ItemTemplate.SelectDataTemplate(item, list).CreateContent() as Cell
+                        : (Cell)typeof(ListView).GetMethod("CreateDefault", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new[] { item });
                     var row = new StringBuilder();
                     if (cell != null)
                     {

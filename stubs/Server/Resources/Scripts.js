@@ -19,6 +19,8 @@ function Form(type, members) {
     return form;
 }
 
+var CustomerConfig = { PictureSize: "1024x768" };
+
 var GlobalEvents = {
     ApplicationInitialized: function () { },
     SyncComplete: function (vm, e) { },
