@@ -153,6 +153,9 @@ namespace Velvobex.Stubs.Screen
                 case Entry entry:
                     Add(text, $"{entry.Placeholder}: {(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}", v => { entry.Text = v; ((IEntryController)entry).SendCompleted(); });
                     return;
+                case SearchBar search:
+                    Add(text, $"{search.Placeholder}: {search.Text}", v => { search.Text = v; ((ISearchBarController)search).OnSearchButtonPressed(); });
+                    return;
                 case Editor editor:
                     Add(text, $"{editor.Placeholder}: {editor.Text}", v => editor.Text = v);
                     return;
@@ -167,6 +170,10 @@ namespace Velvobex.Stubs.Screen
                     return;
                 case ListView list:
                     WalkList(list, text, indent);
+                    return;
+                case Xamarin.Forms.Maps.Map map:
+                    text.AppendLine($"{indent}map: {map.VisibleRegion.Center.Latitude},{map.VisibleRegion.Center.Longitude}");
+                    foreach (var pin in map.Pins) text.AppendLine($"{indent}pin: {pin.Label} ({pin.Position.Latitude},{pin.Position.Longitude})");
                     return;
                 case WebView web:
                     text.AppendLine(indent + "web: " + (web.Source as UrlWebViewSource)?.Url);
@@ -190,6 +197,7 @@ namespace Velvobex.Stubs.Screen
 
         private void WalkList(ListView list, StringBuilder text, string indent)
         {
+            if (list.HeaderElement != null) Walk(list.HeaderElement, text, indent);
             var groups = list.IsGroupingEnabled ? list.ItemsSource?.Cast<object>() : new object[] { list.ItemsSource };
             var g = 0;
             foreach (var group in groups ?? Enumerable.Empty<object>())
@@ -198,7 +206,8 @@ namespace Velvobex.Stubs.Screen
                 foreach (var item in (group as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>())
                 {
                     int groupIndex = g, index = i++;
-                    var cell = list.ItemTemplate?.SelectDataTemplate(item, list).CreateContent() as Cell;
+                    var cell = list.ItemTemplate != null ? list.ItemTemplate.SelectDataTemplate(item, list).CreateContent() as Cell
+                        : (Cell)typeof(ListView).GetMethod("CreateDefault", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new[] { item });
                     var row = new StringBuilder();
                     if (cell != null)
                     {

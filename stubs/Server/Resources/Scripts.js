@@ -19,6 +19,8 @@ function Form(type, members) {
     return form;
 }
 
+var CustomerConfig = { PictureSize: "1024x768" };
+
 var GlobalEvents = {
     ApplicationInitialized: function () { },
     SyncComplete: function (vm, e) { },
@@ -38,7 +40,13 @@ var Home = Form("BasicDialog", {
 
 var Jobs = Form("ListDialog", {
     ConfigurePage: function (vm) { return { table: "Job" }; },
+    RetainListElement: function () { return "false"; },
     GetGroup: function () { return "Status"; },
+    ApplyFilter: function (query) {
+        if (Jobs.vm.SearchText) {
+            query.AndWhere("Job", "Title", Velvobex.Portable.Query.Compare.Like, Velvobex.Portable.Query.DBParam.ParamWithValue("%" + Jobs.vm.SearchText + "%"));
+        }
+    },
     Open: function (job) { Jobs.vm.NavigationService.Navigate("JobDetail", String(job.GetDynamicValue("Id"))); }
 });
 
@@ -49,6 +57,18 @@ var JobDetail = Form("DetailDialog", {
             JobDetail.vm.SelectedEntity.Save();
             JobDetail.vm.SyncEngine.BeginSynchronize("Job");
             JobDetail.vm.NavigationService.GoBack();
+        }
+    }
+});
+
+var SiteMap = Form("MapDialog", {
+    labelProperty: function () { return "Name"; },
+    GetPins: function (minLat, maxLat, minLon, maxLon) {
+        var connection = SiteMap.vm.DatabaseFactory.GetConnection();
+        try {
+            return connection.ExecuteEntities("select * from Site where Latitude between ? and ? and Longitude between ? and ?", minLat, maxLat, minLon, maxLon);
+        } finally {
+            connection.Dispose();
         }
     }
 });
