@@ -1,17 +1,46 @@
-// Stand-in for the Android ProximityService: no NFC radio; barcodes are read by the scanner page from typed image files.
+// Stand-in for the Android ProximityService: no NFC radio (the tag pages open and wait); barcodes are read by the scanner page from typed image files.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Velvobex.Portable.Models;
+using Velvobex.Portable.NdefLibrary;
 using Velvobex.Portable.Repositories;
+using Velvobex.Portable.UI;
 using Velvobex.Portable.UI.Services;
+using Velvobex.Portable.UI.Views;
 
 namespace Velvobex.Stubs.Device
 {
     public class ProximityService : ProximityServiceBase
     {
-        public ProximityService(ISettingRepository settingRepository, ISnippetRepository snippetRepository) : base(settingRepository, snippetRepository)
+        private readonly IPageService _pageService;
+        private NfcReadWritePage _readWriteTagPage;
+
+        public ProximityService(ISettingRepository settingRepository, ISnippetRepository snippetRepository, IPageService pageService) : base(settingRepository, snippetRepository)
         {
+            _pageService = pageService;
+        }
+
+        public override void ShowReadTag(Action<ProximityData[]> callback)
+        {
+            _readWriteTagPage = new NfcReadWritePage(_pageService, this, callback);
+            _pageService.ShowPopup(_readWriteTagPage);
+        }
+
+        public override void ShowWriteTag(NdefMessage message, Action<bool> callback)
+        {
+            _readWriteTagPage = new NfcReadWritePage(_pageService, this, message, callback);
+            _pageService.ShowPopup(_readWriteTagPage);
+        }
+
+        public override void HideReadWriteTag()
+        {
+            if (_readWriteTagPage != null)
+            {
+                _pageService.HidePopup();
+            }
+
+            _readWriteTagPage = null;
         }
 
         protected override List<ScanProfile> GetDefaultProfiles(string mode)

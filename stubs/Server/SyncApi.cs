@@ -98,7 +98,7 @@ namespace Velvobex.Server
             _store.Upsert("velvobex_Device", new Dictionary<string, object>
             {
                 ["DeviceId"] = device?.Values["DeviceId"] ?? Guid.NewGuid(), ["Identifier"] = info.Identifier, ["Name"] = info.Name ?? "Device",
-                ["ClientType"] = (int)info.ClientType, ["Version"] = info.Version, ["IsAuthorised"] = true, ["TrackDevice"] = false,
+                ["ClientType"] = (int)info.ClientType, ["Version"] = info.Version, ["IsAuthorised"] = true, ["TrackDevice"] = true,
                 ["Flags"] = 0, ["CustomerId"] = _store.CustomerId, ["IpAddress"] = ctx.Connection.RemoteIpAddress?.ToString()
             });
             var settings = customer.GetProperty("ProvisionSettings").EnumerateObject().Select(p => p.Name + "=" + p.Value.GetString());

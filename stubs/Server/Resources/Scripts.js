@@ -54,3 +54,34 @@ var SiteSurvey = Form("BasicDialog", {
         }
     }
 });
+
+// The device jobs: capture and scan into a form, NFC tags, billing and support.
+var CustomerConfig = { PictureSize: "" };
+
+var DeviceTools = Form("BasicDialog", {
+    MenuClicked: function (name) {
+        var vm = DeviceTools.vm;
+        if (name == "ReadTag") {
+            vm.ProximityService.ShowReadTag(function (data) { vm.SetDynamicValue("Tag", data ? "Tag read: " + data[0].Text : "No tag read"); });
+        } else if (name == "WriteTag") {
+            vm.ProximityService.ShowWriteTag(new Velvobex.Portable.NdefLibrary.NdefMessage(), function (written) { vm.SetDynamicValue("Tag", written ? "Tag written" : "No tag written"); });
+        } else {
+            vm.NavigationService.Navigate(name);
+        }
+    }
+});
+
+var Equipment = Form("BasicDialog", {
+    Load: function (direction) {
+        Equipment.vm.SetDynamicValue("Survey", Equipment.vm.CreateSurveyModel("77777777-0000-0000-0000-000000000002", "", null, null, null));
+    },
+    MenuClicked: function (name) {
+        if (name == "Complete") {
+            Equipment.vm.GetDynamicValue("Survey").Complete();
+        }
+    }
+});
+
+var DeviceHelper = {
+    GetScanProfiles: function () { return null; }
+};
