@@ -17,14 +17,17 @@ namespace Rg.Plugins.Popup.Services
     {
         public static PopupNavigation Instance { get; } = new PopupNavigation();
 
-        public Task PushAsync(PopupPage page, bool animate = true)
+        public async Task PushAsync(PopupPage page, bool animate = true)
         {
-            return Application.Current.MainPage.Navigation.PushModalAsync(page, animate);
+            await Application.Current.MainPage.Navigation.PushModalAsync(page, animate);
+            page.SendAppearing();
         }
 
-        public Task PopAsync(bool animate = true)
+        /// <summary>As the popup library does, the page closed hears that it disappears (a page that appeared).</summary>
+        public async Task PopAsync(bool animate = true)
         {
-            return Application.Current.MainPage.Navigation.PopModalAsync(animate);
+            var page = await Application.Current.MainPage.Navigation.PopModalAsync(animate);
+            page?.SendDisappearing();
         }
     }
 }

@@ -58,6 +58,68 @@ namespace Velvobex.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void Nfc_TagPagesOpenAndCloseWithoutARadio()
+        {
+            using (var app = new AppSession(_server))
+            {
+                OpenDeviceTools(app);
+                app.Tap("(Read tag)");
+                app.WaitFor("Hold the tag near the device.");
+                app.Tap("(Cancel)");
+                app.WaitFor("No tag read");
+                app.Tap("(Write tag)");
+                app.WaitFor("Hold the tag near the device.");
+                app.Tap("(Cancel)");
+                app.WaitFor("No tag written");
+            }
+        }
+
+        [Fact]
+        public void Location_OfATrackedDevice_IsUploaded()
+        {
+            using (var app = new AppSession(_server))
+            {
+                OpenDeviceTools(app);
+                var store = _server.Get<Velvobex.Server.Store>();
+                for (var i = 0; i < 300 && !store.Find("velvobex_GeoPosition", r => true).Any(); i++)
+                    Thread.Sleep(200);
+                Assert.Contains(store.Find("velvobex_GeoPosition", r => true), r => Convert.ToDouble(r.Values["Latitude"]) == 51.5014);
+            }
+        }
+
+        [Fact]
+        public void Billing_ShowsUnpaidDetails_AndOpensThePaymentMethodPage()
+        {
+            using (var app = new AppSession(_server))
+            {
+                OpenDeviceTools(app);
+                app.Tap("(Billing)");
+                app.WaitFor("Total: £0.00+VAT per month");
+                app.Tap("(Set up payment method)");
+                app.WaitFor("== BillingPaymentMethodPage ==");
+                Assert.False(_server.Get<Velvobex.Server.Store>().Paid);
+            }
+        }
+
+        [Fact]
+        public void Support_AuthenticatesAsDeviceManager_UploadsTheDatabase_AndOffersReset()
+        {
+            using (var app = new AppSession(_server))
+            {
+                OpenDeviceTools(app);
+                app.Tap("(Support)");
+                app.Type("Authenticate", "demo1234");
+                app.Tap("(Authenticate)");
+                app.Tap("(Upload Database)");
+                app.WaitFor("Upload complete.");
+                app.Tap("(Update System)");
+                app.Tap("(Reset Device)");
+                app.WaitFor("All data will be destroyed.");
+                Assert.NotEmpty(Directory.GetFiles(_server.Get<Velvobex.Server.ServiceApi>().UploadFolder, "*Velvobex.db", SearchOption.AllDirectories));
+            }
+        }
+
         private static void Complete(AppSession app)
         {
             app.Tap("(Complete)");
