@@ -85,7 +85,6 @@ var SiteSurvey = Form("BasicDialog", {
 });
 
 // The device jobs: capture and scan into a form, NFC tags, billing and support.
-var CustomerConfig = { PictureSize: "" };
 
 var DeviceTools = Form("BasicDialog", {
     MenuClicked: function (name) {
