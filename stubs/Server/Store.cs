@@ -124,11 +124,7 @@ namespace Velvobex.Server
                 }
                 row.Updated = version;
                 foreach (var column in table.Schema.Columns.Where(c => values.ContainsKey(c.ColumnName)))
-                {
-                    var value = values[column.ColumnName];
-                    if (!(value is string s && s.StartsWith("*****BLOB*****")))
-                        row.Values[column.ColumnName] = Cast(column.DataType, value);
-                }
+                    row.Values[column.ColumnName] = Cast(column.DataType, values[column.ColumnName]);
                 if (row.Values.ContainsKey("__UpdateTimestamp"))
                     row.Values["__UpdateTimestamp"] = version;
                 return row;

@@ -34,7 +34,9 @@ namespace Velvobex.Tests.Jobs
                 app.Tap("(Use)");
                 app.WaitFor("equipment\nPicture");
                 Complete(app);
-                WaitForAnswer(app, "66666666-0000-0000-0002-000000000001", a => true);
+                var answer = WaitForAnswer(app, "66666666-0000-0000-0002-000000000001", a => a.Values["BinaryValue"] is byte[]);
+                using (var db = new SQLite.SQLiteConnection(Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db")))
+                    Assert.Equal(db.ExecuteScalar<byte[]>("SELECT [BinaryValue] FROM [SurveyAnswer] WHERE [Id] = ?", answer.Values["Id"]), answer.Values["BinaryValue"]);
             }
         }
 

@@ -128,8 +128,9 @@ namespace Velvobex.Tests.Jobs
                 var store = _server.Get<Velvobex.Server.Store>();
                 Until(() =>
                 {
-                    var answers = store.Find("SurveyAnswer", r => Equals(r.Values["SurveyHeaderId"], header)).Select(r => r.Values["Value"]?.ToString()).ToList();
-                    return answers.Contains("Riverside") && answers.Contains("Yes");
+                    var rows = store.Find("SurveyAnswer", r => Equals(r.Values["SurveyHeaderId"], header)).ToList();
+                    var answers = rows.Select(r => r.Values["Value"]?.ToString()).ToList();
+                    return answers.Contains("Riverside") && answers.Contains("Yes") && rows.Any(r => r.Values["BinaryValue"] is byte[] b && SKBitmap.Decode(b)?.Width == 40);
                 }, app.Output);
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Velvobex.Portable.Database;
 using Velvobex.Portable.Synchronization;
@@ -106,6 +107,11 @@ namespace SQLite
                     for (int i = 0; i < count; i++)
                     {
                         var value = ReadColumn(stmt, i);
+                        var marker = value as string;
+                        var blobTable = stub != null && marker != null && marker.StartsWith(EntityBinaryHolder.BlobMarker) ? schema?.GetTable(tableName) : null;
+                        // A blob the sync query selected as marker + length is read from its row when it is sent.
+                        if (blobTable != null)
+                            value = new EntityBinaryHolder(stub[blobTable.PrimaryKeyColumns.First().ColumnName], blobTable.TableName, names[i], long.Parse(marker.Substring(EntityBinaryHolder.BlobMarker.Length)));
                         if (stub != null)
                         {
                             stub[names[i]] = columns[i] != null ? columns[i].CastValue(value) : value;
