@@ -178,6 +178,9 @@ namespace Velvobex.Stubs.Screen
                 case WebView web:
                     text.AppendLine(indent + "web: " + (web.Source as UrlWebViewSource)?.Url);
                     return;
+                case Velvobex.Portable.UI.Controls.FormsWebView formsWeb:
+                    text.AppendLine(indent + "web: " + formsWeb.Uri);
+                    return;
             }
 
             var tap = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();

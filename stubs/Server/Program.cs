@@ -1,7 +1,9 @@
 // The stand-in for the app's backend: the program and its in-process start for tests.
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -39,6 +41,7 @@ namespace Velvobex.Server
             sync.Map(app);
             service.Map(app);
             hub.Map(app);
+            app.MapGet("/json/sites", () => Results.Json(store.Find("Site", r => true).Select(r => new { label = r.Values["Name"], value = r.Values["Address"] })));
             return app;
         }
     }

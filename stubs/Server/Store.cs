@@ -82,6 +82,7 @@ namespace Velvobex.Server
                         TableName = name,
                         ColumnName = spec[0],
                         DataType = type[0],
+                        InternalDataType = spec.Length > 2 && !pk ? spec[2] : null,
                         MaxLength = type.Length > 1 ? int.Parse(type[1].TrimEnd(')')) : (int?)null,
                         PrimaryKeyOrdinal = pk ? ++ordinal : (int?)null,
                         IsNullable = !pk

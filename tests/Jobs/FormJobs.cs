@@ -133,5 +133,27 @@ namespace Velvobex.Tests.Jobs
                 }, app.Output);
             }
         }
+
+        [Fact]
+        public void Links_BrowserAndJsonPages_DocumentUrlAndPhoneOpenFromTheForm()
+        {
+            using (var app = new AppSession(_server))
+            {
+                app.LogIn();
+                app.Tap("(Links)");
+                app.Tap("(Browser)");
+                app.WaitFor("web: " + _server.Url + "/json/sites");
+                app.Send("back");
+                app.Tap("(Sites as JSON)");
+                Assert.Contains("7 River Walk", app.WaitFor("Harbour Yard"));
+                app.Send("back");
+                var screen = app.WaitFor("(Call the office)");
+                foreach (var (button, shown) in new[] { ("Safety manual", "** open document SafetyManual.txt"), ("Help site", "** open http://fieldapp.example/help"), ("Call the office", "** calling Office: 01234 567890") })
+                {
+                    app.Send($"tap {Target(screen, $@"(\d+)\. \({button}\)")}");
+                    app.WaitFor(shown);
+                }
+            }
+        }
     }
 }

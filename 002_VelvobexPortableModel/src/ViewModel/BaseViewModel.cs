@@ -685,6 +685,11 @@ namespace Velvobex.Portable.Model.ViewModel
             get { return _hardwareService; }
         }
 
+        public ITaskService TaskService
+        {
+            get { return this.lifetime.Resolve<ITaskService>(); }
+        }
+
         /// <summary>
         /// These API clients are created on first use and kept per view model. The lazy creation is
         /// not synchronised.

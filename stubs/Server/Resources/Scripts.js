@@ -113,3 +113,28 @@ var Equipment = Form("BasicDialog", {
 var DeviceHelper = {
     GetScanProfiles: function () { return null; }
 };
+
+// Job 20: the browser, the JSON page, and a document, a URL and a phone number opened from a form.
+
+var Links = Form("BasicDialog", {
+    MenuClicked: function (name) {
+        var vm = Links.vm;
+        var server = Velvobex.Portable.Helpers.EnvironmentUrlHelper.ServerUrl;
+        if (name == "Browser") {
+            vm.NavigationService.Navigate("Browser", server + "/json/sites");
+        } else if (name == "Json") {
+            vm.NavigationService.Navigate("Json", "/json/sites", server);
+        } else if (name == "Document") {
+            var connection = vm.DatabaseFactory.GetConnection();
+            try {
+                vm.NavigationService.NavigateToDocument("Document", connection.ExecuteEntity("select * from Document"));
+            } finally {
+                connection.Dispose();
+            }
+        } else if (name == "Url") {
+            vm.NavigationService.NavigateToUrl("fieldapp.example/help");
+        } else if (name == "Phone") {
+            vm.TaskService.MakeTelephoneCall("Office", "01234 567890");
+        }
+    }
+});
