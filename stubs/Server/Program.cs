@@ -1,7 +1,9 @@
 // The stand-in for the app's backend: the program and its in-process start for tests.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -39,6 +41,11 @@ namespace Velvobex.Server
             sync.Map(app);
             service.Map(app);
             hub.Map(app);
+            app.MapPost("/signalr/trigger/alert", (Guid device, string message) =>
+            {
+                store.Upsert("velvobex_Alert", new Dictionary<string, object> { ["AlertId"] = Guid.NewGuid(), ["Created"] = DateTimeOffset.Now, ["Message"] = message, ["DeviceIdentifier"] = device });
+                return Results.Json(new { Sent = hub.Signal(device, new[] { "velvobex_Alert" }) });
+            });
             return app;
         }
     }

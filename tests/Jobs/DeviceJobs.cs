@@ -120,6 +120,27 @@ namespace Velvobex.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void Alert_FromTheServer_ShowsAsAToast_AndIsMarkedShownOnTheServer()
+        {
+            using (var app = new AppSession(_server))
+            {
+                OpenDeviceTools(app);
+                var store = _server.Get<Velvobex.Server.Store>();
+                var device = (Guid)store.Find("velvobex_Device", r => true).OrderBy(r => r.Inserted).Last().Values["Identifier"];
+                new System.Net.Http.HttpClient().PostAsync($"{_server.Url}/signalr/trigger/alert?device={device}&message=Boiler%20check%20due", null).Result.EnsureSuccessStatusCode();
+                app.WaitFor("Boiler check due");
+                Func<Velvobex.Server.Row> alert = () => store.FindOne("velvobex_Alert", "Message", "Boiler check due");
+                for (var i = 0; i < 60 && alert().Values["NotifiedLocal"] == null; i++)
+                {
+                    if (i % 10 == 0) _server.Get<Velvobex.Server.SyncHub>().Signal(device, new[] { "Job" });
+                    Thread.Sleep(500);
+                }
+
+                Assert.NotNull(alert().Values["NotifiedLocal"]);
+            }
+        }
+
         private static void Complete(AppSession app)
         {
             app.Tap("(Complete)");
