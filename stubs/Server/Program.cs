@@ -1,5 +1,6 @@
 // The stand-in for the app's backend: the program and its in-process start for tests.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.AspNetCore.Builder;
@@ -42,6 +43,11 @@ namespace Velvobex.Server
             service.Map(app);
             hub.Map(app);
             app.MapGet("/json/sites", () => Results.Json(store.Find("Site", r => true).Select(r => new { label = r.Values["Name"], value = r.Values["Address"] })));
+            app.MapPost("/signalr/trigger/alert", (Guid device, string message) =>
+            {
+                store.Upsert("velvobex_Alert", new Dictionary<string, object> { ["AlertId"] = Guid.NewGuid(), ["Created"] = DateTimeOffset.Now, ["Message"] = message, ["DeviceIdentifier"] = device });
+                return Results.Json(new { Sent = hub.Signal(device, new[] { "velvobex_Alert" }) });
+            });
             return app;
         }
     }
