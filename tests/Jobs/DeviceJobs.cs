@@ -162,8 +162,8 @@ namespace Velvobex.Tests.Jobs
             var store = _server.Get<Velvobex.Server.Store>();
             for (var i = 0; i < 300; i++)
             {
-                var answer = store.Find("SurveyAnswer", r => r.Values["SurveyHeaderId"]?.ToString() == Equipment && r.Values["SurveyQuestionId"]?.ToString() == questionId).LastOrDefault();
-                if (answer != null && done(answer))
+                var answer = store.Find("SurveyAnswer", r => r.Values["SurveyHeaderId"]?.ToString() == Equipment && r.Values["SurveyQuestionId"]?.ToString() == questionId).FirstOrDefault(done);
+                if (answer != null)
                     return answer;
                 Thread.Sleep(200);
             }
