@@ -19,6 +19,8 @@ namespace Velvobex.Tests.Jobs
         public DeviceJobs(ServerFixture server)
         {
             _server = server;
+            // A survey another test completed is read-only on a fresh device, so each test starts with it open again.
+            server.Get<Velvobex.Server.Store>().Upsert("SurveyHeader", new System.Collections.Generic.Dictionary<string, object> { ["Id"] = Equipment, ["Completed"] = null });
         }
 
         [Fact]
