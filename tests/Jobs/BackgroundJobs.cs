@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Velvobex.Tests.Jobs
+{
+    [Collection("Jobs")]
+    public class BackgroundJobs
+    {
+        private readonly ServerFixture _server;
+
+        public BackgroundJobs(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public void Hub_SignalSyncsTables_AndSupportCommandsAreAnswered()
+        {
+            using (var app = new AppSession(_server))
+            {
+                var device = LogIn(app);
+                var hub = _server.Get<Velvobex.Server.SyncHub>();
+                _server.Get<Velvobex.Server.Store>().Upsert("Job", new Dictionary<string, object> { ["Id"] = Guid.NewGuid(), ["Title"] = "Inspect lift", ["__CustomerId"] = _server.Get<Velvobex.Server.Store>().CustomerId });
+                Post($"/signalr/trigger/signal?device={device}&tables=Job");
+                var otp = Velvobex.Server.Totp.Code(Base32(Encoding.UTF8.GetBytes(device.ToString())), DateTime.UtcNow);
+                Assert.Contains("Inspect lift", Answer(device, "SQL", "SELECT [Title] FROM [Job]|" + otp, r => r[1] == "Json" && r[2].Contains("Inspect lift")));
+                Assert.Contains("OTP invalid.", Answer(device, "SQL", "SELECT 1|000000", r => r[2].StartsWith("OTP")));
+                Assert.Contains("Synchronization started.", Answer(device, "SyncTable", "Job", r => true));
+                Assert.Contains("Finished database upload complete.", Answer(device, "DatabaseUpload", "", r => r[2].StartsWith("Finished")));
+            }
+        }
+
+        private Guid LogIn(AppSession app)
+        {
+            app.LogIn();
+            app.WaitFor("(Device)");
+            var store = _server.Get<Velvobex.Server.Store>();
+            return (Guid)store.Find("velvobex_Device", r => true).OrderBy(r => r.Inserted).Last().Values["Identifier"];
+        }
+
+        /// <summary>Sends a support command over the hub (again, until the device has connected) and answers the asker's first result that is done.</summary>
+        private string Answer(Guid device, string command, string parameters, Func<string[], bool> done)
+        {
+            var hub = _server.Get<Velvobex.Server.SyncHub>();
+            string asker = null;
+            for (var i = 0; i < 120; i++)
+            {
+                if (i % 20 == 0)
+                    asker = hub.Command(device, command, parameters.Split('|'));
+                var result = hub.CommandResults.FirstOrDefault(r => r[0] == asker && done(r));
+                if (result != null)
+                    return result[2];
+                Thread.Sleep(500);
+            }
+
+            throw new Xunit.Sdk.XunitException($"No answer to {command}: " + string.Join("\n", hub.CommandResults.Select(r => string.Join(" ", r))));
+        }
+
+        private void Post(string path) => new HttpClient().PostAsync(_server.Url + path, null).Result.EnsureSuccessStatusCode();
+
+        private static string Base32(byte[] bytes)
+        {
+            var bits = string.Concat(bytes.Select(b => Convert.ToString(b, 2).PadLeft(8, '0')));
+            bits = bits.PadRight((bits.Length + 4) / 5 * 5, '0');
+            return string.Concat(Enumerable.Range(0, bits.Length / 5).Select(i => "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567"[Convert.ToInt32(bits.Substring(i * 5, 5), 2)]));
+        }
+    }
+}
