@@ -11,6 +11,8 @@ namespace Velvobex.Tests.Jobs
     [Collection("Jobs")]
     public class BackgroundJobs
     {
+        private const string Script = "var c = Home.vm.DatabaseFactory.GetConnection(); try { c.Execute('INSERT INTO [Job] ([Id], [Title]) VALUES (?, ?)', '"
+            + "55555555-0000-0000-0000-0000000000cc', 'Added by a server script'); } finally { c.Dispose(); } Home.vm.SyncEngine.BeginSynchronize('Job');";
         private readonly ServerFixture _server;
 
         public BackgroundJobs(ServerFixture server)
@@ -32,6 +34,36 @@ namespace Velvobex.Tests.Jobs
                 Assert.Contains("OTP invalid.", Answer(device, "SQL", "SELECT 1|000000", r => r[2].StartsWith("OTP")));
                 Assert.Contains("Synchronization started.", Answer(device, "SyncTable", "Job", r => true));
                 Assert.Contains("Finished database upload complete.", Answer(device, "DatabaseUpload", "", r => r[2].StartsWith("Finished")));
+            }
+        }
+
+        [Fact]
+        public void ServerCommandsAndDeviceFlags_RunOnTheDevice()
+        {
+            using (var app = new AppSession(_server))
+            {
+                var device = LogIn(app);
+                var store = _server.Get<Velvobex.Server.Store>();
+                var db = System.IO.Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db");
+                using (var c = new SQLite.SQLiteConnection(db))
+                    c.Execute("INSERT INTO [SiteRaw] ([Id], [Name]) VALUES (?, 'Stray yard')", Guid.NewGuid().ToString());
+                foreach (var command in new[] { ("ResetTablePostSyncCommand", "Site"), ("ExecuteScriptPostSyncCommand", Script) })
+                    store.Upsert("velvobex_Command", new Dictionary<string, object> { ["CommandId"] = Guid.NewGuid(), ["Created"] = DateTime.UtcNow, ["DeviceIdentifier"] = device,
+                        ["Command"] = $"Velvobex.Portable.Model.Commands.{command.Item1}, Velvobex.Portable.Model", ["CommandData"] = command.Item2, ["CustomerId"] = store.CustomerId });
+                Post($"/signalr/trigger/signal?device={device}&tables=velvobex_Command");
+                for (var i = 0; i < 120 && store.FindOne("Job", "Title", "Added by a server script") == null; i++)
+                    Thread.Sleep(500);
+                System.IO.File.Copy(db, "/tmp/jobs28.db", true); System.IO.File.WriteAllText("/tmp/jobs28.out", app.Output);
+                Assert.NotNull(store.FindOne("Job", "Title", "Added by a server script"));
+                using (var c = new SQLite.SQLiteConnection(db))
+                    Assert.Equal("Harbour Yard|North Depot|Riverside Office", c.ExecuteScalar<string>("SELECT group_concat([Name], '|') FROM (SELECT [Name] FROM [SiteRaw] ORDER BY [Name])"));
+
+                var sync = _server.Get<Velvobex.Server.SyncApi>();
+                sync.SetDevice(sync.Device(device), "Flags", (int)Velvobex.Portable.Synchronization.DeviceFlags.ForceAllSync);
+                Post($"/signalr/trigger/signal?device={device}&tables=Job");
+                for (var i = 0; i < 120 && Convert.ToInt32(sync.Device(device).Values["Flags"]) != 0; i++)
+                    Thread.Sleep(500);
+                Assert.Equal(0, Convert.ToInt32(sync.Device(device).Values["Flags"]));
             }
         }
 
