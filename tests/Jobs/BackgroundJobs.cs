@@ -44,27 +44,35 @@ namespace Velvobex.Tests.Jobs
             {
                 var device = LogIn(app);
                 var store = _server.Get<Velvobex.Server.Store>();
+                var sync = _server.Get<Velvobex.Server.SyncApi>();
                 var db = System.IO.Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db");
-                using (var c = new SQLite.SQLiteConnection(db))
-                    c.Execute("INSERT INTO [SiteRaw] ([Id], [Name]) VALUES (?, 'Stray yard')", Guid.NewGuid().ToString());
+                Func<string> sites = () => { using (var c = new SQLite.SQLiteConnection(db)) return c.ExecuteScalar<string>("SELECT group_concat([Name], '|') FROM (SELECT [Name] FROM [SiteRaw] ORDER BY [Name])"); };
+                Action stray = () => { using (var c = new SQLite.SQLiteConnection(db)) c.Execute("INSERT INTO [SiteRaw] ([Id], [Name]) VALUES (?, 'Stray yard')", Guid.NewGuid().ToString()); };
+                const string Sites = "Harbour Yard|North Depot|Riverside Office";
+                stray();
                 foreach (var command in new[] { ("ResetTablePostSyncCommand", "Site"), ("ExecuteScriptPostSyncCommand", Script) })
                     store.Upsert("velvobex_Command", new Dictionary<string, object> { ["CommandId"] = Guid.NewGuid(), ["Created"] = DateTime.UtcNow, ["DeviceIdentifier"] = device,
                         ["Command"] = $"Velvobex.Portable.Model.Commands.{command.Item1}, Velvobex.Portable.Model", ["CommandData"] = command.Item2, ["CustomerId"] = store.CustomerId });
                 Post($"/signalr/trigger/signal?device={device}&tables=velvobex_Command");
-                for (var i = 0; i < 120 && store.FindOne("Job", "Title", "Added by a server script") == null; i++)
-                    Thread.Sleep(500);
-                System.IO.File.Copy(db, "/tmp/jobs28.db", true); System.IO.File.WriteAllText("/tmp/jobs28.out", app.Output);
-                Assert.NotNull(store.FindOne("Job", "Title", "Added by a server script"));
-                using (var c = new SQLite.SQLiteConnection(db))
-                    Assert.Equal("Harbour Yard|North Depot|Riverside Office", c.ExecuteScalar<string>("SELECT group_concat([Name], '|') FROM (SELECT [Name] FROM [SiteRaw] ORDER BY [Name])"));
+                Until(() => store.FindOne("Job", "Title", "Added by a server script") != null && sites() == Sites);
 
-                var sync = _server.Get<Velvobex.Server.SyncApi>();
                 sync.SetDevice(sync.Device(device), "Flags", (int)Velvobex.Portable.Synchronization.DeviceFlags.ForceAllSync);
                 Post($"/signalr/trigger/signal?device={device}&tables=Job");
-                for (var i = 0; i < 120 && Convert.ToInt32(sync.Device(device).Values["Flags"]) != 0; i++)
-                    Thread.Sleep(500);
-                Assert.Equal(0, Convert.ToInt32(sync.Device(device).Values["Flags"]));
+                Until(() => Convert.ToInt32(sync.Device(device).Values["Flags"]) == 0);
+
+                stray();
+                sync.SetDevice(sync.Device(device), "Flags", (int)(Velvobex.Portable.Synchronization.SyncFlags.ClearDataFromLocalTables | Velvobex.Portable.Synchronization.SyncFlags.KeepDeviceSetting));
+                Post($"/signalr/trigger/signal?device={device}&tables=Job");
+                Until(() => Convert.ToInt32(sync.Device(device).Values["Flags"]) == 0 && sites() == Sites);
+                app.WaitFor("Welcome to Demo Field Services");
             }
+        }
+
+        private static void Until(Func<bool> done)
+        {
+            for (var i = 0; i < 120 && !done(); i++)
+                Thread.Sleep(500);
+            Assert.True(done());
         }
 
         private Guid LogIn(AppSession app)
