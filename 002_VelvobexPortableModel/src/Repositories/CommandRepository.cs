@@ -103,8 +103,8 @@ namespace Velvobex.Portable.Model.Repositories
                         // The row is deleted only after Execute returns, so a command that throws
                         // stays queued and is retried on a later pass.
                         connection.Execute(
-                            DBQuery.DeleteFrom("velvobex_CommandRaw")
-                                .WhereField("velvobex_CommandRaw", "CommandId", Compare.Is, DBParam.ParamWithValue(commandInstance.CommandId)));
+                            DBQuery.DeleteFrom("velvobex_Command")
+                                .WhereField("velvobex_Command", "CommandId", Compare.Is, DBParam.ParamWithValue(commandInstance.CommandId)));
                         // Duplicates count only rows whose delete succeeded; if the delete throws,
                         // the row is not recorded.
                         instances.Add(commandInstance);
