@@ -68,6 +68,30 @@ namespace Velvobex.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void LogsAndTelemetry_AreWrittenToTheLogTable_AndUploaded()
+        {
+            using (var app = new AppSession(_server))
+            {
+                var device = LogIn(app);
+                var sync = _server.Get<Velvobex.Server.SyncApi>();
+                var db = System.IO.Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db");
+                sync.SetDevice(sync.Device(device), "Configuration", "log=Info");
+                Post($"/signalr/trigger/signal?device={device}&tables=velvobex_Device");
+                Until(() => { using (var c = new SQLite.SQLiteConnection(db)) return c.ExecuteScalar<string>("SELECT [Configuration] FROM [velvobex_DeviceRaw]") == "log=Info"; });
+                var logs = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(app.Home, "Documents", "logs")).FullName;
+                System.IO.File.WriteAllText(System.IO.Path.Combine(logs, "crashlog-last-run.log"), "Unhandled exception in the last run");
+
+                app.Restart();
+                app.LogIn();
+                app.Tap("(Device)");
+                app.Tap("(Billing)");
+                var store = _server.Get<Velvobex.Server.Store>();
+                Until(() => store.Find("velvobex_Log", r => Convert.ToString(r.Values["Message"]) == "LogOn: User Dana Demo logged on.").Any()
+                    && store.Find("velvobex_Log", r => Convert.ToString(r.Values["Exception"]) == "Unhandled exception in the last run").Any());
+            }
+        }
+
         private static void Until(Func<bool> done)
         {
             for (var i = 0; i < 120 && !done(); i++)
