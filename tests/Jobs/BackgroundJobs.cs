@@ -28,7 +28,7 @@ namespace Velvobex.Tests.Jobs
                 var device = LogIn(app);
                 var hub = _server.Get<Velvobex.Server.SyncHub>();
                 _server.Get<Velvobex.Server.Store>().Upsert("Job", new Dictionary<string, object> { ["Id"] = Guid.NewGuid(), ["Title"] = "Inspect lift", ["__CustomerId"] = _server.Get<Velvobex.Server.Store>().CustomerId });
-                Post($"/signalr/trigger/signal?device={device}&tables=Job");
+                Signal(device, "Job");
                 var otp = Velvobex.Server.Totp.Code(Base32(Encoding.UTF8.GetBytes(device.ToString())), DateTime.UtcNow);
                 Assert.Contains("Inspect lift", Answer(device, "SQL", "SELECT [Title] FROM [Job]|" + otp, r => r[1] == "Json" && r[2].Contains("Inspect lift")));
                 Assert.Contains("OTP invalid.", Answer(device, "SQL", "SELECT 1|000000", r => r[2].StartsWith("OTP")));
@@ -53,16 +53,16 @@ namespace Velvobex.Tests.Jobs
                 foreach (var command in new[] { ("ResetTablePostSyncCommand", "Site"), ("ExecuteScriptPostSyncCommand", Script) })
                     store.Upsert("velvobex_Command", new Dictionary<string, object> { ["CommandId"] = Guid.NewGuid(), ["Created"] = DateTime.UtcNow, ["DeviceIdentifier"] = device,
                         ["Command"] = $"Velvobex.Portable.Model.Commands.{command.Item1}, Velvobex.Portable.Model", ["CommandData"] = command.Item2, ["CustomerId"] = store.CustomerId });
-                Post($"/signalr/trigger/signal?device={device}&tables=velvobex_Command");
+                Signal(device, "velvobex_Command");
                 Until(() => store.FindOne("Job", "Title", "Added by a server script") != null && sites() == Sites);
 
                 sync.SetDevice(sync.Device(device), "Flags", (int)Velvobex.Portable.Synchronization.DeviceFlags.ForceAllSync);
-                Post($"/signalr/trigger/signal?device={device}&tables=Job");
+                Signal(device, "Job");
                 Until(() => Convert.ToInt32(sync.Device(device).Values["Flags"]) == 0);
 
                 stray();
                 sync.SetDevice(sync.Device(device), "Flags", (int)(Velvobex.Portable.Synchronization.SyncFlags.ClearDataFromLocalTables | Velvobex.Portable.Synchronization.SyncFlags.KeepDeviceSetting));
-                Post($"/signalr/trigger/signal?device={device}&tables=Job");
+                Signal(device, "Job");
                 Until(() => Convert.ToInt32(sync.Device(device).Values["Flags"]) == 0 && sites() == Sites);
                 app.WaitFor("Welcome to Demo Field Services");
             }
@@ -77,7 +77,7 @@ namespace Velvobex.Tests.Jobs
                 var sync = _server.Get<Velvobex.Server.SyncApi>();
                 var db = System.IO.Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db");
                 sync.SetDevice(sync.Device(device), "Configuration", "log=Info");
-                Post($"/signalr/trigger/signal?device={device}&tables=velvobex_Device");
+                Signal(device, "velvobex_Device");
                 Until(() => { using (var c = new SQLite.SQLiteConnection(db)) return c.ExecuteScalar<string>("SELECT [Configuration] FROM [velvobex_DeviceRaw]") == "log=Info"; });
                 var logs = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(app.Home, "Documents", "logs")).FullName;
                 System.IO.File.WriteAllText(System.IO.Path.Combine(logs, "crashlog-last-run.log"), "Unhandled exception in the last run");
@@ -125,7 +125,9 @@ namespace Velvobex.Tests.Jobs
             throw new Xunit.Sdk.XunitException($"No answer to {command}: " + string.Join("\n", hub.CommandResults.Select(r => string.Join(" ", r))));
         }
 
-        private void Post(string path) => new HttpClient().PostAsync(_server.Url + path, null).Result.EnsureSuccessStatusCode();
+        /// <summary>Signals the tables through the hub's trigger, again until the device has connected.</summary>
+        private void Signal(Guid device, string tables) =>
+            Until(() => new HttpClient().PostAsync($"{_server.Url}/signalr/trigger/signal?device={device}&tables={tables}", null).Result.Content.ReadAsStringAsync().Result != "{\"Sent\":0}");
 
         private static string Base32(byte[] bytes)
         {
