@@ -78,7 +78,7 @@ namespace Velvobex.Tests.Jobs
                 var db = System.IO.Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db");
                 sync.SetDevice(sync.Device(device), "Configuration", "log=Info");
                 Signal(device, "velvobex_Device");
-                Until(() => { using (var c = new SQLite.SQLiteConnection(db)) return c.ExecuteScalar<string>("SELECT [Configuration] FROM [velvobex_DeviceRaw]") == "log=Info"; });
+                Until(() => { using (var c = new SQLite.SQLiteConnection(db)) return c.ExecuteScalar<int>("SELECT count(*) FROM [velvobex_DeviceRaw] WHERE [Configuration] = ?", "log=Info") == 1; });
                 var logs = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(app.Home, "Documents", "logs")).FullName;
                 System.IO.File.WriteAllText(System.IO.Path.Combine(logs, "crashlog-last-run.log"), "Unhandled exception in the last run");
 
@@ -94,7 +94,9 @@ namespace Velvobex.Tests.Jobs
 
         private static void Until(Func<bool> done)
         {
-            for (var i = 0; i < 120 && !done(); i++)
+            // The device may be building its database again while it is read.
+            Func<bool> check = () => { try { return done(); } catch (SQLite.SQLiteException) { return false; } };
+            for (var i = 0; i < 120 && !check(); i++)
                 Thread.Sleep(500);
             Assert.True(done());
         }
