@@ -84,6 +84,9 @@ namespace Velvobex.Tests.Jobs
 
         public string Home { get; }
 
+        /// <summary>The program's local database.</summary>
+        public string Database => Path.Combine(Home, "Documents", "Velvobex", "Velvobex.db");
+
         public bool Ended => _process.HasExited;
 
         public string Output { get { lock (_output) return _output.ToString(); } }

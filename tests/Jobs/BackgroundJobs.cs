@@ -26,7 +26,6 @@ namespace Velvobex.Tests.Jobs
             using (var app = new AppSession(_server))
             {
                 var device = LogIn(app);
-                var hub = _server.Get<Velvobex.Server.SyncHub>();
                 _server.Get<Velvobex.Server.Store>().Upsert("Job", new Dictionary<string, object> { ["Id"] = Guid.NewGuid(), ["Title"] = "Inspect lift", ["__CustomerId"] = _server.Get<Velvobex.Server.Store>().CustomerId });
                 Signal(device, "Job");
                 var otp = Velvobex.Server.Totp.Code(Base32(Encoding.UTF8.GetBytes(device.ToString())), DateTime.UtcNow);
@@ -45,9 +44,8 @@ namespace Velvobex.Tests.Jobs
                 var device = LogIn(app);
                 var store = _server.Get<Velvobex.Server.Store>();
                 var sync = _server.Get<Velvobex.Server.SyncApi>();
-                var db = System.IO.Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db");
-                Func<string> sites = () => { using (var c = new SQLite.SQLiteConnection(db)) return c.ExecuteScalar<string>("SELECT group_concat([Name], '|') FROM (SELECT [Name] FROM [SiteRaw] ORDER BY [Name])"); };
-                Action stray = () => { using (var c = new SQLite.SQLiteConnection(db)) c.Execute("INSERT INTO [SiteRaw] ([Id], [Name]) VALUES (?, 'Stray yard')", Guid.NewGuid().ToString()); };
+                Func<string> sites = () => { using (var c = new SQLite.SQLiteConnection(app.Database)) return c.ExecuteScalar<string>("SELECT group_concat([Name], '|') FROM (SELECT [Name] FROM [SiteRaw] ORDER BY [Name])"); };
+                Action stray = () => { using (var c = new SQLite.SQLiteConnection(app.Database)) c.Execute("INSERT INTO [SiteRaw] ([Id], [Name]) VALUES (?, 'Stray yard')", Guid.NewGuid().ToString()); };
                 const string Sites = "Harbour Yard|North Depot|Riverside Office";
                 stray();
                 foreach (var command in new[] { ("ResetTablePostSyncCommand", "Site"), ("ExecuteScriptPostSyncCommand", Script) })
@@ -75,10 +73,9 @@ namespace Velvobex.Tests.Jobs
             {
                 var device = LogIn(app);
                 var sync = _server.Get<Velvobex.Server.SyncApi>();
-                var db = System.IO.Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db");
                 sync.SetDevice(sync.Device(device), "Configuration", "log=Info");
                 Signal(device, "velvobex_Device");
-                Until(() => { using (var c = new SQLite.SQLiteConnection(db)) return c.ExecuteScalar<int>("SELECT count(*) FROM [velvobex_DeviceRaw] WHERE [Configuration] = ?", "log=Info") == 1; });
+                Until(() => { using (var c = new SQLite.SQLiteConnection(app.Database)) return c.ExecuteScalar<int>("SELECT count(*) FROM [velvobex_DeviceRaw] WHERE [Configuration] = ?", "log=Info") == 1; });
                 var logs = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(app.Home, "Documents", "logs")).FullName;
                 System.IO.File.WriteAllText(System.IO.Path.Combine(logs, "crashlog-last-run.log"), "Unhandled exception in the last run");
 

@@ -37,7 +37,7 @@ namespace Velvobex.Tests.Jobs
                 app.WaitFor("equipment\nPicture");
                 Complete(app);
                 var answer = WaitForAnswer(app, "66666666-0000-0000-0002-000000000001", a => a.Values["BinaryValue"] is byte[]);
-                using (var db = new SQLite.SQLiteConnection(Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db")))
+                using (var db = new SQLite.SQLiteConnection(app.Database))
                     Assert.Equal(db.ExecuteScalar<byte[]>("SELECT [BinaryValue] FROM [SurveyAnswer] WHERE [Id] = ?", answer.Values["Id"]), answer.Values["BinaryValue"]);
             }
         }

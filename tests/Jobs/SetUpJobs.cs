@@ -26,7 +26,7 @@ namespace Velvobex.Tests.Jobs
 
         private static long Count(AppSession app, string table)
         {
-            using (var db = new SQLiteConnection(Path.Combine(app.Home, "Documents", "Velvobex", "Velvobex.db")))
+            using (var db = new SQLiteConnection(app.Database))
                 return db.ExecuteScalar<long>("SELECT COUNT(*) FROM " + table);
         }
 
