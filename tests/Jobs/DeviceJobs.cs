@@ -107,7 +107,7 @@ namespace Velvobex.Tests.Jobs
         }
 
         [Fact]
-        public void Support_AuthenticatesAsDeviceManager_UploadsTheDatabase_AndOffersReset()
+        public void Support_AuthenticatesAsDeviceManager_ARefusedResetKeepsTheDatabase_WhichUploads()
         {
             using (var app = new AppSession(_server))
             {
@@ -115,11 +115,12 @@ namespace Velvobex.Tests.Jobs
                 app.Tap("(Support)");
                 app.Type("Authenticate", "demo1234");
                 app.Tap("(Authenticate)");
-                app.Tap("(Upload Database)");
-                app.WaitFor("Upload complete.");
                 app.Tap("(Update System)");
                 app.Tap("(Reset Device)");
                 app.WaitFor("All data will be destroyed.");
+                app.Tap("(Cancel)");
+                app.Tap("(Upload Database)");
+                app.WaitFor("Upload complete.");
                 Assert.NotEmpty(Directory.GetFiles(_server.Get<Velvobex.Server.ServiceApi>().UploadFolder, "*Velvobex.db", SearchOption.AllDirectories));
             }
         }

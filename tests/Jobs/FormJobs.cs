@@ -122,6 +122,9 @@ namespace Velvobex.Tests.Jobs
                 app.WaitFor("Delete");
                 app.Tap("(Complete)");
                 app.WaitFor("Complete Audit");
+                app.Tap("(Cancel)");
+                app.Tap("(Complete)");
+                app.WaitFor("Complete Audit");
                 app.Tap("(OK)");
                 app.WaitFor("Welcome to Demo Field Services");
                 var header = Guid.Parse("77777777-0000-0000-0000-000000000001");

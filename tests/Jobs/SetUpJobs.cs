@@ -71,14 +71,30 @@ namespace Velvobex.Tests.Jobs
         }
 
         [Fact]
-        public void Sites_TheChosenSiteIsProvisioned()
+        public void Sites_RefreshListsThemAgainOrSaysTheServerIsDown_TheChosenSiteIsProvisioned()
         {
-            using (var app = new AppSession(_server, c => c["ProvisionReference"] = $"demo-sites;127.0.0.1:{_port};0"))
+            var sites = Velvobex.Server.Program.Start("http://127.0.0.1:0");
+            var url = sites.Urls.First();
+            using (var app = new AppSession(_server, c => { c["ServerUrl"] = url; c["ProvisionReference"] = $"demo-sites;{new Uri(url).Authority};0"; }))
             {
+                var file = Path.Combine(app.Home, "Documents", "Velvobex", "Sites.cfg");
+                app.WaitFor("South Yard", 120);
+                File.WriteAllText(file, "demo-north~North~N~North Depot");
+                app.Tap("(\ue600)");
+                for (var i = 0; i < 100 && !File.ReadAllText(file).Contains("South Yard"); i++) Thread.Sleep(200);
+                Assert.Contains("South Yard", File.ReadAllText(file));
+                sites.StopAsync().Wait();
+                app.Restart();
+                app.Tap("(\ue600)");
+                app.WaitFor("Error contacting server");
+                sites = Velvobex.Server.Program.Start(url);
+                app.Tap("(OK)");
                 app.Pick("South Yard");
                 app.WaitFor("(SIGN IN)", 120);
                 Assert.StartsWith("demo-south%", File.ReadAllText(Path.Combine(app.Home, "Documents", "Velvobex", "LastSite.cfg")));
             }
+
+            sites.StopAsync().Wait();
         }
 
         [Fact]
@@ -218,6 +234,22 @@ namespace Velvobex.Tests.Jobs
                 app.Type("password", "rita12345");
                 app.Tap("(SIGN IN)");
                 app.WaitFor(Welcome, 120);
+            }
+        }
+
+        [Fact]
+        public void Register_ByMobileNumberOnly_SendsTheCode()
+        {
+            using (var app = new AppSession(_server))
+            {
+                app.Tap("(REGISTER)");
+                app.Type("int code", "44");
+                app.Type("mobile number", "07700900123");
+                app.Type("full name", "Mo Bile");
+                app.Type("password", "mobi12345");
+                app.Type("confirm password", "mobi12345");
+                app.Tap("(REGISTER)");
+                app.WaitFor("We have sent you an activation code.");
             }
         }
 

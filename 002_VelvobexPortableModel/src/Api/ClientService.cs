@@ -95,10 +95,10 @@ namespace Velvobex.Portable.Model.Api
         {
             var baseUrlToUse = BaseUrl;
             var requestProperty = request.GetType().GetProperty("Request");
-            // A request wrapping an environment-aware request is sent to that request's base URL
+            // A request wrapping an environment-aware request that has a base URL is sent there
             // instead.
             var environmentAwareRequest = requestProperty?.GetValue(request) as IEnvironmentAwareRequest;
-            if (environmentAwareRequest != null)
+            if (environmentAwareRequest?.BaseUrl != null)
             {
                 baseUrlToUse = environmentAwareRequest.BaseUrl;
             }
@@ -154,7 +154,7 @@ namespace Velvobex.Portable.Model.Api
             var baseUrlToUse = BaseUrl;
             var requestProperty = request.GetType().GetProperty("Request");
             var environmentAwareRequest = requestProperty?.GetValue(request) as IEnvironmentAwareRequest;
-            if (environmentAwareRequest != null)
+            if (environmentAwareRequest?.BaseUrl != null)
             {
                 baseUrlToUse = environmentAwareRequest.BaseUrl;
             }

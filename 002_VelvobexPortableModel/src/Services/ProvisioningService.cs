@@ -45,12 +45,16 @@ namespace Velvobex.Portable.Model.Services
 			else
 			{
 				if (customerHost == null)
+				{
 					customerHost = await this._transport.Get<string>(
 						string.Format(
 						provisionUrl,
 						provisionHost,
 						(prefix + "-Customers"),
 						DateTime.Now.Ticks));
+					// A customer host looked up through the ServerUrl setting is reached with that setting's scheme.
+					if (EnvironmentUrlHelper.ServerUrl != null) insecure = EnvironmentUrlHelper.ServerUrl.StartsWith("http:");
+				}
 
 				var deviceInfo = _deviceService.GetDeviceInfo();
 				var baseDeviceInfo = new BaseDeviceInfo

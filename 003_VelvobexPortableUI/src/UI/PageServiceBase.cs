@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Velvobex.Portable.Exceptions;
 using Velvobex.Portable.Model.ViewModel;
 using Velvobex.Portable.Services;
 using Velvobex.Portable.UI.Helpers;
@@ -52,10 +53,12 @@ namespace Velvobex.Portable.UI.UI
                 switch (buttons)
                 {
                     case MessageBoxButton.OK:
-                    // OKCancel shows only an OK button and always reports true.
-                    case MessageBoxButton.OKCancel:
                         var task = Application.Current.MainPage.DisplayAlert(caption ?? AppTitle, message, "OK");
                         task.ContinueWith(o => callback?.Invoke(true));
+                        break;
+                    case MessageBoxButton.OKCancel:
+                        var task1 = Application.Current.MainPage.DisplayAlert(caption ?? AppTitle, message, "OK", "Cancel");
+                        task1.ContinueWith(o => callback?.Invoke(o.Result));
                         break;
                     case MessageBoxButton.YesNo:
                     case MessageBoxButton.YesNoCancel:
@@ -85,9 +88,10 @@ namespace Velvobex.Portable.UI.UI
             switch (buttons)
             {
                 case MessageBoxButton.OK:
-                case MessageBoxButton.OKCancel:
                     await DispatcherHelper.BeginInvokeAsync(() => Application.Current.MainPage.DisplayAlert(caption ?? AppTitle, message, "OK"));
                     return true;
+                case MessageBoxButton.OKCancel:
+                    return await DispatcherHelper.BeginInvokeAsync(() => Application.Current.MainPage.DisplayAlert(caption ?? AppTitle, message, "OK", "Cancel"));
                 case MessageBoxButton.YesNo:
                 case MessageBoxButton.YesNoCancel:
                     string yes = "YES";
@@ -138,7 +142,15 @@ namespace Velvobex.Portable.UI.UI
         {
             get
             {
-                return _appTitle ?? (_appTitle = _deviceService.GetDeviceInfo().AppTitle);
+                try
+                {
+                    return _appTitle ?? (_appTitle = _deviceService.GetDeviceInfo().AppTitle);
+                }
+                catch (DatabaseConnectionDisabledException)
+                {
+                    // The Sites page blocks database connections; its messages show without a title.
+                    return null;
+                }
             }
         }
 
