@@ -49,7 +49,7 @@ namespace Velvobex.Stubs.Screen
             if (_alert != null)
             {
                 text.AppendLine($"** {_alert.Title}: {_alert.Message}");
-                Add(text, $"({_alert.Accept ?? "OK"})", _ => Answer(true));
+                if (_alert.Accept != null) Add(text, $"({_alert.Accept})", _ => Answer(true));
                 if (_alert.Cancel != null) Add(text, $"({_alert.Cancel})", _ => Answer(false));
                 return text.ToString();
             }
@@ -86,7 +86,7 @@ namespace Velvobex.Stubs.Screen
                 case "quit":
                     return false;
                 case "back":
-                    await FormsPlatform.Run(() => Application.Current.MainPage.SendBackButtonPressed());
+                    await FormsPlatform.Run(() => (Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() ?? Application.Current.MainPage).SendBackButtonPressed());
                     return true;
                 case "type":
                 case "tap":

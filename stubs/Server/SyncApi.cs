@@ -41,9 +41,9 @@ namespace Velvobex.Server
             Post<SyncInfo>(app, "Schema", (info, ctx) => new SyncSchema { IsAuthorized = Device(info.DeviceIdentifier) != null, Tables = _store.Tables.Values.Select(t => t.Schema).ToList() });
             Post<SyncInfo>(app, "Started", (info, ctx) => { Stamp(info, "LastSyncBegin"); return new SyncOptions { IsAuthorized = true }; });
             Post<SyncInfo>(app, "Finished", (info, ctx) => { Stamp(info, "LastSyncEnd"); return new SyncResult(); });
-            Post<SyncData>(app, "PrepareSyncV2", (data, ctx) => Prepare(data.Table, null));
-            Post<SyncData[]>(app, "PrepareSync", (data, ctx) => data.Select(d => Prepare(d.Table, null)).ToArray());
-            Post<SyncTempData[]>(app, "PrepareTempSync", (data, ctx) => data.Select(d => Prepare(new SyncTableData { TableName = d.Table?.TableName }, d.Filters)).ToArray());
+            Post<SyncData>(app, "PrepareSyncV2", (data, ctx) => Prepare(data.Table, null, data.Info));
+            Post<SyncData[]>(app, "PrepareSync", (data, ctx) => data.Select(d => Prepare(d.Table, null, d.Info)).ToArray());
+            Post<SyncTempData[]>(app, "PrepareTempSync", (data, ctx) => data.Select(d => Prepare(new SyncTableData { TableName = d.Table?.TableName }, d.Filters, d.Info)).ToArray());
             Post<SyncData[]>(app, "GetTableState", (data, ctx) => data.Select(d => _store.Get(d.Table?.TableName)).Where(t => t != null)
                 .Select(t => new SyncTableStatus { TableName = t.Schema.TableName, Inserted = t.MaxInserted, Updated = t.MaxUpdated, Deleted = t.MaxDeleted }).ToArray());
             app.MapGet("/api/Sync/GetBatch", (Guid identifier, int batch, string tableName) =>
@@ -129,7 +129,7 @@ namespace Velvobex.Server
                 device.Values[column] = DateTime.UtcNow;
         }
 
-        private SyncResponse Prepare(SyncTableData request, SyncFilter filter)
+        private SyncResponse Prepare(SyncTableData request, SyncFilter filter, SyncInfo info)
         {
             var table = _store.Get(request?.TableName);
             var response = new SyncResponse { Table = request?.TableName };
@@ -138,7 +138,9 @@ namespace Velvobex.Server
             var changes = new List<EntityStub>();
             lock (_store)
             {
-                foreach (var row in table.Rows.Values.Where(r => filter == null || Matches(filter, r) != false))
+                // A device gets the alerts that name it.
+                foreach (var row in table.Rows.Values.Where(r => (filter == null || Matches(filter, r) != false)
+                    && (table.Schema.TableName != "velvobex_Alert" || Equals(r.Values.GetValueOrDefault("DeviceIdentifier"), info?.DeviceIdentifier))))
                 {
                     if (row.Inserted > request.InsertVersion || filter != null)
                         changes.Add(Stub(table, row.Values, "I"));

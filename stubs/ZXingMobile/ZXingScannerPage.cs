@@ -19,7 +19,7 @@ namespace ZXing.Net.Mobile.Forms
             _options = options ?? new MobileBarcodeScanningOptions();
             // The camera: the path of an image file typed here is the frame the scanner sees.
             var camera = new Entry { Placeholder = "Image file" };
-            camera.Completed += (s, e) => ScanFrame(File.OpenRead(camera.Text));
+            camera.Completed += (s, e) => { if (File.Exists(camera.Text)) using (var frame = File.OpenRead(camera.Text)) ScanFrame(frame); };
             var grid = new Grid { Children = { camera } };
             if (customOverlay != null)
                 grid.Children.Add(customOverlay);
@@ -37,8 +37,12 @@ namespace ZXing.Net.Mobile.Forms
         /// <summary>Decodes one camera frame (an encoded image) and reports a barcode found in it.</summary>
         public Result ScanFrame(Stream image)
         {
-            using (var bitmap = SKBitmap.Decode(image).Copy(SKColorType.Bgra8888))
+            // A frame with nothing readable in it is no barcode.
+            using (var frame = SKBitmap.Decode(image))
+            using (var bitmap = frame?.Copy(SKColorType.Bgra8888))
             {
+                if (bitmap == null)
+                    return null;
                 var result = _options.BuildReader().Decode(new RGBLuminanceSource(bitmap.Bytes, bitmap.Width, bitmap.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
                 if (result != null)
                     OnScanResult?.Invoke(result);

@@ -63,7 +63,7 @@ namespace Velvobex.Tests.Jobs
                 app.Type("password", "wrong-one");
                 app.Tap("(SIGN IN)");
                 app.WaitFor("Login failed due to an incorrect username or password.");
-                app.Tap("(OK)");
+                app.Tap("(Ok)");
                 app.LogIn();
                 app.WaitFor(Welcome, 120);
                 Assert.Equal(_server.Get<Velvobex.Server.Store>().Get("Job").Rows.Count, Count(app, "Job"));
@@ -120,7 +120,7 @@ namespace Velvobex.Tests.Jobs
             {
                 app.LogIn("secure", "secure1234");
                 app.WaitFor("requires a 2FA code");
-                app.Tap("(OK)");
+                app.Tap("(Ok)");
                 app.Type("code:", Totp.Code("JBSWY3DPEHPK3PXP", DateTime.UtcNow));
                 app.Tap("(SIGN IN)");
                 app.WaitFor(Welcome, 120);
@@ -181,11 +181,11 @@ namespace Velvobex.Tests.Jobs
             {
                 app.Tap("(FORGOT PASSWORD)");
                 app.WaitFor("You must enter a User Name to reset a password.");
-                app.Tap("(OK)");
+                app.Tap("(Ok)");
                 app.Type("user name", "demo");
                 app.Tap("(FORGOT PASSWORD)");
                 app.WaitFor("Password reset link has been sent.");
-                app.Tap("(OK)");
+                app.Tap("(Ok)");
                 app.LogIn("pat@example.test", "pat12345");
                 app.WaitFor("awaiting activation");
                 app.Tap("(Resend)");
@@ -207,7 +207,7 @@ namespace Velvobex.Tests.Jobs
                 app.Tap("[ ]");
                 app.Tap("(SIGN UP)");
                 app.WaitFor("Your company is signed up.");
-                app.Tap("(OK)");
+                app.Tap("(Ok)");
                 app.WaitFor(Welcome, 120);
             }
         }
@@ -224,12 +224,12 @@ namespace Velvobex.Tests.Jobs
                 app.Type("confirm password", "rita12345");
                 app.Tap("(REGISTER)");
                 app.WaitFor("We have sent you an activation code.");
-                app.Tap("(OK)");
+                app.Tap("(Ok)");
                 app.Type("company PIN", "4321");
                 app.Type("activation code", _server.Get<ServiceApi>().PendingAccounts.Values.Single(p => (string)p.User["Name"] == "rita@example.test").Code);
                 app.Tap("(CONFIRM)");
                 app.WaitFor("Your account is active");
-                app.Tap("(OK)");
+                app.Tap("(Ok)");
                 app.WaitFor("user name: rita@example.test");
                 app.Type("password", "rita12345");
                 app.Tap("(SIGN IN)");
@@ -254,7 +254,7 @@ namespace Velvobex.Tests.Jobs
         }
 
         [Fact]
-        public void ChangePassword_ThenLogOut_TheNewOneWorks()
+        public void ChangePassword_ThenLogOut_TheNewOneWorks_CancelReturnsToHome()
         {
             var store = _server.Get<Velvobex.Server.Store>();
             var old = store.FindOne("velvobex_User", "Name", "field").Values["Password"];
@@ -280,12 +280,19 @@ namespace Velvobex.Tests.Jobs
                     app.Type("confirm password", "field5678");
                     app.Tap("(SUBMIT)");
                     app.WaitFor("Your password has been changed successfully.");
-                    app.Tap("(OK)");
+                    app.Tap("(Ok)");
                     app.Tap("(Log out)");
                     app.WaitFor("(SIGN IN)");
                     app.Type("password", "field5678");
                     app.Tap("(SIGN IN)");
                     app.WaitFor(Welcome, 120);
+                    app.Tap("(Change password)");
+                    app.Tap("(CANCEL)");
+                    app.WaitFor("(Change password)");
+                    var home = app.Output.Length;
+                    app.Send("back");
+                    for (var i = 0; i < 50 && app.Output.IndexOf("== ", home, StringComparison.Ordinal) < 0; i++) Thread.Sleep(200);
+                    Assert.DoesNotContain("ChangePasswordPage", app.Output.Substring(home));
                 }
             }
             finally

@@ -32,6 +32,8 @@ var Home = Form("BasicDialog", {
         if (name == "LogOut") {
             Home.vm.SecurityService.ClearUser();
             Home.vm.NavigationService.Reset();
+        } else if (name == "ChangePassword") {
+            Home.vm.NavigationService.Navigate(name, "true");
         } else {
             Home.vm.NavigationService.Navigate(name);
         }
