@@ -213,12 +213,13 @@ namespace Velvobex.Tests.Jobs
         }
 
         [Fact]
-        public void Register_ConfirmWithTheCode_ThenLogIn()
+        public void Register_ByMobileNumber_ConfirmWithTheCode_ThenLogIn()
         {
             using (var app = new AppSession(_server))
             {
                 app.Tap("(REGISTER)");
-                app.Type("email", "rita@example.test");
+                app.Type("int code", "44");
+                app.Type("mobile number", "07700900123");
                 app.Type("full name", "Rita Reg");
                 app.Type("password", "rita12345");
                 app.Type("confirm password", "rita12345");
@@ -226,30 +227,14 @@ namespace Velvobex.Tests.Jobs
                 app.WaitFor("We have sent you an activation code.");
                 app.Tap("(Ok)");
                 app.Type("company PIN", "4321");
-                app.Type("activation code", _server.Get<ServiceApi>().PendingAccounts.Values.Single(p => (string)p.User["Name"] == "rita@example.test").Code);
+                app.Type("activation code", _server.Get<ServiceApi>().PendingAccounts.Values.Single(p => (string)p.User["Name"] == "+447700900123").Code);
                 app.Tap("(CONFIRM)");
                 app.WaitFor("Your account is active");
                 app.Tap("(Ok)");
-                app.WaitFor("user name: rita@example.test");
+                app.WaitFor("user name: +447700900123");
                 app.Type("password", "rita12345");
                 app.Tap("(SIGN IN)");
                 app.WaitFor(Welcome, 120);
-            }
-        }
-
-        [Fact]
-        public void Register_ByMobileNumberOnly_SendsTheCode()
-        {
-            using (var app = new AppSession(_server))
-            {
-                app.Tap("(REGISTER)");
-                app.Type("int code", "44");
-                app.Type("mobile number", "07700900123");
-                app.Type("full name", "Mo Bile");
-                app.Type("password", "mobi12345");
-                app.Type("confirm password", "mobi12345");
-                app.Tap("(REGISTER)");
-                app.WaitFor("We have sent you an activation code.");
             }
         }
 
