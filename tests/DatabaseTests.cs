@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Velvobex.Portable.Database;
+using Velvobex.Portable.Logging;
 using Velvobex.Portable.Models.Security;
 using Velvobex.Portable.Repositories;
 using Velvobex.Portable.Services;
@@ -65,6 +66,15 @@ namespace Velvobex.Tests
             Assert.Equal(userId, result.User.UserId);
             Assert.Equal(AuthenticateResult.Failure, security.Authenticate("ann", "wrong").Result);
             Assert.Equal(AuthenticateResult.Failure, security.Authenticate("bob", "s3cret!").Result);
+        }
+
+        [Fact]
+        public void ALogLineInsideATransaction_AfterTheCachesAreReset_DoesNotWaitOnThatTransaction()
+        {
+            foreach (var resettable in AppFixture.Resolve<System.Collections.Generic.IEnumerable<Velvobex.Portable.Interfaces.IResettable>>())
+                resettable.Reset();
+            using (var c = Open())
+                c.ExecuteInTransaction(_ => Assert.True(System.Threading.Tasks.Task.Run(() => Logger.GetLogger(typeof(DatabaseTests)).Debug("Checking local schema")).Wait(TimeSpan.FromSeconds(10))));
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Velvobex.Stubs.Screen
             if (_sheet != null)
             {
                 text.AppendLine($"** {_sheet.Title}");
-                foreach (var button in _sheet.Buttons.Concat(new[] { _sheet.Cancel }).Where(b => b != null))
+                foreach (var button in new[] { _sheet.Destruction }.Concat(_sheet.Buttons).Concat(new[] { _sheet.Cancel }).Where(b => b != null))
                 {
                     Add(text, $"({button})", _ => { var sheet = _sheet; _sheet = null; sheet.SetResult(button); });
                 }

@@ -71,30 +71,36 @@ namespace Velvobex.Tests.Jobs
         }
 
         [Fact]
-        public void Sites_RefreshListsThemAgainOrSaysTheServerIsDown_TheChosenSiteIsProvisioned()
+        public void Sites_TheChosenSiteIsProvisioned_AfterARestartRefreshListsThemAgainOrSaysTheServerIsDown_DeleteCurrentAsksFirst()
         {
             var sites = Velvobex.Server.Program.Start("http://127.0.0.1:0");
             var url = sites.Urls.First();
             using (var app = new AppSession(_server, c => { c["ServerUrl"] = url; c["ProvisionReference"] = $"demo-sites;{new Uri(url).Authority};0"; }))
             {
-                var file = Path.Combine(app.Home, "Documents", "Velvobex", "Sites.cfg");
+                var folder = Path.Combine(app.Home, "Documents", "Velvobex");
                 app.WaitFor("South Yard", 120);
-                File.WriteAllText(file, "demo-north~North~N~North Depot");
-                app.Tap("(\ue600)");
-                for (var i = 0; i < 100 && !File.ReadAllText(file).Contains("South Yard"); i++) Thread.Sleep(200);
-                Assert.Contains("South Yard", File.ReadAllText(file));
-                sites.StopAsync().Wait();
-                app.Restart();
-                app.Tap("(\ue600)");
-                app.WaitFor("Error contacting server");
-                sites = Velvobex.Server.Program.Start(url);
-                app.Tap("(OK)");
                 app.Pick("South Yard");
                 app.WaitFor("(SIGN IN)", 120);
-                Assert.StartsWith("demo-south%", File.ReadAllText(Path.Combine(app.Home, "Documents", "Velvobex", "LastSite.cfg")));
+                Assert.StartsWith("demo-south%", File.ReadAllText(Path.Combine(folder, "LastSite.cfg")));
+                File.WriteAllText(Path.Combine(folder, "Sites.cfg"), "demo-north~North~N~North Depot");
+                app.Restart();
+                app.WaitFor("North Depot", 120);
+                app.Tap("(\ue600)");
+                app.WaitFor("South Yard");
+                sites.StopAsync().Wait();
+                app.Tap("(\ue600)");
+                app.WaitFor("Error contacting server");
+                app.Tap("(OK)");
+                app.Tap("(\ue93c)");
+                app.Tap("(Delete Current)");
+                app.Tap("(NO)");
+                app.Tap("(\ue93c)");
+                app.Tap("(Delete Current)");
+                Assert.True(File.Exists(app.Database));
+                app.Tap("(YES)");
+                Assert.Contains("demo-south%", app.WaitFor("local database deleted"));
+                Assert.False(File.Exists(app.Database));
             }
-
-            sites.StopAsync().Wait();
         }
 
         [Fact]

@@ -212,7 +212,9 @@ namespace Velvobex.Portable.Synchronization
                 // The signal wakes a worker blocked on an empty queue so it can see the stop flag.
                 queueNewItemsSignal.Set();
 
-                if (_syncWorkerThread != null)
+                // On the worker itself (a flags handler run inside its sync), Stop neither waits
+                // on nor disposes its own task; the worker ends when the sync returns.
+                if (_syncWorkerThread != null && Task.CurrentId != _syncWorkerThread.Id)
                 {
                     // Stop waits up to 60 seconds for the worker, then disposes it whether or not
                     // it finished.

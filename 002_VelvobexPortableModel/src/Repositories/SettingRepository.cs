@@ -115,8 +115,10 @@ namespace Velvobex.Portable.Model.Repositories
 
         private void AssertSettingTable(IEntityConnection connection)
         {
-            // Runs on every cache load; the exclusive transaction prevents two callers creating
-            // the table at once.
+            // Runs on every cache load. An existing table needs no lock, so a read inside another
+            // connection's transaction (a log line in a sync) does not wait on it for ever; the
+            // exclusive transaction prevents two callers creating the table at once.
+            if (connection.TableExists("velvobex_Settings")) return;
             connection.ExecuteInExclusiveTransaction(c => 
             {
                 if (!c.TableExists("velvobex_Settings"))

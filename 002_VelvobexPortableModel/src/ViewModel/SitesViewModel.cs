@@ -143,7 +143,19 @@ namespace Velvobex.Portable.Model.ViewModel
                             // The key in SitesKey.cfg is sent with no device id and no force flag
                             // to fetch the current site list.
                             string provisionKey = await FileService.ReadText("SitesKey.cfg", dbFolder).ConfigureAwait(false);
-                            Dictionary<string, string> provisioning = await ProvisioningService.Provision(provisionKey, null, false).ConfigureAwait(false);
+                            // Provision reads the device row, so connections are allowed for it
+                            // and closed again with ResetPool before they are blocked once more.
+                            Dictionary<string, string> provisioning;
+                            DatabaseFactory.PreventConnectionCreation(false);
+                            try
+                            {
+                                provisioning = await ProvisioningService.Provision(provisionKey, null, false).ConfigureAwait(false);
+                            }
+                            finally
+                            {
+                                DatabaseFactory.ResetPool();
+                                DatabaseFactory.PreventConnectionCreation(true);
+                            }
                             // Sites.cfg holds '~'-separated sections: sites, aliases, icons,
                             // descriptions, and an optional fifth device section. Each section is
                             // a '|'-separated list in the same order.
