@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Velvobex.Portable.Database;
+using Velvobex.Portable.Interfaces;
 using Velvobex.Portable.Logging;
 using Velvobex.Portable.Models.Security;
 using Velvobex.Portable.Repositories;
@@ -71,10 +74,10 @@ namespace Velvobex.Tests
         [Fact]
         public void ALogLineInsideATransaction_AfterTheCachesAreReset_DoesNotWaitOnThatTransaction()
         {
-            foreach (var resettable in AppFixture.Resolve<System.Collections.Generic.IEnumerable<Velvobex.Portable.Interfaces.IResettable>>())
+            foreach (var resettable in AppFixture.Resolve<IEnumerable<IResettable>>())
                 resettable.Reset();
             using (var c = Open())
-                c.ExecuteInTransaction(_ => Assert.True(System.Threading.Tasks.Task.Run(() => Logger.GetLogger(typeof(DatabaseTests)).Debug("Checking local schema")).Wait(TimeSpan.FromSeconds(10))));
+                c.ExecuteInTransaction(_ => Assert.True(Task.Run(() => Logger.GetLogger(typeof(DatabaseTests)).Debug("Checking local schema")).Wait(TimeSpan.FromSeconds(10))));
         }
     }
 }
