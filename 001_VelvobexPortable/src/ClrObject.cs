@@ -434,7 +434,7 @@ namespace Velvobex.Portable
 				}
 			}
 
-			return firstMatch ?? defaultValue as string;
+			return firstMatch ?? (defaultValue == null ? null : defaultValue.ToString());
 		}
 
 		private static string DecodeUri(string value)
