@@ -685,7 +685,7 @@ namespace Velvobex.Portable.Database
                     retVal = entityConnection.Execute(insertStatement) > 0;
                 }
 
-                if (table != null)
+                if (table != null && changesBinary.Any())
                 {
                     // Blobs are written after the insert, keyed by the first primary key column,
                     // because the row has to exist first. New binary data on a table with no
@@ -745,7 +745,7 @@ namespace Velvobex.Portable.Database
                     retVal = entityConnection.Execute(updateStatement) > 0;
                 }
 
-                if (table != null)
+                if (table != null && changesBinary.Any())
                 {
                     var primaryKey = table.PrimaryKeyColumns.First().ColumnName;
 
