@@ -275,11 +275,11 @@ namespace Velvobex.Portable.Database
             // row instead of creating a new one.
             if (string.IsNullOrWhiteSpace(_tempKey)) { _tempKey = Guid.NewGuid().ToString(); }
             log.Trace("Temp key is {0} for blob of length {1}", _tempKey, binary?.Length);
+            _length = null;
             Bootstrapper.Container.Resolve<IBlobRepository>().SetTemporaryBlob(connection, _tempKey, binary);
             log.Trace("Setting blob {0}.", binary != null ? binary.Length.ToString() : null);
-            // A null or large value leaves any earlier small cache in place, so GetBinary can
-            // still return old bytes.
-            if (binary != null && binary.Length < _cachedSize) { _smallBlobCache = binary; }
+            // A null or large value clears any earlier small cache.
+            _smallBlobCache = binary != null && binary.Length < _cachedSize ? binary : null;
         }
 
         /// <summary>
@@ -290,6 +290,8 @@ namespace Velvobex.Portable.Database
         {
             // A stream bound to an entity column is not copied. The holder just points at that
             // column.
+            _length = null;
+            _smallBlobCache = null;
             var entityStream = stream as IEntityBinaryStream;
             if (entityStream != null)
             {
@@ -298,9 +300,8 @@ namespace Velvobex.Portable.Database
             }
             if (string.IsNullOrWhiteSpace(_tempKey)) { _tempKey = Guid.NewGuid().ToString(); }
             Bootstrapper.Container.Resolve<IBlobRepository>().SetTemporaryBlob(connection, _tempKey, stream);
-            // Length is read before CanSeek is checked, so a non-seekable stream must still
-            // support Length. The caller's position is restored after caching.
-            if (stream != null && stream.Length < _cachedSize && stream.CanSeek)
+            // Only a seekable stream is cached. The caller's position is restored after caching.
+            if (stream != null && stream.CanSeek && stream.Length < _cachedSize)
             {
                 using (var ms = new MemoryStream())
                 {
