@@ -32,7 +32,7 @@ namespace Velvobex.Portable.Database
                 {
                     IFilterDescriptor filterToAdd = null;
                     // A filter with no children becomes a simple filter. A filter with children
-                    // becomes a composite filter, and its Operator (not Logic) holds "and" or
+                    // becomes a composite filter, and its Operator (or, if empty, Logic) holds "and" or
                     // "or". Nesting is read only one level deep.
                     if (filter.Filters.Count == 0)
                     {
@@ -41,7 +41,7 @@ namespace Velvobex.Portable.Database
                     else
                     {
                         var logicalFilter = new CompositeFilterDescriptor();
-                        var logicalOperator = filter.Operator;
+                        var logicalOperator = string.IsNullOrWhiteSpace(filter.Operator) ? filter.Logic : filter.Operator;
                         if (!string.IsNullOrWhiteSpace(logicalOperator))
                         {
                             logicalFilter.LogicalOperator = this.GetLogicalOperatorForString(logicalOperator);
