@@ -263,9 +263,9 @@ namespace Velvobex.Portable.Database
 
         protected override void SetItem(int index, T item)
         {
-            // The group removal uses the incoming item, not the one being replaced, so the
-            // replaced item stays in its group.
-            this.RemoveItemFromGroup(item);
+            // The group removal uses the item being replaced, so the replaced item leaves its
+            // group.
+            this.RemoveItemFromGroup(this[index]);
             var notify = this[index] as INotifyPropertyChanged;
             if (notify != null)
             {
