@@ -1,15 +1,15 @@
 namespace Velvobex.Portable.Gps
 {
     /// <summary>
-    /// The values are packed as 32-bit ARGB with the alpha in the top byte. DarkYellow and
-    /// Transparent do not follow the 0xff alpha pattern of the other members.
+    /// The values are packed as 32-bit ARGB with the alpha in the top byte.
+    /// Transparent does not follow the 0xff alpha pattern of the other members.
     /// </summary>
     public enum GpxColor : uint
     {
         Black = 0xff000000u
        , DarkRed = 0xff8b0000u
        , DarkGreen = 0xff008b00u
-       , DarkYellow = 0x8b8b0000u
+       , DarkYellow = 0xff8b8b00u
        , DarkBlue = 0xff00008bu
        , DarkMagenta = 0xff8b008bu
        , DarkCyan = 0xff008b8bu
