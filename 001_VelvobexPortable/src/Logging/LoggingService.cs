@@ -191,6 +191,7 @@ namespace Velvobex.Portable.Logging
       // threshold, e.g. Debug staying on after a move from DEBUG to WARN.
       existingRule.DisableLoggingForLevels(LogLevel.Trace, LogLevel.Fatal);
       existingRule.EnableLoggingForLevels(requiredLogLevel, LogLevel.Fatal);
+      LogManager.ReconfigExistingLoggers();
 
       _initialisedLogLevel = true;
       _defaultLogLevel = requiredLogLevel;
