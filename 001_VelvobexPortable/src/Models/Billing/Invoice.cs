@@ -153,12 +153,12 @@ namespace Velvobex.Portable.Models.Billing
 		/// and null stays null. Writing stores the bool itself, not an integer.
 		/// </summary>
 		public bool? HasRestriction {
-			get { int? result = (int?)this["HasRestriction"]; if (result == null) return null; return result > 0;}
+			get { object raw = this["HasRestriction"]; if (raw is bool) return (bool)raw; int? result = (int?)raw; if (result == null) return null; return result > 0;}
 			set { this["HasRestriction"] = value; } 
 		}
 		
 		public bool? CustomerDisabled {
-			get { int? result = (int?)this["CustomerDisabled"]; if (result == null) return null; return result > 0;}
+			get { object raw = this["CustomerDisabled"]; if (raw is bool) return (bool)raw; int? result = (int?)raw; if (result == null) return null; return result > 0;}
 			set { this["CustomerDisabled"] = value; } 
 		}
 		
