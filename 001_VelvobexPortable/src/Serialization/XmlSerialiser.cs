@@ -102,7 +102,7 @@ namespace Velvobex.Portable.Serialization
                                 break;
                             case XmlNodeType.Text:
 
-                                if (!string.IsNullOrWhiteSpace(currentElementName))
+                                if (!string.IsNullOrWhiteSpace(currentElementName) && parentList.Count > 0)
                                 {
                                     string textValue = reader.Value;
 
