@@ -19,7 +19,16 @@ namespace Velvobex.Portable.Services
             // The buffer is sized from the stream's Length, so the stream must report a length,
             // and reading starts at its current position.
             var buffer = new byte[contents.Length];
-            var unused = contents.Read(buffer, 0, buffer.Length);
+            var total = 0;
+            while (total < buffer.Length)
+            {
+                var read = contents.Read(buffer, total, buffer.Length - total);
+                if (read == 0)
+                {
+                    break;
+                }
+                total += read;
+            }
             Contents = buffer;
         }
 

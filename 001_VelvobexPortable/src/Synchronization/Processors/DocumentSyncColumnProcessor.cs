@@ -155,7 +155,12 @@ namespace Velvobex.Portable.Synchronization.Processors
                     if (docStream != null)
                     {
                         fileDataGoingToServer = new byte[docStream.Length];
-                        docStream.Read(fileDataGoingToServer, 0, fileDataGoingToServer.Length);
+                        var total = 0;
+                        int read;
+                        while (total < fileDataGoingToServer.Length && (read = docStream.Read(fileDataGoingToServer, total, fileDataGoingToServer.Length - total)) > 0)
+                        {
+                            total += read;
+                        }
                     }
                 }
 
