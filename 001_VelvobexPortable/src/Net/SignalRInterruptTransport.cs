@@ -252,12 +252,18 @@ namespace Velvobex.Portable.Net
                     complete = true;
                     failed = true;
                 };
+                EventHandler<EventArgs> uploadCanceled = (object o, EventArgs args) =>
+                {
+                    complete = true;
+                    failed = true;
+                };
                 try
                 {
                     var syncEngine = _lifetime.Resolve<IUploadService>();
                     syncEngine.UploadProgress += uploadProgress;
                     syncEngine.UploadFinished += uploadFinished;
                     syncEngine.UploadFailed += uploadFailed;
+                    syncEngine.UploadCanceled += uploadCanceled;
                     try
                     {
                         _proxy.Invoke("onCommandResult", connectionId, "String", "Starting database upload.");
@@ -277,6 +283,7 @@ namespace Velvobex.Portable.Net
                         syncEngine.UploadProgress -= uploadProgress;
                         syncEngine.UploadFinished -= uploadFinished;
                         syncEngine.UploadFailed -= uploadFailed;
+                        syncEngine.UploadCanceled -= uploadCanceled;
                     }
                 }
                 catch (Exception ex)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading;
 using System.Threading.Tasks;
 using Velvobex.Portable.Database;
 using Velvobex.Portable.Models;
@@ -49,6 +50,7 @@ namespace Velvobex.Portable.Services
         private readonly IDatabaseFactory _databaseFactory;
         private readonly IFileService _fileService;
         private bool _cancelled;
+        private CancellationTokenSource _cancellation = new CancellationTokenSource();
 
         public event EventHandler<UploadProgressEventArgs> UploadProgress;
         public event EventHandler<UploadFinishedEventArgs> UploadFinished;
@@ -70,6 +72,7 @@ namespace Velvobex.Portable.Services
         public void BeginUploadDatabase()
         {
             _cancelled = false;
+            _cancellation = new CancellationTokenSource();
             var provPackageModel = _provisioningService.GetProvisioningInfo();
             var uploadUrl = provPackageModel.GetHostUrl() + "/Admin/Support/Upload";
             string file;
@@ -86,7 +89,7 @@ namespace Velvobex.Portable.Services
                       };
 
             // Not awaited. HttpUploadFile catches its own exceptions and reports them through
-            // UploadFailed.
+            // UploadFailed, or UploadCanceled after CancelUpload.
             Task.Run(async () => { await HttpUploadFile(uploadUrl, file, "file", "application/octet-stream", nvs); });
         }
 
@@ -94,6 +97,7 @@ namespace Velvobex.Portable.Services
         {
             long uploaded = 0;
             int progress = 0;
+            var token = _cancellation.Token;
             try
             {
                 // The boundary comes from the clock's ticks in hex, so it changes on every call.
@@ -134,7 +138,7 @@ namespace Velvobex.Portable.Services
                                     requestContent.Add(fileStreamContent);
 
                                     requestMsg.Content = requestContent;
-                                    using (var response = await client.SendAsync(requestMsg))
+                                    using (var response = await client.SendAsync(requestMsg, token))
                                     {
                                         // A 401 is thrown as UnauthorizedAccessException before
                                         // EnsureSuccessStatusCode, so handlers can tell it apart
@@ -165,6 +169,12 @@ namespace Velvobex.Portable.Services
             }
             catch (Exception ex)
             {
+                if (_cancelled)
+                {
+                    if (UploadCanceled != null) UploadCanceled(this, EventArgs.Empty);
+                    return;
+                }
+
                 if (UploadFailed != null)
                 {
                     // Message-only text is the fallback in case JSON serialisation of the
@@ -196,6 +206,7 @@ namespace Velvobex.Portable.Services
         public void CancelUpload()
         {
             _cancelled = true;
+            _cancellation.Cancel();
         }
 
         /// <summary>
