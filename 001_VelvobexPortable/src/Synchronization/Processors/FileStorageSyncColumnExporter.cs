@@ -63,7 +63,7 @@ namespace Velvobex.Portable.Synchronization.Processors
             {
                 fileStorageService.WriteFile(destFolderName, (byte[])columnValue);
             }
-            else
+            else if (columnValue != null)
             {
                 fileStorageService.WriteFile(destFolderName, Encoding.UTF8.GetBytes(columnValue.ToString()));
             }
