@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Velvobex.Portable.Database;
 using Velvobex.Portable.Interfaces;
 using Velvobex.Portable.Logging;
 using Velvobex.Portable.Models.Security;
+using Velvobex.Portable.Query;
 using Velvobex.Portable.Repositories;
 using Velvobex.Portable.Services;
+using Velvobex.Portable.Synchronization;
 using Xunit;
 
 namespace Velvobex.Tests
@@ -69,6 +72,25 @@ namespace Velvobex.Tests
             Assert.Equal(userId, result.User.UserId);
             Assert.Equal(AuthenticateResult.Failure, security.Authenticate("ann", "wrong").Result);
             Assert.Equal(AuthenticateResult.Failure, security.Authenticate("bob", "s3cret!").Result);
+        }
+
+        [Fact]
+        public void UploadOnlyCleanup_OnACompositeKey_DeletesOnlyTheRowsWhoseOwnChangesWereSent()
+        {
+            var table = new SyncSchemaTable { TableName = "Reading", SyncDirection = SyncDirection.UploadOnly };
+            table.Columns.Add(new SyncSchemaColumn { TableName = "Reading", ColumnName = "Meter", PrimaryKeyOrdinal = 1 });
+            table.Columns.Add(new SyncSchemaColumn { TableName = "Reading", ColumnName = "Site", PrimaryKeyOrdinal = 2 });
+            using (var c = Open())
+            {
+                c.Execute("CREATE TABLE [ReadingRaw] ([Meter] int, [Site] text)");
+                c.Execute("CREATE TABLE [Reading_CT] ([Meter] int, [Site] text, [SyncStarted] int)");
+                c.Execute("INSERT INTO [ReadingRaw] VALUES (1, 'A'), (1, 'B'), (2, 'A')");
+                // (1, B) and (2, A) were sent up to change 2; (1, A) was added after.
+                c.Execute("INSERT INTO [Reading_CT] VALUES (1, 'B', 1), (2, 'A', 1), (1, 'A', 0)");
+                var cleanup = typeof(SyncEngine).GetMethod("GetUploadOnlyCleanupCommandV2", BindingFlags.NonPublic | BindingFlags.Instance);
+                c.Execute((DBCommand)cleanup.Invoke(AppFixture.Resolve<ISyncEngine>(), new object[] { table, 2L }));
+                Assert.Equal("1A", c.ExecuteScalar<string>("SELECT group_concat([Meter] || [Site]) FROM [ReadingRaw]"));
+            }
         }
 
         [Fact]

@@ -165,28 +165,28 @@ namespace Velvobex.Portable.Synchronization.Providers
         /// </summary>
         protected override DBCommand GetUploadOnlyCleanupCommandV1(SyncSchemaTable table)
         {
-            var sql = "UPDATE [" + table.TableName + "Raw] SET [__Deleted] = GETUTCDATE() WHERE ";
+            var sql = "UPDATE [" + table.TableName + "Raw] SET [__Deleted] = GETUTCDATE() WHERE EXISTS (SELECT 1 FROM [" + table.TableName + "_CT] c WHERE ";
             var parameters = new List<object>();
             foreach (var column in table.PrimaryKeyColumns)
             {
-                // Each key column is matched on its own with IN, so on composite keys a row can
-                // match by combining values from different log rows.
-                sql += $"[{table.TableName + TableSuffix}].[{column.ColumnName}] IN (SELECT [{column.ColumnName}] FROM [{table.TableName}_CT] WHERE [SyncStarted] = 1) AND ";
+                // All key columns are matched against the same log row, so composite keys
+                // only match rows that were actually logged.
+                sql += $"c.[{column.ColumnName}] = [{table.TableName + TableSuffix}].[{column.ColumnName}] AND ";
             }
             // Trims the final " AND "; with no key columns this cuts into "WHERE " and yields
             // broken SQL.
-            sql = sql.Substring(0, sql.Length - 5);
+            sql = sql.Substring(0, sql.Length - 5) + " AND c.[SyncStarted] = 1)";
             return new DBCommand(sql, parameters.ToArray());
         }
 
         protected override DBCommand GetUploadOnlyCleanupCommandV2(SyncSchemaTable table, long syncCounter)
         {
-            var sql = "UPDATE [" + table.TableName + "Raw] SET [__Deleted] = GETUTCDATE() WHERE ";
+            var sql = "UPDATE [" + table.TableName + "Raw] SET [__Deleted] = GETUTCDATE() WHERE EXISTS (SELECT 1 FROM [" + table.TableName + "_CT] c WHERE ";
             foreach (var column in table.PrimaryKeyColumns)
             {
-                sql += $"[{table.TableName + TableSuffix}].[{column.ColumnName}] IN (SELECT [{column.ColumnName}] FROM [{table.TableName}_CT] WHERE [SyncStarted] = 1 AND [SyncCounter] <= @p1) AND ";
+                sql += $"c.[{column.ColumnName}] = [{table.TableName + TableSuffix}].[{column.ColumnName}] AND ";
             }
-            sql = sql.Substring(0, sql.Length - 5);
+            sql = sql.Substring(0, sql.Length - 5) + " AND c.[SyncStarted] = 1 AND c.[SyncCounter] <= @p1)";
             return new DBCommand(sql, syncCounter);
         }
 
@@ -534,8 +534,8 @@ namespace Velvobex.Portable.Synchronization.Providers
         protected override DBCommand GetCreateChangeTrackingTableIndexCommand(SyncSchemaTable table)
         {
             var sb = new StringBuilder();
-            sb.AppendFormat(@"IF EXISTS (SELECT * FROM sys.indexes WHERE object_id = OBJECT_ID(N'[dbo].[{0}_CT]') AND name = N'{0}_CT_IDX') BEGIN", table.TableName).AppendLine();
-            sb.AppendFormat("CREATE NONCLUSTERED INDEX [{0}_CT] ON [{0}_CT_IDX] (", table.TableName);
+            sb.AppendFormat(@"IF NOT EXISTS (SELECT * FROM sys.indexes WHERE object_id = OBJECT_ID(N'[dbo].[{0}_CT]') AND name = N'{0}_CT_IDX') BEGIN", table.TableName).AppendLine();
+            sb.AppendFormat("CREATE NONCLUSTERED INDEX [{0}_CT_IDX] ON [{0}_CT] (", table.TableName);
             foreach (var column in table.PrimaryKeyColumns)
             {
                 sb.AppendFormat("[{0}] ASC, ", column.ColumnName);

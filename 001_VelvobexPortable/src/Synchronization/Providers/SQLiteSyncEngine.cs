@@ -204,13 +204,15 @@ namespace Velvobex.Portable.Synchronization.Providers {
 
         protected override Query.DBCommand GetUploadOnlyCleanupCommandV1(SyncSchemaTable table)
         {
-            string commandText = "DELETE FROM [" + table.TableName + "Raw] WHERE ";
+            // All key columns are matched against the same log row, so composite keys only match
+            // rows that were actually logged.
+            string commandText = "DELETE FROM [" + table.TableName + "Raw] WHERE EXISTS (SELECT 1 FROM [" + table.TableName + "_CT] c WHERE ";
             List<object> @params = new List<object>();
             foreach (SyncSchemaColumn ssc in table.PrimaryKeyColumns)
             {
                 commandText +=
-                    string.Format("[{0}].[{1}] IN (SELECT [{1}] FROM [{2}_CT] WHERE [SyncStarted] = 1) AND ",
-                    table.TableName + TableSuffix, ssc.ColumnName, table.TableName);
+                    string.Format("c.[{1}] = [{0}].[{1}] AND ",
+                    table.TableName + TableSuffix, ssc.ColumnName);
 
                 // For this table the 100 newest rows are kept on the device even after their
                 // changes were uploaded.
@@ -222,19 +224,19 @@ namespace Velvobex.Portable.Synchronization.Providers {
             }
 
             // Remove the trailing AND...
-            commandText = commandText.Substring(0, commandText.Length - 5);
+            commandText = commandText.Substring(0, commandText.Length - 5) + " AND c.[SyncStarted] = 1)";
 
             return new Query.DBCommand(commandText, @params.ToArray());
         }
 
         protected override Query.DBCommand GetUploadOnlyCleanupCommandV2(SyncSchemaTable table, long syncCounter)
         {
-            string commandText = "DELETE FROM [" + table.TableName + "Raw] WHERE ";
+            string commandText = "DELETE FROM [" + table.TableName + "Raw] WHERE EXISTS (SELECT 1 FROM [" + table.TableName + "_CT] c WHERE ";
             foreach (SyncSchemaColumn ssc in table.PrimaryKeyColumns)
             {
                 commandText +=
-                    string.Format("[{0}].[{1}] IN (SELECT [{1}] FROM [{2}_CT] WHERE [SyncStarted] = 1 AND [ROWID] <= @p1) AND ",
-                    table.TableName + TableSuffix, ssc.ColumnName, table.TableName);
+                    string.Format("c.[{1}] = [{0}].[{1}] AND ",
+                    table.TableName + TableSuffix, ssc.ColumnName);
 
                 if (table.TableName == "velvobex_GeoPosition")
                 {
@@ -246,7 +248,7 @@ namespace Velvobex.Portable.Synchronization.Providers {
             }
 
             // Remove the trailing AND...
-            commandText = commandText.Substring(0, commandText.Length - 5);
+            commandText = commandText.Substring(0, commandText.Length - 5) + " AND c.[SyncStarted] = 1 AND c.[ROWID] <= @p1)";
 
             // The same counter bounds which uploaded change rows count as done.
             return new Query.DBCommand(commandText, syncCounter);
