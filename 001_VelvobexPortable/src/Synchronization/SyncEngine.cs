@@ -415,7 +415,7 @@ namespace Velvobex.Portable.Synchronization
                     }
 
                     connection.ExecuteInTransaction(
-                        async c =>
+                        c =>
                         {
                             logger.Info("Clearing customer tables as the sync keys must have changed.");
 
@@ -606,6 +606,9 @@ namespace Velvobex.Portable.Synchronization
                     // Blocks until a request is enqueued or Stop sets the signal to wake the loop
                     // for shutdown.
                     queueNewItemsSignal.WaitOne();
+                    // Resetting right after waking makes the next iteration block again until a
+                    // new request or Stop sets the signal, and keeps a set made during the drain.
+                    queueNewItemsSignal.Reset();
 
                     // The check is repeated inside the lock, because the count can change between
                     // this test and the pop.
@@ -652,12 +655,6 @@ namespace Velvobex.Portable.Synchronization
                     {
                         logger.Error(ex, "Worker thread raised an unexpected exception.");
                     }
-                }
-                finally
-                {
-                    // Resetting in finally makes the next iteration block again until a new
-                    // request or Stop sets the signal.
-                    queueNewItemsSignal.Reset();
                 }
             }
 
