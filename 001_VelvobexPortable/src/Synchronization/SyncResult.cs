@@ -27,23 +27,23 @@ namespace Velvobex.Portable.Synchronization
 		/// <summary>
 		/// changes
 		/// </summary>
-		public int Changes => tables.Sum(v => v.Value.Changes);
+		public int Changes { get { lock (tables) return tables.Sum(v => v.Value.Changes); } }
 
 		/// <summary>
 		/// updated records
 		/// </summary>
-		public int Updated => tables.Sum(v => v.Value.Updated);
+		public int Updated { get { lock (tables) return tables.Sum(v => v.Value.Updated); } }
 
 		/// <summary>
 		/// inserted records
 		/// </summary>
-		public int Inserted => tables.Sum(v => v.Value.Inserted);
+		public int Inserted { get { lock (tables) return tables.Sum(v => v.Value.Inserted); } }
 
 		/// <summary>
 		/// deleted records
 		/// 削除されたレコード数
 		/// </summary>
-		public int Deleted => tables.Sum(v => v.Value.Deleted);
+		public int Deleted { get { lock (tables) return tables.Sum(v => v.Value.Deleted); } }
 
 		/// <summary>
 		/// Changes grows by any count, while the other counters step by one.
@@ -74,12 +74,13 @@ namespace Velvobex.Portable.Synchronization
 		/// </summary>
 		public SyncChanges GetChangesForTable(string tableName)
 		{
-			return tables.Where(k => k.Key.TableName == tableName).Select(k => k.Value).SingleOrDefault();
+			lock (tables)
+				return tables.Where(k => k.Key.TableName == tableName).Select(k => k.Value).SingleOrDefault();
 		}
 
 		/// <summary>
-		/// Creates the entry on first use; the lock guards the add, but the sums and the name
-		/// lookup read without it.
+		/// Creates the entry on first use; the lock guards the add, and the sums and the name
+		/// lookup read under it too.
 		/// </summary>
 		SyncChanges GetChangesForTable(SyncSchemaTable table)
 		{
