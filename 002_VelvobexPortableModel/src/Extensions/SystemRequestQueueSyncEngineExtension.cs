@@ -36,7 +36,7 @@ namespace Velvobex.Portable.Model.Extensions
                 {
                     AddTableToSyncQueue(tablesToSync, accountRoleTable, accountRoleUserTable);
                 }
-                else if (accountGroupUserTable != null && tablesToSync.Contains(accountGroupUserTable))
+                if (accountGroupUserTable != null && tablesToSync.Contains(accountGroupUserTable))
                 {
                     AddTableToSyncQueue(tablesToSync, accountGroupTable, accountGroupUserTable);
                 }
