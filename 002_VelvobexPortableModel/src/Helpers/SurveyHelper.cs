@@ -27,7 +27,7 @@ namespace Velvobex.Portable.Model.Helpers
                     // The search starts after the parent's prefix, so the first '#' found belongs
                     // to this question. For example, with parent "2.#" and number "2.#.3" on item
                     // 4 under parent answer "2.", the result is "2.4.3".
-                    var hashIndex = number.IndexOf('#', parentQuestionNumber.Length);
+                    var hashIndex = number.IndexOf('#', parentQuestionNumber?.Length ?? 0);
                     if (hashIndex < 0)
                     {
                         return;
