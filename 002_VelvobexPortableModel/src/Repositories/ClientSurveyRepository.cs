@@ -1197,7 +1197,7 @@ where ActualNumberOfItems < RequiredNumberOfItems
         {
             using (var con = _databaseFactory.GetConnection())
             {
-                var query = DBQuery.SelectFields("Id")
+                var query = DBQuery.SelectFields("Id", "SurveyAnswerId")
                     .From(SurveyAnswerPictureTableName)
                     .Where(DBField.Field(SurveyAnswerPictureTableName, "Id"), Compare.Equals, DBParam.ParamWithValue(answerPictureId));
 
