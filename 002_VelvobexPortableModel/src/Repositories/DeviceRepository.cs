@@ -301,7 +301,7 @@ namespace Velvobex.Portable.Model.Repositories
                 {
                     // This runs one extra query per device. Devices with no stored position are
                     // left out of the result.
-                    var position = (from p in c.ExecuteEntities<GeoPosition>(DBQuery.SelectAll().From("velvobex_GeoPosition").TopN(1).Where("DeviceIdentifier", Compare.Equal, DBParam.ParamWithValue(device.Identifier)).OrderBy("Timestamp", Order.Ascending)) select p).SingleOrDefault();
+                    var position = (from p in c.ExecuteEntities<GeoPosition>(DBQuery.SelectAll().From("velvobex_GeoPosition").TopN(1).Where("DeviceIdentifier", Compare.Equal, DBParam.ParamWithValue(device.Identifier)).OrderBy("Timestamp", Order.Descending)) select p).SingleOrDefault();
 
                     if (position != null)
                     {
