@@ -24,7 +24,10 @@ namespace Velvobex.Portable.Model.Repositories
 
         public void Reset()
         {
-            _settings = null;
+            lock (_syncRoot)
+            {
+                _settings = null;
+            }
         }
 
         object _syncRoot = new object();
@@ -103,12 +106,14 @@ namespace Velvobex.Portable.Model.Repositories
 		        // reloads.
 		        if (_settings == null) return;
 
-		        if (_settings.ContainsKey(key))
-		            _settings.Remove(key);
+		        var settings = new Dictionary<string, string>(_settings);
+		        if (settings.ContainsKey(key))
+		            settings.Remove(key);
 
 		        // Cached value can be null here, unlike values loaded from the table, which become
 		        // empty strings.
-		        _settings.Add(key,value);
+		        settings.Add(key,value);
+		        _settings = settings;
 		    }
 		}
 

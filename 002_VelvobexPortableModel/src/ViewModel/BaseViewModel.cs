@@ -504,7 +504,7 @@ namespace Velvobex.Portable.Model.ViewModel
                     // The settings must be read before ClearDatabase below, because the clear
                     // wipes the table they come from. The provisioning Url is added so that
                     // ProvisionDevice can reconnect to the same server.
-                    var deviceSettings = settingRepository.GetAllSettings();
+                    var deviceSettings = new Dictionary<string, string>(settingRepository.GetAllSettings());
                     var existing = provisioningService.GetProvisioningInfo();
                     deviceSettings.Add("Url", existing.Url);
 
