@@ -82,6 +82,13 @@ namespace Velvobex.Portable.Model.Survey
 							var scope = Bootstrapper.Container.Resolve<IDatabaseFactory>();
 							using (var connection = scope.GetConnection())
 							{
+								if (includeInactive)
+								{
+									var texts = new List<string>();
+									foreach (var id in answer.Value.ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+										texts.Add(connection.ExecuteScalar<string>("SELECT " + sql + " FROM [" + tableName + "] WHERE [Id] = @p1", id));
+									return String.Join(",", texts);
+								}
 								var value = connection.ExecuteScalar<string>("SELECT " + sql + " FROM [" + tableName + "] WHERE [Id] = @p1", answer.Value);
 								return value;
 							}
@@ -785,8 +792,8 @@ namespace Velvobex.Portable.Model.Survey
 							option["IsSelected"] = true;
 							if (entity == null)
 							{
-								option["Text"] = model.Value.ToString();
-								option["Value"] = model.Value.ToString();
+								option["Text"] = valueArg;
+								option["Value"] = valueArg;
 							}
 							else
 							{
