@@ -365,9 +365,8 @@ namespace Velvobex.Portable.Model.Survey
                 SaveAnswer(this);
             });
 
-            // This compares answer.question.Name without a null check, so a null question name
-            // throws when autofill names are configured.
-            _hasLocationAutofill = survey.TemplateConfig?.LocationAutofillNames != null && survey.TemplateConfig.LocationAutofillNames.Any(n => answer.question.Name.Equals(n, StringComparison.OrdinalIgnoreCase));
+            // A question with no name never matches an autofill name.
+            _hasLocationAutofill = survey.TemplateConfig?.LocationAutofillNames != null && survey.TemplateConfig.LocationAutofillNames.Any(n => string.Equals(answer.question.Name, n, StringComparison.OrdinalIgnoreCase));
 
             _isParentLabel = c.GetValueOrDefault("IsParentLabel", "False").Equals("true", StringComparison.OrdinalIgnoreCase);
             if (_isParentLabel)
@@ -1615,9 +1614,8 @@ namespace Velvobex.Portable.Model.Survey
                     model.ImportanceLabel = buildLabel;
                 }
 
-                // The Require flags checked here are this instance's, not the model's. Callers
-                // pass this instance.
-                model.ShowWarning = model.ImportanceLabel != null && (RequireCorrectiveAction || RequirePicture || RequireNotes || v == null || IsNotAnEmail(model, v));
+                // The Require flags checked here are the model's.
+                model.ShowWarning = model.ImportanceLabel != null && (model.RequireCorrectiveAction || model.RequirePicture || model.RequireNotes || v == null || IsNotAnEmail(model, v));
             }
 
             if (model.answer.ShowWarning != model.ShowWarning)
@@ -1756,7 +1754,7 @@ namespace Velvobex.Portable.Model.Survey
                 // Placeholders look like {Name} or {Name:format}. For example, with WeekEnding
                 // set, "F{WeekEnding:yyyy/MM/dd}" becomes "F" followed by that date. Unknown names
                 // become empty, and on any error the existing label is kept.
-                if (ParentModel.answer.question.Label.Contains("{"))
+                if (ParentModel.answer.question.Label != null && ParentModel.answer.question.Label.Contains("{"))
                 {
                     try
                     {
