@@ -1506,8 +1506,8 @@ namespace Velvobex.Portable.Model.Survey
         /// <summary>
         /// Runs only when auto-fill is on and the expression refers to the question that just
         /// changed. A key that was not auto-filled before triggers a fill; a new key on an already
-        /// filled survey first wipes the auto-filled answers. Each path ends by rebuilding the root
-        /// page.
+        /// filled survey first wipes the auto-filled answers once the user confirms. Each fill ends
+        /// by rebuilding the root page.
         /// </summary>
         public void EvaluateAutoFill(ClientSurveyHeader surveyHeader, string name)
         {
@@ -1619,6 +1619,8 @@ namespace Velvobex.Portable.Model.Survey
                             blnAful = (Convert.ToInt32(currentAfd.CustomFlag) & 2) == 2;
                             Action<bool> callbackAction = (result) =>
                             {
+                                if (!result)
+                                    return;
                                 this._surveyRepository.DeleteAutoFilledSurveyAnswers(surveyHeader.Id);
                                 cfg.autoFilled = false;
                                 cfg.autoFillKey = null;
@@ -1719,14 +1721,14 @@ namespace Velvobex.Portable.Model.Survey
                         {
                             reader.Read(); // "Label"
                             reader.Read(); // Label
+                            answer.Label = reader?.Value?.ToString();
                             if (questionTemplate == "Tabbed")
                             {
-                                answer.Value = reader.Value;
                                 reader.Read(); //"Value"
                                 reader.Read(); // tabbed value
+                                answer.Value = reader.Value;
                             }
 
-                            answer.Label = reader?.Value?.ToString();
 
                             reader.Read(); // "Answers"
                             reader.Read(); // [ or null
