@@ -506,6 +506,7 @@ namespace Velvobex.Portable.Model.ViewModel
                     // ProvisionDevice can reconnect to the same server.
                     var deviceSettings = new Dictionary<string, string>(settingRepository.GetAllSettings());
                     var existing = provisioningService.GetProvisioningInfo();
+                    var currentDeviceInfo = this.DeviceInfo;
                     deviceSettings.Add("Url", existing.Url);
 
                     // The customer reference is dropped, so the device re-provisions without
@@ -527,7 +528,7 @@ namespace Velvobex.Portable.Model.ViewModel
                     {
                         try
                         {
-                            deviceService.SetDeviceInfo(deviceInfo);
+                            deviceService.SetDeviceInfo(currentDeviceInfo);
                             break;
                         }
                         catch (Exception ex)
