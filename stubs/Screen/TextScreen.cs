@@ -162,6 +162,9 @@ namespace Velvobex.Stubs.Screen
                 case Button button:
                     Add(text, $"({button.Text}){(button.IsEnabled ? "" : " disabled")}", _ => ((IButtonController)button).SendClicked());
                     return;
+                case ActivityIndicator busy:
+                    if (busy.IsRunning) text.AppendLine(indent + "working ...");
+                    return;
                 case Switch toggle:
                     Add(text, $"[{(toggle.IsToggled ? "x" : " ")}]", _ => toggle.IsToggled = !toggle.IsToggled);
                     return;

@@ -91,6 +91,7 @@ namespace Velvobex.Tests.Jobs
                 app.Tap("(\ue600)");
                 app.WaitFor("Error contacting server");
                 app.Tap("(OK)");
+                Assert.DoesNotContain("working ...", app.WaitFor("South Yard"));
                 app.Tap("(\ue93c)");
                 app.Tap("(Delete Current)");
                 app.Tap("(NO)");

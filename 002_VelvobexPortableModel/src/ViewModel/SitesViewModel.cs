@@ -115,11 +115,12 @@ namespace Velvobex.Portable.Model.ViewModel
                                 await PageService.ShowMessageAsync("No Current Application", "Reset Application", MessageBoxButton.OK).ConfigureAwait(false);
                             }
 
-                            // IsWorking is cleared only on success; the catch block leaves it set.
+                            // IsWorking is cleared on success here and on failure in the catch block.
                             IsWorking = false;
                         }
                         catch (Exception ex)
                         {
+                            IsWorking = false;
                             await PageService.ShowMessageAsync("Error resetting application.\n\n" + ex.Message, "Reset Application", MessageBoxButton.OK).ConfigureAwait(false);
                         }
                     });
@@ -174,6 +175,7 @@ namespace Velvobex.Portable.Model.ViewModel
                         }
                         catch (Exception ex)
                         {
+                            IsWorking = false;
                             PageService.ShowMessage("Error contacting server.\n\n" + ex.Message);
                         }
                     });
@@ -309,7 +311,7 @@ namespace Velvobex.Portable.Model.ViewModel
                                     if (site.Contains(":"))
                                     {
                                         string[] siteSplit = site.Split('%');
-                                        deviceId = siteSplit[1];
+                                        deviceId = siteSplit.Length > 1 ? siteSplit[1] : null;
                                         site = siteSplit[0];
                                         if (siteSplit.Length > 2)
                                         {
