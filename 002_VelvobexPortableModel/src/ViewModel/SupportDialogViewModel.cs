@@ -233,9 +233,8 @@ namespace Velvobex.Portable.Model.ViewModel
                             {
                                 if (result)
                                 {
-                                    // Repeats the delete until it succeeds and the app terminates;
-                                    // exceptions are swallowed, so a delete that keeps failing
-                                    // repeats without end.
+                                    // Deletes the database and terminates the app; if the delete
+                                    // throws, the error is shown and the loop ends.
                                     while (true)
                                     {
                                         try
@@ -243,7 +242,11 @@ namespace Velvobex.Portable.Model.ViewModel
                                             await this.DatabaseFactory.GetConnection().DeleteDatabase();
                                             PageService.Terminate();
                                         }
-                                        catch { }
+                                        catch (Exception ex)
+                                        {
+                                            this.PageService.ShowMessage(string.Format(this.T["DeleteDatabaseFailedMessageFormat|Reset failed. {0}"], ex.Message), () => { });
+                                            break;
+                                        }
                                     }
                                 }
                             });
