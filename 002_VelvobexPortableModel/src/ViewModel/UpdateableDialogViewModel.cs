@@ -206,10 +206,9 @@ namespace Velvobex.Portable.Model.ViewModel
                         while (true)
                         {
                             var delay = _searchStart - DateTime.Now;
-                            // Only the millisecond component of the TimeSpan is checked, not the
-                            // total. For example, a remaining 1.000 s has Milliseconds 0 and ends
-                            // the loop.
-                            if (delay.Milliseconds <= 0)
+                            // The total remaining time of the TimeSpan is checked, so the loop
+                            // ends only once the deadline has passed.
+                            if (delay.TotalMilliseconds <= 0)
                                 break;
 
                             Task.Delay(delay).Wait();
