@@ -139,11 +139,11 @@ namespace Velvobex.Portable.UI.Controls
 			// Writes made by UpdateValue are skipped through _changingValue.
 			if (propertyName == Slider.ValueProperty.PropertyName && !_changingValue)
 			{
-				//Snap to values
-				var currentValue = NullableValue != null ? Convert.ToDouble(NullableValue, CultureInfo.InvariantCulture) : Value;
+				//Snap to values, as the ValueChanged handler does
+				var currentValue = Convert.ToDecimal(Math.Round(Value / Step) * Step);
 
 
-				if ((NullableValue != null && Convert.ToDouble(NullableValue, CultureInfo.InvariantCulture) != currentValue)
+				if ((NullableValue != null && Convert.ToDecimal(NullableValue, CultureInfo.InvariantCulture) != currentValue)
 					|| NullableValue == null)
 				{
 					var oldValue = NullableValue;
@@ -152,7 +152,7 @@ namespace Velvobex.Portable.UI.Controls
 					if (ValueSelected != null)
 					{
 						// OldValue is null exactly when NullableValue was null before this change.
-						var c = oldValue == null ? null : new double?(Convert.ToDouble(NullableValue, CultureInfo.InvariantCulture));
+						var c = oldValue == null ? null : new double?(Convert.ToDouble(oldValue, CultureInfo.InvariantCulture));
 						ValueSelected(this, new ExtendedSliderChangedEventArgs(c, (double?)currentValue));
 					}
 				}
