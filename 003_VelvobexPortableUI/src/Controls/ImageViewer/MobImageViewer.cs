@@ -33,7 +33,7 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
         public static readonly BindableProperty IconProperty = BindableProperty.Create("Icon", typeof(string), typeof(MobImageViewer), "location-dot", BindingMode.TwoWay);
         public static readonly BindableProperty ModeProperty = BindableProperty.Create("Mode", typeof(Mode), typeof(MobImageViewer), Mode.Icon, BindingMode.TwoWay);
         public static readonly BindableProperty ImageProperty = BindableProperty.Create("Image", typeof(byte[]), typeof(MobImageViewer), null, BindingMode.TwoWay, null, OnImageChanged);
-        public static readonly BindableProperty LayersProperty = BindableProperty.Create("Layers", typeof(ImageLayerCollection), typeof(MobImageViewer), new ImageLayerCollection(), defaultBindingMode: BindingMode.OneWay, propertyChanged: OnLayersCollectionChanged);
+        public static readonly BindableProperty LayersProperty = BindableProperty.Create("Layers", typeof(ImageLayerCollection), typeof(MobImageViewer), null, defaultBindingMode: BindingMode.OneWay, propertyChanged: OnLayersCollectionChanged, defaultValueCreator: bindable => new ImageLayerCollection());
 
 
         public bool ScaleIcons
@@ -145,8 +145,8 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
 
             InitializeGestures();
 
-            // The Layers default is a single instance held by the BindableProperty, so every
-            // viewer that never sets Layers shares it.
+            // The Layers default is created per viewer by the BindableProperty, so a viewer that
+            // never sets Layers gets its own collection.
             Layers.CollectionChanged += OnLayersCollectionChanged;
             foreach (var layer in Layers)
             {
@@ -248,7 +248,13 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
 
         private void LoadImage(byte[] image)
         {
-            var bitmap = SKBitmap.Decode(image);
+            var bitmap = image == null ? null : SKBitmap.Decode(image);
+            if (bitmap == null)
+            {
+                _image = null;
+                Refresh();
+                return;
+            }
 
 
             // The bitmap is recorded into a picture whose cull rect is the bitmap size. Painting
@@ -323,9 +329,10 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
                         // Before the first paint the matrix is the all-zero default and cannot be
                         // inverted, so updates are dropped until something has been drawn.
                         if (!_canvasTransformationMatrix.TryInvert(out reverseTransformationMatrix)) return;
-                        // The path extends from the touched image point by the raw screen-pixel
-                        // drag, without mapping through the inverse matrix.
-                        path.LineTo((float)e.TotalX + _clickedPoint.X, (float)e.TotalY + _clickedPoint.Y);
+                        // The path extends from the touched image point by the drag, mapped into
+                        // image units through the inverse matrix.
+                        var drag = reverseTransformationMatrix.MapVector((float)e.TotalX, (float)e.TotalY);
+                        path.LineTo(drag.X + _clickedPoint.X, drag.Y + _clickedPoint.Y);
                         _canvasView.InvalidateSurface();
                         break;
                     case GestureStatus.Completed:
@@ -555,10 +562,9 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
 
             var imageRect = _image.CullRect;
 
-            // Fit scale: a landscape image fits the surface height, otherwise the width. For
-            // example, a 2000x1000 image on an 800x1200 surface gives 1200/1000 = 1.2, so the
-            // sides overflow.
-            var scaleH = imageRect.Width > imageRect.Height ? surfaceRect.Height / imageRect.Height : surfaceRect.Width / imageRect.Width;
+            // Fit scale: the smaller of the width and height ratios, so the whole image fits. For
+            // example, a 2000x1000 image on an 800x1200 surface gives 800/2000 = 0.4.
+            var scaleH = Math.Min(surfaceRect.Width / imageRect.Width, surfaceRect.Height / imageRect.Height);
             _skiaCanvas.Scale(scaleH);
 
             _skiaCanvas.Translate(-imageRect.MidX, -imageRect.MidY);
@@ -598,6 +604,7 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
                 var scaleMatrixY = ScaleIcons ? IconScale / (point.Scale) : AlternateIconScale / (float)Device.Info.ScalingFactor;
 
                 var iconPicture = GetSvgForIcon("solid", point.Icon);
+                if (iconPicture == null) continue;
 
                 // In ScaleIcons mode the vertical offset is the full icon height, so the icon's
                 // bottom edge sits on the point. Otherwise the icon is centred on the point.
@@ -686,10 +693,10 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
                     TextSize = 10
                 };
                 using var drawPainter = _drawPainter;
-                // The path is drawn with a fresh translation matrix instead of the image
-                // transform, offset by its own bounds plus the picture's pan.
+                // The path is drawn with the image transform, including the picture's pan, like
+                // the markers.
                 _skiaCanvas.ResetMatrix();
-                var drawMatrix = SKMatrix.CreateTranslation(path.Bounds.Left + translateMx.TransX, path.Bounds.Top + translateMx.TransY);
+                var drawMatrix = _canvasTransformationMatrix;
                 _skiaCanvas.SetMatrix(drawMatrix);
                 _skiaCanvas.DrawPath(path, drawPainter);
             }
