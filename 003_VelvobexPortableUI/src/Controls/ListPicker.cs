@@ -371,7 +371,7 @@ namespace Velvobex.Portable.UI.Controls
                 {
                     Item = i,
                     SearcheableText = GetItemText(i),
-                    IsSelected = IsMultiselect ? SelectedItems.Contains(val) : (val == null ? SelectedItem == null : val.Equals(SelectedItem)),
+                    IsSelected = IsMultiselect ? (SelectedItems?.Contains(val) ?? false) : (val == null ? SelectedItem == null : val.Equals(SelectedItem)),
                     ItemTemplate = itemTemplate
                 };
             }).ToList(), (string)GetValue(TitleProperty), IsMultiselect);
@@ -478,7 +478,7 @@ namespace Velvobex.Portable.UI.Controls
                 // so RemoveAt is safe while iterating.
                 for (int i = picker.SelectedItems.Count - 1; i >= 0; i--)
                 {
-                    if (!picker.ItemsSource.Contains(picker.SelectedItems[i]))
+                    if (!picker.ItemsSource.Cast<object>().Any(t => Equals(picker.GetItemValue(t), picker.SelectedItems[i])))
                     {
                         picker.SelectedItems.RemoveAt(i);
                     }
@@ -736,7 +736,7 @@ namespace Velvobex.Portable.UI.Controls
                 // built items, or on taps updating them directly.
                 if (IsMultiselect && SelectedItems != null && ItemsSource != null && SelectedItems.Count > 0 && items != null)
                 {
-                    foreach (var item in ItemsSource.Cast<object>().Where(t => SelectedItems.Contains(t)))
+                    foreach (var item in ItemsSource.Cast<object>().Where(t => SelectedItems.Contains(GetItemValue(t))))
                     {
                         var index = ItemsSource.IndexOf(item);
 
