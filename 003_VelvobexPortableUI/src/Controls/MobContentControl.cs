@@ -23,7 +23,7 @@ namespace Velvobex.Portable.UI.Controls
 				// once; with no context yet, OnBindingContextChanged picks it later.
 				var userControl = (MobContentControl) bindable;
 				userControl.TemplateSelector = (DataTemplateSelector) newValue;
-				if (userControl.BindingContext != null)
+				if (userControl.BindingContext != null && userControl.TemplateSelector != null)
 				{
 					var item = userControl.TemplateSelector.SelectTemplate(userControl.BindingContext, userControl);
 					userControl.Content = CreateContent(item);
