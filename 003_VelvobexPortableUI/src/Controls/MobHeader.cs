@@ -18,6 +18,8 @@ namespace Velvobex.Portable.UI.Controls
 		private readonly Label _syncMessageLabel;
 		private readonly Button _firstMenuButton;
 		private readonly Button _burgerMenuButton;
+		private DialogViewModel _dialog;
+		private System.ComponentModel.PropertyChangedEventHandler _dialogHandler;
 		private static int? _topPadding;
 		/// <summary>
 		/// The status bar size is read from IHardwareService once and cached for all headers;
@@ -225,6 +227,12 @@ namespace Velvobex.Portable.UI.Controls
 
 			base.OnBindingContextChanged();
 
+			if (_dialog != null)
+			{
+				_dialog.PropertyChanged -= _dialogHandler;
+				_dialog = null;
+			}
+
 			if (BindingContext == null)
 				return;
 
@@ -246,9 +254,8 @@ namespace Velvobex.Portable.UI.Controls
 			var dialog = context as DialogViewModel;
 			if (dialog != null)
 			{
-				// A handler is added on every context change and never removed, so a context that
-				// is set again gets several handlers.
-				dialog.PropertyChanged += (o, e) =>
+				// The handler of the previous context is removed before a new one is added.
+				_dialogHandler = (o, e) =>
 				{
 					if (e.PropertyName != nameof(BaseViewModel.SyncMessage))
 						return;
@@ -276,6 +283,8 @@ namespace Velvobex.Portable.UI.Controls
 						_syncMessageLabel.Text = message;
 					}
 				};
+				dialog.PropertyChanged += _dialogHandler;
+				_dialog = dialog;
 			}
 		}
 	}
