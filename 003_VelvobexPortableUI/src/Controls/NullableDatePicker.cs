@@ -66,9 +66,10 @@ namespace Velvobex.Portable.UI.Controls {
                 picker.ShowingPlaceholder = false;
             }
             else {
-                // The format is saved only when the placeholder is shown, so it has to be saved
-                // before Format is overwritten.
-                picker._format = picker.Format;
+                // The format is saved only when the placeholder first replaces it, so it has to be
+                // saved before Format is overwritten.
+                if(!picker.ShowingPlaceholder || picker._format == null)
+                    picker._format = picker.Format;
                 picker.Format = picker.Placeholder;
                 picker.ShowingPlaceholder = true;
             }
