@@ -45,9 +45,10 @@ namespace Velvobex.Portable.UI.Controls {
                 picker.ShowingPlaceholder = false;
             }
             else {
-                // The format is saved only when the placeholder is shown, so it has to be saved
+                // The format is saved only when the placeholder is not already shown, so it is saved
                 // before Format is overwritten.
-                picker._format = picker.Format;
+                if(!picker.ShowingPlaceholder || picker._format == null)
+                    picker._format = picker.Format;
                 picker.Format = picker.Placeholder;
                 picker.ShowingPlaceholder = true;
             }
