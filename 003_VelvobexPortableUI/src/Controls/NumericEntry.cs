@@ -14,7 +14,7 @@ namespace Velvobex.Portable.UI.Controls {
         public static readonly BindableProperty MaximumProperty = BindableProperty.Create("Maximum", typeof(object), typeof(NumericEntry), null, BindingMode.TwoWay);
 
         /// <summary>
-        /// Declared as object with a default of true; the getter casts it to bool.
+        /// Declared as object with a default of true; the getter converts it to bool.
         /// </summary>
         public static readonly BindableProperty SelectAllOnFocusProperty = BindableProperty.Create("SelectAllOnFocus", typeof(object), typeof(NumericEntry), true, BindingMode.TwoWay);
 
@@ -63,7 +63,7 @@ namespace Velvobex.Portable.UI.Controls {
         /// </summary>
         public bool SelectAllOnFocus {
             get {
-                return (bool)GetValue(SelectAllOnFocusProperty);
+                return Convert.ToBoolean(GetValue(SelectAllOnFocusProperty), CultureInfo.InvariantCulture);
             }
             set { SetValue(SelectAllOnFocusProperty, value); }
         }
