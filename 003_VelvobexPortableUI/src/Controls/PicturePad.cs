@@ -19,10 +19,10 @@ namespace Velvobex.Portable.UI.Controls
             BindableProperty.Create("Color", typeof(Color), typeof(PicturePad), Color.Black, BindingMode.OneWay, propertyChanged: OnColorChanged);
         
         public static BindableProperty PictureProperty =
-            BindableProperty.Create("Picture", typeof(object), typeof(PicturePad), null, BindingMode.OneWay, propertyChanged:OnPictureChanged);
+            BindableProperty.Create("Picture", typeof(object), typeof(PicturePad), null, BindingMode.TwoWay, propertyChanged:OnPictureChanged);
 
         public static BindableProperty ThumbnailProperty =
-            BindableProperty.Create("Thumbnail", typeof(object), typeof(PicturePad), null, BindingMode.OneWay);
+            BindableProperty.Create("Thumbnail", typeof(object), typeof(PicturePad), null, BindingMode.TwoWay);
 
         public static BindableProperty UnbindCompleteProperty =
             BindableProperty.Create("UnbindComplete", typeof(ICommand), typeof(PicturePad), null, BindingMode.OneWay, propertyChanged:OnUnbindChanged);
