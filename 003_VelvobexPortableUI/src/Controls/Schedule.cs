@@ -87,9 +87,9 @@ namespace Velvobex.Portable.UI.Controls
             EntityStub time = null;
             if (args.Appointment is TimeRecordModel scheduleRow)
                 time = scheduleRow.Entity;
-            else if (DataSource is List<TimeRecordModel> rows)
+            else if (DataSource is IEnumerable rows)
             {
-                scheduleRow = rows.FirstOrDefault(t => t.StartTime <= args.Datetime && t.EndTime >= args.Datetime);
+                scheduleRow = rows.OfType<TimeRecordModel>().FirstOrDefault(t => t.StartTime <= args.Datetime && t.EndTime >= args.Datetime);
                 if (scheduleRow != null)
                     time = scheduleRow.Entity;
             }
