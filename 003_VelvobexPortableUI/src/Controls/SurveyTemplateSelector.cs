@@ -320,7 +320,7 @@ namespace Velvobex.Portable.UI.Controls
             // GetBigButtonsStack leaves out.
             if (deviceWidth <= 720)
             {
-                var approvalNoteButton = CreateIcoButton('\ue607', Color.FromHex("#FFFFD700"), "Clicked", "SurveyService.ShowDetails", "3", null, "ShowApprovalNotesButton");
+                var approvalNoteButton = CreateIcoButton('\ue607', Color.FromHex("#FFFFD700"), "Clicked", "SurveyService.ShowDetails", "3", null, "[ShowApprovalNotesButton]");
 
                 detailsButtons.Children.Add(approvalNoteButton);
             }
@@ -1250,7 +1250,7 @@ namespace Velvobex.Portable.UI.Controls
                         },
                         RowSpacing = 0,
                         ColumnSpacing = 0,
-                        BackgroundColor = Color.FromRgba(0, 0, 0, opacity.GetValueOrDefault() * 255)
+                        BackgroundColor = Color.FromRgba(0, 0, 0, opacity.GetValueOrDefault())
                     };
 
                     var innerView = new RepeaterView<ClrObject>
