@@ -123,10 +123,13 @@ namespace Velvobex.Portable.UI.Controls {
 		protected override void OnParentSet () {
 			base.OnParentSet ( );
 			
-			// Assigning null again fires the ForegroundColor callback once the tab has a parent,
-			// so the unselected colour can be taken from the parent strip's colour.
-			if (ForegroundColor == null)
-				ForegroundColor = null;
+			// With no colour of its own, the tab takes its colours from the parent strip's colour
+			// once it has a parent.
+			if (ForegroundColor == null && TabButtons != null) {
+				UnselectedForegroundColor = TabButtons.ForegroundColor.MultiplyAlpha(0.6);
+				if (Selected)
+					_label.TextColor = TabButtons.ForegroundColor;
+			}
 		}
 
 		protected override void OnSizeAllocated ( double width, double height ) {
