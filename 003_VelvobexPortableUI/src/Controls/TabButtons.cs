@@ -95,12 +95,14 @@ namespace Velvobex.Portable.UI.Controls
             if (sv == null)
                 return;
 
-            // Assumes the scroll view has a View parent, and uses its width as the visible width.
-            var sr = (View)sv.Parent;
+            // Uses the width of the scroll view's View parent as the visible width, or the scroll
+            // view's own width when its parent is not a View.
+            var sr = sv.Parent as View;
+            var visibleWidth = sr != null ? sr.Width : sv.Width;
 
             // Puts the tab's centre at the middle of the scroll view's parent. A tab at X 400,
             // width 80, parent width 300 gives 400 - 150 + 40 = 290.
-            _scrollPosition = button.X - (sr.Width * (1/2.0)) + (button.Width * (1/2.0));
+            _scrollPosition = button.X - (visibleWidth * (1/2.0)) + (button.Width * (1/2.0));
 
             // The offset is clamped so the scroll stays between 0 and the content width minus the
             // visible width.
