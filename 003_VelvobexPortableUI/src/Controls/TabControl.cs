@@ -139,8 +139,16 @@ namespace Velvobex.Portable.UI.Controls
                     _buttonsPanel.TabButtons.SelectedButton = firstButton;
                     firstButton.Selected = true;
 
-                    // Pages are only ever added here, so assigning a second panel with buttons
-                    // fails because indexes 0 and up already exist in _tabs.
+                    // Pages from an earlier panel are removed first so the new pages start at
+                    // index 0 again.
+                    foreach (var oldTab in _tabs.Values)
+                        _container.Children.Remove(oldTab);
+                    _tabs.Clear();
+                    _container.Children.Remove(_leftSwipeZone);
+                    _container.Children.Remove(_rightSwipeZone);
+                    _leftSwipeZone.IsVisible = false;
+                    _rightSwipeZone.IsVisible = true;
+                    _currentIndex = 0;
                     InitialiseTabs(buttons.Count);
                     _currentTab = _tabs[0];
                     _currentTab.FadeIn();
@@ -394,6 +402,7 @@ namespace Velvobex.Portable.UI.Controls
 
         protected override void OnPropertyChanged(string propertyName = null)
         {
+            base.OnPropertyChanged(propertyName);
             if (propertyName == nameof(Reload) && Reload)
             {
                 for (var i = 0; i < _tabs.Count; i++)

@@ -198,10 +198,11 @@ namespace Velvobex.Portable.UI.Controls
         /// </summary>
         bool _onScreen;
         /// <summary>
-        /// The base implementation is not called, so only Renderer changes are acted on here.
+        /// Only Renderer changes are acted on here, after the base implementation.
         /// </summary>
         protected override void OnPropertyChanged(string propertyName = null)
         {
+            base.OnPropertyChanged(propertyName);
             if (propertyName == "Renderer")
             {
                 _onScreen = !_onScreen;
