@@ -36,8 +36,11 @@ namespace Velvobex.Portable.UI.Controls
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
-            _bgColour = BackgroundColor;
-            _textColor = TextColor;
+            if (!_initialised || !IsToggled)
+            {
+                _bgColour = BackgroundColor;
+                _textColor = TextColor;
+            }
             _initialised = true;
             Bind();
         }
