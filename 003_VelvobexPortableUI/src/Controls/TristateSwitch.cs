@@ -29,13 +29,13 @@ namespace Velvobex.Portable.UI.Controls
         /// by binding repaint too.
         /// </summary>
         public static readonly BindableProperty TristateProperty =
-            BindableProperty.Create(nameof(Tristate), typeof(bool?), typeof(TristateSwitch), null, BindingMode.OneWayToSource, propertyChanged: (bindable, value, newValue) =>
+            BindableProperty.Create(nameof(Tristate), typeof(bool?), typeof(TristateSwitch), null, BindingMode.TwoWay, propertyChanged: (bindable, value, newValue) =>
                 {
                     ((TristateSwitch)bindable).Tristate = newValue as bool?;
                 });
         
         public static readonly BindableProperty IsReadOnlyProperty = BindableProperty.Create(
-            nameof(IsReadOnly), typeof(bool), typeof(TristateSwitch), false, BindingMode.OneWayToSource, propertyChanged: (bindable, value, newValue) => { ((TristateSwitch)bindable).IsReadOnly = (bool)newValue; });
+            nameof(IsReadOnly), typeof(bool), typeof(TristateSwitch), false, BindingMode.OneWay);
 
         public static readonly BindableProperty TristateLeftTextProperty =
             BindableProperty.Create(nameof(TristateLeftText), typeof(string), typeof(TristateSwitch), "YES", BindingMode.TwoWay, propertyChanged: (bindable, value, newValue) =>
