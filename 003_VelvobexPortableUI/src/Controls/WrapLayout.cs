@@ -139,15 +139,19 @@ namespace Velvobex.Portable.UI.Controls
         }
 
         /// <summary>
-        /// Only Add and Reset are handled. Add appends at the end whatever the event index, and
-        /// Reset clears without rebuilding, so removes, moves and replaces leave stale children.
+        /// An Add at the end appends new children; any other change clears the children and
+        /// rebuilds them from ItemsSource when a template is set.
         /// </summary>
         void ItemsSource_OnCollectionChanged(object sender, Specialized.NotifyCollectionChangedEventArgs e)
         {
-            if (e.Action == Specialized.NotifyCollectionChangedAction.Add)
+            if (e.Action == Specialized.NotifyCollectionChangedAction.Add && (e.NewStartingIndex < 0 || e.NewStartingIndex == Children.Count))
                 CreateItems(e.NewItems);
-            if (e.Action == Specialized.NotifyCollectionChangedAction.Reset)
+            else
+            {
                 Children.Clear();
+                if (ItemTemplate != null && ItemsSource != null)
+                    CreateItems(ItemsSource);
+            }
         }
 
         static void OnSizeChanged(object bindable, object value, object newValue)
