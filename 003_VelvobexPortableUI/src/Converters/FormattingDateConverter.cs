@@ -73,7 +73,10 @@ namespace Velvobex.Portable.UI.Converters
 			}
 			else
 			{
-				if (DateTime.TryParseExact(value.ToString(), format, CultureInfo.CurrentUICulture, DateTimeStyles.AssumeLocal, out DateTime result))
+				// Convert drops the time part at midnight, so the shortened format is accepted too.
+				var hourIndex = format.IndexOf("H", StringComparison.OrdinalIgnoreCase);
+				var formats = hourIndex > 0 ? new[] { format, format.Substring(0, hourIndex).Trim() } : new[] { format };
+				if (DateTime.TryParseExact(value.ToString(), formats, CultureInfo.CurrentUICulture, DateTimeStyles.AssumeLocal, out DateTime result))
 					return result;
 			}
 			return null;
