@@ -31,12 +31,14 @@ namespace Velvobex.Portable.UI.Converters
 		}
 
 		/// <summary>
-		/// Dates and times both go back as ticks; for a DateTime only its time of day is kept.
+		/// Dates and times both go back as ticks; for a DateTime only its time of day is kept, unless parameter is "Date".
 		/// </summary>
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			if (!(value is TimeSpan || value is DateTime))
 				return null;
+			if (value is DateTime && parameter is string && (string)parameter == "Date")
+				return ((DateTime)value).Ticks;
 			if (value is DateTime)
 				return ((DateTime)value).TimeOfDay.Ticks;
 			return ((TimeSpan)value).Ticks;
