@@ -233,9 +233,9 @@ namespace Velvobex.Portable.UI.Services
                         }
                         catch (Exception exc)
                         {
-                            // A failure here is only logged, so onComplete is not invoked on this
-                            // path.
+                            // A failure here is logged and onComplete is still invoked.
                             Logger.Error(exc, "Error handling photo");
+                            onComplete?.Invoke();
                         }
                         finally
                         {
@@ -246,6 +246,7 @@ namespace Velvobex.Portable.UI.Services
                 catch (Exception exc)
                 {
                     Logger.Error(exc, "Error taking photo");
+                    onComplete?.Invoke();
                 }
             }).ConfigureAwait(KeepThread);
 
@@ -281,11 +282,14 @@ namespace Velvobex.Portable.UI.Services
             OutputDiagnostics(fromLibrary ? "MediaPicker.PickPhotoAsync" : "MediaPicker.CapturePhotoAsync");
             await DispatcherHelper.BeginInvokeAsync(async () =>
             {
-                // This path has no onComplete call when the user cancels, unlike the plugin paths.
+                // When the user cancels, this path calls onComplete, like the plugin paths.
                 var picture = fromLibrary ? await MediaPicker.PickPhotoAsync().ConfigureAwait(KeepThread) : await MediaPicker.CapturePhotoAsync().ConfigureAwait(KeepThread);
 
                 if (picture == null)
+                {
+                    onComplete?.Invoke();
                     return;
+                }
 
                 await Task.Run(async () =>
                 {
@@ -404,6 +408,7 @@ namespace Velvobex.Portable.UI.Services
                 catch (Exception exc)
                 {
                     Logger.Error(exc, "Error handling picked photos");
+                    onComplete?.Invoke();
                 }
             };
 
