@@ -70,8 +70,8 @@ namespace Velvobex.Portable.UI.Services
                 // Retrieve the resource stub and then the resource.
                 Guid resourceKey = Guid.Parse(key);
                 ResourceStub stub = _resourceRepository.GetResourceStubForId(resourceKey);
-                // Throws if the stub for the id is null.
-                if (!stub.Path.EndsWith(".X", StringComparison.OrdinalIgnoreCase))
+                // A null stub for the id is handled by the null check below.
+                if (stub != null && !stub.Path.EndsWith(".X", StringComparison.OrdinalIgnoreCase))
                 {
                     // Older format only holds the main page name, not the .X for Resources, but some pages will have one.
                     stub = _resourceRepository.GetResourceStubForPath(stub.Path + ".X");
