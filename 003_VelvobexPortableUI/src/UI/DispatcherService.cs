@@ -70,6 +70,7 @@ namespace Velvobex.Portable.UI.UI
 		public TimeSpan Interval { get; set; }
 		public Action Tick { get; set; }
 		public bool Stopped { get; set; }
+		private int startCount;
 
 		public void Start()
 		{
@@ -77,13 +78,14 @@ namespace Velvobex.Portable.UI.UI
 				return;
 
 			Stopped = false;
+			var generation = ++startCount;
 
 			// Device.StartTimer is started from the UI thread.
 			DispatcherHelper.BeginInvoke(() => {
 				Device.StartTimer(Interval, () => {
 					// Returning false ends the repeating timer, so Stop takes effect at the next
 					// tick, not immediately.
-					if (Stopped)
+					if (Stopped || generation != startCount)
 						return false;
 
 					Tick.Invoke();
