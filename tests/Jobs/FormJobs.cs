@@ -36,6 +36,11 @@ namespace Velvobex.Tests.Jobs
             using (var app = new AppSession(_server))
             {
                 app.LogIn();
+                app.WaitFor("Welcome to Demo Field Services", 120);
+                // A form that is gone since the menu was shown fails alone: the next entries still open.
+                using (var c = new SQLite.SQLiteConnection(app.Database) { BusyTimeout = TimeSpan.FromSeconds(5) })
+                    c.Execute("DELETE FROM [velvobex_ResourceRaw] WHERE [Path] = 'DeviceTools.X'");
+                app.Tap("(Device)");
                 foreach (var (button, page) in new[] { ("(Jobs)", "== ListDialogPage"), ("(Site map)", "== MapDialogPage"), ("(Site survey)", "SiteSurvey") })
                 {
                     app.Tap(button);

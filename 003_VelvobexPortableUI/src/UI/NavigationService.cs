@@ -128,14 +128,25 @@ namespace Velvobex.Portable.UI.UI
             // Try to adjust the URL to reflect what args are actually being bound.
             arguments.Add(GetUrlForPage(path, args));
 
-            // If no NavigationPage is the main page yet, this returns with _isNavigating still
-            // true, which blocks every later Navigate and makes CanGoBack false.
+            // If no NavigationPage is the main page yet, the guard is released and nothing is
+            // navigated.
             if (!EnsureMainFrame())
+            {
+                _isNavigating = false;
                 return;
+            }
 
 
             viewModel = (ViewPage.Current == null) ? null : ViewPage.Current.ViewModel as BaseViewModel;
-            page = (ViewPage)Activator.CreateInstance(pageType);
+            try
+            {
+                page = (ViewPage)Activator.CreateInstance(pageType);
+            }
+            catch
+            {
+                _isNavigating = false;
+                throw;
+            }
 
             DispatcherHelper.BeginInvoke(async () =>
             {
@@ -310,10 +321,12 @@ namespace Velvobex.Portable.UI.UI
                 if (newModel != null)
                 {
                     // The callback returns false to keep stepping back; each step pops one more
-                    // page. The current pass still carries on to GetNextPage below.
+                    // page. The current pass releases the guard and stops here.
                     if (redirectCallback != null && !redirectCallback(newModel))
                     {
+                        _isNavigating = false;
                         GoBackInternal(redirectCallback);
+                        return;
                     }
 
                     // The returned-to model can redirect instead of refreshing; the guard is
