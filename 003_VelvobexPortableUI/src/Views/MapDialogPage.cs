@@ -102,10 +102,11 @@ namespace Velvobex.Portable.UI.Views
                 _layout.Children.Add(_map);
             }
 
-            // With no pins the existing map pins are left untouched and _pending is not cleared
-            // here.
+            // With no pins the existing map pins are left untouched; _pending is cleared so later
+            // region changes can still reload.
             if (vm.Pins == null)
             {
+                _pending = false;
                 return;
             }
 
@@ -183,6 +184,7 @@ namespace Velvobex.Portable.UI.Views
                     return;
                 }
 
+                _pending = true;
                 Task.Run(() =>
                 {
                     _delay = true;
