@@ -100,15 +100,18 @@ namespace Velvobex.Portable.UI.Views
                     layer,
                     new Button { Text = "Layer", TextColor = Color.Black, Command = new Command(() =>
                     {
-                        // Text that is empty or not an integer makes int.Parse throw a
-                        // FormatException inside the command.
-                        imageViewer.Layer = int.Parse(layer.Text);
+                        // Text that is empty or not an integer is ignored.
+                        int layerIndex;
+                        if (int.TryParse(layer.Text, out layerIndex))
+                            imageViewer.Layer = layerIndex;
                     })},
                     new Button { Text = "Visibility", TextColor = Color.Black, Command = new Command(() =>
                     {
-                        // The same text-to-integer parse applies here. The second argument is
-                        // passed as null.
-                        imageViewer.ToggleLayer(int.Parse(layer.Text), null);
+                        // Text that is empty or not an integer is ignored here too. The second
+                        // argument is passed as null.
+                        int layerIndex;
+                        if (int.TryParse(layer.Text, out layerIndex))
+                            imageViewer.ToggleLayer(layerIndex, null);
                     })},
                     new Button { Text = "Cross Hairs", TextColor = Color.Black, Command = new Command(() =>
                     {
