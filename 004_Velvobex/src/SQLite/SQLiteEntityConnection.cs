@@ -41,7 +41,7 @@ namespace SQLite
 		/// Set once the sync_info column upgrade has been checked, and cleared by Reset so the
 		/// check runs again after the database is deleted.
 		/// </summary>
-		private static bool syncInfoTableChecked = false;
+		private static HashSet<string> syncInfoTableChecked = new HashSet<string>();
 		/// <summary>
 		/// Set while DeleteDatabaseInternal runs so no new connection can open a file that is being
 		/// deleted.
@@ -249,7 +249,7 @@ namespace SQLite
 		{
 			tableExists.Clear();
 			this.ResetColumnCache();
-			syncInfoTableChecked = false;
+			syncInfoTableChecked.Clear();
 		}
 
 		public void ResetColumnCache()
@@ -814,7 +814,8 @@ namespace SQLite
         /// <returns></returns>
         public string[] GetColumnsForTable(string tableName)
         {
-            if (!columnCache.TryGetValue(tableName, out var columns))
+            var cacheKey = this.databasePath + "|" + tableName;
+            if (!columnCache.TryGetValue(cacheKey, out var columns))
             {
                 // execute SQL against connection pragma
                 columns = this.ExecuteEntities(new DBCommand("PRAGMA table_info(" + tableName + ")"))
@@ -823,9 +824,9 @@ namespace SQLite
 
                 lock (columnCache)
                 {
-                    if (!columnCache.ContainsKey(tableName))
+                    if (!columnCache.ContainsKey(cacheKey))
                     {
-                        columnCache.Add(tableName, columns);
+                        columnCache.Add(cacheKey, columns);
                     }
                 }
             }
@@ -843,7 +844,8 @@ namespace SQLite
 		{
 			// Only positive results are cached, so a missing table is looked up again on every
 			// call.
-			if (tableExists.Contains(tableName))
+			var cacheKey = this.databasePath + "|" + tableName;
+			if (tableExists.Contains(cacheKey))
 			{
 				return true;
 			}
@@ -859,7 +861,7 @@ namespace SQLite
 
 			if (exists)
 			{
-				tableExists.Add(tableName);
+				tableExists.Add(cacheKey);
 			}
 
 			return exists;
@@ -995,7 +997,7 @@ namespace SQLite
 				this.Execute(new DBCommand("CREATE TABLE IF NOT EXISTS sync_info (table_name, last_insert_sync REAL, last_update_sync REAL, last_delete_sync REAL, last_sync_begin TEXT, last_sync_end TEXT);"));
 			}
 
-			if (!syncInfoTableChecked)
+			if (!syncInfoTableChecked.Contains(this.databasePath))
 			{
 				// ensure last_sync_end and last_sync_start are there
 				var columns = this.GetColumnsForTable("sync_info");
@@ -1008,7 +1010,7 @@ namespace SQLite
 					this.Execute(new DBCommand("ALTER TABLE [sync_info] ADD [last_sync_end] TEXT NULL;"));
 				}
 
-				syncInfoTableChecked = true;
+				syncInfoTableChecked.Add(this.databasePath);
 			}
 
 			// ensure we have at least 1 row for the sync info record
