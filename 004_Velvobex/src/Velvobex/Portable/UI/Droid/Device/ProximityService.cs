@@ -224,7 +224,17 @@ namespace Velvobex.Portable.UI.Droid.Device
                     });
                 }
                 
-                var result = await scanner.Scan(profile.ZXingOptions.ToOptions());
+                var scanTask = scanner.Scan(profile.ZXingOptions.ToOptions());
+                try
+                {
+                    await scanTask;
+                }
+                catch
+                {
+                    cts.Cancel();
+                    throw;
+                }
+                var result = await scanTask;
                 // Set only when a profile was picked from the overlay menu. Persisting it makes
                 // SelectProfile return that profile on the restart below.
                 if(scanner.ChangedAnalyser != null) 
