@@ -142,7 +142,6 @@ namespace Velvobex.Portable.UI.Droid
         protected override void OnResume()
         {
             TelemetryService.RecordTelemetry("Activity", "Main activity resumed");
-            base.OnStop();
 
             IsInBackground = false;
             base.OnResume();
