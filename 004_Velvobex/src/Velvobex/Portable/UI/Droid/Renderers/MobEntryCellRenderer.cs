@@ -32,9 +32,10 @@ namespace Velvobex.Portable.UI.Droid.Renderers
             view.SetMinimumHeight(0);
             if (!cell.IsVisible)
             {
-                // Taken from the current layout. A view not yet laid out gives 0, and showing it
-                // again then leaves its layout as it is.
-                _height = view.Height;
+                // Taken from the current layout. A collapsed or not yet laid out view gives 0, which
+                // keeps the saved height; with none saved, showing it again leaves its layout as it is.
+                if (view.Height > 0)
+                    _height = view.Height;
                 view.LayoutParameters = new ViewGroup.LayoutParams(view.Width, 0);
             }
             else if (_height > 0)
