@@ -38,6 +38,7 @@ namespace ZXing.Mobile.Quirc.CameraAccess
             _barcodeReader = zbar_image_scanner_create();
             // The image size is fixed here to the crop of the first frame. DecodeImage must
             // produce a crop of the same size.
+            zbar_image_scanner_set_config(_barcodeReader.Value, 0, 0, 0);
             zbar_image_scanner_set_config(_barcodeReader.Value, 64, 0, 1);
 
             _barcodeImage = zbar_image_create();
@@ -65,7 +66,11 @@ namespace ZXing.Mobile.Quirc.CameraAccess
 
             var cropped = source.crop(width_side, height_side, width_side, height_side * 2);
 
-            zbar_image_set_data(_barcodeImage.Value, cropped.Matrix, cropped.Matrix.Length, IntPtr.Zero);
+            var matrix = cropped.Matrix;
+            var pinnedCrop = GCHandle.Alloc(matrix, GCHandleType.Pinned);
+            try
+            {
+            zbar_image_set_data(_barcodeImage.Value, pinnedCrop.AddrOfPinnedObject(), matrix.Length, IntPtr.Zero);
 
 
 
@@ -96,6 +101,11 @@ namespace ZXing.Mobile.Quirc.CameraAccess
                             result = new Result(text, Encoding.UTF8.GetBytes(text), 8, new ResultPoint[0], BarcodeFormat.QR_CODE, DateTime.UtcNow.Ticks);
                     }
                 }
+            }
+            }
+            finally
+            {
+                pinnedCrop.Free();
             }
             return result;
         }
@@ -146,6 +156,13 @@ namespace ZXing.Mobile.Quirc.CameraAccess
            IntPtr zbar,
            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.U1, SizeParamIndex = 2)]
     byte[] data,
+           Int64 data_byte_length,
+           IntPtr cleanup_hndlr);
+
+        [DllImport("zbarjni.so")]
+        static extern IntPtr zbar_image_set_data(
+           IntPtr zbar,
+           IntPtr data,
            Int64 data_byte_length,
            IntPtr cleanup_hndlr);
     }
