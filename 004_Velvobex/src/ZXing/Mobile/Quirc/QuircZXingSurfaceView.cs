@@ -17,6 +17,8 @@ namespace ZXing.Mobile.Quirc
 	public class QuircZXingSurfaceView : SurfaceView, ISurfaceHolderCallback, IScannerView
 	{
 		BaseCameraAnalyzer _cameraAnalyzer;
+		Action<ZXing.Result> _scanResultCallback;
+		bool _barcodeHandlerAttached;
 
 		public QuircZXingSurfaceView(Context context, MobileBarcodeScanningOptions options) : base(context)
 		{
@@ -95,10 +97,15 @@ namespace ZXing.Mobile.Quirc
 			// This does not rebuild an analyzer that already exists, because the analyzer keeps
 			// the options it was created with.
 			ScanningOptions = options ?? MobileBarcodeScanningOptions.Default;
-			CameraAnalyzer.BarcodeFound += (object sender, Result result) =>
+			_scanResultCallback = scanResultCallback;
+			if (!_barcodeHandlerAttached)
 			{
-				scanResultCallback?.Invoke(result);
-			};
+				CameraAnalyzer.BarcodeFound += (object sender, Result result) =>
+				{
+					_scanResultCallback?.Invoke(result);
+				};
+				_barcodeHandlerAttached = true;
+			}
 			// The handler fires on a background task thread, not the UI thread.
 			CameraAnalyzer.ResumeAnalysis();
 		}
