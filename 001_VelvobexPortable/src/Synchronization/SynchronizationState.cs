@@ -247,7 +247,7 @@ namespace Velvobex.Portable.Synchronization
 							friendlyTableName = this.TableName;
 							if ( friendlyTableName.StartsWith( "velvobex_" ) )
 							{
-								friendlyTableName = friendlyTableName.Substring( 8 );
+								friendlyTableName = friendlyTableName.Substring( 9 );
 							}
 
 							var sb = new System.Text.StringBuilder();
