@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Dynamic;
@@ -80,7 +79,7 @@ namespace Velvobex.Portable
 				{
 					var newList = new List<object>();
 					this[pair.Key] = newList;
-					foreach (var item in ((IEnumerable)list))
+					foreach (var item in list)
 					{
 						var expandoItem = item as ExpandoObject;
 						if (expandoItem != null)

@@ -106,7 +106,7 @@ namespace Velvobex.Portable.Database
         {
             // Calls the public static GetDbFolder on the first reflection-registered
             // IEntityConnection type; First throws if there is none.
-            return (string)((IComponentContext)_lifetimeScope).ComponentRegistry.RegistrationsFor(new TypedService(typeof(IEntityConnection))).Select(x => x.Activator)
+            return (string)_lifetimeScope.ComponentRegistry.RegistrationsFor(new TypedService(typeof(IEntityConnection))).Select(x => x.Activator)
                 .OfType<ReflectionActivator>().Select(x => x.LimitType).First().GetMethod("GetDbFolder", BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
         }
     }

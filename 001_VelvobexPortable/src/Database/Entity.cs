@@ -22,7 +22,7 @@ namespace Velvobex.Portable.Database
         private bool _isNew;
         private bool _isDeleted;
         private bool _hasChanges;
-        private bool _intitializing;
+        private bool _initializing;
         private bool _useScriptEngine;
         private bool _disableEvents;
         private readonly string _friendlyName;
@@ -144,7 +144,7 @@ namespace Velvobex.Portable.Database
                     // applies outside initialization. For example, a 1500-byte array set by a
                     // caller is wrapped, but the same array loaded between BeginInitialize and
                     // EndInitialize is stored as a plain byte[].
-                    if (((value is byte[]) && (((byte[])value).Length > 1000) && !_intitializing)
+                    if (((value is byte[]) && (((byte[])value).Length > 1000) && !_initializing)
                         || (value is Stream || value is EntityBinaryHolder))
                     {
                         var holder = oldvalue as EntityBinaryHolder;
@@ -180,7 +180,7 @@ namespace Velvobex.Portable.Database
                         // is replaced.
                         if (oldvalue is EntityBinaryHolder)
                         {
-                            if (value == null || ((value is byte[]) && !_intitializing))
+                            if (value == null || ((value is byte[]) && !_initializing))
                             {
                                 ((EntityBinaryHolder)oldvalue).ResetTempStorage(null);
                             }
@@ -315,7 +315,7 @@ namespace Velvobex.Portable.Database
         {
             // Changes made during initialization are not recorded, raised, or auto-saved. This
             // keeps loaded rows from looking edited.
-            if (_intitializing)
+            if (_initializing)
                 return;
 
             // Columns starting with "!" are still tracked in the changed columns, but they do not
@@ -601,7 +601,7 @@ namespace Velvobex.Portable.Database
         private bool WriteChanges(IEntityConnection entityConnection, Synchronization.SyncSchemaTable table, IEntityConnection binaryConnection)
         {
             HashSet<string> columns = null;
-            Dictionary<string, object> pks;
+            Dictionary<string, object> unchangedValues;
             KeyValuePair<string, EntityPropertyChange>[] allChanges;
 
             lock (_syncRoot)
@@ -611,20 +611,20 @@ namespace Velvobex.Portable.Database
                 // Changes and the remaining values are copied under the lock, so the SQL below
                 // runs on a snapshot while setters stay free.
                 allChanges = _changedColumns.ToArray();
-                pks = new Dictionary<string, object>();
+                unchangedValues = new Dictionary<string, object>();
                 
                 var keys = _values.Keys.ToArray().Reverse();
-                foreach (var partialKeyName in keys)
+                foreach (var columnName in keys)
                 {
-                    if (!_values.TryGetValue(partialKeyName, out var v))
+                    if (!_values.TryGetValue(columnName, out var v))
                         continue;
 
                     if (v is System.Collections.IEnumerable && !(v is string)) continue;
                     // Every loaded value that has not changed, excluding collections, is kept to
                     // build the WHERE clause when there is no primary key. Unchanged columns then
                     // identify the row by their current values.
-                    if (!changedCols.Contains(partialKeyName))
-                        pks.Add(partialKeyName, v);
+                    if (!changedCols.Contains(columnName))
+                        unchangedValues.Add(columnName, v);
                 }
 
                 if (table != null)
@@ -647,7 +647,7 @@ namespace Velvobex.Portable.Database
                                               !(k.Value.NewValue is string)))
                                         .ToDictionary(k => k.Key, k => k.Value);
 
-            var changesSize = filteredChanges
+            var nonBinaryChanges = filteredChanges
                 .Where(k => !(k.Value.NewValue is EntityBinaryHolder))
                 .ToDictionary(s => s.Key, s => s.Value);
 
@@ -663,7 +663,7 @@ namespace Velvobex.Portable.Database
             // value stops the save with nothing written.
             if (!_isDeleted && table != null)
             {
-                foreach (var change in changesSize)
+                foreach (var change in nonBinaryChanges)
                 {
                     var c = table[change.Key];
                     if (c != null)
@@ -675,12 +675,12 @@ namespace Velvobex.Portable.Database
 
             if (_isNew)
             {
-                if (changesSize.Any())
+                if (nonBinaryChanges.Any())
                 {
                     var insertStatement = DBQuery.InsertInto(TableName)
-                        .Fields(changesSize.Select(s => s.Key).ToArray())
+                        .Fields(nonBinaryChanges.Select(s => s.Key).ToArray())
                         .Values(
-                            changesSize.Select(s => ConvertValueToDbType(table, s.Key, s.Value.NewValue)).ToArray());
+                            nonBinaryChanges.Select(s => ConvertValueToDbType(table, s.Key, s.Value.NewValue)).ToArray());
 
                     retVal = entityConnection.Execute(insertStatement) > 0;
                 }
@@ -710,10 +710,10 @@ namespace Velvobex.Portable.Database
             }
             else if (!_isDeleted && filteredChanges.Any())
             {
-                if (changesSize.Any())
+                if (nonBinaryChanges.Any())
                 {
                     var updateStatement = DBQuery.Update(TableName);
-                    foreach (var kvp in changesSize)
+                    foreach (var kvp in nonBinaryChanges)
                         updateStatement.AndSet(kvp.Key, ConvertValueToDbType(table, kvp.Key, kvp.Value.NewValue));
 
                     // With no primary key, the row is located by the old values of the changed
@@ -721,13 +721,13 @@ namespace Velvobex.Portable.Database
                     // match, they are all updated.
                     if (table == null || !table.PrimaryKeyColumns.Any())
                     {
-                        foreach (var kvp in changesSize)
+                        foreach (var kvp in nonBinaryChanges)
                             updateStatement.WhereField(
                                 kvp.Key,
                                 kvp.Value.OldValue == null ? Compare.IsNull : Compare.Equals,
                                 ConvertValueToDbType(table, kvp.Key, kvp.Value.OldValue));
 
-                        foreach (var kvp in pks)
+                        foreach (var kvp in unchangedValues)
                             updateStatement.WhereField(
                                 kvp.Key,
                                 kvp.Value == null ? Compare.IsNull : Compare.Equals,
@@ -769,13 +769,13 @@ namespace Velvobex.Portable.Database
 
                 if (table == null || !table.PrimaryKeyColumns.Any())
                 {
-                    foreach (var kvp in changesSize)
+                    foreach (var kvp in nonBinaryChanges)
                         deleteStatement.WhereField(
                             kvp.Key,
                             kvp.Value.OldValue == null ? Compare.IsNull : Compare.Equals,
                             ConvertValueToDbType(table, kvp.Key, kvp.Value.OldValue));
 
-                    foreach (var kvp in pks)
+                    foreach (var kvp in unchangedValues)
                         deleteStatement.WhereField(
                             kvp.Key,
                             kvp.Value == null ? Compare.IsNull : Compare.Equals,
@@ -854,10 +854,6 @@ namespace Velvobex.Portable.Database
         {
             object v = value;
 
-            var holder = value as EntityBinaryHolder;
-            if (holder != null)
-                v = holder;
-
             if (table != null)
             {
                 var column = table[columnName];
@@ -902,7 +898,7 @@ namespace Velvobex.Portable.Database
             // second BeginInitialize would overwrite the saved flags.
             _disableEvents = DisableEvents;
             _useScriptEngine = UseScriptEngine;
-            _intitializing = true;
+            _initializing = true;
             UseScriptEngine = false;
         }
 
@@ -910,7 +906,7 @@ namespace Velvobex.Portable.Database
         {
             UseScriptEngine = _useScriptEngine;
             DisableEvents = _disableEvents;
-            _intitializing = false;
+            _initializing = false;
         }
 
         public string ToString(string format, IFormatProvider formatProvider)

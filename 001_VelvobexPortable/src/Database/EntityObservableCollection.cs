@@ -121,7 +121,7 @@ namespace Velvobex.Portable.Database
             this._groups.SuppressNotification = true;
             this.AddItems(entities);
 
-            foreach (object item in (this) as IEnumerable<T>)
+            foreach (object item in this)
             {
                 var notify = item as INotifyPropertyChanged;
                 if (notify != null)
