@@ -33,8 +33,8 @@ namespace Velvobex.Portable.Repositories
         /// The flag is a DeviceFlags value, and currentUserId may be null here and in
         /// ClearDeviceFlag.
         /// </summary>
-        void SetDeviceFlag(Guid customerId, Guid id, DeviceFlags forceSystemSync, Guid? currentUserId);
-        void ClearDeviceFlag(Guid customerId, Guid id, DeviceFlags forceSystemSync, Guid? currentUserId);
+        void SetDeviceFlag(Guid customerId, Guid id, DeviceFlags flags, Guid? currentUserId);
+        void ClearDeviceFlag(Guid customerId, Guid id, DeviceFlags flags, Guid? currentUserId);
         Guid[] GetDeviceIdentifiersByUserId(Guid customerId, Guid userId);
         Guid[] GetDeviceIdentifiersAssignedToUser(Guid customerId, Guid userId);
         IList<DeviceInfo> GetDevicesForUser(Guid userId);

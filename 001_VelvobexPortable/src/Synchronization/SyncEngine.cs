@@ -1204,8 +1204,6 @@ namespace Velvobex.Portable.Synchronization
             logger.Debug("Found {0} rows.", changedData.Count);
 
 
-            var batchData = new SyncTableData();
-            batchData.TableName = table.TableName;
             // Batches are cut at about 128 KB of entity data each.
             batches = changedData.GetBatches(Guid.Empty, 128 * 1024);
 
@@ -1300,8 +1298,6 @@ namespace Velvobex.Portable.Synchronization
 
             logger.Debug("Found {0} rows.", entities.Count);
 
-            var batchData = new SyncTableData();
-            batchData.TableName = table.TableName;
             batches = entities.GetBatches(Guid.Empty, 128 * 1024);
 
             logger.Debug("{0} batches returned.", batches.Length);
@@ -2910,7 +2906,7 @@ namespace Velvobex.Portable.Synchronization
         {
             // Existence is tested against the data table, with every key column compared by
             // parameter.
-            var query = DBQuery.SelectCount().From(table.TableName + SyncEngine.TableSuffix) as DBSelectQuery;
+            var query = DBQuery.SelectCount().From(table.TableName + SyncEngine.TableSuffix);
             query.IgnoreScript = true;
 
             var comparisons = new List<DBComparison>();
@@ -2973,7 +2969,7 @@ namespace Velvobex.Portable.Synchronization
                     var value = entity[column.ColumnName];
                     var param = new DBParameter();
                     param.Value = value;
-                    param.ParameterName = string.Format("p" + parameter);
+                    param.ParameterName = "p" + parameter;
 
                     if (column.DataType == "datetime")
                     {

@@ -16,9 +16,9 @@ namespace Velvobex.Portable.Synchronization
 		/// <summary>
 		/// True only when every bit in the given mask is set; a mask of zero always returns true.
 		/// </summary>
-		public bool IsDeviceFlagSet(DeviceFlags forceSystemSync)
+		public bool IsDeviceFlagSet(DeviceFlags flags)
 		{
-			return (DeviceFlags & forceSystemSync) == forceSystemSync;
+			return (DeviceFlags & flags) == flags;
 		}
 	}
 }

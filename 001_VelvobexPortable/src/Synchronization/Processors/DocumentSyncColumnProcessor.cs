@@ -50,9 +50,9 @@ namespace Velvobex.Portable.Synchronization.Processors
                             documentSyncProvider.RemoveDocument(customerId, idValue);
                     }
 
-                    var oldBytes = (byte[])sourceEntity[byteStreamColumnName];
+                    var documentBytes = (byte[])sourceEntity[byteStreamColumnName];
 
-                    if (oldBytes == null || oldBytes.Length == 0)
+                    if (documentBytes == null || documentBytes.Length == 0)
                     {
                         sourceEntity[sizeColumnName] = null;
                         sourceEntity[checksumColumnName] = null;
@@ -71,7 +71,7 @@ namespace Velvobex.Portable.Synchronization.Processors
                                 tags.Add("FileName", fileName);
                         }
 
-                        var docInfo = documentSyncProvider.AddDocument(customerId, oldBytes, tags);
+                        var docInfo = documentSyncProvider.AddDocument(customerId, documentBytes, tags);
 
                         if (docInfo != null)
                         {
@@ -106,9 +106,7 @@ namespace Velvobex.Portable.Synchronization.Processors
                 if (string.IsNullOrWhiteSpace(identifierValue))
                     return;
 
-                var client = documentSyncProvider;
-
-                var docStream = client.GetDocumentStreamFromIdentifier(customerId, identifierValue);
+                var docStream = documentSyncProvider.GetDocumentStreamFromIdentifier(customerId, identifierValue);
 
                 if (docStream == null)
                     return;
@@ -137,7 +135,7 @@ namespace Velvobex.Portable.Synchronization.Processors
                 if (!clientEntity.HasValue(pathColumnName))
                     return;
 
-                var pathValue = clientEntity[identifierColumnName]?.ToString();
+                var identifierValue = clientEntity[identifierColumnName]?.ToString();
                 var customerId = Guid.Empty;
 
                 if (clientEntity.HasValue("__CustomerId"))
@@ -145,12 +143,12 @@ namespace Velvobex.Portable.Synchronization.Processors
                     customerId = (Guid)clientEntity["__CustomerId"];
                 }
 
-                if (!documentSyncProvider.DocumentExistsForIdentifier(customerId, pathValue))
+                if (!documentSyncProvider.DocumentExistsForIdentifier(customerId, identifierValue))
                     return;
 
                 var fileDataGoingToServer = new byte[0];
 
-                using (var docStream = documentSyncProvider.GetDocumentStreamFromIdentifier(customerId, pathValue))
+                using (var docStream = documentSyncProvider.GetDocumentStreamFromIdentifier(customerId, identifierValue))
                 {
                     if (docStream != null)
                     {

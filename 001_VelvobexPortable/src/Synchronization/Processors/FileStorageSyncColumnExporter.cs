@@ -26,7 +26,7 @@ namespace Velvobex.Portable.Synchronization.Processors
 
         public override void ExportEntity(IEntityConnection connection, Guid instanceId, EntityStub sourceEntity)
         {
-            var destFolderName = configuration.Path;
+            var destinationPath = configuration.Path;
 
             if (configuration.UseDatePathPrefix)
             {
@@ -45,27 +45,27 @@ namespace Velvobex.Portable.Synchronization.Processors
                     }
                 }
 
-                destFolderName += string.Format("\\{0:yyyy-MM}", dateValue);
+                destinationPath += string.Format("\\{0:yyyy-MM}", dateValue);
             }
 
-            destFolderName += string.Format("\\{0}", instanceId);
+            destinationPath += string.Format("\\{0}", instanceId);
 
             if (!string.IsNullOrWhiteSpace(configuration.FileExtension))
-                destFolderName += configuration.FileExtension;
+                destinationPath += configuration.FileExtension;
 
             var columnValue = sourceEntity[ColumnName];
 
             if (columnValue is Stream)
             {
-                fileStorageService.WriteFile(destFolderName, (Stream)columnValue);
+                fileStorageService.WriteFile(destinationPath, (Stream)columnValue);
             }
             else if (columnValue is byte[])
             {
-                fileStorageService.WriteFile(destFolderName, (byte[])columnValue);
+                fileStorageService.WriteFile(destinationPath, (byte[])columnValue);
             }
             else if (columnValue != null)
             {
-                fileStorageService.WriteFile(destFolderName, Encoding.UTF8.GetBytes(columnValue.ToString()));
+                fileStorageService.WriteFile(destinationPath, Encoding.UTF8.GetBytes(columnValue.ToString()));
             }
         }
     }

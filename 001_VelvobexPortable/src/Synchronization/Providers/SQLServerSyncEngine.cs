@@ -62,7 +62,7 @@ namespace Velvobex.Portable.Synchronization.Providers
         /// </summary>
         protected override DBCommand GetLocalDataCommandV1(SyncSchemaTable table)
         {
-            var reservedTableName = table.TableName + TableSuffix;
+            var dataTableName = table.TableName + TableSuffix;
             var sql = "SELECT ";
             foreach (var pkColumn in table.PrimaryKeyColumns)
             {
@@ -79,7 +79,7 @@ namespace Velvobex.Portable.Synchronization.Providers
             {
                 sql += $"[{pkColumn.ColumnName}], ";
             }
-            sql = sql + "[Operation] FROM [" + table.TableName + "_CT] WHERE [SyncStarted] = 1) n LEFT OUTER JOIN [" + reservedTableName + "] d ON ";
+            sql = sql + "[Operation] FROM [" + table.TableName + "_CT] WHERE [SyncStarted] = 1) n LEFT OUTER JOIN [" + dataTableName + "] d ON ";
             foreach (var column in table.PrimaryKeyColumns)
             {
                 sql += $"d.[{column.ColumnName}] = n.[{column.ColumnName}] AND ";
@@ -99,7 +99,7 @@ namespace Velvobex.Portable.Synchronization.Providers
         /// </summary>
         protected override DBCommand GetLocalDataCommandV2(SyncSchemaTable table, long syncCounter)
         {
-            var reservedTableName = table.TableName + TableSuffix;
+            var dataTableName = table.TableName + TableSuffix;
             var sql = "SELECT ";
             foreach (var pkColumn in table.PrimaryKeyColumns)
             {
@@ -114,7 +114,7 @@ namespace Velvobex.Portable.Synchronization.Providers
             {
                 sql += $"[{pkColumn.ColumnName}], ";
             }
-            sql = sql + "[Operation],[SyncCounter] FROM [" + table.TableName + "_CT] WHERE [SyncStarted] = 1 AND [SyncCounter] <= @p1) n LEFT OUTER JOIN [" + reservedTableName + "] d ON ";
+            sql = sql + "[Operation],[SyncCounter] FROM [" + table.TableName + "_CT] WHERE [SyncStarted] = 1 AND [SyncCounter] <= @p1) n LEFT OUTER JOIN [" + dataTableName + "] d ON ";
             foreach (var column in table.PrimaryKeyColumns)
             {
                 sql += $"d.[{column.ColumnName}] = n.[{column.ColumnName}] AND ";
@@ -166,7 +166,6 @@ namespace Velvobex.Portable.Synchronization.Providers
         protected override DBCommand GetUploadOnlyCleanupCommandV1(SyncSchemaTable table)
         {
             var sql = "UPDATE [" + table.TableName + "Raw] SET [__Deleted] = GETUTCDATE() WHERE EXISTS (SELECT 1 FROM [" + table.TableName + "_CT] c WHERE ";
-            var parameters = new List<object>();
             foreach (var column in table.PrimaryKeyColumns)
             {
                 // All key columns are matched against the same log row, so composite keys
@@ -176,7 +175,7 @@ namespace Velvobex.Portable.Synchronization.Providers
             // Trims the final " AND "; with no key columns this cuts into "WHERE " and yields
             // broken SQL.
             sql = sql.Substring(0, sql.Length - 5) + " AND c.[SyncStarted] = 1)";
-            return new DBCommand(sql, parameters.ToArray());
+            return new DBCommand(sql);
         }
 
         protected override DBCommand GetUploadOnlyCleanupCommandV2(SyncSchemaTable table, long syncCounter)

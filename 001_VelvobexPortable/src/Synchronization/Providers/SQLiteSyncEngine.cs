@@ -89,7 +89,7 @@ namespace Velvobex.Portable.Synchronization.Providers {
 
         protected override Query.DBCommand GetLocalDataCommandV1(SyncSchemaTable table)
         {
-            string trackingTableName = table.TableName + TableSuffix;
+            string dataTableName = table.TableName + TableSuffix;
             string commandText = "SELECT DISTINCT ";
 
             foreach (SyncSchemaColumn ssc in table.PrimaryKeyColumns)
@@ -98,7 +98,7 @@ namespace Velvobex.Portable.Synchronization.Providers {
             foreach (SyncSchemaColumn ssc in table.NonPrimaryKeyColumns)
             {
                 if (ssc.ClrType == typeof(byte[]))
-                    commandText += string.Format("case when d.[{0}] is null then null else '{1}' || length(d.[{0}]) end AS [{0}], ", ssc.ColumnName, "*****BLOB*****");
+                    commandText += string.Format("case when d.[{0}] is null then null else '{1}' || length(d.[{0}]) end AS [{0}], ", ssc.ColumnName, EntityBinaryHolder.BlobMarker);
                 else
                     commandText += string.Format("d.[{0}], ", ssc.ColumnName);
             }
@@ -106,7 +106,7 @@ namespace Velvobex.Portable.Synchronization.Providers {
             // LEFT OUTER JOIN keeps change rows whose data row is gone (deletes), so their non-key
             // columns come back as NULL while the key and operation remain. DISTINCT collapses
             // repeated change rows for the same key.
-            commandText += "n.Operation AS [SYS_CHANGE_OPERATION] FROM [" + table.TableName + "_CT] n LEFT OUTER JOIN [" + trackingTableName + "] d ON ";
+            commandText += "n.Operation AS [SYS_CHANGE_OPERATION] FROM [" + table.TableName + "_CT] n LEFT OUTER JOIN [" + dataTableName + "] d ON ";
 
             foreach (SyncSchemaColumn ssc in table.PrimaryKeyColumns)
                 commandText += string.Format("d.[{0}] = n.[{0}] AND ", ssc.ColumnName);
@@ -122,7 +122,7 @@ namespace Velvobex.Portable.Synchronization.Providers {
 
         protected override Query.DBCommand GetLocalDataCommandV2(SyncSchemaTable table, long syncCounter)
         {
-            string trackingTableName = table.TableName + TableSuffix;
+            string dataTableName = table.TableName + TableSuffix;
             string commandText = "SELECT DISTINCT ";
 
             foreach (SyncSchemaColumn ssc in table.PrimaryKeyColumns)
@@ -131,14 +131,14 @@ namespace Velvobex.Portable.Synchronization.Providers {
             foreach (SyncSchemaColumn ssc in table.NonPrimaryKeyColumns)
             {
                 if (ssc.ClrType == typeof(byte[]))
-                    commandText += string.Format("case when d.[{0}] is null then null else '{1}' || length(d.[{0}]) end AS [{0}], ", ssc.ColumnName, "*****BLOB*****");
+                    commandText += string.Format("case when d.[{0}] is null then null else '{1}' || length(d.[{0}]) end AS [{0}], ", ssc.ColumnName, EntityBinaryHolder.BlobMarker);
                 else
                     commandText += string.Format("d.[{0}], ", ssc.ColumnName);
             }
 
             // The _CT ROWID is returned as the change timestamp so the caller can bound later
             // flag, read and cleanup steps by the same counter.
-            commandText += "n.Operation AS [SYS_CHANGE_OPERATION], n.[ROWID] AS [SYS_CHANGE_TIMESTAMP] FROM [" + table.TableName + "_CT] n LEFT OUTER JOIN [" + trackingTableName + "] d ON ";
+            commandText += "n.Operation AS [SYS_CHANGE_OPERATION], n.[ROWID] AS [SYS_CHANGE_TIMESTAMP] FROM [" + table.TableName + "_CT] n LEFT OUTER JOIN [" + dataTableName + "] d ON ";
 
             foreach (SyncSchemaColumn ssc in table.PrimaryKeyColumns)
                 commandText += string.Format("d.[{0}] = n.[{0}] AND ", ssc.ColumnName);
@@ -207,7 +207,6 @@ namespace Velvobex.Portable.Synchronization.Providers {
             // All key columns are matched against the same log row, so composite keys only match
             // rows that were actually logged.
             string commandText = "DELETE FROM [" + table.TableName + "Raw] WHERE EXISTS (SELECT 1 FROM [" + table.TableName + "_CT] c WHERE ";
-            List<object> @params = new List<object>();
             foreach (SyncSchemaColumn ssc in table.PrimaryKeyColumns)
             {
                 commandText +=
@@ -226,7 +225,7 @@ namespace Velvobex.Portable.Synchronization.Providers {
             // Remove the trailing AND...
             commandText = commandText.Substring(0, commandText.Length - 5) + " AND c.[SyncStarted] = 1)";
 
-            return new Query.DBCommand(commandText, @params.ToArray());
+            return new Query.DBCommand(commandText);
         }
 
         protected override Query.DBCommand GetUploadOnlyCleanupCommandV2(SyncSchemaTable table, long syncCounter)
