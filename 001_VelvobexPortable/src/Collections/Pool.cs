@@ -23,7 +23,7 @@ namespace Velvobex.Portable.Collections
 
 		public T Get(string key, Func<T> instanceFactory)
 		{
-			AssertDisposed();
+			ThrowIfDisposed();
 			// The factory runs inside the lock, so a slow factory blocks Put and Clear for every
 			// key.
 			lock (m_bag)
@@ -45,7 +45,7 @@ namespace Velvobex.Portable.Collections
 
 		public void Put(string key, T item)
 		{
-			AssertDisposed();
+			ThrowIfDisposed();
 			lock (m_bag)
 			{
 				if (!m_bag.ContainsKey(key))
@@ -69,7 +69,7 @@ namespace Velvobex.Portable.Collections
 
 		public void Clear(string key)
 		{
-			AssertDisposed();
+			ThrowIfDisposed();
 			lock (m_bag)
 			{
 				if (!m_bag.ContainsKey(key)) return;
@@ -95,7 +95,7 @@ namespace Velvobex.Portable.Collections
 			}
 		}
 
-		private void AssertDisposed()
+		private void ThrowIfDisposed()
 		{
 			if (disposed)
 			{
@@ -110,7 +110,7 @@ namespace Velvobex.Portable.Collections
 		{
 			get
 			{
-				AssertDisposed();
+				ThrowIfDisposed();
 				// This is the number of keys, not the number of pooled instances.
 				return m_bag.Count;
 			}
@@ -126,7 +126,7 @@ namespace Velvobex.Portable.Collections
 
 		public void Dispose()
 		{
-			// Repeat calls do nothing. Clear skips AssertDisposed, so disposal can run it before
+			// Repeat calls do nothing. Clear skips ThrowIfDisposed, so disposal can run it before
 			// the flag is set.
 			if (disposed) return;
 			Clear();

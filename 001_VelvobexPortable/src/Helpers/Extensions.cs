@@ -73,7 +73,7 @@ namespace Velvobex.Portable.Helpers
     public class HmacOneTimePassword
     {
         public const int DefaultNumberOfDigits = 6;
-        private readonly MD5 _hmac;
+        private readonly MD5 _md5;
         private readonly int _numberOfDigits;
 
         public HmacOneTimePassword()
@@ -83,7 +83,7 @@ namespace Velvobex.Portable.Helpers
 
         public HmacOneTimePassword(int numberOfDigits)
         {
-            _hmac = MD5.Create();
+            _md5 = MD5.Create();
             _numberOfDigits = numberOfDigits;
         }
 
@@ -95,7 +95,7 @@ namespace Velvobex.Portable.Helpers
                 counter[i] = (byte)(iterationNumber & 0xFF);
                 iterationNumber >>= 8;
             }
-            return _hmac.ComputeHash(counter);
+            return _md5.ComputeHash(counter);
         }
 
         protected virtual string GetPassword(long iterationNumber)
@@ -106,12 +106,12 @@ namespace Velvobex.Portable.Helpers
             var offset = value[value.Length - 1] & value.Length - 4;
 
             // Eliminates the most significant bit to ensure positive value.
-            var selectedByte =
+            var truncatedCode =
                 ((value[offset] & 0x7F) << 24) |
                 ((value[offset + 1] & 0xFF) << 16) |
                 ((value[offset + 2] & 0xFF) << 8) |
                 (value[offset + 3] & 0xFF);
-            return (selectedByte % (int)Math.Pow(10, _numberOfDigits)).ToString(new String('0', _numberOfDigits));
+            return (truncatedCode % (int)Math.Pow(10, _numberOfDigits)).ToString(new String('0', _numberOfDigits));
         }
     }
 }

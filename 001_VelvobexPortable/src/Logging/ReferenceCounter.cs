@@ -40,8 +40,8 @@ namespace Velvobex.Portable.Logging
         // Counts only; no entries are removed, so the list grows until VerboseStats clears it.
         for (int i = _weakReferences.Count - 1; i >= 0; i--)
         {
-          Tuple<WeakReference, string> caimReference = _weakReferences[i];
-          string typeName = caimReference.Item2;
+          Tuple<WeakReference, string> entry = _weakReferences[i];
+          string typeName = entry.Item2;
           TypeStats typeStats;
           if (!referenceStats.TryGetValue(typeName, out typeStats))
           {
@@ -49,7 +49,7 @@ namespace Velvobex.Portable.Logging
             referenceStats.Add(typeName, typeStats);
           }
           typeStats.Total++;
-          if (caimReference.Item1.IsAlive)
+          if (entry.Item1.IsAlive)
           {
             typeStats.Alive++;
             alive++;
@@ -81,44 +81,44 @@ namespace Velvobex.Portable.Logging
       int limit = _weakReferences.Count;
       for (int i = 0; i < limit; i++)
       {
-        var caimRef = _weakReferences[i];
-        if (caimRef == null) continue;
+        var entry = _weakReferences[i];
+        if (entry == null) continue;
         try
         {
           TypeStats typeStats;
-          if (!referenceStats.TryGetValue(caimRef.Item2, out typeStats))
+          if (!referenceStats.TryGetValue(entry.Item2, out typeStats))
           {
             typeStats = new TypeStats();
-            referenceStats.Add(caimRef.Item2, typeStats);
+            referenceStats.Add(entry.Item2, typeStats);
           }
           typeStats.Total++;
 
           // Dead objects count toward Total but get no detail line.
-          if (!caimRef.Item1.IsAlive) continue;
+          if (!entry.Item1.IsAlive) continue;
           typeStats.Alive++;
 
           // Type names are the short names from GetType().Name, so only these names get a detail
           // line.
-          switch (caimRef.Item2)
+          switch (entry.Item2)
           {
             case "Entity":
-              stats.AppendLine(DescribeEntity(caimRef.Item1.Target)).Append("|");
+              stats.AppendLine(DescribeEntity(entry.Item1.Target)).Append("|");
               break;
             case "ClrObject":
-              stats.Append("ClrObject ").AppendLine(((ClrObject)caimRef.Item1.Target).ToString()).Append("|");
+              stats.Append("ClrObject ").AppendLine(((ClrObject)entry.Item1.Target).ToString()).Append("|");
               break;
             case "MobContentControl":
             case "NumericEntry":
             case "ExtendedEntry":
             case "ListPicker":
             case "ListPickerDialog":
-              stats.Append(caimRef.Item2).Append(": ").AppendLine(GetBindingContext(caimRef.Item1.Target)).Append("|");
+              stats.Append(entry.Item2).Append(": ").AppendLine(GetBindingContext(entry.Item1.Target)).Append("|");
               break;
           }
         }
         catch (Exception ex)
         {
-          stats.AppendLine("Error " + caimRef.Item2 + ": " + ex.Message).Append("|");
+          stats.AppendLine("Error " + entry.Item2 + ": " + ex.Message).Append("|");
         }
       }
       string typeStatsString = string.Join("|", referenceStats.Where(s => s.Value!=null).Select(s => s.Key + ": " + s.Value.Alive + " alive out of " + s.Value.Total));

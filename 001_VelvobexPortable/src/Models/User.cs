@@ -87,9 +87,9 @@ namespace Velvobex.Portable.Models
 		{
 			if (Roles != null)
 			{
-				var user = Roles.Select(r => r.Name).ToList();
-				var req = roles.Select(s => s.Trim()).ToList();
-				return user.Intersect(req).Any();
+				var userRoles = Roles.Select(r => r.Name).ToList();
+				var requestedRoles = roles.Select(s => s.Trim()).ToList();
+				return userRoles.Intersect(requestedRoles).Any();
 			}
 			return false;
 		}
@@ -101,9 +101,9 @@ namespace Velvobex.Portable.Models
 		{
 			if (Roles != null && role != null)
 			{
-				var user = Roles.Select(r => r.Name).ToList();
-				var req = role.Split(',').Select(s => s.Trim()).ToList();
-				return user.Intersect(req).Any();
+				var userRoles = Roles.Select(r => r.Name).ToList();
+				var requestedRoles = role.Split(',').Select(s => s.Trim()).ToList();
+				return userRoles.Intersect(requestedRoles).Any();
 			}
 			return false;
 		}
@@ -114,9 +114,9 @@ namespace Velvobex.Portable.Models
 		{
 			if (Groups == null || group == null)
 				return false;
-			var user = Groups.Select(r => r.Name).ToList();
-			var req = group.Split(',').Select(s => s.Trim()).ToList();
-			return user.Intersect(req).Any();
+			var userGroups = Groups.Select(r => r.Name).ToList();
+			var requestedGroups = group.Split(',').Select(s => s.Trim()).ToList();
+			return userGroups.Intersect(requestedGroups).Any();
 		}
 		/// <summary>
 		/// False when Roles is null.

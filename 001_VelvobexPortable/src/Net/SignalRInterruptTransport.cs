@@ -259,15 +259,15 @@ namespace Velvobex.Portable.Net
                 };
                 try
                 {
-                    var syncEngine = _lifetime.Resolve<IUploadService>();
-                    syncEngine.UploadProgress += uploadProgress;
-                    syncEngine.UploadFinished += uploadFinished;
-                    syncEngine.UploadFailed += uploadFailed;
-                    syncEngine.UploadCanceled += uploadCanceled;
+                    var uploadService = _lifetime.Resolve<IUploadService>();
+                    uploadService.UploadProgress += uploadProgress;
+                    uploadService.UploadFinished += uploadFinished;
+                    uploadService.UploadFailed += uploadFailed;
+                    uploadService.UploadCanceled += uploadCanceled;
                     try
                     {
                         _proxy.Invoke("onCommandResult", connectionId, "String", "Starting database upload.");
-                        syncEngine.BeginUploadDatabase();
+                        uploadService.BeginUploadDatabase();
                         while (!complete)
                         {
                             Task.Delay(2500).GetAwaiter().GetResult();
@@ -280,10 +280,10 @@ namespace Velvobex.Portable.Net
                     }
                     finally
                     {
-                        syncEngine.UploadProgress -= uploadProgress;
-                        syncEngine.UploadFinished -= uploadFinished;
-                        syncEngine.UploadFailed -= uploadFailed;
-                        syncEngine.UploadCanceled -= uploadCanceled;
+                        uploadService.UploadProgress -= uploadProgress;
+                        uploadService.UploadFinished -= uploadFinished;
+                        uploadService.UploadFailed -= uploadFailed;
+                        uploadService.UploadCanceled -= uploadCanceled;
                     }
                 }
                 catch (Exception ex)

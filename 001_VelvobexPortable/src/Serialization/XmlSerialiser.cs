@@ -21,8 +21,8 @@ namespace Velvobex.Portable.Serialization
                     ClrObject currentObj = root;
                     // The top of the stack is always the object that the element being read
                     // attaches to.
-                    Stack<ClrObject> parentList = new Stack<ClrObject>();
-                    parentList.Push(currentObj);
+                    Stack<ClrObject> parentStack = new Stack<ClrObject>();
+                    parentStack.Push(currentObj);
 
                     string currentElementName = null;
 
@@ -38,21 +38,21 @@ namespace Velvobex.Portable.Serialization
                                 // 0 and pops the stack empty, so its attributes land on root. Its
                                 // first child, at depth 1, pushes root back. Moving up pops until
                                 // Count equals Depth.
-                                if (reader.Depth > parentList.Count)
+                                if (reader.Depth > parentStack.Count)
                                 {
-                                    parentList.Push(currentObj);
+                                    parentStack.Push(currentObj);
                                 }
                                 else
                                 {
-                                    while (parentList.Count > reader.Depth)
+                                    while (parentStack.Count > reader.Depth)
                                     {
-                                        currentObj = parentList.Pop();
+                                        currentObj = parentStack.Pop();
                                     }
                                 }
 
-                                if (parentList.Count > 0)
+                                if (parentStack.Count > 0)
                                 {
-                                    ClrObject parent = parentList.Peek();
+                                    ClrObject parent = parentStack.Peek();
 
                                     currentObj = new ClrObject(true);
 
@@ -102,13 +102,13 @@ namespace Velvobex.Portable.Serialization
                                 break;
                             case XmlNodeType.Text:
 
-                                if (!string.IsNullOrWhiteSpace(currentElementName) && parentList.Count > 0)
+                                if (!string.IsNullOrWhiteSpace(currentElementName) && parentStack.Count > 0)
                                 {
                                     string textValue = reader.Value;
 
                                     if (!string.IsNullOrWhiteSpace(textValue))
                                     {
-                                        ClrObject parent = parentList.Peek();
+                                        ClrObject parent = parentStack.Peek();
 
                                         // The field normally holds the empty object made for this
                                         // element, and the text replaces it. For example,

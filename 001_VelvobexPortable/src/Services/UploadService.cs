@@ -73,8 +73,8 @@ namespace Velvobex.Portable.Services
         {
             _cancelled = false;
             _cancellation = new CancellationTokenSource();
-            var provPackageModel = _provisioningService.GetProvisioningInfo();
-            var uploadUrl = provPackageModel.GetHostUrl() + "/Admin/Support/Upload";
+            var provisioningInfo = _provisioningService.GetProvisioningInfo();
+            var uploadUrl = provisioningInfo.GetHostUrl() + "/Admin/Support/Upload";
             string file;
 
             // The connection is opened only to learn the database folder, and it is closed before
@@ -149,7 +149,7 @@ namespace Velvobex.Portable.Services
                                         }
 
                                         response.EnsureSuccessStatusCode();
-                                        var content = await response.Content.ReadAsStringAsync();
+                                        await response.Content.ReadAsStringAsync();
 
                                         if (UploadFinished != null)
                                         {
