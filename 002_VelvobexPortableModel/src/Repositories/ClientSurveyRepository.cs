@@ -494,13 +494,13 @@ where ActualNumberOfItems < RequiredNumberOfItems
                 preferences.Save();
 
                 string format = null;
-                string s;
+                string reference;
 
                 try
                 {
                     format = (string)preferences["AuditReferenceFormat"];
                     // With the default "{0}: {1:0000}", code "ABC" and counter 7 give "ABC: 0007".
-                    s = string.Format(format, preferences["UserCode"], counter);
+                    reference = string.Format(format, preferences["UserCode"], counter);
                 }
                 catch (Exception ex)
                 {
@@ -508,12 +508,12 @@ where ActualNumberOfItems < RequiredNumberOfItems
 
                     // A bad or null format falls back to the user name plus a minute timestamp,
                     // for example "name-202401011230".
-                    s = userName + "-" + DateTime.Now.ToString("yyyyMMddHHmm");
+                    reference = userName + "-" + DateTime.Now.ToString("yyyyMMddHHmm");
                 }
 
-                _loggingService.Info("ClientSurveyRepository", "New survey reference generated. {0}", s);
+                _loggingService.Info("ClientSurveyRepository", "New survey reference generated. {0}", reference);
 
-                return s;
+                return reference;
             }
         }
 
@@ -708,7 +708,7 @@ where ActualNumberOfItems < RequiredNumberOfItems
         /// <summary>
         /// Distinct repeat item indexes under one repeater answer, in ascending order.
         /// </summary>
-        public IList<EntityStub> GetAnswersIndicesForRepeat(Guid headerId, Guid parenAnswerId, bool isSupervisor, Guid? customerId)
+        public IList<EntityStub> GetAnswersIndicesForRepeat(Guid headerId, Guid parentAnswerId, bool isSupervisor, Guid? customerId)
         {
             using (var con = _databaseFactory.GetConnection())
             {
@@ -716,7 +716,7 @@ where ActualNumberOfItems < RequiredNumberOfItems
                                  .Field(DBField.Field(SurveyAnswerTableName, "RepeatableItemIndex"))
                                  .From(SurveyAnswerTableName)
                                  .Where(DBField.Field(SurveyAnswerTableName, "SurveyHeaderId"), Compare.Equals, DBParam.ParamWithValue(headerId))
-                                 .AndWhere(DBField.Field(SurveyAnswerTableName, ParentSurveyAnswerIdFieldName), Compare.Equals, DBParam.ParamWithValue(parenAnswerId))
+                                 .AndWhere(DBField.Field(SurveyAnswerTableName, ParentSurveyAnswerIdFieldName), Compare.Equals, DBParam.ParamWithValue(parentAnswerId))
                                  .OrderBy(SurveyAnswerTableName, "RepeatableItemIndex");
 
                 if (isSupervisor || customerId != null)
@@ -956,8 +956,8 @@ where ActualNumberOfItems < RequiredNumberOfItems
                 var query = DBQuery.SelectAll(SurveyTemplateTableName)
                                  .From(SurveyTemplateTableName)
                                  .WhereAny(
-                                     DBComparison.Compare(DBField.Field(SurveyTemplateTableName, "Status"), Compare.Equals, DBConst.Int32(1)),
-                                     DBComparison.Compare(DBField.Field(SurveyTemplateTableName, "Status"), Compare.Equals, DBConst.Int32(0)))
+                                     DBComparison.Compare(DBField.Field(SurveyTemplateTableName, "Status"), Compare.Equals, DBConst.Int32((int)SurveyTemplateStatus.Published)),
+                                     DBComparison.Compare(DBField.Field(SurveyTemplateTableName, "Status"), Compare.Equals, DBConst.Int32((int)SurveyTemplateStatus.Draft)))
                                  .AndWhere(DBField.Field(SurveyTemplateTableName, "Deleted"), Compare.Is, DBConst.Null())
                                  .AndWhere(DBField.Field(SurveyTemplateTableName, "Product"), Compare.Like, DBParam.ParamWithValue(product + "%"))
                                  .OrderBy(DBField.Field(SurveyTemplateTableName, "Name"), Order.Asc);

@@ -61,7 +61,7 @@ namespace Velvobex.Portable.Model.Repositories
 
                 var dispatcherService = _lifetime.Resolve<IDispatcherService>();
  
-                _lifetime.TryResolve<IXamlService>(out var xaml);
+                _lifetime.TryResolve<IXamlService>(out _);
 
                 // Timers are cleared on the dispatcher thread, queued rather than run inline, so
                 // this call does not block on the UI thread while holding the lock.
@@ -249,14 +249,14 @@ namespace Velvobex.Portable.Model.Repositories
                 }
             }
 
-            var results2 = new char[script.Length];
+            var scriptChars = new char[script.Length];
 
             for (var x = 0; x < script.Length; x++)
             {
-                results2[x] = script[x];
+                scriptChars[x] = script[x];
             }
 
-            return results2;
+            return scriptChars;
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace Velvobex.Portable.Model.Survey
 						var displayColumn = SanitiseIdentifier(clr.GetValueOrDefault("DisplayColumn", ""));
 						if (!String.IsNullOrWhiteSpace(tableName) && !String.IsNullOrWhiteSpace(displayColumn))
 						{
-							var includeInactive = clr.GetValueOrDefault("Multiselect", "False").Equals("true", StringComparison.OrdinalIgnoreCase);
+							var multiselect = clr.GetValueOrDefault("Multiselect", "False").Equals("true", StringComparison.OrdinalIgnoreCase);
 							// Single column: the answer's stored Id is resolved to its display
 							// text with one scalar query against the picker's table.
 							var sql = "[" + tableName + "].[" + displayColumn + "]";
@@ -79,10 +79,10 @@ namespace Velvobex.Portable.Model.Survey
 								}
 							}
 
-							var scope = Bootstrapper.Container.Resolve<IDatabaseFactory>();
-							using (var connection = scope.GetConnection())
+							var databaseFactory = Bootstrapper.Container.Resolve<IDatabaseFactory>();
+							using (var connection = databaseFactory.GetConnection())
 							{
-								if (includeInactive)
+								if (multiselect)
 								{
 									var texts = new List<string>();
 									foreach (var id in answer.Value.ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
@@ -342,7 +342,7 @@ namespace Velvobex.Portable.Model.Survey
 		/// </summary>
 		private static void QuestionListPicker(SurveyAnswerModel model, ClrObject config)
 		{
-			Action<string> delayedSetValue = null;
+			Action<string> reloadOnRelationChange = null;
 
 			model["TableName"] = SanitiseIdentifier(config.GetValueOrDefault("TableName", ""));
 			model["DisplayColumn"] = SanitiseIdentifier(config.GetValueOrDefault("DisplayColumn", ""));
@@ -530,8 +530,8 @@ namespace Velvobex.Portable.Model.Survey
 
 			Action<bool> setEntitiesForDataListPicker = (clearSelection) =>
 			{
-				var scope = Bootstrapper.Container.Resolve<IDatabaseFactory>();
-				using (var connection = scope.GetConnection())
+				var databaseFactory = Bootstrapper.Container.Resolve<IDatabaseFactory>();
+				using (var connection = databaseFactory.GetConnection())
 				{
 					var repositoryContext = Bootstrapper.Container.Resolve<IRepositoryContext>();
 
@@ -628,7 +628,7 @@ namespace Velvobex.Portable.Model.Survey
 					{
 						var answer = model.GetAnswerByQuestionName(valueColumns[j], model.Siblings);
 						if (answer != null)
-							answer.AddPropertyChangedClrHandler("Value", delayedSetValue ?? (delayedSetValue = propertyName =>
+							answer.AddPropertyChangedClrHandler("Value", reloadOnRelationChange ?? (reloadOnRelationChange = propertyName =>
 							{
 								((Action<bool>)model["SetEntitiesForDataListPicker"])(true);
 							}));
@@ -692,7 +692,7 @@ namespace Velvobex.Portable.Model.Survey
 
 				var stringValue = String.Join(",", values);
 				// An empty selection is stored as null, not as an empty string.
-				model.Value = stringValue == "" ? (string)null : stringValue;
+				model.Value = stringValue == "" ? null : stringValue;
 
 				if (model.IsDataBound)
 				{
@@ -722,7 +722,7 @@ namespace Velvobex.Portable.Model.Survey
 					dataListEntity["orderFields"] = model["SortColumn"];
 					dataListEntity["applyQuery"] =
 						(Action<DBSelectQuery, object>)((queryArg, modelArg) => { ((Action<DBSelectQuery>)model["ApplyRelations"])(queryArg); });
-					dataListEntity["isMultiSelect"] = (bool)multiselect;
+					dataListEntity["isMultiSelect"] = multiselect;
 					dataListEntity["selection"] = model.Value;
 					dataListEntity["selectCallback"] = (Action<object>)((data) =>
 					{
@@ -826,7 +826,7 @@ namespace Velvobex.Portable.Model.Survey
 				var sanitised = new List<string>();
 
 				var values = multiselect ? value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) : new[] { value };
-				var valueFound = false;
+				var unmatchedValueFound = false;
 				foreach (var text in values)
 				{
 					Guid temp;
@@ -841,14 +841,14 @@ namespace Velvobex.Portable.Model.Survey
 							sanitised.Add(optionEntity["Value"].ToString());
 						}
 						else
-							valueFound = true;
+							unmatchedValueFound = true;
 					}
 				}
 
 				// If any part matched neither a GUID nor an exact option text, everything is
 				// rebuilt by substring: each option whose lower-cased text occurs in the whole
 				// value is selected. Example: "red, blue" selects the options "red" and "blue".
-				if (valueFound)
+				if (unmatchedValueFound)
 				{
 					sanitised.Clear();
 					value = value.Trim().ToLowerInvariant();
@@ -919,11 +919,11 @@ namespace Velvobex.Portable.Model.Survey
 			{
 				if (model.Survey.ConfigOverride != null)
 				{
-					var jxs = Bootstrapper.Container.Resolve<ISnippetRepository>().GetScriptEngine();
+					var scriptEngine = Bootstrapper.Container.Resolve<ISnippetRepository>().GetScriptEngine();
 					// This copies the survey's ConfigOverride into the script-side SurveyView
 					// options before the section view opens.
-					var optionFunction = jxs.Run("return function(model) { SurveyView.Options = model.Survey.ConfigOverride; }");
-					jxs.CallFunction((JsFunction)optionFunction, model);
+					var optionFunction = scriptEngine.Run("return function(model) { SurveyView.Options = model.Survey.ConfigOverride; }");
+					scriptEngine.CallFunction((JsFunction)optionFunction, model);
 				}
 
 				var nfcQuestion = (string)model["NfcQuestion"];
@@ -1193,7 +1193,7 @@ namespace Velvobex.Portable.Model.Survey
 					["squareThumbnail"] = ((string)model["Type"] != "Signature"),
 					["showDelete"] = false,
 				};
-				scriptEngine.CallFunction((String)"PictureView.Show", arg);
+				scriptEngine.CallFunction("PictureView.Show", arg);
 			});
 
 			model["Remove"] = (Action)delegate ()
@@ -1309,8 +1309,8 @@ namespace Velvobex.Portable.Model.Survey
 					// click and in SetValue.
 					if (model["DocumentId"] != null && (String)model["DocumentId"] != Guid.Empty.ToString() && (String)model["DocumentId"] != "")
 					{
-						var scope = Bootstrapper.Container.Resolve<IDatabaseFactory>();
-						using (var connection = scope.GetConnection())
+						var databaseFactory = Bootstrapper.Container.Resolve<IDatabaseFactory>();
+						using (var connection = databaseFactory.GetConnection())
 						{
 							var document = connection.ExecuteEntity("SELECT * FROM [Document] WHERE [Id] = @p1", Guid.Parse(model["DocumentId"].ToString()));
 							if (document == null)

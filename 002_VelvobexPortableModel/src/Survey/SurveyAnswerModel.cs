@@ -98,7 +98,7 @@ namespace Velvobex.Portable.Model.Survey
             this["LabelMaxHeight"] = 1000;
             Name = string.IsNullOrWhiteSpace(answer.question.Name) ? answer.question.Id.ToString() : answer.question.Name;
             // A null Compulsory on the question counts as not compulsory.
-            Compulsory = (bool)(answer.question.Compulsory != null && answer.question.Compulsory.Value);
+            Compulsory = answer.question.Compulsory != null && answer.question.Compulsory.Value;
             this["ParentSurveyQuestionId"] = answer.question.ParentSurveyQuestionId;
             this["ParentModel"] = parentModel;
             Siblings = siblings;
@@ -473,7 +473,7 @@ namespace Velvobex.Portable.Model.Survey
                 var engine = Bootstrapper.Container.Resolve<ISnippetRepository>().GetScriptEngine();
                 var function = engine.Run(script) as JsFunction;
                 ExpressionEvaluating = true;
-                return ((object)engine.CallFunction(function, new object[] { this, Survey }))?.ToString() == "progress";
+                return engine.CallFunction(function, new object[] { this, Survey })?.ToString() == "progress";
             }
             catch
             {
@@ -732,10 +732,10 @@ namespace Velvobex.Portable.Model.Survey
             }
             else
             {
-                var setValueGuid = dependantModel["SetValue"] as Action<object>;
-                if (setValueGuid != null)
+                var setValueObject = dependantModel["SetValue"] as Action<object>;
+                if (setValueObject != null)
                 {
-                    setValueGuid(null);
+                    setValueObject(null);
                 }
                 else
                 {

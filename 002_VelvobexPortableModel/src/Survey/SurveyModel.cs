@@ -29,7 +29,7 @@ using Velvobex.Portable.Views;
 
 namespace Velvobex.Portable.Model.Survey
 {
-    public partial class SurveyModel
+    public class SurveyModel
     {
         private readonly Guid? _userId;
         
@@ -1390,11 +1390,7 @@ namespace Velvobex.Portable.Model.Survey
         public string GetConfirmArchiveMessage()
         {
             var message = TranslationModel["Survey_ArchiveSurveyMessage|Please confirm you would like to archive the audit and hide it from the device."];
-            IClientSurveyRepository repository = this._surveyRepository;
-            Guid? surveyHeaderId = this.answerHeader.Id;
-            bool incompleteOnly = true;
-            string filter = null;
-            int unarchivedCorrectiveActions = repository.GetCorrectiveActoinsCount(surveyHeaderId, incompleteOnly, filter);
+            int unarchivedCorrectiveActions = _surveyRepository.GetCorrectiveActoinsCount(this.answerHeader.Id, true, null);
 
             if (unarchivedCorrectiveActions > 0)
             {
@@ -1511,7 +1507,7 @@ namespace Velvobex.Portable.Model.Survey
         /// </summary>
         public void EvaluateAutoFill(ClientSurveyHeader surveyHeader, string name)
         {
-            bool blnAful;
+            bool skipWipePrompt;
 
 
             if (this.ViewModel == null)
@@ -1605,7 +1601,7 @@ namespace Velvobex.Portable.Model.Survey
 
             // Evaluate expression
             var answers = this._surveyRepository.GetSurveyHeaderAnswerDictionary(this.Template.Id, surveyHeader.Id);
-            var expression = this._surveyRepository.ParseExpression(this.Template.AutoFillExpression, answers, out var success, out var customFlag);
+            var expression = this._surveyRepository.ParseExpression(this.Template.AutoFillExpression, answers, out var success, out _);
             if (success)
             {
                 if (!string.IsNullOrWhiteSpace(expression))
@@ -1615,8 +1611,8 @@ namespace Velvobex.Portable.Model.Survey
                         if(cfg.autoFillKey != expression)
                         {
                             // Requesting autofill with different expression
-                            var currentAfd = this._surveyRepository.GetAutoFillLookup(this.Template.Id, cfg.autoFillKey);
-                            blnAful = (Convert.ToInt32(currentAfd.CustomFlag) & 2) == 2;
+                            var currentAutoFillLookup = this._surveyRepository.GetAutoFillLookup(this.Template.Id, cfg.autoFillKey);
+                            skipWipePrompt = (Convert.ToInt32(currentAutoFillLookup.CustomFlag) & 2) == 2;
                             Action<bool> callbackAction = (result) =>
                             {
                                 if (!result)
@@ -1631,7 +1627,7 @@ namespace Velvobex.Portable.Model.Survey
                                     redirectToRoot();
                                 }
                             };
-                            if (blnAful)
+                            if (skipWipePrompt)
                             {
                                 callbackAction(true);
                             }
@@ -1740,11 +1736,11 @@ namespace Velvobex.Portable.Model.Survey
                             {
                                 // Tab answers are written without their inner question answers, so
                                 // those are created here before the nested objects are read.
-                                var tabAnswers = _surveyRepository.GetAllQuestionsForTemplateId(this.Template.Id, answer.SurveyQuestionId);
+                                var tabQuestions = _surveyRepository.GetAllQuestionsForTemplateId(this.Template.Id, answer.SurveyQuestionId);
                                 var existingTabAnswers = this._surveyRepository.GetAnswersForChildQuestions(this.answerHeader.Id, answer.SurveyQuestionId, answer?.RepeatableItemIndex);
-                                for (var i = 0; i < tabAnswers.Count; i++)
+                                for (var i = 0; i < tabQuestions.Count; i++)
                                 {
-                                    ClientSurveyQuestion tabQuestion = tabAnswers[i];
+                                    ClientSurveyQuestion tabQuestion = tabQuestions[i];
                                     GetOrCreateAnswer(tabQuestion, null, answer, existingTabAnswers, config);
                                 }
                             }

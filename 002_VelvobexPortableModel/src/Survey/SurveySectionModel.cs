@@ -13,7 +13,7 @@ namespace Velvobex.Portable.Model.Survey
 			}
 			set
 			{
-				this["answer"] = (object) value;
+				this["answer"] = value;
 			}
 		}
 
@@ -25,7 +25,7 @@ namespace Velvobex.Portable.Model.Survey
 			}
 			set
 			{
-				this["models"] = (object) value;
+				this["models"] = value;
 			}
 		}
 
@@ -37,7 +37,7 @@ namespace Velvobex.Portable.Model.Survey
 			}
 			set
 			{
-				this["RepeatableItemIndex"] = (object) value;
+				this["RepeatableItemIndex"] = value;
 			}
 		}
 
@@ -49,7 +49,7 @@ namespace Velvobex.Portable.Model.Survey
 			}
 			set
 			{
-				this["ShowContextMenu"] = (object) value;
+				this["ShowContextMenu"] = value;
 			}
 		}
 
@@ -61,7 +61,7 @@ namespace Velvobex.Portable.Model.Survey
 			}
 			set
 			{
-				this["Opacity"] = (object) value;
+				this["Opacity"] = value;
 			}
 		}
 
