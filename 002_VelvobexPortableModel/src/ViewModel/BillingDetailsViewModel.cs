@@ -62,7 +62,6 @@ namespace Velvobex.Portable.Model.ViewModel {
 		public BillingDetailsViewModel (ILifetimeScope lifetime) : 
 				base(lifetime.Resolve<IDispatcherService>(), lifetime) {
 			_mobileBillingService = lifetime.Resolve<IMobileBillingService>();
-			ISettingRepository settingsRepository = lifetime.Resolve<ISettingRepository>();
 			PageTitle = "Billing";
 			PersonalLicenceText = T["BuyPersonalLicenceText|Personal licence allows for individual use of the app by a single user. If you require multiple users or access to other Velvobex services please use our web portal to enable Business Licence"];
 			BusinessLicenceText = T["BuyBizLicenceText|Business licence allows usage of the app for multiple users who can share data, create reports and integrate with other systems using Velvobex Web API and data gateways."];

@@ -149,7 +149,7 @@ namespace Velvobex.Portable.Model.ViewModel
 							AllowChangePassword = true;
 							IsWorking = false;
 							// Joins the server's validation messages, one per line.
-							string validationErrors = string.Join("\r\n", from v in ((Models.Security.BaseResult)result).ValidationErrors
+							string validationErrors = string.Join("\r\n", from v in result.ValidationErrors
 								select v.Value);
 							pageService.ShowMessage(validationErrors);
 						}

@@ -32,7 +32,7 @@ namespace Velvobex.Portable.Model.ViewModel
         {
             base.OnApplyFilter(query);
             var idField = "Id";
-            var tableField = TableName;
+            var tableName = TableName;
             if (FunctionExists("GetIdField"))
             {
                 // The script's GetIdField may return "Table,Field" to query a different table, or
@@ -45,7 +45,7 @@ namespace Velvobex.Portable.Model.ViewModel
                     if (parts.Length > 1)
                     {
                         idField = parts[1];
-                        tableField = parts[0];
+                        tableName = parts[0];
                     }
                     else
                     {
@@ -54,7 +54,7 @@ namespace Velvobex.Portable.Model.ViewModel
                 }
             }
 
-            query.Where(DBField.Field(tableField, idField), Compare.Equal, DBParam.ParamWithValue(Parameters.Length > 0 ? Parameters[0] : null));
+            query.Where(DBField.Field(tableName, idField), Compare.Equal, DBParam.ParamWithValue(Parameters.Length > 0 ? Parameters[0] : null));
         }
     }
 }

@@ -373,8 +373,8 @@ namespace Velvobex.Portable.Model.ViewModel
         /// <param name="args">params arguments passing</param>
         public object CallGlobalFunction(string function, params object[] args)
         {
-            List<object> argises = new List<object>(args);
-            return ScriptEngine.CallFunction(function, argises.ToArray());
+            List<object> arguments = new List<object>(args);
+            return ScriptEngine.CallFunction(function, arguments.ToArray());
         }
 
         /// <summary>
@@ -399,11 +399,11 @@ namespace Velvobex.Portable.Model.ViewModel
         /// <param name="args">params arguments passing</param>
         public Task CallGlobalFunctionAsync(string function, params object[] args)
         {
-            List<object> argises = new List<object>(args);
+            List<object> arguments = new List<object>(args);
 
             // Unlike the synchronous call, a missing function gives a completed task instead of
             // calling the engine.
-            return ScriptEngine.HasFunction(function) ? ScriptEngine.CallFunctionAsync(function, argises.ToArray()) : Task.FromResult((object)null);
+            return ScriptEngine.HasFunction(function) ? ScriptEngine.CallFunctionAsync(function, arguments.ToArray()) : Task.FromResult((object)null);
         }
 
         /// <summary>

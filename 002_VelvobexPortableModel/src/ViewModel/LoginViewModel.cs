@@ -116,11 +116,11 @@ namespace Velvobex.Portable.Model.ViewModel
 
             // A stored auto-login id skips the form entirely. RememberMe is set so that
             // FinaliseLogon writes the id back and the next start logs in the same way.
-            var autoLogonId = SecurityService.AutoLogin(DeviceInfo.Identifier);
-            if (autoLogonId != null)
+            var autoLoginUser = SecurityService.AutoLogin(DeviceInfo.Identifier);
+            if (autoLoginUser != null)
             {
                 RememberMe = true;
-                var authenticatedUser = await Authenticate(autoLogonId.UserId);
+                var authenticatedUser = await Authenticate(autoLoginUser.UserId);
                 return await Authorise(authenticatedUser);
             }
 
@@ -449,10 +449,10 @@ namespace Velvobex.Portable.Model.ViewModel
                     {
                         // The remembered user is used only when no credentials are typed.
                         // Otherwise it becomes the fallback passed to Authenticate below.
-                        var autoLogonId = SecurityService.AutoLogin(DeviceInfo.Identifier);
-                        if (autoLogonId != null)
+                        var autoLoginUser = SecurityService.AutoLogin(DeviceInfo.Identifier);
+                        if (autoLoginUser != null)
                         {
-                            userId = autoLogonId.UserId;
+                            userId = autoLoginUser.UserId;
                         }
 
                         // The configuration is reloaded on every attempt, so OIDC settings changed
@@ -714,8 +714,7 @@ namespace Velvobex.Portable.Model.ViewModel
                                 }
                                 catch (Exception ex)
                                 {
-                                    var message = string.Empty;
-                                    await _pageService.ShowMessageAsync("Failed to resend activation link. " + message);
+                                    await _pageService.ShowMessageAsync("Failed to resend activation link. ");
                                 }
                             }
                             return new PageRedirect(redirectToPage);

@@ -120,10 +120,10 @@ namespace Velvobex.Portable.Model.ViewModel
 
         private static bool IsBadProvisionRef(Exception ex)
         {
-            var message = ex.GetType().FullName;
-            return message != null &&
-                (message.Contains("Java.IO.EOFException") ||
-                 message.Contains("Java.IO.IOException"));
+            var typeName = ex.GetType().FullName;
+            return typeName != null &&
+                (typeName.Contains("Java.IO.EOFException") ||
+                 typeName.Contains("Java.IO.IOException"));
         }
 
         private async Task Provision(string provisionReference)
@@ -133,20 +133,20 @@ namespace Velvobex.Portable.Model.ViewModel
                 Dictionary<string, string> response;
                 try
                 {
-                    string key = null;
-                    bool noEncrypt = false;
+                    string customerHost = null;
+                    bool insecure = false;
 
                     if (provisionReference.Contains(";"))
                     {
                         var p = provisionReference.Split(new [] {';'});
-                        key = p[1];
+                        customerHost = p[1];
                         provisionReference = p[0];
                         if (p.Length > 2)
                         {
-                            noEncrypt = p[2] == "0";
+                            insecure = p[2] == "0";
                         }
                     }
-                    response = await ProvisioningService.Provision(provisionReference, key, noEncrypt);
+                    response = await ProvisioningService.Provision(provisionReference, customerHost, insecure);
                 }
                 catch (Exception e)
                 {
@@ -237,7 +237,7 @@ namespace Velvobex.Portable.Model.ViewModel
             {
                 return;
             }
-            var task = Provision(data.Text);
+            _ = Provision(data.Text);
         }
 
         protected override void OnConfigureMenu()

@@ -141,7 +141,7 @@ namespace Velvobex.Portable.Model.ViewModel
                         try
                         {
                             string dbFolder = DatabaseFactory.DatabaseFolder();
-                            // The key in SitesKey.cfg is sent with no device id and no force flag
+                            // The key in SitesKey.cfg is sent with no customer host and no insecure flag
                             // to fetch the current site list.
                             string provisionKey = await FileService.ReadText("SitesKey.cfg", dbFolder).ConfigureAwait(false);
                             // Provision reads the device row, so connections are allowed for it
@@ -303,22 +303,22 @@ namespace Velvobex.Portable.Model.ViewModel
                                 Dictionary<string, string> provisionInfo;
                                 try
                                 {
-                                    bool force = false;
-                                    string deviceId = null;
+                                    bool insecure = false;
+                                    string customerHost = null;
                                     // A site key containing ':' is split on '%' into
-                                    // key%deviceId[%flag]. A flag of "0" forces provisioning;
-                                    // "key%dev%0" gives site "key", device "dev", force true.
+                                    // key%customerHost[%flag]. A flag of "0" means insecure;
+                                    // "key%host%0" gives site "key", host "host", insecure true.
                                     if (site.Contains(":"))
                                     {
                                         string[] siteSplit = site.Split('%');
-                                        deviceId = siteSplit.Length > 1 ? siteSplit[1] : null;
+                                        customerHost = siteSplit.Length > 1 ? siteSplit[1] : null;
                                         site = siteSplit[0];
                                         if (siteSplit.Length > 2)
                                         {
-                                            force = siteSplit[2] == "0";
+                                            insecure = siteSplit[2] == "0";
                                         }
                                     }
-                                    provisionInfo = await ProvisioningService.Provision(site, deviceId, force).ConfigureAwait(false);
+                                    provisionInfo = await ProvisioningService.Provision(site, customerHost, insecure).ConfigureAwait(false);
                                 }
                                 catch (Exception ex)
                                 {

@@ -6,6 +6,7 @@ namespace Velvobex.Portable.Model.ViewModel
 
     using Velvobex.Portable.Commands;
     using Velvobex.Portable.Helpers;
+    using Velvobex.Portable.Model.Repositories;
     using Velvobex.Portable.Providers;
     using Velvobex.Portable.Services;
     using Velvobex.Portable.UI;
@@ -154,18 +155,17 @@ namespace Velvobex.Portable.Model.ViewModel
                     {
                         this.IsWorking = true;
 
-                        var authenticated = false;
                         // Throws if the CustomerId setting is missing or not a GUID.
                         Guid customerId = Guid.Parse(this.settingRepository.GetSetting("CustomerId"));
                         var totp = new TimeOneTimePassword();
-                        string password = totp.GetPassword(customerId);
+                        string oneTimePassword = totp.GetPassword(customerId);
 
                         // Access is granted to a Device Manager or Administrator password, or to
                         // the time-based code derived from the customer id.
                         if ((!string.IsNullOrWhiteSpace(this.Password)
-                             && (this.UserRepository.FindUsersByRoleAndPassword("Device Manager", this.Password).Any()
-                                 || this.UserRepository.FindUsersByRoleAndPassword("Administrator", this.Password).Any()))
-                            || (password == this.Password) || authenticated)
+                             && (this.UserRepository.FindUsersByRoleAndPassword(RoleRepository.DeviceManagerRoleName, this.Password).Any()
+                                 || this.UserRepository.FindUsersByRoleAndPassword(RoleRepository.AdministratorRoleName, this.Password).Any()))
+                            || (oneTimePassword == this.Password))
                         {
                             this.IsAuthenticated = true;
                             this.RaisePropertyChanged("IsAuthenticated");
