@@ -123,17 +123,17 @@ namespace Velvobex.Portable.Model.Api
 
                 requestMsg.Content = content;
 
-                using (var task = await client.SendAsync(requestMsg))
+                using (var response = await client.SendAsync(requestMsg))
                 {
                     // A 401 is turned into UnauthorizedAccessException so that Authenticate can
                     // tell a bad sign-in apart from other failures.
-                    if (task.StatusCode == HttpStatusCode.Unauthorized)
+                    if (response.StatusCode == HttpStatusCode.Unauthorized)
                         throw new UnauthorizedAccessException();
 
-                    task.EnsureSuccessStatusCode();
+                    response.EnsureSuccessStatusCode();
 
-                    ExtractCookiesAndAddToContainer(task);
-                    var result = await task.Content.ReadAsStringAsync();
+                    ExtractCookiesAndAddToContainer(response);
+                    var result = await response.Content.ReadAsStringAsync();
                     // Interface result types are deserialized into the concrete type the container
                     // resolves for them.
                     if (typeof(TR).IsInterface)
@@ -175,14 +175,14 @@ namespace Velvobex.Portable.Model.Api
 
                 requestMsg.Content = content;
 
-                using (var task = await client.SendAsync(requestMsg))
+                using (var response = await client.SendAsync(requestMsg))
                 {
-                    if (task.StatusCode == HttpStatusCode.Unauthorized)
+                    if (response.StatusCode == HttpStatusCode.Unauthorized)
                         throw new UnauthorizedAccessException();
 
-                    task.EnsureSuccessStatusCode();
+                    response.EnsureSuccessStatusCode();
 
-                    ExtractCookiesAndAddToContainer(task);
+                    ExtractCookiesAndAddToContainer(response);
 
                     return;
                 }

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 namespace Velvobex.Portable.Model.Api
 {
     /// <summary>
-    /// The class is named ServerIntegrationApi although the file is ServerCallbacksApi. The route
-    /// it uses is /ServerIntegration/Callback.
+    /// The route it uses is /ServerIntegration/Callback.
     /// </summary>
     public class ServerIntegrationApi : ClientService
     {

@@ -57,9 +57,7 @@ namespace Velvobex.Portable.Model.Repositories
 		public DeviceInfo GetServerDevice()
 		{
 			var device = scope.Resolve<IDeviceService>().GetDeviceInfo();
-			// The value -1 is cast straight into the enum to mark the server device. The shown
-			// code defines no enum member for it.
-			device.ClientType = (SyncDeviceType)(-1);
+			device.ClientType = SyncDeviceType.Server;
 			device.IsAuthorised = true;
 			device.IsVelvobexDevice = true;
 

@@ -58,11 +58,11 @@ namespace Velvobex.Portable.Model.Services
 			DeviceInfo deviceInfo = this.GetDeviceInfo();
 			if (deviceInfo == null || string.IsNullOrWhiteSpace(deviceInfo.Configuration))
 				return;
-			foreach (string str in deviceInfo.Configuration.Split(';'))
+			foreach (string entry in deviceInfo.Configuration.Split(';'))
 			{
-				string[] strArray = str.Split('=');
-				if (strArray.Length == 2 && !string.IsNullOrWhiteSpace(strArray[0]))
-					this._settingRepository.SetSetting(strArray[0], strArray[1]);
+				string[] keyValue = entry.Split('=');
+				if (keyValue.Length == 2 && !string.IsNullOrWhiteSpace(keyValue[0]))
+					this._settingRepository.SetSetting(keyValue[0], keyValue[1]);
 			}
 
 			Bootstrapper.Container.Resolve<ILoggingService>().Reset();
@@ -88,11 +88,11 @@ namespace Velvobex.Portable.Model.Services
 			{
 				if (entityConnection.TableExists("velvobex_Device"))
 				{
-					Guid result;
-					if (!Guid.TryParse(this._settingRepository.GetSetting("CustomerId"), out result))
-						result = Guid.Empty;
+					Guid customerId;
+					if (!Guid.TryParse(this._settingRepository.GetSetting("CustomerId"), out customerId))
+						customerId = Guid.Empty;
 					var deviceByIdentifier =
-						this._deviceRepository.GetDeviceByIdentifier(result, deviceInfo.Identifier);
+						this._deviceRepository.GetDeviceByIdentifier(customerId, deviceInfo.Identifier);
 					if (deviceByIdentifier != null)
 					{
 						deviceInfo = deviceByIdentifier;
@@ -121,7 +121,7 @@ namespace Velvobex.Portable.Model.Services
 		public override void Reset()
 		{
 			base.Reset();
-			this._cachedDeviceInfo = (DeviceInfo) null;
+			this._cachedDeviceInfo = null;
 		}
 
 		public void RehashDeviceId(string hash)
@@ -140,15 +140,14 @@ namespace Velvobex.Portable.Model.Services
 			var entities = connection.ExecuteEntities<EntityStub>(new DBCommand(query,
 				CommandType.GetEntities, new object[0])).ToArray<EntityStub>();
 			var columns = new List<object>();
-			if ((entities.Any<EntityStub>() ? entities.First<EntityStub>() : (EntityStub) null) != null)
+			if ((entities.Any<EntityStub>() ? entities.First<EntityStub>() : null) != null)
 			{
 				foreach (var key in entities.First<EntityStub>().GetProperties().ToArray<string>())
 				{
 					var width = 100;
 					foreach (var entityStub in entities)
 					{
-						var index = key;
-						var cellValue = entityStub[index];
+						var cellValue = entityStub[key];
 						if (cellValue != null)
 						{
 							if (cellValue.ToString().Length*10 > width)
@@ -156,12 +155,12 @@ namespace Velvobex.Portable.Model.Services
 							if (cellValue is EntityBinaryHolder)
 								cellValue = ((EntityBinaryHolder) cellValue).GetBinary(connection);
 							if (cellValue is byte[] && ((byte[]) cellValue).Length > 128)
-								entityStub[index] = (object) ("<img src=\"data:image/jpeg;base64, " +
-								                              Convert.ToBase64String((byte[]) cellValue) + " \" />");
+								entityStub[key] = "<img src=\"data:image/jpeg;base64, " +
+								                              Convert.ToBase64String((byte[]) cellValue) + " \" />";
 						}
 					}
 
-					columns.Add((object) new
+					columns.Add(new
 					{
 						name = key,
 						label = key
@@ -176,10 +175,10 @@ namespace Velvobex.Portable.Model.Services
 			};
 			var serializerSettings = new JsonSerializerSettings();
 			serializerSettings.ReferenceLoopHandling = ReferenceLoopHandling.Serialize;
-			serializerSettings.Converters.Add((JsonConverter) new Jint.Native.ExpandoObjectConverter());
-			serializerSettings.Converters.Add((JsonConverter) new Jint.Native.EntityStubConverter());
-			serializerSettings.Converters.Add((JsonConverter) new Jint.Native.ClrObjectConverter());
-			return JsonConvert.SerializeObject((object) value, serializerSettings);
+			serializerSettings.Converters.Add(new Jint.Native.ExpandoObjectConverter());
+			serializerSettings.Converters.Add(new Jint.Native.EntityStubConverter());
+			serializerSettings.Converters.Add(new Jint.Native.ClrObjectConverter());
+			return JsonConvert.SerializeObject(value, serializerSettings);
 		}
 	}
 }

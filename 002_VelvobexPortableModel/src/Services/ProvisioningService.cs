@@ -35,11 +35,11 @@ namespace Velvobex.Portable.Model.Services
 			var provisionHost = EnvironmentUrlHelper.ServerUrl ?? "http" + (insecure ? "" : "s") + "://provision.example";
 			var prefix = ExtractCustomerPrefix(reference);
 			var provisionInfo = new Dictionary<string, string>();
-			string str;
+			string response;
 
 			if (prefix == null)
 			{
-				str = await this._transport.Get<string>(
+				response = await this._transport.Get<string>(
 					string.Format(provisionUrl, provisionHost, reference, DateTime.Now.Ticks));
 			}
 			else
@@ -65,7 +65,7 @@ namespace Velvobex.Portable.Model.Services
 					ClientType = deviceInfo.ClientType
 				};
 
-				str = await this._transport.Post<BaseDeviceInfo, string>(
+				response = await this._transport.Post<BaseDeviceInfo, string>(
 					string.Format(
 						provisionUrl,
 						"http" + (insecure ? "" : "s") + "://" + customerHost,
@@ -73,7 +73,7 @@ namespace Velvobex.Portable.Model.Services
 						DateTime.Now.Ticks),
 					baseDeviceInfo);
 
-				if (string.IsNullOrEmpty(str))
+				if (string.IsNullOrEmpty(response))
 				{
 					return null;
 				}
@@ -82,7 +82,7 @@ namespace Velvobex.Portable.Model.Services
 				provisionInfo.Add("Url", url);
 			}
 
-			foreach (var keyValue in str.Split(';'))
+			foreach (var keyValue in response.Split(';'))
 			{
 				var keyValuePair = keyValue.Split('=');
 				if (keyValuePair.Length == 2 && !string.IsNullOrWhiteSpace(keyValuePair[0]) && keyValuePair[0] != "Url")
@@ -141,12 +141,12 @@ namespace Velvobex.Portable.Model.Services
 			Uri uri;
 			if (Uri.TryCreate(provisioningInfo.Url, UriKind.Absolute, out uri))
 				provisioningInfo.Reference = uri.Host;
-			foreach (var key in provisionInfo.Keys.Where<string>((Func<string, bool>) (k => k != "Url")))
+			foreach (var key in provisionInfo.Keys.Where(k => k != "Url"))
 				_settingRepository.SetSetting(key, provisionInfo[key]);
 
 			SetValue("DefaultProvisioningInfo", provisioningInfo);
 			_settingRepository.SetSetting("log", "Error");
-			if (_settingRepository.GetSetting("CustomerId", (string) null) == null)
+			if (_settingRepository.GetSetting("CustomerId", null) == null)
 				_settingRepository.SetSetting("CustomerId", Guid.Empty.ToString());
 		}
 	}

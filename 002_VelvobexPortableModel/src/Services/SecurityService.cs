@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Velvobex.Portable.Infrastructure;
 using Velvobex.Portable.Logging;
 using Velvobex.Portable.Model.Api;
+using Velvobex.Portable.Model.Repositories;
 using Velvobex.Portable.Models;
 using Velvobex.Portable.Models.Security;
 using Velvobex.Portable.Repositories;
@@ -159,7 +160,7 @@ namespace Velvobex.Portable.Model.Services
 			// Populate user roles and groups
 			_userRepository.PopulateUserRolesAndGroups(user);
 
-			if (user.RoleNames.Contains("Deny Mobile Client"))
+			if (user.RoleNames.Contains(RoleRepository.DenyMobileClientRoleName))
 			{
 				return new UserAuthenticated
 				{
