@@ -190,7 +190,7 @@ namespace Velvobex.Portable.UI.Controls
 				if (newV > oldV || control.AllowBackwards)
 				{
 
-					var rect = new Rectangle(0, 0, (control.Width * (double)newV), control.Height);
+					var rect = new Rectangle(0, 0, (control.Width * newV), control.Height);
 
 					// Snapping to the old width first makes the 500 ms animation start from the
 					// previous value, even if a layout pass moved the box.
@@ -239,7 +239,7 @@ namespace Velvobex.Portable.UI.Controls
 
 			// Every size change redraws the bar at the current progress without animation, using
 			// the same percentage rule.
-			_box.Layout(new Rectangle(0, 0, (Width * (double)progressValue), Height));
+			_box.Layout(new Rectangle(0, 0, (Width * progressValue), Height));
 		}
 	}
 }

@@ -70,7 +70,7 @@ namespace Velvobex.Portable.UI.Controls
         public static readonly BindableProperty IsMultiselectProperty = BindableProperty.Create(nameof(IsMultiselect), typeof(bool), typeof(ListPicker), false, BindingMode.TwoWay, null, (bindable, value, newValue) => ((ListPicker)bindable).Bind());
         public static readonly BindableProperty IsInlineProperty = BindableProperty.Create(nameof(IsInline), typeof(bool), typeof(ListPicker), false, BindingMode.TwoWay, null, (bindable, value, newValue) => ((ListPicker)bindable).Bind());
         public static readonly BindableProperty HintProperty = BindableProperty.Create(nameof(Hint), typeof(string), typeof(ListPicker), null, BindingMode.TwoWay, null, (bindable, value, newValue) => ((ListPicker)bindable).Bind());
-        private static readonly Color _blueColor = (Color)Application.Current.Resources["ForegroundBrandingColor"];
+        private static readonly Color _brandingColor = (Color)Application.Current.Resources["ForegroundBrandingColor"];
 
         public static readonly BindableProperty ItemColourPropertyProperty = BindableProperty.Create(nameof(ItemColourProperty), typeof(string), typeof(ListPicker), null, BindingMode.TwoWay, null, null);
 
@@ -364,7 +364,7 @@ namespace Velvobex.Portable.UI.Controls
 
             BackgroundColor = Color.Silver;
             var itemTemplate = GetItemTemplate(false);
-            var poppedPage = new ListPickerDialog(ItemsSource.Cast<object>().Select(i =>
+            var pickerDialog = new ListPickerDialog(ItemsSource.Cast<object>().Select(i =>
             {
                 var val = GetItemValue(i);
                 return new PickerItem
@@ -378,13 +378,13 @@ namespace Velvobex.Portable.UI.Controls
 
             if (IsMultiselect)
             {
-                poppedPage.SelectionChanged += PickerDialogOnSelectionChanged;
+                pickerDialog.SelectionChanged += PickerDialogOnSelectionChanged;
             }
             else
             {
-                poppedPage.SelectedItemChanged += PickerDialogOnSelectedItemChanged;
+                pickerDialog.SelectedItemChanged += PickerDialogOnSelectedItemChanged;
             }
-            poppedPage.Closing += PickerDialogOnClosing;
+            pickerDialog.Closing += PickerDialogOnClosing;
             try
             {
                 _isNavigating = true;
@@ -392,7 +392,7 @@ namespace Velvobex.Portable.UI.Controls
                 // Precondition: Application.Current.MainPage must be a NavigationPage, or the cast
                 // throws. PushAsync completes once the page is shown, so the pressed colour is
                 // reset then, not when the dialog closes.
-                await ((NavigationPage)Application.Current.MainPage).PushAsync(poppedPage);
+                await ((NavigationPage)Application.Current.MainPage).PushAsync(pickerDialog);
             }
             finally { _isNavigating = false; }
             BackgroundColor = Color.Transparent;
@@ -558,11 +558,11 @@ namespace Velvobex.Portable.UI.Controls
                      expandedToggle.SetBinding(ToggleButtonEx.ButtonTextProperty, dp == null ? "Item" : "Item." + dp, converter: new TextToGlyphConverter());
                      if (ItemColourProperty != null)
                      {
-                         expandedToggle.SetBinding(ToggleButtonEx.PrimaryColorProperty, "Item." + ItemColourProperty, converter: new StringToColorConverter(_blueColor));
+                         expandedToggle.SetBinding(ToggleButtonEx.PrimaryColorProperty, "Item." + ItemColourProperty, converter: new StringToColorConverter(_brandingColor));
                      }
                      else
                      {
-                         expandedToggle.PrimaryColor = _blueColor;
+                         expandedToggle.PrimaryColor = _brandingColor;
                      }
                      return expandedToggle;
                  });

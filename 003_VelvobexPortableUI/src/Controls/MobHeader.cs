@@ -186,7 +186,6 @@ namespace Velvobex.Portable.UI.Controls
 
 		private void BackButtonOnClicked(object sender, EventArgs e)
 		{
-			var topPadding = GetTopPadding();
 		}
 
 		private async void BurgerMenuButtonOnClicked(object sender, EventArgs e)

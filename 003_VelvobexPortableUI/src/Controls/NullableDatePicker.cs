@@ -76,8 +76,8 @@ namespace Velvobex.Portable.UI.Controls {
         }
 
         static void OnPlaceholderPropertyChanged(BindableObject bindable, object oldValue, object newValue) {
-            var timePicker = (NullableDatePicker)bindable;
-            timePicker.Placeholder = (string)newValue;
+            var picker = (NullableDatePicker)bindable;
+            picker.Placeholder = (string)newValue;
         }
 
         public string Placeholder {

@@ -1169,7 +1169,7 @@ namespace Velvobex.Portable.UI.Controls
         {
             var isReadOnly = (question["IsReadOnly"] as bool?) ?? false;
 
-            var stack = new Grid
+            var containerGrid = new Grid
             {
                 Padding = new Thickness(0, 10, 0, 0),
                 ColumnSpacing = 0,
@@ -1202,7 +1202,7 @@ namespace Velvobex.Portable.UI.Controls
                 Padding = new Thickness(10, 0, 0, 0),
                 Children = { number, label }
             };
-            stack.Children.Add(labelStack);
+            containerGrid.Children.Add(labelStack);
             Grid.SetColumnSpan(labelStack, 2);
 
             {
@@ -1227,7 +1227,7 @@ namespace Velvobex.Portable.UI.Controls
                     }
                 );
 
-                stack.Children.Add(buttonAdd, 0, 2);
+                containerGrid.Children.Add(buttonAdd, 0, 2);
             }
 
             // The header of each section has ClassId "Header" with a child "NumLabel".
@@ -1333,10 +1333,10 @@ namespace Velvobex.Portable.UI.Controls
             // [sections].
             repeater.SetBinding(RepeaterView<ClrObject>.ItemsSourceProperty, "[sections]", BindingMode.TwoWay);
 
-            stack.Children.Add(repeater, 0, 1);
+            containerGrid.Children.Add(repeater, 0, 1);
             Grid.SetColumnSpan(repeater, 2);
 
-            return stack;
+            return containerGrid;
         }
 
         /// <summary>
@@ -1704,18 +1704,18 @@ namespace Velvobex.Portable.UI.Controls
                 );
                 grid.Children.Add(button, 0, 0);
             }
-            Label label1 = new Label();
-            label1.SetBinding(Label.TextProperty, "[Lat]");
-            Label label2 = new Label();
-            label2.SetBinding(Label.TextProperty, "[Lon]");
+            Label latLabel = new Label();
+            latLabel.SetBinding(Label.TextProperty, "[Lat]");
+            Label lonLabel = new Label();
+            lonLabel.SetBinding(Label.TextProperty, "[Lon]");
             // The longitude label comes before the latitude label.
             var stackLayout = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
                 Children =
                 {
-                    label2,
-                    label1,
+                    lonLabel,
+                    latLabel,
                 },
                 Spacing= 14
             };
@@ -1807,11 +1807,11 @@ namespace Velvobex.Portable.UI.Controls
             // directly.
             for (var index = 0; index < ((ObservableCollection<ClrObject>)question["Options"]).Count; index++)
             {
-                var button = ((ObservableCollection<ClrObject>)question["Options"])[index];
+                var option = ((ObservableCollection<ClrObject>)question["Options"])[index];
 
                 // Colour, when set, must be hex text that Color.FromHex accepts. Otherwise the
                 // branding colour is used.
-                Color color = button["Colour"] == null ? ForegroundBrandingColor : Color.FromHex(button["Colour"].ToString());
+                Color color = option["Colour"] == null ? ForegroundBrandingColor : Color.FromHex(option["Colour"].ToString());
 
                 var buttonControl = new Button
                 {
@@ -1830,33 +1830,33 @@ namespace Velvobex.Portable.UI.Controls
                     // Glyph buttons use twice the question's font size, so a size of 14 becomes
                     // 28.
                     buttonControl.FontSize = (double)question["FontSize"] * 2;
-                    buttonControl.Text = (string)TextToGlyphConverter.ObjectToGlyph(button["Text"]);
+                    buttonControl.Text = (string)TextToGlyphConverter.ObjectToGlyph(option["Text"]);
                 }
                 else
                 {
                     buttonControl.FontAttributes = FontAttributes.Bold;
                     buttonControl.FontSize = (double)question["FontSize"];
-                    buttonControl.Text = (string)button["Text"];
+                    buttonControl.Text = (string)option["Text"];
                 }
 
-                string action = button["Action"] as string;
-                if (button["Reset"] != null)
+                string action = option["Action"] as string;
+                if (option["Reset"] != null)
                 {
-                    action = action + "|" + (button["Reset"])?.ToString();
+                    action = action + "|" + (option["Reset"])?.ToString();
                 }
-                if (button["ConfirmationMessage"] != null)
+                if (option["ConfirmationMessage"] != null)
                 {
-                    action = action + "|" + (button["ConfirmationMessage"])?.ToString();
+                    action = action + "|" + (option["ConfirmationMessage"])?.ToString();
                 }
 
-                var eventToScript = new EventToCommand
+                var eventToCommand = new EventToCommand
                 {
                     EventName = "Clicked",
                     CommandName = "Click",
                     CommandParameter = action
                 };
 
-                Interaction.SetBehaviors(buttonControl, new BehaviorCollection { eventToScript });
+                Interaction.SetBehaviors(buttonControl, new BehaviorCollection { eventToCommand });
 
                 grid.Children.Add(buttonControl, vertical ? 0 : index, vertical ? index : 0);
             }

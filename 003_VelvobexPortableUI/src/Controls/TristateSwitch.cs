@@ -83,7 +83,7 @@ namespace Velvobex.Portable.UI.Controls
                 SetValue(TristateLeftTextProperty, value);
                 // The buttons are assigned after the base constructor, so a callback firing before
                 // then would reach a null button here.
-                _leftLabel.Text = value;
+                _leftButton.Text = value;
             }
         }
 
@@ -93,7 +93,7 @@ namespace Velvobex.Portable.UI.Controls
             set
             {
                 SetValue(TristateRightTextProperty, value);
-                _rightLabel.Text = value;
+                _rightButton.Text = value;
             }
         }
 
@@ -103,7 +103,7 @@ namespace Velvobex.Portable.UI.Controls
             set
             {
                 SetValue(FontSizeProperty, value);
-                _leftLabel.FontSize = _rightLabel.FontSize = value;
+                _leftButton.FontSize = _rightButton.FontSize = value;
             }
         }
 
@@ -113,7 +113,7 @@ namespace Velvobex.Portable.UI.Controls
             set
             {
                 SetValue(FontAttributesProperty, value);
-                _leftLabel.FontAttributes = _rightLabel.FontAttributes = value;
+                _leftButton.FontAttributes = _rightButton.FontAttributes = value;
             }
         }
 
@@ -125,8 +125,8 @@ namespace Velvobex.Portable.UI.Controls
             handler?.Invoke(this, EventArgs.Empty);
         }
 
-        private readonly Button _leftLabel;
-        private readonly Button _rightLabel;
+        private readonly Button _leftButton;
+        private readonly Button _rightButton;
         private readonly Grid _container;
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace Velvobex.Portable.UI.Controls
                 }
             };
 
-            _leftLabel = new Button
+            _leftButton = new Button
             {
                 Text = TristateLeftText,
                 FontSize = FontSize,
@@ -161,9 +161,9 @@ namespace Velvobex.Portable.UI.Controls
                 BorderWidth = 0
             };
 
-            _leftLabel.Clicked += LeftTapped;
+            _leftButton.Clicked += LeftTapped;
 
-            _rightLabel = new Button
+            _rightButton = new Button
             {
                 Text = TristateRightText,
                 FontSize = FontSize,
@@ -176,10 +176,10 @@ namespace Velvobex.Portable.UI.Controls
                 BorderWidth = 0
             };
 
-            _rightLabel.Clicked += RightTapped;
+            _rightButton.Clicked += RightTapped;
 
-            _container.Children.Add(_leftLabel, 0, 0);
-            _container.Children.Add(_rightLabel, 1, 0);
+            _container.Children.Add(_leftButton, 0, 0);
+            _container.Children.Add(_rightButton, 1, 0);
             HeightRequest = 40;
             VerticalOptions = LayoutOptions.Center;
             Content = _container;
@@ -245,28 +245,28 @@ namespace Velvobex.Portable.UI.Controls
         {
             if (!tristate.HasValue)
             {
-                _leftLabel.BackgroundColor = _rightLabel.BackgroundColor = IsEnabled ? OffStateBackgroundColor : DisabledOffStateBackgroundColor;
-                _leftLabel.TextColor = _rightLabel.TextColor = IsEnabled ? OffStateTextColor : DisabledOffStateTextColor;
+                _leftButton.BackgroundColor = _rightButton.BackgroundColor = IsEnabled ? OffStateBackgroundColor : DisabledOffStateBackgroundColor;
+                _leftButton.TextColor = _rightButton.TextColor = IsEnabled ? OffStateTextColor : DisabledOffStateTextColor;
             }
             else
             {
-                _leftLabel.BackgroundColor = tristate.Value ?
+                _leftButton.BackgroundColor = tristate.Value ?
                     IsEnabled ? OnStateBackgroundColor : DisabledOnStateBackgroundColor
                     :
                     IsEnabled ? OffStateBackgroundColor : DisabledOffStateBackgroundColor;
 
-                _leftLabel.TextColor = tristate.Value ?
+                _leftButton.TextColor = tristate.Value ?
                     IsEnabled ? OnStateTextColor : DisabledOnStateTextColor
                     :
                     IsEnabled ? OffStateTextColor : DisabledOffStateTextColor;
 
 
-                _rightLabel.BackgroundColor = tristate.Value ?
+                _rightButton.BackgroundColor = tristate.Value ?
                     IsEnabled ? OffStateBackgroundColor : DisabledOffStateBackgroundColor
                     :
                     IsEnabled ? OnStateBackgroundColor : DisabledOnStateBackgroundColor;
 
-                _rightLabel.TextColor = tristate.Value ?
+                _rightButton.TextColor = tristate.Value ?
                     IsEnabled ? OffStateTextColor : DisabledOffStateTextColor
                     :
                     IsEnabled ? OnStateTextColor : DisabledOnStateTextColor;

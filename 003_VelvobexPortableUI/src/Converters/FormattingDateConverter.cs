@@ -24,14 +24,12 @@ namespace Velvobex.Portable.UI.Converters
 			DateTime dt;
 			if (value is DateTime)
 			{
-				var temp = (DateTime)value;
-				dt = temp;
+				dt = (DateTime)value;
 
 			}
 			else if (value is DateTimeOffset)
 			{
-				var temp = (DateTimeOffset)value;
-				dt = temp.DateTime;
+				dt = ((DateTimeOffset)value).DateTime;
 
 			}
 			else

@@ -198,9 +198,9 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
             }
             else if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove)
             {
-                foreach (var newItem in e.OldItems)
+                foreach (var oldItem in e.OldItems)
                 {
-                    ((ImageLayer)newItem).Points.CollectionChanged -= OnPointsCollectionChanged;
+                    ((ImageLayer)oldItem).Points.CollectionChanged -= OnPointsCollectionChanged;
                 }
             }
 
@@ -462,7 +462,7 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
 
             // The hit radius is 256 screen-scaled units divided by the zoom. At Scale 2 that is
             // 128 image units. The first marker in layer order within range wins.
-            var closePoint = IsPointCloseToAnyInList(ImagePoint.FromSKPoint(_clickedPoint), Layers.Where(l => l.Visible).SelectMany(l => l.Points), 256 / Scale);
+            var closePoint = FindPointNear(ImagePoint.FromSKPoint(_clickedPoint), Layers.Where(l => l.Visible).SelectMany(l => l.Points), 256 / Scale);
             if (_selectedPoint != null)
             {
                 if (closePoint == _selectedPoint)
@@ -488,7 +488,7 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
             }
         }
 
-        private ImagePoint IsPointCloseToAnyInList(ImagePoint targetPoint, IEnumerable<ImagePoint> pointList, float threshold)
+        private ImagePoint FindPointNear(ImagePoint targetPoint, IEnumerable<ImagePoint> pointList, float threshold)
         {
             foreach (var point in pointList)
             {
@@ -552,45 +552,45 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
 
         private void CanvasViewOnPaintSurface(object sender, SKPaintSurfaceEventArgs args)
         {
-            SKCanvas _skiaCanvas = args.Surface.Canvas;
-            _skiaCanvas.Clear();
+            SKCanvas canvas = args.Surface.Canvas;
+            canvas.Clear();
 
             if (_image == null) return;
 
             var surfaceRect = args.Info;
-            _skiaCanvas.Translate(surfaceRect.Width / 2f, surfaceRect.Height / 2f);
+            canvas.Translate(surfaceRect.Width / 2f, surfaceRect.Height / 2f);
 
             var imageRect = _image.CullRect;
 
             // Fit scale: the smaller of the width and height ratios, so the whole image fits. For
             // example, a 2000x1000 image on an 800x1200 surface gives 800/2000 = 0.4.
             var scaleH = Math.Min(surfaceRect.Width / imageRect.Width, surfaceRect.Height / imageRect.Height);
-            _skiaCanvas.Scale(scaleH);
+            canvas.Scale(scaleH);
 
-            _skiaCanvas.Translate(-imageRect.MidX, -imageRect.MidY);
+            canvas.Translate(-imageRect.MidX, -imageRect.MidY);
 
             // This matrix is captured before the user Scale is applied. ZoomPicture uses it to
             // turn the pinch origin into canvas units.
-            _canvasTranslateMatrix = _skiaCanvas.TotalMatrix;
+            _canvasTranslateMatrix = canvas.TotalMatrix;
 
-            _skiaCanvas.Scale(Scale);
+            canvas.Scale(Scale);
 
             // The X,Y pan is added afterwards with PostConcat, in device pixels. Inverting this
             // matrix then maps a touch location to image coordinates.
-            _canvasTransformationMatrix = _skiaCanvas.TotalMatrix;
+            _canvasTransformationMatrix = canvas.TotalMatrix;
 
             // X and Y are in device pixels, but the picture is drawn inside the scaled canvas, so
             // they are divided by the total scale. For example, ScaleX 2 and X 100 shift the
             // picture by 50 image units, which is 100 pixels on screen.
-            var scaleXFixTranslationX = X / _skiaCanvas.TotalMatrix.ScaleX;
-            var scaleYFixTranslationY = Y / _skiaCanvas.TotalMatrix.ScaleY;
+            var scaleXFixTranslationX = X / canvas.TotalMatrix.ScaleX;
+            var scaleYFixTranslationY = Y / canvas.TotalMatrix.ScaleY;
 
             var translateMx = SKMatrix.CreateTranslation(scaleXFixTranslationX, scaleYFixTranslationY);
 
 
             _canvasTransformationMatrix = _canvasTransformationMatrix.PostConcat(SKMatrix.CreateTranslation(X, Y));
 
-            _skiaCanvas.DrawPicture(_image, ref translateMx);
+            canvas.DrawPicture(_image, ref translateMx);
 
 
             //Draw the Point list
@@ -628,7 +628,7 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
 
                 using var paint = new SKPaint();
                 var color = SKColors.Black;
-                var result = SKColor.TryParse(point.Color, out color);
+                SKColor.TryParse(point.Color, out color);
 
                 if (_selectedPoint == point)
                 {
@@ -650,8 +650,8 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
                     {
                         // The very long line spans the visible area at any zoom and pan. Both
                         // lines cross at the icon's anchor point.
-                        _skiaCanvas.DrawLine(-100000, initialMatrixForTheIcon.TransY + halfHeight, 200000, initialMatrixForTheIcon.TransY + halfHeight, line);
-                        _skiaCanvas.DrawLine(initialMatrixForTheIcon.TransX + halfWidth, -100000, initialMatrixForTheIcon.TransX + halfWidth, 200000, line);
+                        canvas.DrawLine(-100000, initialMatrixForTheIcon.TransY + halfHeight, 200000, initialMatrixForTheIcon.TransY + halfHeight, line);
+                        canvas.DrawLine(initialMatrixForTheIcon.TransX + halfWidth, -100000, initialMatrixForTheIcon.TransX + halfWidth, 200000, line);
                     }
                 }
 
@@ -666,14 +666,14 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
                     linePainter.StrokeWidth = 20 * AlternateIconScale;
                     using (var line = linePainter)
                     {
-                        _skiaCanvas.DrawLine(point.AlternateX + translateMx.TransX, point.AlternateY + translateMx.TransY, point.X + translateMx.TransX, point.Y + translateMx.TransY, line);
+                        canvas.DrawLine(point.AlternateX + translateMx.TransX, point.AlternateY + translateMx.TransY, point.X + translateMx.TransX, point.Y + translateMx.TransY, line);
                     }
 
                     var textPainter = new SKPaint { Style = SKPaintStyle.StrokeAndFill, Color = SKColors.Black, StrokeWidth = 20 * AlternateIconScale, TextSize = 250 * AlternateIconScale };
                     textPainter.TextAlign = SKTextAlign.Center;
                     using (var text = textPainter)
                     {
-                        _skiaCanvas.DrawText(point.Text, point.AlternateX + translateMx.TransX + halfWidth, point.AlternateY + translateMx.TransY + halfHeight * 3, text);
+                        canvas.DrawText(point.Text, point.AlternateX + translateMx.TransX + halfWidth, point.AlternateY + translateMx.TransY + halfHeight * 3, text);
                     }
 
                 }
@@ -681,24 +681,23 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
 
                 // The icon is drawn last in each loop so it lies above its crosshairs, leader line
                 // and label.
-                _skiaCanvas.DrawPicture(iconPicture, ref initialMatrixForTheIcon, paint);
+                canvas.DrawPicture(iconPicture, ref initialMatrixForTheIcon, paint);
             }
             if (path != null)
             {
-                SKPaint _drawPainter = new SKPaint
+                using var drawPainter = new SKPaint
                 {
                     Style = SKPaintStyle.Stroke,
                     Color = SKColors.Black,
                     StrokeWidth = 5,
                     TextSize = 10
                 };
-                using var drawPainter = _drawPainter;
                 // The path is drawn with the image transform, including the picture's pan, like
                 // the markers.
-                _skiaCanvas.ResetMatrix();
+                canvas.ResetMatrix();
                 var drawMatrix = _canvasTransformationMatrix;
-                _skiaCanvas.SetMatrix(drawMatrix);
-                _skiaCanvas.DrawPath(path, drawPainter);
+                canvas.SetMatrix(drawMatrix);
+                canvas.DrawPath(path, drawPainter);
             }
         }
     }
