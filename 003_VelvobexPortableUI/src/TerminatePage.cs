@@ -38,7 +38,7 @@ namespace Velvobex.Portable.UI
             };
 
 
-            var descriptionLabel = new Label()
+            var titleLabel = new Label()
             {
                 TextColor = Color.White,
                 FontAttributes = FontAttributes.Bold,
@@ -48,9 +48,9 @@ namespace Velvobex.Portable.UI
             };
             // The binding path passes a key and its fallback text, separated by '|', to the view
             // model's indexer T.
-            descriptionLabel.SetBinding(Label.TextProperty, "T[TerminatePageTitle|Application Update]");
+            titleLabel.SetBinding(Label.TextProperty, "T[TerminatePageTitle|Application Update]");
 
-            var title = new Label()
+            var signLabel = new Label()
             {
                 TextColor = Color.White,
                 FontAttributes = FontAttributes.Bold,
@@ -58,7 +58,7 @@ namespace Velvobex.Portable.UI
                 HorizontalOptions = LayoutOptions.Center,
                 HorizontalTextAlignment = TextAlignment.Center
             };
-            title.SetBinding(Label.TextProperty, "T[TerminatePageSign|The application has been updated\nPlease quit the app as per instructions and open again]");
+            signLabel.SetBinding(Label.TextProperty, "T[TerminatePageSign|The application has been updated\nPlease quit the app as per instructions and open again]");
 
             var step1 = new Label()
             {
@@ -87,8 +87,8 @@ namespace Velvobex.Portable.UI
                 TextColor = Color.White, Text = "\ueac0", FontFamily = "icomoon", FontSize = 40,
                 HorizontalOptions = LayoutOptions.Center
             }, 0, 2, 1, 2);
-            layoutGrid.Children.Add(descriptionLabel, 0, 2, 2, 3);
-            layoutGrid.Children.Add(title, 0, 2, 3, 4);
+            layoutGrid.Children.Add(titleLabel, 0, 2, 2, 3);
+            layoutGrid.Children.Add(signLabel, 0, 2, 3, 4);
             //HOME/SWIPE
             layoutGrid.Children.Add(new Label
             {

@@ -76,9 +76,9 @@ namespace Velvobex.Portable.UI.Services
             // set chosen here.
             var options = fromLibrary ? Options.LibraryOptions : Options.CameraOptions;
 
-            var timerInfo = $"FromLib: {fromLibrary}, multiple: {multiple}, XE: {options.UseXamarinEssentials}, Recompress: {options.AllowRecompress}, Rotate: {options.TryFixRotation} ";
-            OutputDiagnostics($"GetPicture start. {timerInfo}");
-            Logger.Info($"GetPicture start. {timerInfo}");
+            var settingsInfo = $"FromLib: {fromLibrary}, multiple: {multiple}, XE: {options.UseXamarinEssentials}, Recompress: {options.AllowRecompress}, Rotate: {options.TryFixRotation} ";
+            OutputDiagnostics($"GetPicture start. {settingsInfo}");
+            Logger.Info($"GetPicture start. {settingsInfo}");
 
             // Sync is stopped before any picker opens; the finally block below restarts it whether
             // the capture succeeds or throws.

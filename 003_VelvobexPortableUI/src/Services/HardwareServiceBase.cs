@@ -22,7 +22,7 @@ namespace Velvobex.Portable.UI.Services
         /// Captured when the class is first used, so app uptime is measured from then, not from
         /// process start.
         /// </summary>
-        private static readonly DateTime StarTime = DateTime.UtcNow;
+        private static readonly DateTime StartTime = DateTime.UtcNow;
 
         public abstract SyncDeviceType GetDeviceType();
 
@@ -105,7 +105,7 @@ namespace Velvobex.Portable.UI.Services
         {
             return new DeviceTelemetry
             {
-                AppUpTime = (DateTime.UtcNow.Subtract(StarTime)).ToString("d'd 'h'h 'm'm 's's'"),
+                AppUpTime = (DateTime.UtcNow.Subtract(StartTime)).ToString("d'd 'h'h 'm'm 's's'"),
                 DeviceUpTime = TimeSpan.FromMilliseconds(Environment.TickCount).ToString("d'd 'h'h 'm'm 's's'"),
                 OsVersion = Device.RuntimePlatform + " " + OsVersion(),
                 AppVersion = AppVersion(),

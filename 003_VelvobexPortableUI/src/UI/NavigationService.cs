@@ -266,8 +266,8 @@ namespace Velvobex.Portable.UI.UI
                 string url = ViewPage.Current.Url;
                 // The popped page's URL is read before the pop so it can be handed to the model of
                 // the page we return to in OnRefresh.
-                var currentPage = await _mainPage.PopAsync(true);
-                var oldViewPage = currentPage as ViewPage;
+                var poppedPage = await _mainPage.PopAsync(true);
+                var oldViewPage = poppedPage as ViewPage;
                 if (oldViewPage != null)
                 {
                     oldModel = oldViewPage.ViewModel;
@@ -275,7 +275,7 @@ namespace Velvobex.Portable.UI.UI
 
                 // Clearing the binding context detaches the popped view from its model before the
                 // model is unloaded and cleaned up.
-                currentPage.BindingContext = null;
+                poppedPage.BindingContext = null;
 
                 // Unload, then dispose of the old page and model
                 if (oldModel != null)
@@ -477,7 +477,7 @@ namespace Velvobex.Portable.UI.UI
                 arguments.AddRange(args);
             }
 
-            IScriptEngine snippet = _snippetRepository.GetScriptEngine();
+            IScriptEngine scriptEngine = _snippetRepository.GetScriptEngine();
             if (formStub.Type == "report")
             {
                 // Reports get the id appended a second time and are not dispatched to any page
@@ -488,7 +488,7 @@ namespace Velvobex.Portable.UI.UI
             {
                 // The form's own script decides which dialog page renders it; an unrecognised
                 // non-null type navigates nowhere and raises no error.
-                string formType = snippet.CallFunction($"{formStub.FriendlyName}.GetFormType") as string;
+                string formType = scriptEngine.CallFunction($"{formStub.FriendlyName}.GetFormType") as string;
 
                 if (formType != null)
                 {
@@ -496,7 +496,7 @@ namespace Velvobex.Portable.UI.UI
                     if (formType == "ListDialog")
                     {
                         //This variable checks whether a list form retains selected elements.
-                        var isRetained = snippet.CallFunction($"{formStub.FriendlyName}.RetainListElement") as string;
+                        var isRetained = scriptEngine.CallFunction($"{formStub.FriendlyName}.RetainListElement") as string;
                         var retainBooleanExists = !String.IsNullOrEmpty(isRetained);
                         bool retainList;
                         var tryParse = Boolean.TryParse(isRetained, out retainList);

@@ -28,19 +28,17 @@ namespace Velvobex.Portable.UI.UI
 
             if (content == null) return null;
 
-            var page = popupLayout;
-
-            if (page.Content == null || popupLayout.Content == null) return null;
+            if (popupLayout.Content == null) return null;
 
             popupLayout.ShowPopup(content, Constraint.Constant(0), Constraint.Constant(0), Constraint.RelativeToParent((p) =>
             {
-                return (double) p.Width;
+                return p.Width;
             }), Constraint.RelativeToParent((p) =>
             {
-                return (double) p.Height;
+                return p.Height;
             }));
 
-            (popupLayout.Content as VisualElement).InputTransparent = page.Content.InputTransparent = false;
+            popupLayout.Content.InputTransparent = false;
 
             return popupLayout;
         }

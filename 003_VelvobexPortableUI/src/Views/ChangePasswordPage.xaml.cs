@@ -20,7 +20,7 @@ namespace Velvobex.Portable.UI.Views
         {
 // Bound to CurrentPassword. Masked like the two new-password fields and disabled while IsWorking
 // is true, so input cannot change during a request.
-var entryPreVerificationCode = new Entry()
+var entryCurrentPassword = new Entry()
 {
     WidthRequest = 300,
     TextColor = Color.Black,
@@ -31,9 +31,9 @@ var entryPreVerificationCode = new Entry()
 };
 // Binding paths of the form T[key|text] index T with a key and fallback text. "L" and "U" passed
 // to StringCaseConverter select the case applied to the result.
-entryPreVerificationCode.SetBinding(Entry.PlaceholderProperty, new Binding("T[ChangePassword_CurrentPasswordPlaceholder|Current Password]", converter: new StringCaseConverter("L")));
-entryPreVerificationCode.SetBinding(Entry.TextProperty, new Binding("CurrentPassword", mode: BindingMode.TwoWay));
-entryPreVerificationCode.SetBinding(Entry.IsEnabledProperty, new Binding("IsWorking", mode: BindingMode.OneWay, converter: new NegatingBooleanConverter()));
+entryCurrentPassword.SetBinding(Entry.PlaceholderProperty, new Binding("T[ChangePassword_CurrentPasswordPlaceholder|Current Password]", converter: new StringCaseConverter("L")));
+entryCurrentPassword.SetBinding(Entry.TextProperty, new Binding("CurrentPassword", mode: BindingMode.TwoWay));
+entryCurrentPassword.SetBinding(Entry.IsEnabledProperty, new Binding("IsWorking", mode: BindingMode.OneWay, converter: new NegatingBooleanConverter()));
 
 var entryPassword = new Entry()
 {
@@ -81,13 +81,13 @@ var entriesGrid = new Grid
     }
 };
 
-entriesGrid.Children.Add(entryPreVerificationCode, 1, 0);
+entriesGrid.Children.Add(entryCurrentPassword, 1, 0);
 entriesGrid.Children.Add(entryPassword, 1, 1);
 entriesGrid.Children.Add(entryConfirmPassword, 1, 2);
 
 var buttons = new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.Center, Spacing = 15 };
 
-var registerButton = new Button
+var submitButton = new Button
 {
     HeightRequest = 40,
     WidthRequest = 140,
@@ -99,15 +99,15 @@ var registerButton = new Button
     BackgroundColor = (Color)Application.Current.Resources["ForegroundBrandingColor"]
 };
 
-registerButton.SetBinding(Button.TextProperty, new Binding("T[ChangePassword_ChangePasswordButton|Submit]", converter: new StringCaseConverter("U")));
+submitButton.SetBinding(Button.TextProperty, new Binding("T[ChangePassword_ChangePasswordButton|Submit]", converter: new StringCaseConverter("U")));
 // Submit is enabled only through AllowChangePassword, not through IsWorking, so the view model has
 // to clear that flag itself while a change is running.
-registerButton.SetBinding(Button.IsEnabledProperty, new Binding("AllowChangePassword"));
+submitButton.SetBinding(Button.IsEnabledProperty, new Binding("AllowChangePassword"));
 // EventToCommand routes Clicked to the bound command, because the button's own Command property is
 // not used.
-var registerCommand = new EventToCommand { EventName = "Clicked" };
-registerCommand.SetBinding(EventToCommand.CommandProperty, "ChangePasswordCommand");
-Interaction.SetBehaviors(registerButton, new BehaviorCollection { registerCommand });
+var changePasswordCommand = new EventToCommand { EventName = "Clicked" };
+changePasswordCommand.SetBinding(EventToCommand.CommandProperty, "ChangePasswordCommand");
+Interaction.SetBehaviors(submitButton, new BehaviorCollection { changePasswordCommand });
 
 var cancelButton = new Button
 {
@@ -126,7 +126,7 @@ Interaction.SetBehaviors(cancelButton, new BehaviorCollection { cancelCommand })
 cancelButton.SetBinding(Button.TextProperty, new Binding("T[Global_Cancel|Cancel]", converter: new StringCaseConverter("U")));
 cancelButton.SetBinding(Button.IsEnabledProperty, new Binding("IsWorking", mode: BindingMode.OneWay, converter: new NegatingBooleanConverter()));
 
-buttons.Children.Add(registerButton);
+buttons.Children.Add(submitButton);
 buttons.Children.Add(cancelButton);
 
 // On iOS the entries are wrapped in a ScrollView so they can still be reached when the keyboard

@@ -32,7 +32,7 @@ namespace Velvobex.Portable.UI.Views
                 }
             };
 
-            var registerButton = new Button
+            var confirmButton = new Button
             {
                 HeightRequest = 40,
                 WidthRequest = 140,
@@ -46,11 +46,11 @@ namespace Velvobex.Portable.UI.Views
             };
             // Confirm is enabled only by AllowRegister. Unlike the entries, neither button is
             // bound to IsWorking.
-            registerButton.SetBinding(Button.IsEnabledProperty, new Binding("AllowRegister"));
-            registerButton.SetBinding(Button.TextProperty, new Binding("T[RegisterUser_ConfirmButton|Confirm]", converter: new StringCaseConverter("U")));
+            confirmButton.SetBinding(Button.IsEnabledProperty, new Binding("AllowRegister"));
+            confirmButton.SetBinding(Button.TextProperty, new Binding("T[RegisterUser_ConfirmButton|Confirm]", converter: new StringCaseConverter("U")));
             var confirmCommand = new EventToCommand { EventName = "Clicked" };
             confirmCommand.SetBinding(EventToCommand.CommandProperty, "ConfirmCommand");
-            Interaction.SetBehaviors(registerButton, new BehaviorCollection { confirmCommand });
+            Interaction.SetBehaviors(confirmButton, new BehaviorCollection { confirmCommand });
 
             var cancelButton = new Button
             {
@@ -70,7 +70,7 @@ namespace Velvobex.Portable.UI.Views
             Interaction.SetBehaviors(cancelButton, new BehaviorCollection { cancelCommand });
 
             var buttons = new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.Center,  Spacing = 20};
-            buttons.Children.Add(registerButton);
+            buttons.Children.Add(confirmButton);
             buttons.Children.Add(cancelButton);
 
             // As on the password page, iOS gets a ScrollView so the keyboard cannot hide the

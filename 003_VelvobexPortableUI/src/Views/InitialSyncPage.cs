@@ -57,16 +57,16 @@ namespace Velvobex.Portable.UI.Views
             progressMessageLabel.SetBinding(VisualElement.IsVisibleProperty, "SyncInProgress", BindingMode.Default);
             progressMessageLabel.SetBinding(Label.TextProperty, "SyncMessage", BindingMode.Default);
 
-            var subHeaderLabel = new StackLayout
+            var syncProgressPanel = new StackLayout
             {
                 Orientation = StackOrientation.Vertical,
                 Children = { progressStackLayout, progressMessageLabel },
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
             };
-            subHeaderLabel.SetBinding(VisualElement.IsVisibleProperty, "SyncInProgress", BindingMode.Default);
+            syncProgressPanel.SetBinding(VisualElement.IsVisibleProperty, "SyncInProgress", BindingMode.Default);
             LayoutGrid.Children.Add(firstTimeLabel, 0, 1);
-            LayoutGrid.Children.Add(subHeaderLabel, 0, 1);
+            LayoutGrid.Children.Add(syncProgressPanel, 0, 1);
 
             ActivityIndicator.RemoveBinding(VisualElement.IsVisibleProperty);
         }

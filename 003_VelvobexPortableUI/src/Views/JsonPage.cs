@@ -22,14 +22,14 @@ namespace Velvobex.Portable.UI.Views
         {
             string json = null;
             string url = Parameters[2] + (Parameters[1] != null ? Parameters[1] : "");
-            string commanHeader = Parameters.Length > 4 ? (Parameters[3] != null ? Parameters[3].ToString() : null) : null;
+            string headerText = Parameters.Length > 4 ? (Parameters[3] != null ? Parameters[3].ToString() : null) : null;
 
             using (var client = new WebClient())
             {
                 client.Headers.Add("Content-Type", "application/json");
-                if (!string.IsNullOrWhiteSpace(commanHeader) && commanHeader != "null")
+                if (!string.IsNullOrWhiteSpace(headerText) && headerText != "null")
                 {
-                    var headers = commanHeader.Split(';');
+                    var headers = headerText.Split(';');
                     foreach (var h in headers)
                     {
                         var headerNameValue = h.Split(':');
@@ -123,8 +123,8 @@ namespace Velvobex.Portable.UI.Views
                         parent.Children.Add(labelStack);
                     }
 
-                    var innerParent = (JArray)obj["values"];
-                    AddValues(parent, innerParent);
+                    var values = (JArray)obj["values"];
+                    AddValues(parent, values);
                 }
                 else if (obj.ContainsKey("script"))
                 {
@@ -153,11 +153,11 @@ namespace Velvobex.Portable.UI.Views
                 }
                 else
                 {
-                    var labelStack = new Grid();
+                    var valueRow = new Grid();
 
-                    labelStack.ColumnDefinitions = new ColumnDefinitionCollection();
-                    labelStack.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
-                    labelStack.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+                    valueRow.ColumnDefinitions = new ColumnDefinitionCollection();
+                    valueRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+                    valueRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
 
                     var label = new Label
                     {
@@ -168,7 +168,7 @@ namespace Velvobex.Portable.UI.Views
                     };
                     label.SetValue(Grid.ColumnProperty, 0);
                     label.SetValue(Grid.RowProperty, 0);
-                    labelStack.Children.Add(label);
+                    valueRow.Children.Add(label);
 
                     label = new Label
                     {
@@ -177,9 +177,9 @@ namespace Velvobex.Portable.UI.Views
                     };
                     label.SetValue(Grid.ColumnProperty, 1);
                     label.SetValue(Grid.RowProperty, 0);
-                    labelStack.Children.Add(label);
+                    valueRow.Children.Add(label);
 
-                    parent.Children.Add(labelStack);
+                    parent.Children.Add(valueRow);
                 }
             }
         }

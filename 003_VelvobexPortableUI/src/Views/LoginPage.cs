@@ -11,7 +11,7 @@ namespace Velvobex.Portable.UI.Views
         /// Kept as a field because OnSizeAllocated switches its orientation after construction; it
         /// holds the inner button row and the forgotten-password button.
         /// </summary>
-        private readonly StackLayout _button2Stack;
+        private readonly StackLayout _outerButtonStack;
 
         public LoginPage()
         {
@@ -110,7 +110,7 @@ namespace Velvobex.Portable.UI.Views
             grid.Children.Add(rememberMeLayout, 1, 3);
 
             var innerButtonStack = BuildInnerButtonStack();
-            _button2Stack = BuildOuterButtonStack(innerButtonStack);
+            _outerButtonStack = BuildOuterButtonStack(innerButtonStack);
 
             // On iOS the form is wrapped in a ScrollView so the taller iOS row spacing can still
             // be reached when the form overflows its area.
@@ -128,7 +128,7 @@ namespace Velvobex.Portable.UI.Views
 
             // Goes below the form in row 3, so it must not overlap the rows 1 to 2 span used
             // above.
-            LayoutGrid.Children.Add(_button2Stack, 0, 3);
+            LayoutGrid.Children.Add(_outerButtonStack, 0, 3);
         }
 
         /// <summary>
@@ -283,11 +283,11 @@ namespace Velvobex.Portable.UI.Views
             {
                 // Puts the forgotten-password button beside the inner row of sign-in, register and
                 // sign-up buttons instead of below it.
-                _button2Stack.Orientation = StackOrientation.Horizontal;
+                _outerButtonStack.Orientation = StackOrientation.Horizontal;
             }
             else
             {
-                _button2Stack.Orientation = StackOrientation.Vertical;
+                _outerButtonStack.Orientation = StackOrientation.Vertical;
             }
 
             // The orientation is set before the base call, so the layout pass that follows already

@@ -60,7 +60,7 @@ namespace Velvobex.Portable.UI.Views
             cancelButton.SetBinding(Button.TextProperty, "T[Global_Cancel|Cancel]", converter: new StringCaseConverter("U"));
             cancelButton.SetBinding(IsEnabledProperty, "IsWorking", converter: new NegatingBooleanConverter());
 
-            var spacer = new StackLayout
+            var buttonStack = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
                 Spacing = 20,
@@ -73,19 +73,19 @@ namespace Velvobex.Portable.UI.Views
                 }
             };
 
-            return spacer;
+            return buttonStack;
         }
 
         protected override View GetContent(View layout)
         {
-            var layoutGrid = new StackLayout
+            var formStack = new StackLayout
             {
                 Padding = 8,
                 Spacing = 15,
                 VerticalOptions = LayoutOptions.Center
             };
 
-            var countryCodeSpacer = new StackLayout
+            var phoneRow = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
                 VerticalOptions = LayoutOptions.Center,
@@ -95,21 +95,21 @@ namespace Velvobex.Portable.UI.Views
 
             // Country code and mobile number share one row; both use numeric entries with length
             // limits of 3 and 11.
-            countryCodeSpacer.Children.Add(
+            phoneRow.Children.Add(
                 GetEntry("T[RegisterUser_PhoneNumberCountryCodeEntryPlaceholder|int code]",
                 "PhoneNumberCountryCode",
                 width: 110,
                 maxLength: 3,
                 numeric: true));
 
-            countryCodeSpacer.Children.Add(
+            phoneRow.Children.Add(
                 GetEntry("T[RegisterUser_PhoneNumberEntryPlaceholder|mobile number]",
                 "PhoneNumber",
                 width: 200,
                 maxLength: 11,
                 numeric: true));
 
-            layoutGrid.Children.Add(
+            formStack.Children.Add(
                 GetEntry("T[RegisterUser_EmailEntryPlaceholder|email]",
                 "Email",
                 width: 320,
@@ -117,15 +117,15 @@ namespace Velvobex.Portable.UI.Views
                 numeric: false,
                 keyboard: Keyboard.Email));
 
-            layoutGrid.Children.Add(countryCodeSpacer);
+            formStack.Children.Add(phoneRow);
 
-            layoutGrid.Children.Add(GetEntry("T[RegisterUser_FullNameEntryPlaceholder|full name]",
+            formStack.Children.Add(GetEntry("T[RegisterUser_FullNameEntryPlaceholder|full name]",
                 "FullName",
                 width: 320,
                 maxLength: 100,
                 numeric: false));
 
-            layoutGrid.Children.Add(
+            formStack.Children.Add(
                 GetEntry("T[RegisterUser_PasswordEntryPlaceholder|password]",
                 "Password",
                 width: 320,
@@ -133,7 +133,7 @@ namespace Velvobex.Portable.UI.Views
                 maxLength: 100,
                 numeric: false));
 
-            layoutGrid.Children.Add(
+            formStack.Children.Add(
                 GetEntry("T[RegisterUser_PasswordConfirmEntryPlaceholder|confirm password]",
                 "PasswordConfirm",
                 width: 320,
@@ -162,12 +162,12 @@ namespace Velvobex.Portable.UI.Views
                 // Content does not expand in height. iOS hack
                 grid.Children.Add(new ScrollView
                 {
-                    Content = layoutGrid
+                    Content = formStack
                 }, 0, 1);
             }
             else
             {
-                grid.Children.Add(layoutGrid, 0, 1);
+                grid.Children.Add(formStack, 0, 1);
             }
 
             grid.Children.Add(GetButtonStack(), 0, 2);

@@ -132,7 +132,7 @@ namespace Velvobex.Portable.UI.Views
 
         private static Grid GetTermsStack()
         {
-            var termsClickLabel = new Button
+            var termsButton = new Button
             {
                 VerticalOptions = LayoutOptions.Center,
                 Text = "terms and conditions",
@@ -144,10 +144,10 @@ namespace Velvobex.Portable.UI.Views
 
             var showTermsCommand = new EventToCommand
             {
-                EventName = nameof(termsClickLabel.Clicked)
+                EventName = nameof(termsButton.Clicked)
             };
             showTermsCommand.SetBinding(EventToCommand.CommandProperty, "ShowTermsCommand");
-            Interaction.SetBehaviors(termsClickLabel, new BehaviorCollection {
+            Interaction.SetBehaviors(termsButton, new BehaviorCollection {
                 showTermsCommand
             });
 
@@ -176,7 +176,7 @@ namespace Velvobex.Portable.UI.Views
 
             // No row or column is given, so the label lands in cell (0,0).
             termsStack.Children.Add(new Label{ Text = Device.RuntimePlatform == Device.Android ? "ACCEPT" : "accept", FontSize = 14,  VerticalOptions = LayoutOptions.Center});
-            termsStack.Children.Add(termsClickLabel,1,0);
+            termsStack.Children.Add(termsButton,1,0);
             termsStack.Children.Add(accepted,2,0);
             return termsStack;
         }

@@ -13,7 +13,7 @@ namespace Velvobex.Portable.UI.Views
         /// StartClickCommand. Assumes BindingContext is a SitesViewModel, otherwise the cast
         /// throws.
         /// </summary>
-        void Button_Clicked(object sender, EventArgs e)
+        void ListView_ItemTapped(object sender, EventArgs e)
         {
             ((Model.ViewModel.SitesViewModel)BindingContext).StartClickCommand.Execute(((MobListView)sender).SelectedItem);
         }
@@ -56,7 +56,7 @@ namespace Velvobex.Portable.UI.Views
             // string indexing.
             var template = new DataTemplate(() =>
             {
-                var holidayIcon = new Label
+                var iconLabel = new Label
                 {
                     FontFamily = "icomoon",
                     FontSize = 40,
@@ -64,7 +64,7 @@ namespace Velvobex.Portable.UI.Views
                     VerticalOptions = LayoutOptions.Center,
                     InputTransparent = true
                 };
-                holidayIcon.SetBinding(Label.TextProperty, "[Icon]");
+                iconLabel.SetBinding(Label.TextProperty, "[Icon]");
 
 
                 var siteNameLabel = new Label
@@ -105,7 +105,7 @@ namespace Velvobex.Portable.UI.Views
                 };
 
                 // The icon spans both rows; name and description stack in the second column.
-                cellGrid.Children.Add(holidayIcon, 0, 1, 0, 2);
+                cellGrid.Children.Add(iconLabel, 0, 1, 0, 2);
                 cellGrid.Children.Add(siteNameLabel, 1, 2, 0, 1);
                 cellGrid.Children.Add(descriptionLabel, 1, 2, 1, 2);
 
@@ -124,7 +124,7 @@ namespace Velvobex.Portable.UI.Views
            
 
             listView.SetBinding(ItemsView<Cell>.ItemsSourceProperty, "Sites");
-            listView.ItemTapped += Button_Clicked;
+            listView.ItemTapped += ListView_ItemTapped;
 
             
             grid.Children.Add(new MobHeader(), 0, 0);

@@ -30,23 +30,23 @@ namespace Velvobex.Portable.UI.Views
             // The cast yields null when the resolved camera service is not a CameraServiceBase;
             // the null-conditional checks below then leave both labels at "Default" instead of
             // throwing.
-            var cs = Bootstrapper.Resolve<ICameraService>() as CameraServiceBase;
+            var cameraService = Bootstrapper.Resolve<ICameraService>() as CameraServiceBase;
             // Shown as-is when the service or its options are absent, so "Default" means the
             // options could not be read, not necessarily that defaults are in effect.
-            var cam = "Default";
-            var galeri = "Default";
+            var cameraOptionsText = "Default";
+            var libraryOptionsText = "Default";
             // Camera and library options are checked separately, so one can show its four flags
             // while the other still reads "Default".
-            if( cs?.Options?.CameraOptions != null )
+            if( cameraService?.Options?.CameraOptions != null )
             {
-                cam =
-                    $"Recompress={cs.Options.CameraOptions.AllowRecompress}, Rotate={cs.Options.CameraOptions.TryFixRotation}, XE={cs.Options.CameraOptions.UseXamarinEssentials}, StopSync={cs.Options.CameraOptions.StopSync}";
+                cameraOptionsText =
+                    $"Recompress={cameraService.Options.CameraOptions.AllowRecompress}, Rotate={cameraService.Options.CameraOptions.TryFixRotation}, XE={cameraService.Options.CameraOptions.UseXamarinEssentials}, StopSync={cameraService.Options.CameraOptions.StopSync}";
             }
 
-            if( cs?.Options?.LibraryOptions != null )
+            if( cameraService?.Options?.LibraryOptions != null )
             {
-                galeri =
-                    $"Recompress={cs.Options.LibraryOptions.AllowRecompress}, Rotate={cs.Options.LibraryOptions.TryFixRotation}, XE={cs.Options.LibraryOptions.UseXamarinEssentials}, StopSync={cs.Options.LibraryOptions.StopSync}";
+                libraryOptionsText =
+                    $"Recompress={cameraService.Options.LibraryOptions.AllowRecompress}, Rotate={cameraService.Options.LibraryOptions.TryFixRotation}, XE={cameraService.Options.LibraryOptions.UseXamarinEssentials}, StopSync={cameraService.Options.LibraryOptions.StopSync}";
             }
 
             // Sixteen rows, matching the Row indices 0 to 15 used by the children; adding a child
@@ -232,12 +232,12 @@ namespace Velvobex.Portable.UI.Views
                         .Column( 1 ).Row( 10 ),
                     new Label()
                         {
-                            Text = $"Camera: {cam}",
+                            Text = $"Camera: {cameraOptionsText}",
                         }
                         .Column( 1 ).Row( 11 ),
                     new Label()
                         {
-                            Text = $"Library: {galeri}",
+                            Text = $"Library: {libraryOptionsText}",
                         }
                         .Column( 1 ).Row( 12 ),
                     new Label()

@@ -37,8 +37,8 @@ namespace Velvobex.Portable.UI.Views
             // page's BindingContext. TwoWay lets typed text write back into Color.
             colorEntry.SetBinding(Entry.TextProperty, new Binding(nameof(imageViewer.Color)) { Source = imageViewer, Mode = BindingMode.TwoWay });
 
-            var layer = new Entry();
-            layer.SetBinding(Entry.TextProperty, new Binding(nameof(imageViewer.Layer)) { Source = imageViewer, Mode = BindingMode.TwoWay });
+            var layerEntry = new Entry();
+            layerEntry.SetBinding(Entry.TextProperty, new Binding(nameof(imageViewer.Layer)) { Source = imageViewer, Mode = BindingMode.TwoWay });
 
             // The 0.025 to 5 range bounds the scale factor sent to the viewer. The slider's double
             // value is narrowed to float in the handler.
@@ -97,12 +97,12 @@ namespace Velvobex.Portable.UI.Views
                         imageLayers = imageViewer.Layers.ToList();
                     })},
                     colorEntry,
-                    layer,
+                    layerEntry,
                     new Button { Text = "Layer", TextColor = Color.Black, Command = new Command(() =>
                     {
                         // Text that is empty or not an integer is ignored.
                         int layerIndex;
-                        if (int.TryParse(layer.Text, out layerIndex))
+                        if (int.TryParse(layerEntry.Text, out layerIndex))
                             imageViewer.Layer = layerIndex;
                     })},
                     new Button { Text = "Visibility", TextColor = Color.Black, Command = new Command(() =>
@@ -110,7 +110,7 @@ namespace Velvobex.Portable.UI.Views
                         // Text that is empty or not an integer is ignored here too. The second
                         // argument is passed as null.
                         int layerIndex;
-                        if (int.TryParse(layer.Text, out layerIndex))
+                        if (int.TryParse(layerEntry.Text, out layerIndex))
                             imageViewer.ToggleLayer(layerIndex, null);
                     })},
                     new Button { Text = "Cross Hairs", TextColor = Color.Black, Command = new Command(() =>
