@@ -37,7 +37,7 @@ namespace SQLite
         private TimeSpan _busyTimeout;
         private Stopwatch _sw;
         private long _elapsedMilliseconds = 0;
-        private int _trasactionDepth = 0;
+        private int _transactionDepth = 0;
 
         internal static readonly IntPtr NullHandle = default(IntPtr);
         internal static bool sqliteDirectorySet = false;
@@ -173,7 +173,7 @@ namespace SQLite
 
         public bool IsInTransaction
         {
-            get { return _trasactionDepth > 0; }
+            get { return _transactionDepth > 0; }
         }
 
         public void BeginTransaction()
@@ -195,7 +195,7 @@ namespace SQLite
         {
             // Atomically moves the depth from 0 to 1. There is no real nesting: a second Begin
             // throws instead of incrementing.
-            if (Interlocked.CompareExchange(ref _trasactionDepth, 1, 0) == 0)
+            if (Interlocked.CompareExchange(ref _transactionDepth, 1, 0) == 0)
             {
                 try
                 {
@@ -218,12 +218,12 @@ namespace SQLite
                             case SQLite3.Result.Busy:
                                 // A busy database never started the transaction, so only the depth
                                 // is restored to 0 and the caller may retry.
-                                Interlocked.Decrement(ref _trasactionDepth);
+                                Interlocked.Decrement(ref _transactionDepth);
                                 break;
                         }
                     }
                     else {
-                        Interlocked.Decrement(ref _trasactionDepth);
+                        Interlocked.Decrement(ref _transactionDepth);
                     }
 
                     throw;
@@ -238,7 +238,7 @@ namespace SQLite
         {
             // The depth is cleared before the statement runs. If the statement fails, it is set
             // back to 1 so the transaction still counts as open and can be rolled back again.
-            if (Interlocked.Exchange(ref _trasactionDepth, 0) != 0)
+            if (Interlocked.Exchange(ref _transactionDepth, 0) != 0)
             {
                 try
                 {
@@ -246,7 +246,7 @@ namespace SQLite
                 }
                 catch
                 {
-                    Interlocked.Increment(ref _trasactionDepth);
+                    Interlocked.Increment(ref _transactionDepth);
                     throw;
                 }
             }
@@ -258,7 +258,7 @@ namespace SQLite
         {
             // Same ordering as Rollback. A failed commit leaves IsInTransaction true so the caller
             // can roll back.
-            if (Interlocked.Exchange(ref _trasactionDepth, 0) != 0)
+            if (Interlocked.Exchange(ref _transactionDepth, 0) != 0)
             {
                 try
                 {
@@ -266,7 +266,7 @@ namespace SQLite
                 }
                 catch
                 {
-                    Interlocked.Increment(ref _trasactionDepth);
+                    Interlocked.Increment(ref _transactionDepth);
                     throw;
                 }
             }
@@ -356,15 +356,15 @@ namespace SQLite
             this.ProcessResult(r);
             return r;
         }
-        public SQLite3.Result BlobWrite(IntPtr blobHandle, byte[] readBuffer, int read, int position)
+        public SQLite3.Result BlobWrite(IntPtr blobHandle, byte[] buffer, int count, int offset)
         {
-            SQLite3.Result r = SQLite3.BlobWrite(blobHandle, readBuffer, read, position);
+            SQLite3.Result r = SQLite3.BlobWrite(blobHandle, buffer, count, offset);
             this.ProcessResult(r);
             return r;
         }
-        public SQLite3.Result BlobRead(IntPtr blobHandle, byte[] writeBuffer, int read, int position)
+        public SQLite3.Result BlobRead(IntPtr blobHandle, byte[] buffer, int count, int offset)
         {
-            SQLite3.Result r = SQLite3.BlobRead(blobHandle, writeBuffer, read, position);
+            SQLite3.Result r = SQLite3.BlobRead(blobHandle, buffer, count, offset);
             this.ProcessResult(r);
             return r;
         }

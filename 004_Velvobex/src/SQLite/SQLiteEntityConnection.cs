@@ -605,30 +605,30 @@ namespace SQLite
 
 						// The loop starts with a positive value so that it reads at least once. It
 						// ends on the first read that returns 0.
-						int toRead = int.MaxValue;
+						int bytesRead = int.MaxValue;
 						var writeOffset = 0;
-						while (toRead > 0)
+						while (bytesRead > 0)
 						{
 							// A SqliteBlobStream reads through this connection, which is needed
 							// when the blob is copied between rows.
 							if (stream is SqliteBlobStream)
 							{
-								toRead = ((SqliteBlobStream)stream).Read(this.connection, readBuffer, 0, readBuffer.Length);
+								bytesRead = ((SqliteBlobStream)stream).Read(this.connection, readBuffer, 0, readBuffer.Length);
 							}
 							else
 							{
-								toRead = stream.Read(readBuffer, 0, readBuffer.Length);
+								bytesRead = stream.Read(readBuffer, 0, readBuffer.Length);
 							}
 
-							if (toRead > 0)
+							if (bytesRead > 0)
 							{
 								// write to blob at offset
 								this.ExecuteWithRetry(() =>
 								{
-									return this.connection.BlobWrite(blobHandle, readBuffer, toRead, writeOffset);
+									return this.connection.BlobWrite(blobHandle, readBuffer, bytesRead, writeOffset);
 								});
 
-								writeOffset += toRead;
+								writeOffset += bytesRead;
 							}
 						}
 					}
@@ -791,14 +791,12 @@ namespace SQLite
 				var functionName = String.Format("{0}.ApplyQuery", name);
 				try
 				{
-					var args = new List<object>(arguments);
-
                     var scriptEngine = Bootstrapper.Container.Resolve<ISnippetRepository>().GetScriptEngine();
 					// A script function named "<table>.ApplyQuery" gets the query as its argument.
 					// Any error in the script is ignored and the query runs unchanged.
 					if (scriptEngine.HasFunction(functionName))
 					{
-						scriptEngine.CallFunction(functionName, args.ToArray());
+						scriptEngine.CallFunction(functionName, arguments);
 					}
 
 				}
