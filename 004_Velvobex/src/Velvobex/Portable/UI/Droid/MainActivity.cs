@@ -38,7 +38,7 @@ namespace Velvobex.Portable.UI.Droid
     [Activity(ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize | Android.Content.PM.ConfigChanges.UiMode | Android.Content.PM.ConfigChanges.ScreenLayout | Android.Content.PM.ConfigChanges.FontScale, WindowSoftInputMode = Android.Views.SoftInput.AdjustPan, LaunchMode = Android.Content.PM.LaunchMode.SingleTop, NoHistory = false)]
     public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
-        private static NfcAdapter _nfcDevice;
+        private static NfcAdapter _nfcAdapter;
         private static NfcForms _nfcForm;
         private static Action<NfcFormsTag> _nfcCallback;
         private DataWedgeReceiver _receiver;
@@ -126,7 +126,7 @@ namespace Velvobex.Portable.UI.Droid
             IsInBackground = true;
             base.OnPause();
 
-            _nfcDevice?.DisableForegroundDispatch(this);
+            _nfcAdapter?.DisableForegroundDispatch(this);
 
             // This undoes the registration made in OnResume, so every pause is paired with a
             // resume.
@@ -250,11 +250,11 @@ namespace Velvobex.Portable.UI.Droid
             }
 
             // Set up NFC this device supports it
-            NfcManager device = (NfcManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NfcService);
-            // Without an NFC service, _nfcDevice stays null and StartNfc and StopNfc do nothing.
-            if (device != null)
+            NfcManager nfcManager = (NfcManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NfcService);
+            // Without an NFC service, _nfcAdapter stays null and StartNfc and StopNfc do nothing.
+            if (nfcManager != null)
             {
-                _nfcDevice = device.DefaultAdapter;
+                _nfcAdapter = nfcManager.DefaultAdapter;
             }
 
             DependencyService.Register<INfcForms, NfcForms>();
@@ -339,11 +339,11 @@ namespace Velvobex.Portable.UI.Droid
             // after OnPause has disabled dispatch.
             _nfcCallback = callback;
 
-            if (_nfcDevice != null)
+            if (_nfcAdapter != null)
             {
                 // Each inner array is a set of technologies that must all be present. A tag
                 // matches if it fits any one set, so either Ndef or MifareClassic is enough.
-                _nfcDevice.EnableForegroundDispatch(MainActivity.Instance, GetPendingIntent(mutable: true),
+                _nfcAdapter.EnableForegroundDispatch(MainActivity.Instance, GetPendingIntent(mutable: true),
                     new[] { new IntentFilter(NfcAdapter.ActionTechDiscovered) },
                     new[] { new string[] { "android.nfc.tech.Ndef" }, new[] { "android.nfc.tech.MifareClassic" } });
             }
@@ -354,11 +354,11 @@ namespace Velvobex.Portable.UI.Droid
             _nfcCallback = null;
             // DisableForegroundDispatch throws IllegalStateException when the activity is not
             // resumed. That case is only logged as a warning.
-            if (_nfcDevice != null && _nfcDevice.IsEnabled)
+            if (_nfcAdapter != null && _nfcAdapter.IsEnabled)
             {
                 try
                 {
-                    _nfcDevice.DisableForegroundDispatch(Instance);
+                    _nfcAdapter.DisableForegroundDispatch(Instance);
                 }
                 catch (Java.Lang.IllegalStateException ex)
                 {

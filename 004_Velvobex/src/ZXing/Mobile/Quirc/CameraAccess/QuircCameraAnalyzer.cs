@@ -26,8 +26,8 @@ namespace ZXing.Mobile.Quirc.CameraAccess
 
             _barcodeReader = velvobex_quirc_new();
 
-            int height_side = Convert.ToInt32(height / 4);
-            int width_side = Convert.ToInt32(width / 3);
+            int height_side = height / 4;
+            int width_side = width / 3;
 
             // The size is fixed at the first frame's crop; each decode passes the same crop
             // dimensions.
@@ -40,8 +40,8 @@ namespace ZXing.Mobile.Quirc.CameraAccess
             FastJavaByteArrayYUVLuminanceSource source =
                    new FastJavaByteArrayYUVLuminanceSource(fastArray, width, height, 0, 0, width, height);
 
-            int height_side = Convert.ToInt32(height / 4);
-            int width_side = Convert.ToInt32(width / 3);
+            int height_side = height / 4;
+            int width_side = width / 3;
 
             var cropped = source.crop(width_side, height_side, width_side, height_side * 2);
 

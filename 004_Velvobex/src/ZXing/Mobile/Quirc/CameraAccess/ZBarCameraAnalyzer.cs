@@ -45,8 +45,8 @@ namespace ZXing.Mobile.Quirc.CameraAccess
             // Grey-only format: the crop passes only luminance bytes.
             zbar_image_set_format(_barcodeImage.Value, fourcc('Y', '8', '0', '0'));
 
-            int height_side = Convert.ToInt32(height / 4);
-            int width_side = Convert.ToInt32(width / 3);
+            int height_side = height / 4;
+            int width_side = width / 3;
             zbar_image_set_size(_barcodeImage.Value, width_side, height_side * 2);
         }
 
@@ -61,8 +61,8 @@ namespace ZXing.Mobile.Quirc.CameraAccess
             FastJavaByteArrayYUVLuminanceSource source =
                        new FastJavaByteArrayYUVLuminanceSource(fastArray, width, height, 0, 0, width, height);
 
-            int height_side = Convert.ToInt32(height / 4);
-            int width_side = Convert.ToInt32(width / 3);
+            int height_side = height / 4;
+            int width_side = width / 3;
 
             var cropped = source.crop(width_side, height_side, width_side, height_side * 2);
 

@@ -57,8 +57,8 @@ namespace ZXing.Mobile.Quirc.CameraAccess
 
             // The crop is the middle third of the width and the middle half of the height. For
             // example, 640x480 gives a region 213 wide and 240 tall, starting at (213, 120).
-            int height_side = Convert.ToInt32(height / 4);
-            int width_side = Convert.ToInt32(width / 3);
+            int height_side = height / 4;
+            int width_side = width / 3;
 
             var cropped = source.crop(width_side, height_side, width_side, height_side * 2);
 
@@ -68,9 +68,9 @@ namespace ZXing.Mobile.Quirc.CameraAccess
                 RotateCounterClockwise(_matrix, ref _rotatedMatrix, width_side, height_side * 2);
 
                 // After rotation the buffer is height_side*2 wide and width_side tall.
-                var invertedSource = new PlanarYUVLuminanceSource(_rotatedMatrix, height_side * 2, width_side, 0, 0, height_side * 2, width_side, false);
+                var rotatedSource = new PlanarYUVLuminanceSource(_rotatedMatrix, height_side * 2, width_side, 0, 0, height_side * 2, width_side, false);
 
-                cropped = invertedSource;
+                cropped = rotatedSource;
             }
 
             var result = _barcodeReader.Decode(cropped);

@@ -70,13 +70,11 @@ namespace Velvobex.Portable.UI.Droid.Device
                     // 'i' gives lcode 2, lang "en" and text "Hi" from index 3.
                     if (proximityData.Type is not null && global::Android.Nfc.NdefRecord.RtdText.SequenceEqual(proximityData.Type))
                     {
-                        var textBytes = payload;
-
-                        var encoding = (textBytes[0] & 128) == 0 ? "UTF-8" : "UTF-16";
-                        var lcode = textBytes[0] & 63;
-                        var lang = Encoding.ASCII.GetString(textBytes, 1, lcode);
+                        var encoding = (payload[0] & 128) == 0 ? "UTF-8" : "UTF-16";
+                        var lcode = payload[0] & 63;
+                        var lang = Encoding.ASCII.GetString(payload, 1, lcode);
                         // Encoding.Unicode is little-endian UTF-16.
-                        var text = encoding == "UTF-8" ? Encoding.UTF8.GetString(textBytes, lcode + 1, textBytes.Length - lcode - 1) : Encoding.Unicode.GetString(textBytes, lcode + 1, textBytes.Length - lcode - 1);
+                        var text = encoding == "UTF-8" ? Encoding.UTF8.GetString(payload, lcode + 1, payload.Length - lcode - 1) : Encoding.Unicode.GetString(payload, lcode + 1, payload.Length - lcode - 1);
 
                         proximityData.TextEncoding = encoding;
 
@@ -167,22 +165,22 @@ namespace Velvobex.Portable.UI.Droid.Device
                 return base.SelectProfile(profiles);
             }
 
-            var actionName = Android.App.Application.Context.GetSharedPreferences("Velvobex", FileCreationMode.Private).GetString("AnalyzerType", null);
-            if (actionName == null)
+            var analyzerType = Android.App.Application.Context.GetSharedPreferences("Velvobex", FileCreationMode.Private).GetString("AnalyzerType", null);
+            if (analyzerType == null)
             {
                 return base.SelectProfile(profiles);
             }
 
             ScanProfile selectedProfile = null;
-            if (actionName == typeof(ZXingCameraAnalyzer).FullName)
+            if (analyzerType == typeof(ZXingCameraAnalyzer).FullName)
             {
                 selectedProfile = profiles.FirstOrDefault(p => p.Id == 3);
             }
-            if (selectedProfile == null && actionName == typeof(ZBarCameraAnalyzer).FullName)
+            if (selectedProfile == null && analyzerType == typeof(ZBarCameraAnalyzer).FullName)
             {
                 selectedProfile = profiles.FirstOrDefault(p => p.Id == 4);
             }
-            if (selectedProfile == null && actionName == typeof(QuircCameraAnalyzer).FullName)
+            if (selectedProfile == null && analyzerType == typeof(QuircCameraAnalyzer).FullName)
             {
                 selectedProfile = profiles.FirstOrDefault(p => p.Id == 3);
             }

@@ -46,11 +46,11 @@ namespace Velvobex.Portable.UI.Droid.Renderers
         /// Plain TimePicker elements and null are left unchanged; otherwise the text uses the
         /// placeholder color while ShowingPlaceholder is true and black once a time is shown.
         /// </summary>
-        private void SetColor(TimePicker dp)
+        private void SetColor(TimePicker picker)
         {
-            if (dp != null)
-                if (dp is NullableTimePicker)
-                    Control.SetTextColor(((NullableTimePicker)dp).ShowingPlaceholder ? ((NullableTimePicker)dp).PlaceholderColor.ToAndroid() : global::Android.Graphics.Color.Black);
+            if (picker != null)
+                if (picker is NullableTimePicker)
+                    Control.SetTextColor(((NullableTimePicker)picker).ShowingPlaceholder ? ((NullableTimePicker)picker).PlaceholderColor.ToAndroid() : global::Android.Graphics.Color.Black);
         }
     }
 }

@@ -43,8 +43,8 @@ namespace Velvobex.Portable.UI.Droid.Services
 
             var exifInterface = new ExifInterface(picture.FullPath);
             // Quality 0.6 gives 60 on the plugin's 0-100 scale.
-            var cameraOptions = (new Plugin.Media.Abstractions.StoreCameraMediaOptions() { RotateImage = true, MaxWidthHeight = maxWidthHeight, PhotoSize = Plugin.Media.Abstractions.PhotoSize.MaxWidthHeight, CompressionQuality = Convert.ToInt32(0.6f * 100) });
-            var data = await mediaImplementation.FixOrientationAndResizeAsync(picture.FullPath, cameraOptions, exifInterface).ConfigureAwait(false);
+            var cameraOptions = (new Plugin.Media.Abstractions.StoreCameraMediaOptions() { RotateImage = true, MaxWidthHeight = maxWidthHeight, PhotoSize = Plugin.Media.Abstractions.PhotoSize.MaxWidthHeight, CompressionQuality = Convert.ToInt32(Compression * 100) });
+            await mediaImplementation.FixOrientationAndResizeAsync(picture.FullPath, cameraOptions, exifInterface).ConfigureAwait(false);
         }
 
         protected override Stream CreateThumbnail(Stream image, bool isSquaredThumbnail)
@@ -179,7 +179,7 @@ namespace Velvobex.Portable.UI.Droid.Services
         {
             // Squared thumbnails are centre-cropped to 200x200. Otherwise the longer side is 200,
             // e.g. 400x300 becomes 200x150. Integer division truncates.
-            System.Drawing.Size thumbnailSize = new System.Drawing.Size(200, 200);
+            System.Drawing.Size thumbnailSize = new System.Drawing.Size(ThumbnailSize, ThumbnailSize);
             if (!isSquaredThumbnail)
             {
                 if (source.Width > source.Height)

@@ -128,7 +128,7 @@ namespace Velvobex.Portable.UI.Droid.Services
 
                 notification = summaryBuilder.Build();
                 // A null tag with id 0 keeps a single summary that each repost replaces.
-                notificationManager.Notify(null, 0, notification);
+                notificationManager.Notify(null, NotificationId, notification);
             }
         }
 

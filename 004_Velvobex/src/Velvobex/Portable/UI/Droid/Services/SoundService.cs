@@ -105,12 +105,12 @@ namespace Velvobex.Portable.UI.Droid.Services
             manager.SetType(RingtoneType.Notification);
             ICursor cursor = manager.Cursor;
 
-            // Rows 1–7 are skipped, because maxCount reaches 0 on row 8. Rows 8–17 are then kept
+            // Rows 1–7 are skipped, because skipCountdown reaches 0 on row 8. Rows 8–17 are then kept
             // as Sound00–Sound09. Ten is the cap.
-            var maxCount = 8;
+            var skipCountdown = 8;
             while (cursor.MoveToNext() && sounds.Count < 10)
             {
-                if (--maxCount <= 0)
+                if (--skipCountdown <= 0)
                 {
                     var notificationId = cursor.GetString(RingtoneManager.IdColumnIndex);
                     var uri = cursor.GetString(RingtoneManager.UriColumnIndex);

@@ -46,7 +46,6 @@ namespace Velvobex.Portable.UI.Droid.Device.Quirc
             var fontSize = 35;
             var iconPadding = 45;
             var padding = 12;
-            this._paint = new Paint(PaintFlags.AntiAlias);
             this._paint = new Paint
             {
                 Color = Color.White
@@ -74,10 +73,10 @@ namespace Velvobex.Portable.UI.Droid.Device.Quirc
             topBar.SetGravity(GravityFlags.Top);
             topBar.SetPadding(padding, padding, padding, padding);
 
-            var toprLayoutParams = new RelativeLayout.LayoutParams(Android.Widget.RelativeLayout.LayoutParams.MatchParent, Android.Widget.RelativeLayout.LayoutParams.WrapContent);
-            toprLayoutParams.AddRule(LayoutRules.AlignParentTop);
+            var topBarLayoutParams = new RelativeLayout.LayoutParams(Android.Widget.RelativeLayout.LayoutParams.MatchParent, Android.Widget.RelativeLayout.LayoutParams.WrapContent);
+            topBarLayoutParams.AddRule(LayoutRules.AlignParentTop);
 
-            this.AddView(topBar, toprLayoutParams);
+            this.AddView(topBar, topBarLayoutParams);
 
             var settingsButton = new Button(Context)
             {
@@ -109,10 +108,10 @@ namespace Velvobex.Portable.UI.Droid.Device.Quirc
             bottomBar.SetGravity(GravityFlags.Bottom);
             bottomBar.SetPadding(padding, padding, padding, padding);
 
-            var buttomBarLayoutParams = new RelativeLayout.LayoutParams(Android.Widget.RelativeLayout.LayoutParams.MatchParent, Android.Widget.RelativeLayout.LayoutParams.WrapContent);
-            buttomBarLayoutParams.AddRule(LayoutRules.AlignParentBottom);
+            var bottomBarLayoutParams = new RelativeLayout.LayoutParams(Android.Widget.RelativeLayout.LayoutParams.MatchParent, Android.Widget.RelativeLayout.LayoutParams.WrapContent);
+            bottomBarLayoutParams.AddRule(LayoutRules.AlignParentBottom);
 
-            this.AddView(bottomBar, buttomBarLayoutParams);
+            this.AddView(bottomBar, bottomBarLayoutParams);
 
             var flashButton = new Button(Context)
             {
@@ -187,24 +186,24 @@ namespace Velvobex.Portable.UI.Droid.Device.Quirc
         {
             base.OnDraw(canvas);
 
-            // Integer division splits the canvas into a 4x3 grid. For 1080x1920, j = 270 and i =
+            // Integer division splits the canvas into a 4x3 grid. For 1080x1920, quarterWidth = 270 and thirdHeight =
             // 640, so the window spans (270,640)-(810,1280): the middle half of the width and the
             // middle third of the height. The four mask rectangles cover the area outside it
             // exactly once; overlapping them would stack the translucent gray and darken that
             // band.
-            int i = Convert.ToInt32(canvas.Height / 3);
-            int j = Convert.ToInt32(canvas.Width / 4);
+            int thirdHeight = canvas.Height / 3;
+            int quarterWidth = canvas.Width / 4;
 
             //Top
-            canvas.DrawRect(0, 0, j, canvas.Height, _maskPaint); //left
-            canvas.DrawRect(j, 0, canvas.Width, i, this._maskPaint);//top
+            canvas.DrawRect(0, 0, quarterWidth, canvas.Height, _maskPaint); //left
+            canvas.DrawRect(quarterWidth, 0, canvas.Width, thirdHeight, this._maskPaint);//top
 
             //Bottom
-            canvas.DrawRect(j * 3, i, canvas.Width, canvas.Height, this._maskPaint); //right
-            canvas.DrawRect(j, i * 2, j * 3, canvas.Height, this._maskPaint); // bottom
+            canvas.DrawRect(quarterWidth * 3, thirdHeight, canvas.Width, canvas.Height, this._maskPaint); //right
+            canvas.DrawRect(quarterWidth, thirdHeight * 2, quarterWidth * 3, canvas.Height, this._maskPaint); // bottom
 
             // The outline sits exactly on the window edge, with 5 px corner radii.
-            canvas.DrawRoundRect(new RectF(j, i, j * 3, i * 2), 5, 5, _paint);
+            canvas.DrawRoundRect(new RectF(quarterWidth, thirdHeight, quarterWidth * 3, thirdHeight * 2), 5, 5, _paint);
         }
     }
 }

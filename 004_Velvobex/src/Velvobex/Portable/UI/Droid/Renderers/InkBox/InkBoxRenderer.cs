@@ -127,7 +127,7 @@ namespace Velvobex.Portable.UI.Droid.Renderers.InkBox
             // nor background.
             Func<System.IO.Stream, Tuple<System.IO.Stream, System.IO.Stream>> unbindMethod = bg =>
             {
-                var cams = (CameraService)Bootstrapper.Container.Resolve<ICameraService>();
+                var cameraService = (CameraService)Bootstrapper.Container.Resolve<ICameraService>();
 
                 using (var bitmap = _mainView.GetImage(false, transparentBackground: true))
                 {
@@ -137,30 +137,30 @@ namespace Velvobex.Portable.UI.Droid.Renderers.InkBox
                     if (bitmap != null)
                         bgSize = new Size(bitmap.Width, bitmap.Height);
 
-                    Bitmap bg1 = null;
+                    Bitmap bgBitmap = null;
                     if (bg != null)
                     {
                         // The stream is rewound so a stream read before still decodes from its
                         // start.
                         bg.Position = 0;
-                        bg1 = global::Android.Graphics.BitmapFactory.DecodeStream(bg);
-                        if (bg1 != null)
-                            bgSize = new Size(bg1.Width, bg1.Height);
+                        bgBitmap = global::Android.Graphics.BitmapFactory.DecodeStream(bg);
+                        if (bgBitmap != null)
+                            bgSize = new Size(bgBitmap.Width, bgBitmap.Height);
                     }
 
-                    if (bitmap == null && bg1 == null)
+                    if (bitmap == null && bgBitmap == null)
                         return new Tuple<System.IO.Stream, System.IO.Stream>(default(System.IO.Stream), default(System.IO.Stream));
 
                     System.IO.Stream file, thumbnail;
-                    // With ink, bg1 is passed as the background layer under the ink. Without ink,
+                    // With ink, bgBitmap is passed as the background layer under the ink. Without ink,
                     // the background alone becomes the image, and no separate background layer is
                     // passed. Quality is 0.8.
-                    cams.CompressImageInternal(bitmap ?? bg1, bitmap == null ? null : bg1, (float)bgSize.Width, (float)bgSize.Height, 0.8f, inkBox.SquareThumbnail, out file, out thumbnail);
+                    cameraService.CompressImageInternal(bitmap ?? bgBitmap, bitmap == null ? null : bgBitmap, (float)bgSize.Width, (float)bgSize.Height, 0.8f, inkBox.SquareThumbnail, out file, out thumbnail);
 
                     return new Tuple<System.IO.Stream, System.IO.Stream>(file, thumbnail);
                 }
             };
-            inkBox.UnbindMethod = (Func<System.IO.Stream, Tuple<System.IO.Stream, System.IO.Stream>>)unbindMethod;
+            inkBox.UnbindMethod = unbindMethod;
 
             SetNativeControl(_mainView);
         }
