@@ -50,7 +50,7 @@ namespace Velvobex.Server
         {
             Post(app, "/auth/credentials", (r, ctx) =>
             {
-                var user = CheckPassword(S(r, "UserName"), S(r, "Password"));
+                var user = CheckPassword(GetText(r, "UserName"), GetText(r, "Password"));
                 if (user == null)
                     return Results.StatusCode(401);
                 var session = Guid.NewGuid().ToString("N");
@@ -63,29 +63,29 @@ namespace Velvobex.Server
                 config.OidcAuthority = new Uri(new Uri($"http://{ctx.Request.Host}"), config.OidcAuthority).ToString();
                 return config;
             });
-            Post(app, "/ServerSecurity/AuthenticateCustomer", (r, ctx) => Authenticate(S(r, "Username"), S(r, "Password"), S(r, "Code")));
-            Post(app, "/ServerSecurity/Authenticate", (r, ctx) => Authenticate(S(r, "Username"), S(r, "Password"), S(r, "Code")));
+            Post(app, "/ServerSecurity/AuthenticateCustomer", (r, ctx) => Authenticate(GetText(r, "Username"), GetText(r, "Password"), GetText(r, "Code")));
+            Post(app, "/ServerSecurity/Authenticate", (r, ctx) => Authenticate(GetText(r, "Username"), GetText(r, "Password"), GetText(r, "Code")));
             Post(app, "/ServerSecurity/AuthenticateUserId", (r, ctx) =>
-                Authenticated(_store.FindOne("velvobex_User", "UserId", Guid.TryParse(S(r, "RememberedUserId"), out var id) ? id : Guid.Empty)));
-            Post(app, "/ServerSecurity/AuthenticateOidc", (r, ctx) => Authenticated(_store.FindOne("velvobex_User", "ExternalId", S(r, "Identity") ?? "")));
+                Authenticated(_store.FindOne("velvobex_User", "UserId", Guid.TryParse(GetText(r, "RememberedUserId"), out var id) ? id : Guid.Empty)));
+            Post(app, "/ServerSecurity/AuthenticateOidc", (r, ctx) => Authenticated(_store.FindOne("velvobex_User", "ExternalId", GetText(r, "Identity") ?? "")));
             Post(app, "/ServerSecurity/AuthenticateWithNewDevice", (r, ctx) =>
             {
                 var request = r.GetProperty("Request");
-                var result = Authenticate(S(request, "UserName"), S(request, "Password"), null);
+                var result = Authenticate(GetText(request, "UserName"), GetText(request, "Password"), null);
                 var key = _store.Seed.GetProperty("Customer").GetProperty("ProvisionReference").GetString() + ";" + ctx.Request.Host.Value + ";0";
                 return new { AuthenticationResult = result, ProvisionKey = result.Result == AuthenticateResult.Success ? key : null };
             });
             Post(app, "/ServerSecurity/ChangePassword", ChangePassword);
-            Post(app, "/ServerSecurity/SendActivationLink", (r, ctx) => Mail(S(r, "Username"), "a password reset link"));
+            Post(app, "/ServerSecurity/SendActivationLink", (r, ctx) => Mail(GetText(r, "Username"), "a password reset link"));
             Post(app, "/ServerSecurity/SendActivationLinkForNewDevice", (r, ctx) =>
             {
-                var name = S(r.GetProperty("Request"), "UserName");
+                var name = GetText(r.GetProperty("Request"), "UserName");
                 var pending = _pending.Values.FirstOrDefault(p => string.Equals(p.User["Name"] as string, name, StringComparison.OrdinalIgnoreCase));
                 return Mail(name, pending == null ? "nothing: no account awaits activation" : "activation code " + pending.Code);
             });
             Post(app, "/ServerSecurity/SendPasswordResetLinkForNewDevice", (r, ctx) =>
             {
-                Mail(S(r.GetProperty("Request"), "Email"), "a password reset link");
+                Mail(GetText(r.GetProperty("Request"), "Email"), "a password reset link");
                 return new Answer { Success = true, Message = "If your email address is registered with us you will shortly receive a password reset link." };
             });
             Post(app, "/ServerSecurity/RequestAccount", (r, ctx) => RequestAccount(r.GetProperty("Request"), false));
@@ -100,8 +100,8 @@ namespace Velvobex.Server
             {
                 var confirm = r.GetProperty("ConfirmModel");
                 var pin = _store.Seed.GetProperty("Customer").GetProperty("CompanyPin").GetString();
-                if (!Guid.TryParse(S(confirm, "ActivationLinkId"), out var linkId) || !_pending.TryGetValue(linkId, out var pending)
-                    || pending.Code != S(confirm, "ActivationCode")?.Trim() || pin != S(confirm, "CompanyPin")?.Trim())
+                if (!Guid.TryParse(GetText(confirm, "ActivationLinkId"), out var linkId) || !_pending.TryGetValue(linkId, out var pending)
+                    || pending.Code != GetText(confirm, "ActivationCode")?.Trim() || pin != GetText(confirm, "CompanyPin")?.Trim())
                     return new Answer { Success = false, Message = "The activation code or company PIN is not correct." };
                 _pending.TryRemove(linkId, out _);
                 AddUser(pending.User);
@@ -118,7 +118,7 @@ namespace Velvobex.Server
                     FreeUserLicenses = 1, PendingTotalUserLicences = (int?)null, PaymentMethods = _store.Paid ? "[]" : null, IsAppStoreSubscription = false
                 }
             });
-            Post(app, "/Billing/SetupPaymentMethod2", (r, ctx) => new { RedirectUrl = $"http://{ctx.Request.Host}/billing/setup?cancel={Uri.EscapeDataString(S(r, "CancelUrl") ?? "")}" });
+            Post(app, "/Billing/SetupPaymentMethod2", (r, ctx) => new { RedirectUrl = $"http://{ctx.Request.Host}/billing/setup?cancel={Uri.EscapeDataString(GetText(r, "CancelUrl") ?? "")}" });
             app.MapGet("/billing/setup", (string cancel) => Results.Content($"<html><body><p>No payment can be taken here.</p><a href=\"{System.Net.WebUtility.HtmlEncode(cancel)}\">Back</a></body></html>", "text/html"));
             Post(app, "/Billing/HandleInAppPurchase", (r, ctx) => new { Verified = _store.Paid, Message = _store.Paid ? "Purchase verified." : "The purchase could not be verified." });
             Post(app, "/Billing/CancelCustomer", (r, ctx) => Results.Ok());
@@ -133,13 +133,13 @@ namespace Velvobex.Server
         {
             var pending = _pending.Values.FirstOrDefault(p => string.Equals(p.User["Name"] as string, name, StringComparison.OrdinalIgnoreCase));
             if (pending != null && Verify(password, pending.User["Password"] as string))
-                return new UserAuthenticated { Result = Result("UserAccountNotActivated"), User = UserJson(pending.User), AccountStatus = AccountStatus.Enabled };
+                return new UserAuthenticated { Result = AuthenticateResult.UserAccountNotActivated, User = UserJson(pending.User), AccountStatus = AccountStatus.Enabled };
             var user = CheckPassword(name, password);
             if (user == null)
                 return new UserAuthenticated { Result = AuthenticateResult.Failure, Message = "Login failed due to an incorrect username or password." };
             var secret = user.Values["TwoFactorSecret"] as string;
             if (!string.IsNullOrWhiteSpace(secret) && !Totp.Validate(secret, code))
-                return new UserAuthenticated { Result = Result(string.IsNullOrWhiteSpace(code) ? "TwoFactorCodeRequired" : "IncorrectTwoFactorCode"), User = UserJson(user.Values), AccountStatus = AccountStatus.Enabled };
+                return new UserAuthenticated { Result = string.IsNullOrWhiteSpace(code) ? AuthenticateResult.TwoFactorCodeRequired : AuthenticateResult.IncorrectTwoFactorCode, User = UserJson(user.Values), AccountStatus = AccountStatus.Enabled };
             return Authenticated(user);
         }
 
@@ -188,32 +188,32 @@ namespace Velvobex.Server
             var known = _sessions.TryGetValue(ctx.Request.Headers["X-ss-id"].ToString(), out userId) || Guid.TryParse(ctx.Request.Headers["userId"], out userId);
             var user = known ? _store.FindOne("velvobex_User", "UserId", userId) : null;
             var minLength = Security.MinRequiredPasswordLength;
-            string password = S(r, "NewPassword");
+            string password = GetText(r, "NewPassword");
             if (user == null)
                 errors.Add(new KeyValuePair<string, string>("User", "You are not logged in."));
-            else if (!Verify(S(r, "OldPassword"), user.Values["Password"] as string))
+            else if (!Verify(GetText(r, "OldPassword"), user.Values["Password"] as string))
                 errors.Add(new KeyValuePair<string, string>("OldPassword", "The current password is not correct."));
             if (password == null || password.Length < minLength)
                 errors.Add(new KeyValuePair<string, string>("NewPassword", $"The new password must have at least {minLength} characters."));
-            if (password != S(r, "PasswordConfirmation"))
+            if (password != GetText(r, "PasswordConfirmation"))
                 errors.Add(new KeyValuePair<string, string>("PasswordConfirmation", "The new passwords do not match."));
             if (errors.Count > 0)
                 return new { Result = ChangePasswordResult.Failure, ValidationErrors = errors };
             _store.Upsert("velvobex_User", new Dictionary<string, object>(user.Values) { ["Password"] = BCrypt.Net.BCrypt.HashPassword(password), ["PasswordChangeDate"] = DateTime.UtcNow });
-            return new { Result = Enum.Parse<ChangePasswordResult>("Complete"), ValidationErrors = errors };
+            return new { Result = ChangePasswordResult.Complete, ValidationErrors = errors };
         }
 
         private Answer RequestAccount(JsonElement request, bool activated)
         {
-            var name = S(request, "Email") ?? S(request, "Mobile");
-            var password = S(request, "Password");
+            var name = GetText(request, "Email") ?? GetText(request, "Mobile");
+            var password = GetText(request, "Password");
             if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(password))
                 return new Answer { Success = false, Message = "A user name and a password are needed." };
             if (_store.FindOne("velvobex_User", "Name", name) != null || _pending.Values.Any(p => string.Equals(p.User["Name"] as string, name, StringComparison.OrdinalIgnoreCase)))
                 return new Answer { Success = false, Message = "That user name is taken." };
             var user = new Dictionary<string, object>
             {
-                ["UserId"] = Guid.NewGuid(), ["Name"] = name, ["FullName"] = S(request, "UserName") ?? name, ["EmailAddress"] = S(request, "Email"),
+                ["UserId"] = Guid.NewGuid(), ["Name"] = name, ["FullName"] = GetText(request, "UserName") ?? name, ["EmailAddress"] = GetText(request, "Email"),
                 ["Password"] = BCrypt.Net.BCrypt.HashPassword(password), ["CustomerId"] = _store.CustomerId, ["ExternalId"] = name
             };
             var linkId = Guid.NewGuid();
@@ -222,7 +222,7 @@ namespace Velvobex.Server
             else
             {
                 _pending[linkId] = new Pending { User = user, Code = RandomNumberGenerator.GetInt32(100000, 1000000).ToString() };
-                Mail(S(request, "Email") ?? name, "activation code " + _pending[linkId].Code);
+                Mail(GetText(request, "Email") ?? name, "activation code " + _pending[linkId].Code);
             }
             return new Answer { Success = true, Message = activated ? "Your company is signed up." : "We have sent you an activation code.", ActivationLinkId = linkId };
         }
@@ -240,9 +240,9 @@ namespace Velvobex.Server
         /// </summary>
         private object Callback(JsonElement r, HttpContext ctx)
         {
-            if (!_store.Seed.GetProperty("Callbacks").TryGetProperty(S(r, "Command") ?? "", out var callback))
+            if (!_store.Seed.GetProperty("Callbacks").TryGetProperty(GetText(r, "Command") ?? "", out var callback))
                 return Results.NotFound();
-            var value = r.TryGetProperty("Request", out var request) ? S(request, "Value") : null;
+            var value = r.TryGetProperty("Request", out var request) ? GetText(request, "Value") : null;
             var column = callback.GetProperty("Column").GetString();
             return _store.Find(callback.GetProperty("Table").GetString(), row => string.Equals(Convert.ToString(row.Values[column]), value, StringComparison.OrdinalIgnoreCase))
                 .Select(row => row.Values).ToList();
@@ -267,9 +267,7 @@ namespace Velvobex.Server
             return Results.Ok();
         }
 
-        private static AuthenticateResult Result(string name) => Enum.Parse<AuthenticateResult>(name);
-
-        private static string S(JsonElement e, string name)
+        private static string GetText(JsonElement e, string name)
         {
             foreach (var p in e.ValueKind == JsonValueKind.Object ? e.EnumerateObject() : default)
                 if (string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
