@@ -694,9 +694,7 @@ namespace Velvobex.Portable.UI.Controls.ImageViewer
                 };
                 // The path is drawn with the image transform, including the picture's pan, like
                 // the markers.
-                canvas.ResetMatrix();
-                var drawMatrix = _canvasTransformationMatrix;
-                canvas.SetMatrix(drawMatrix);
+                canvas.SetMatrix(_canvasTransformationMatrix);
                 canvas.DrawPath(path, drawPainter);
             }
         }
