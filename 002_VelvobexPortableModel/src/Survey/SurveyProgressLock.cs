@@ -45,10 +45,13 @@ namespace Velvobex.Portable.Model.Survey
 				return;
 			}
 			lock (UpdateQueue)
+			{
 				UpdateQueue.Push(
 					() => RunUpdate(_clientSurveyRepository, _userId, _surveyModel, _customerId));
-			if (_backgroundUpdateRunning)
-				return;
+				if (_backgroundUpdateRunning)
+					return;
+				_backgroundUpdateRunning = true;
+			}
 			Task.Run((Action) RunUpdatesInBackground);
 		}
 
@@ -56,14 +59,16 @@ namespace Velvobex.Portable.Model.Survey
 		{
 			try
 			{
-				_backgroundUpdateRunning = true;
 				while (true)
 				{
 					Action action;
 					lock (UpdateQueue)
 					{
 						if (UpdateQueue.Count == 0)
+						{
+							_backgroundUpdateRunning = false;
 							return;
+						}
 						action = UpdateQueue.Pop();
 						UpdateQueue.Clear();
 					}
@@ -71,9 +76,11 @@ namespace Velvobex.Portable.Model.Survey
 					action();
 				}
 			}
-			finally
+			catch
 			{
-				_backgroundUpdateRunning = false;
+				lock (UpdateQueue)
+					_backgroundUpdateRunning = false;
+				throw;
 			}
 		}
 
@@ -109,10 +116,10 @@ namespace Velvobex.Portable.Model.Survey
 							{
 								var valueText = control.Value?.ToString();
 								decimal answerValue;
-								if (string.IsNullOrEmpty(valueText) || !decimal.TryParse(valueText, out answerValue))
-									answerValue = 0M;
-								else if ("true".Equals(valueText, StringComparison.OrdinalIgnoreCase))
+								if ("true".Equals(valueText, StringComparison.OrdinalIgnoreCase))
 									answerValue = 1M;
+								else if (string.IsNullOrEmpty(valueText) || !decimal.TryParse(valueText, out answerValue))
+									answerValue = 0M;
 
 								object weightSetting = control.answer.question["ScoringWeight"];
 								decimal weight;
@@ -124,7 +131,6 @@ namespace Velvobex.Portable.Model.Survey
 									ignoreValue = 0M;
 								int weightedScore = answerValue == ignoreValue ? 0 : Convert.ToInt32(answerValue * weight);
 								scoreDelta += weightedScore * (current ? 1 : -1);
-								scoringValue += scoreDelta;
 							}
 
 							visibilityChanged = true;
@@ -144,7 +150,7 @@ namespace Velvobex.Portable.Model.Survey
 							surveyModel.answerHeader.Id));
 			}
 
-			if (iteration > 1)
+			if (iteration > 0)
 				clientSurveyRepository.UpdateProgress(surveyModel.answerHeader, customerId);
 			if (!visibilityChanged)
 				return;
