@@ -40,11 +40,11 @@ namespace Velvobex.Portable.Net
 
         public void Connect()
         {
-            _connecting = true;
             var deviceInfo = _deviceService.GetDeviceInfo();
             var provisioningInfo = _provisioningService.GetProvisioningInfo();
             if (provisioningInfo != null)
             {
+                _connecting = true;
                 var values = new Dictionary<string, string>();
                 values.Add("DeviceIdentifier", deviceInfo.Identifier.ToString());
                 var url = provisioningInfo.GetHostUrl();
