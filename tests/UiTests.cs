@@ -2,6 +2,7 @@ using System;
 using System.Windows.Input;
 using Velvobex.Portable.Database;
 using Velvobex.Portable.UI;
+using Velvobex.Portable.UI.Controls;
 using Velvobex.Portable.UI.Extensions;
 using Xamarin.Behaviors;
 using Xamarin.Forms;
@@ -63,6 +64,15 @@ namespace Velvobex.Tests
             button.BindingContext = model;
             button.SendClicked();
             Assert.Equal(1, model.Saved);
+        }
+
+        [Fact]
+        public void NumericEntryTypedDigitByDigit_ReachesAPositiveMinimum_AndRefusesWhatIsAboveMaximum()
+        {
+            var entry = new NumericEntry { Minimum = 10, Maximum = 20 };
+            foreach (var digit in "155")
+                entry.Text += digit;
+            Assert.Equal("15", entry.Text);
         }
     }
 }

@@ -88,7 +88,9 @@ namespace Velvobex.Portable.UI.Controls {
 
         /// <summary>
         /// Checks each text edit and puts back the last accepted text when the edit is not a
-        /// number, is outside Minimum and Maximum, or has more decimals than Precision.
+        /// number, is below both Minimum and zero, is above Maximum, or has more decimals than
+        /// Precision. A value from zero up to a positive Minimum is kept, as more digits can still
+        /// reach Minimum.
         /// </summary>
         protected override void OnPropertyChanged(string propertyName = null) {
             base.OnPropertyChanged(propertyName);
@@ -107,7 +109,7 @@ namespace Velvobex.Portable.UI.Controls {
                 }
 
                 double val;
-                if(!double.TryParse(Text, NumberStyles.Any, CultureInfo.CurrentUICulture, out val) || val < Minimum || val > Maximum) {
+                if(!double.TryParse(Text, NumberStyles.Any, CultureInfo.CurrentUICulture, out val) || val < Math.Min(Minimum, 0) || val > Maximum) {
                     // Putting back the last text runs this handler again, which accepts it and
                     // stores it in _text.
                     Text = _text;
