@@ -100,8 +100,8 @@ namespace Velvobex.Portable.UI.Controls
         private readonly BoxView _underline;
         private readonly Grid _container;
         /// <summary>
-        /// Estimated from the font size in the constructor and used as the target height of the
-        /// show animation.
+        /// Estimated from the font size in the constructor and on each FontSize change, and used
+        /// as the target height of the show animation.
         /// </summary>
         private double _labelHeight = -1;
         /// <summary>
@@ -184,6 +184,7 @@ namespace Velvobex.Portable.UI.Controls
             var item = (Validation)bindable;
             item._sizeMeasured = false;
             item._label.FontSize = (double)newValue;
+            item._labelHeight = item._label.FontSize + 6;
         }
 
         public double FontSize
@@ -426,7 +427,8 @@ namespace Velvobex.Portable.UI.Controls
         }
 
         /// <summary>
-        /// Turning validation on revalidates at once. Turning it off does not run Bind from here.
+        /// Turning validation on revalidates at once. Turning it off runs Bind, so a shown error
+        /// is cleared.
         /// </summary>
         static void OnValidationEnabledChanged(BindableObject bindable, object oldValue, object newValue)
         {
@@ -435,6 +437,8 @@ namespace Velvobex.Portable.UI.Controls
 
             if (validationEnabled)
                 validation.ReValidate();
+            else
+                validation.Bind();
         }
 
         public void Dispose()
