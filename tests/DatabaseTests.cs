@@ -55,6 +55,7 @@ namespace Velvobex.Tests
             var blobs = AppFixture.Resolve<IBlobRepository>();
             Assert.Equal(3000, blobs.GetEntityBlobLength(null, id, "SurveyAnswerPicture", "Picture"));
             Assert.Equal(data, blobs.GetEntityBlob(null, id, "SurveyAnswerPicture", "Picture"));
+            Assert.Equal(data, new EntityBinaryHolder((object)new EntityBinaryHolder(id, "SurveyAnswerPicture", "Picture")).GetBinary());
         }
 
         [Fact]

@@ -321,8 +321,14 @@ namespace Velvobex.Portable.Database
         /// <param name="binaryHolder">EntityBinaryHolder with the temporary key</param>
         public void SetBinary(EntityBinaryHolder binaryHolder)
         {
-            // Only the key is copied, so both holders then refer to the same temporary row.
+            // The key and the column identity are copied, so both holders then refer to the same
+            // temporary row or column.
             _tempKey = binaryHolder._tempKey;
+            _id = binaryHolder._id;
+            _tableName = binaryHolder._tableName;
+            _columnName = binaryHolder._columnName;
+            _columnSet = binaryHolder._columnSet;
+            _length = binaryHolder._length;
         }
 
         /// <summary>
