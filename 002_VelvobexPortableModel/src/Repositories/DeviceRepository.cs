@@ -324,12 +324,10 @@ namespace Velvobex.Portable.Model.Repositories
                 if (device == null)
                     return null;
 
-                // Min and max are taken over only the first 100 timestamps in ascending order.
-                // With 250 stored positions, MaxDate is the 100th oldest timestamp, not the
-                // newest.
+                // Min and max are taken over all of the device's timestamps.
                 return c.ExecuteEntities<GeoPositionDateRange>(
                     DBQuery.Select().Min("TimeStamp").As("MinDate").Max("TimeStamp").As("MaxDate").From(
-                    DBQuery.Select().TopN(100).Field("TimeStamp").From("velvobex_GeoPosition")
+                    DBQuery.Select().Field("TimeStamp").From("velvobex_GeoPosition")
                     .Where(DBField.Field("DeviceIdentifier"), Compare.Equal, DBParam.ParamWithValue(device.Identifier))
                     .AndWhere(DBField.Field("CustomerId"), Compare.Equal, DBParam.ParamWithValue(customerId))
                     .OrderBy(DBField.Field("TimeStamp"), Order.Ascending)).As("subq")).FirstOrDefault();
