@@ -104,7 +104,9 @@ namespace Velvobex.Portable.Model.ViewModel
                                         await FileService.DeleteFile("Velvobex.db", dbFolder).ConfigureAwait(false);
                                         await FileService.DeleteFile("Velvobex.db-shm", dbFolder).ConfigureAwait(false);
                                         await FileService.DeleteFile("Velvobex.db-wal", dbFolder).ConfigureAwait(false);
-                                        await FileService.DeleteFile(lastSiteFileName, dbFolder).ConfigureAwait(false);
+                                        await FileService.DeleteFile(lastSiteFileName + ".db", dbFolder).ConfigureAwait(false);
+                                        await FileService.DeleteFile(lastSiteFileName + ".db-shm", dbFolder).ConfigureAwait(false);
+                                        await FileService.DeleteFile(lastSiteFileName + ".db-wal", dbFolder).ConfigureAwait(false);
                                         await FileService.DeleteFile("LastSite.cfg", dbFolder).ConfigureAwait(false);
                                         await PageService.ShowMessageAsync(lastSite + " local database deleted", "Reset Application", MessageBoxButton.OK).ConfigureAwait(false);
                                     }
