@@ -104,7 +104,7 @@ namespace Velvobex.Tests.Jobs
         }
 
         [Fact]
-        public void Survey_AnswerTextChoiceAndPicture_CompleteSendsTheAnswersToTheServer()
+        public void Survey_AnswerTextChoiceAndPicture_TheScoreShowsQuestions_CompleteSendsTheAnswersToTheServer()
         {
             using (var app = new AppSession(_server))
             {
@@ -121,6 +121,11 @@ namespace Velvobex.Tests.Jobs
                 var screen = app.WaitFor("Take Photo");
                 app.Send($"type {Target(screen, @"Site name \| (\d+)\.")} Riverside");
                 app.Send($"tap {Target(screen, @"(\d+)\. <Yes>")}");
+                // 5 points show Fenced (a true answer, 1 point), whose 6 still hide Bonus (from 7).
+                app.Send($"type {Target(screen, @"Points \| (\d+)\.")} 5");
+                app.WaitFor("Fenced");
+                using (var c = new SQLite.SQLiteConnection(app.Database) { BusyTimeout = TimeSpan.FromSeconds(5) })
+                    Until(() => c.ExecuteScalar<double>("SELECT [ScoringValue] FROM [SurveyHeaderRaw] WHERE [SurveyNumber] = 'SI-0001'") == 6, "the survey's score");
                 app.Send($"tap {Target(screen, @"(\d+)\. \(\) \|[^|]*\| Take Photo")}");
                 app.Type("Image file", picture);
                 app.Tap("(Use)");
