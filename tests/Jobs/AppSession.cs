@@ -87,6 +87,9 @@ namespace Velvobex.Tests.Jobs
         /// <summary>The program's local database.</summary>
         public string Database => Path.Combine(Home, "Documents", "Velvobex", "Velvobex.db");
 
+        /// <summary>The test's own connection waits for the program's writes to end.</summary>
+        public SQLite.SQLiteConnection OpenDatabase() => new SQLite.SQLiteConnection(Database) { BusyTimeout = TimeSpan.FromSeconds(5) };
+
         public bool Ended => _process.HasExited;
 
         public string Output { get { lock (_output) return _output.ToString(); } }

@@ -44,8 +44,8 @@ namespace Velvobex.Tests.Jobs
                 var device = LogIn(app);
                 var store = _server.Get<Velvobex.Server.Store>();
                 var sync = _server.Get<Velvobex.Server.SyncApi>();
-                Func<string> sites = () => { using (var c = Open(app)) return c.ExecuteScalar<string>("SELECT group_concat([Name], '|') FROM (SELECT [Name] FROM [SiteRaw] ORDER BY [Name])"); };
-                Action stray = () => { using (var c = Open(app)) c.Execute("INSERT INTO [SiteRaw] ([Id], [Name]) VALUES (?, 'Stray yard')", Guid.NewGuid().ToString()); };
+                Func<string> sites = () => { using (var c = app.OpenDatabase()) return c.ExecuteScalar<string>("SELECT group_concat([Name], '|') FROM (SELECT [Name] FROM [SiteRaw] ORDER BY [Name])"); };
+                Action stray = () => { using (var c = app.OpenDatabase()) c.Execute("INSERT INTO [SiteRaw] ([Id], [Name]) VALUES (?, 'Stray yard')", Guid.NewGuid().ToString()); };
                 const string Sites = "Harbour Yard|North Depot|Riverside Office";
                 stray();
                 foreach (var command in new[] { ("ResetTablePostSyncCommand", "Site"), ("ExecuteScriptPostSyncCommand", Script) })
@@ -75,7 +75,7 @@ namespace Velvobex.Tests.Jobs
                 var sync = _server.Get<Velvobex.Server.SyncApi>();
                 sync.SetDevice(sync.Device(device), "Configuration", "log=Info");
                 Signal(device, "velvobex_Device");
-                Until(() => { using (var c = Open(app)) return c.ExecuteScalar<int>("SELECT count(*) FROM [velvobex_DeviceRaw] WHERE [Configuration] = ?", "log=Info") == 1; });
+                Until(() => { using (var c = app.OpenDatabase()) return c.ExecuteScalar<int>("SELECT count(*) FROM [velvobex_DeviceRaw] WHERE [Configuration] = ?", "log=Info") == 1; });
                 var logs = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(app.Home, "Documents", "logs")).FullName;
                 System.IO.File.WriteAllText(System.IO.Path.Combine(logs, "crashlog-last-run.log"), "Unhandled exception in the last run");
 
@@ -98,9 +98,6 @@ namespace Velvobex.Tests.Jobs
                 Thread.Sleep(500);
             Assert.True(ok);
         }
-
-        /// <summary>The test's own connection waits for the program's writes to end.</summary>
-        private static SQLite.SQLiteConnection Open(AppSession app) => new SQLite.SQLiteConnection(app.Database) { BusyTimeout = TimeSpan.FromSeconds(5) };
 
         private Guid LogIn(AppSession app)
         {

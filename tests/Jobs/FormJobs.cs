@@ -38,7 +38,7 @@ namespace Velvobex.Tests.Jobs
                 app.LogIn();
                 app.WaitFor("Welcome to Demo Field Services", 120);
                 // A form that is gone since the menu was shown fails alone: the next entries still open.
-                using (var c = new SQLite.SQLiteConnection(app.Database) { BusyTimeout = TimeSpan.FromSeconds(5) })
+                using (var c = app.OpenDatabase())
                     c.Execute("DELETE FROM [velvobex_ResourceRaw] WHERE [Path] = 'DeviceTools.X'");
                 app.Tap("(Device)");
                 foreach (var (button, page) in new[] { ("(Jobs)", "== ListDialogPage"), ("(Site map)", "== MapDialogPage"), ("(Site survey)", "SiteSurvey") })
@@ -124,7 +124,7 @@ namespace Velvobex.Tests.Jobs
                 // 5 points show Fenced (a true answer, 1 point), whose 6 still hide Bonus (from 7).
                 app.Send($"type {Target(screen, @"Points \| (\d+)\.")} 5");
                 app.WaitFor("Fenced");
-                using (var c = new SQLite.SQLiteConnection(app.Database) { BusyTimeout = TimeSpan.FromSeconds(5) })
+                using (var c = app.OpenDatabase())
                     Until(() => c.ExecuteScalar<double>("SELECT [ScoringValue] FROM [SurveyHeaderRaw] WHERE [SurveyNumber] = 'SI-0001'") == 6, "the survey's score");
                 app.Send($"tap {Target(screen, @"(\d+)\. \(\) \|[^|]*\| Take Photo")}");
                 app.Type("Image file", picture);
