@@ -329,8 +329,7 @@ namespace Velvobex.Portable.Model.Repositories
                     DBQuery.Select().Min("TimeStamp").As("MinDate").Max("TimeStamp").As("MaxDate").From(
                     DBQuery.Select().Field("TimeStamp").From("velvobex_GeoPosition")
                     .Where(DBField.Field("DeviceIdentifier"), Compare.Equal, DBParam.ParamWithValue(device.Identifier))
-                    .AndWhere(DBField.Field("CustomerId"), Compare.Equal, DBParam.ParamWithValue(customerId))
-                    .OrderBy(DBField.Field("TimeStamp"), Order.Ascending)).As("subq")).FirstOrDefault();
+                    .AndWhere(DBField.Field("CustomerId"), Compare.Equal, DBParam.ParamWithValue(customerId))).As("subq")).FirstOrDefault();
             }
         }
 
